@@ -1,0 +1,304 @@
+using Accord.Neuro;
+using System;
+using Accord.MachineLearning.VectorMachines;
+using Accord.Statistics.Kernels;
+using System.Linq;
+using Accord.MachineLearning.VectorMachines.Learning;
+using System.Xml.Serialization;
+using Accord.Neuro.Learning;
+using System.ComponentModel;
+
+using Alligator;
+using Accord.Math;
+using Accord.Math.Distances;
+
+using Accord.IO;
+using System.Collections.ObjectModel;
+
+namespace Scanner
+{
+    [Serializable]
+    public class ANNModel : INotifyPropertyChanged
+    {
+
+        public string UID { get; set; }
+        public int Position { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Description1
+        {
+            get
+            {
+                if (LogValue)
+                    return Description + " (log transformed y variable)";
+                else
+                    return Description;
+            }
+        }
+
+        public DateTime Created { get; set; }
+        public string Group { get; set; }
+        public string Unit { get; set; }
+        public bool LogValue { get; set; }
+
+        [XmlElement("Number_of_validation_samples")]
+        public int Ns { get; set; }
+        public float Mean { get; set; }
+        public float Sd { get; set; }
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public float Sec { get; set; }
+        public float R2c { get; set; }
+        public float Rmsecv { get; set; }
+        public float R2 { get; set; }
+        public float Bias { get; set; }
+        public float Rpd { get; set; }
+        public float Rer { get; set; }
+        public float Rmsep { get; set; }
+        public float Sep { get; set; }
+        public float R2v { get; set; }
+        public double Bias_adjustment { get; set; }
+
+        public double Slope_adjustment
+        {
+            get
+            {
+                if (slopeadj == 0)
+                    return 1;
+                else
+                    return slopeadj;
+            }
+            set { slopeadj = value; }
+        }
+
+
+        [XmlElement("No_of_samples_to_select")]
+        public int NoSamples { get; set; }
+        public int OutlierPasses { get; set; }
+        public double TOutlier { get; set; }
+
+        [XmlElement("Scatter_correction")]
+        public int Scatter { get; set; }
+        [XmlElement("2. Scatter_correction")]
+        public int Scatter2 { get; set; }
+        public string ScatterDesc { get; set; }
+
+        [XmlElement("Signal_correction")]
+        public int Signal { get; set; }
+        [XmlElement("2. Signal_correction")]
+        public int Signal2 { get; set; }
+        public string Database { get; set; }
+
+        [XmlElement("Number_of_samples_in_calibration_dataset")]
+        public int Nsdb { get; set; }
+        public string Derivative { get; set; }
+        public int Rf { get; set; }
+        [XmlElement("Master_number")]
+        public string Mn { get; set; }
+        [XmlElement("No_of_data_points_in_model")]
+        public int Eqa_nw { get; set; }
+        [XmlElement("No_of_data_points_in_spectrum")]
+        public int Nw { get; set; }
+        [XmlElement("First_data_point")]
+        public float Sw { get; set; }
+        [XmlElement("Last_data_point")]
+        public float Ew { get; set; }
+        public string xUnit { get; set; }
+        public string Source { get; set; }
+        public double[] Minx { get; set; }
+        public double[] Maxx { get; set; }
+        public string RepeatSet { get; set; }
+        public string RepeatSet1
+        {
+            get
+            {
+                string val = "";
+
+                if (RepeatSet != null)
+                    if (RepeatSet.Length > 0)
+                        val = RepeatSet + " (F: " + RFactor + ")";
+
+                return val;
+            }
+        }
+        public float RFactor { get; set; }
+
+        public string key { get; set; }
+        public string Owner { get; set; }
+
+        public string Type { get { return "ANN"; } }
+
+        public string SubType { get; set; }
+
+        public string Range1
+        {
+            get
+            {
+                if (_range == null)
+                    return "(unknown)";
+
+                if (_range.Length == 4)
+                {
+                    float[] _rangeold = new float[6];
+                    _rangeold[0] = _range[0];
+                    _rangeold[1] = _range[1];
+                    _rangeold[2] = _range[2];
+                    _rangeold[3] = _range[3];
+                    _rangeold[4] = _range[3];
+                    _rangeold[5] = _range[3];
+                    _range = _rangeold;
+                }
+                                
+                if (_range[1] == _range[2] && _range[3] == _range[4])
+                    return _range[0] + " - " + _range[5] + " " + xUnit;
+                else if (_range[1] == _range[2])
+                    return _range[0] + " - " + _range[3] + ", " + _range[4] + " - " + _range[5] + " " + xUnit;
+                else if (_range[3] == _range[4])
+                    return _range[0] + " - " + _range[1] + ", " + _range[2] + " - " + _range[5] + " " + xUnit;
+                else
+                    return _range[0] + " - " + _range[1] + ", " + _range[2] + " - " + _range[3] + ", " + _range[4] + " - " + _range[5] + " " + xUnit;
+            }
+        }
+
+        private float[] _range = new float[6];
+        public float[] Range
+        {
+            get
+            {
+                if (_range.Length == 4)
+                {
+                    float[] _rangeold = new float[6];
+                    _rangeold[0] = _range[0];
+                    _rangeold[1] = _range[1];
+                    _rangeold[2] = _range[2];
+                    _rangeold[3] = _range[3];
+                    _rangeold[4] = _range[3];
+                    _rangeold[5] = _range[3];
+                    _range = _rangeold;
+                }
+
+                if (Math.Abs(_range[0] - _range[5]) > 0.01)
+                    return _range;
+                else
+                    return new float[] { Sw, Sw, Sw, Ew, Ew, Ew };
+            }
+            set { _range = value; }
+        }
+        public string key1
+        {
+            get
+            {
+                byte[] vi = Enumerable.Repeat((byte)0x31, 32).ToArray();
+                byte[] pass = vi;
+                string[] code = null;
+                try
+                {
+                    code = Encryption.SimpleDecrypt(key, pass, pass, 0x0).Split('.');
+                }
+                catch { }
+
+                if (code == null)
+                    return ".";
+                else if (code[0] == "" && code[1] == "")
+                    return "(free model)";
+                else
+                    return code[0] + "." + code[1];
+            }
+        }
+
+        public string Owner1
+        {
+            get
+            {
+                byte[] vi = Enumerable.Repeat((byte)0x31, 32).ToArray();
+                byte[] pass = vi;
+                string[] code = null;
+                try
+                {
+                    code = Encryption.SimpleDecrypt(Owner, pass, pass, 0x0).Split('.');
+                }
+                catch { }
+
+                if (code == null)
+                    return "(unknown)";
+                else if (code[0] == "" && code[1] == "")
+                    return "(free model)";
+                else
+                    return code[0] + "." + code[1];
+            }
+        }
+        public ObservableCollection<PCASample> samples = new ObservableCollection<PCASample>();
+
+        public string Validated { get; set; }
+
+        [XmlElement("Derivative_settings")]
+        public int[] Der
+        {
+            get { return _der; }
+            set { _der = value; }
+        }
+        private int[] _der = new int[5];
+
+        [XmlElement("Mean_for_MSC_calculation")]
+        public float[] Mscmean
+        {
+            get { return _mscmean; }
+            set { _mscmean = value; }
+        }
+        private float[] _mscmean = new float[MainWindow.wnw];
+
+        [XmlElement("Vector_for_EMSC_calculation")]
+        public float[] Emscmean
+        {
+            get { return _emscmean; }
+            set { _emscmean = value; }
+        }
+        private float[] _emscmean = new float[MainWindow.wnw];
+
+        [XmlArrayItem(ElementName = "ScattCorr_Factor", Type = typeof(float[]))]
+        public float[][] ScatterCorrection { get; set; }
+        [XmlArrayItem(ElementName = "SignalCorr_Factor", Type = typeof(float[]))]
+        public float[][] SignalCorrection { get; set; }
+        [XmlArrayItem(ElementName = "ScattCorr2_Factor", Type = typeof(float[]))]
+        public float[][] ScatterCorrection2 { get; set; }
+        [XmlArrayItem(ElementName = "SignalCorr2_Factor", Type = typeof(float[]))]
+        public float[][] SignalCorrection2 { get; set; }
+
+
+        [XmlElement("Mean_of_X_after_math_treatment")]
+        public double[] XMean
+        {
+            get { return _xmean; }
+            set { _xmean = value; }
+        }
+        private double[] _xmean = new double[MainWindow.wnw];
+
+        private double[] _xsd = new double[MainWindow.wnw];
+
+        [XmlElement("Data_points_in_model")]
+        public byte[] Oi
+        {
+            get { return _oi; }
+            set { _oi = value; }
+        }
+        private byte[] _oi = new byte[MainWindow.wnw];
+
+        public string[] Variables { get; set; }
+        public string variables {
+            get { return string.Join(", ",Variables); }
+            
+        }
+
+        [XmlIgnore]
+        public ActivationNetwork network { get; set; }
+
+        [field: NonSerialized]
+        public event PropertyChangedEventHandler PropertyChanged;
+        public void NotifyPropertyChanged(string propName)
+        {
+            if ((this.PropertyChanged != null))
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propName));
+        }
+        private double slopeadj;
+    }
+}

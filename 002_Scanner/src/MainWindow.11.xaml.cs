@@ -1,0 +1,601 @@
+using Alligator;
+
+using Microsoft.Extensions.Logging;
+
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+
+using MahApps.Metro.IconPacks;
+
+using System.Windows;
+using System.Windows.Controls;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using OxyPlot;
+
+namespace Scanner
+{
+    public partial class MainWindow : MetroWindow
+    {
+        /// <summary>
+        /// Sorts the dropped files into roles by extension, then picks a path by how many files
+        /// were dropped. If several files share a role, the last one in the array wins.
+        /// </summary>
+        private void Batch(string[] files)
+        {
+            string eqaname = "";
+            string eqafilepath = "";
+            var pcafilepath = "";
+            string filename = "";
+
+            stdfilepath = "";
+
+            myClose.IsEnabled = false;
+            Scan.IsEnabled = false;
+            myStop.Visibility = Visibility.Visible;
+
+            Samplename.IsEnabled = false;
+            SampleID.IsEnabled = false;
+            PC.IsEnabled = false;
+
+            FFMSamplename.IsEnabled = false;
+            FFMSampleID.IsEnabled = false;
+            FFMSample3ID.IsEnabled = false;
+            FFMFilename.IsEnabled = false;
+
+            WriteDebug("files.Length: " + files.Length.ToString() + "\n");
+            for (int fr = 0; fr < files.Length; fr++)
+            {
+                WriteDebug(files[fr] + "\n");
+                // Forward slashes are normalised so LastIndexOf("\\") can split folder from name.
+                // A path with no backslash gives -1, and Substring(0, -1) would throw.
+                files[fr] = files[fr].Replace("/", "\\");
+
+                if (files[fr].ToLower().EndsWith(".plsmodels") || files[fr].ToLower().EndsWith(".plsmodels-enc") ||
+                    files[fr].ToLower().EndsWith(".mlrmodels") || files[fr].ToLower().EndsWith(".mlrmodels-enc") ||
+                    files[fr].ToLower().EndsWith(".models") || files[fr].ToLower().EndsWith(".models-enc"))
+                {
+                    modelname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                    eqafilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                }
+                else if (files[fr].ToLower().EndsWith(".prd") || files[fr].ToLower().EndsWith(".rcp"))
+                {
+                    modelname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                    eqafilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                }
+                else if (files[fr].ToLower().EndsWith(".eqa"))
+                {
+                    modelname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                    eqafilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    modelfilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                }
+                else if (files[fr].ToLower().EndsWith(".pca"))
+                {
+                    modelpcaname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                    pcafilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                }
+                else if (files[fr].ToLower().EndsWith(".std"))
+                {
+                    stdname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                    stdfilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                }
+                else if (files[fr].ToLower().EndsWith(".spectra"))
+                {
+                    filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    eqaname = files[fr];
+                }
+                else if (files[fr].ToLower().EndsWith(".nir"))
+                {
+                    filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    eqaname = files[fr];
+                }
+                else if (files[fr].ToLower().EndsWith(".cal"))
+                {
+                    // A .cal file can hold spectra or a model. A header read returning 0 routes it
+                    // to the spectra role; any other result treats it as a model.
+                    if (spc.readISIhead(files[fr]) == 0)
+                    {
+                        filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                        eqaname = files[fr];
+                    }
+                    else
+                    {
+                        modelname = files[fr].Substring(files[fr].LastIndexOf("\\") + 1);
+                        eqafilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                        modelfilepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    }
+                }
+                else if (files[fr].ToLower().EndsWith(".spc"))
+                {
+                    filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    eqaname = files[fr];
+                }
+                else if (files[fr].ToLower().EndsWith(".cfl"))
+                {
+                    filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    eqaname = files[fr];
+                }
+                else if (files[fr].ToLower().EndsWith(".xlsx"))
+                {
+                    filepath = files[fr].Substring(0, files[fr].LastIndexOf("\\"));
+                    filename = files[fr];
+                }
+            }
+
+
+            WriteDebug("files.Length: " + files.Length.ToString() + " " + stdfilepath.Length.ToString() + " " + eqaname.Length.ToString() + "\n");
+            // A length above 4 means a matching file was found. These vars start as empty strings.
+            if (files.Length == 1 && eqaname.Length > 4)
+            {
+                // A single spectra file is predicted directly, with no input file name carried
+                // over.
+                infilename = "";
+                OnPredict(eqaname);
+            }
+            else if (files.Length == 1 && filename.Length > 4)
+            {
+                // Each worksheet is a separate batch. Worksheet indices in ClosedXML are 1-based,
+                // so sheet + 1 is used.
+                using (var xlWorkbook = new ClosedXML.Excel.XLWorkbook(filename))
+                {
+                    for (int sheet = 0; sheet < xlWorkbook.Worksheets.Count; sheet++)
+                    {
+                        BackgroundWorker worker3 = new BackgroundWorker();
+
+                        worker3.WorkerReportsProgress = true;
+                        worker3.DoWork += worker3_DoWork;
+                        worker3.ProgressChanged += worker3_ProgressChanged;
+                        worker3.RunWorkerCompleted += worker3_RunWorkerCompleted;
+
+                        busy_working = true;
+
+                        var ws = xlWorkbook.Worksheet(sheet + 1);
+
+                        int r = 1;
+                        int c = 1;
+
+                        int i = 0;
+                        int nc = 0;
+                        string t = "";
+
+                        // Header cells in columns 2 to 65 longer than one character are counted,
+                        // then halved. Predicted columns come first, then the same number of lab
+                        // columns. Example: 6 headers give nc = 3, predictions in columns 2 to 4
+                        // and lab values in columns 5 to 7.
+                        c = 2;
+                        for (; c < 66; c++)
+                        {
+                            t = ws.Cell(r, c).Value.ToString() ?? "";
+                            if (t.Length > 1) nc++;
+                        }
+                        nc = nc / 2;
+
+                        c = 1;
+                        r = 2;
+                        // Counts non-empty sample names in column 1, rows 2 to 9999. Later loops
+                        // read rows 2 to i+1, so the samples are taken to be contiguous from row
+                        // 2.
+                        for (; r < 10000; r++)
+                        {
+                            t = ws.Cell(r, c).Value.ToString() ?? "";
+                            if (t.Length > 1) i++;
+                        }
+
+                        // One spectrum slot per counted sample. ns and nc are set explicitly after
+                        // construction.
+                        isi = new Spectra(i, 1);
+
+                        isi.ns = i;
+                        isi.nc = nc;
+
+                        eqa = new PredictionOld();
+                        eqa.nc = nc;
+                        eqa.nameeqa = new string[nc];
+                        eqa.erg = new float[nc];
+
+                        // Prediction results are held as samples by constituents.
+                        l_erg = new float[isi.ns, nc];
+                        l_gH = new float[isi.ns];
+
+                        r = 1;
+                        c = 2;
+                        for (; c < nc + 2; c++)
+                        {
+                            t = ws.Cell(r, c).Value.ToString() ?? "";
+                            eqa.nameeqa[c - 2] = t;
+                        }
+
+                        r = 1;
+                        c = nc + 2;
+                        for (; c < 2 * nc + 2; c++)
+                        {
+                            t = ws.Cell(r, c).Value.ToString() ?? "";
+                            isi.const_name[c - (nc + 2)] = t;
+                        }
+
+                        c = 2;
+                        for (; c < nc + 2; c++)
+                        {
+                            r = 2;
+                            for (; r < i + 2; r++)
+                            {
+                                t = ws.Cell(r, c).Value.ToString() ?? "";
+                                // Empty cells keep the array's default 0. float.Parse uses the
+                                // current culture's decimal separator.
+                                if (t.Length > 0) l_erg[r - 2, c - 2] = float.Parse(t);
+                                l_gH[r - 2] = 0;
+                            }
+                        }
+                        c = (nc) + 2;
+                        for (; c < (nc) * 2 + 2; c++)
+                        {
+                            r = 2;
+                            for (; r < i + 2; r++)
+                            {
+                                t = ws.Cell(r, c).Value.ToString() ?? "";
+                                // Lab values are stored by sample row and lab column, offset so
+                                // column nc+2 maps to index 0.
+                                if (t.Length > 0) isi.l_lab[r - 2, c - (nc + 2)] = float.Parse(t);
+                                isi.l_sampleid[r - 2] = "";
+                            }
+                        }
+
+
+                        // The progress bar counts constituents, matching the argument given to
+                        // worker3.
+                        pb.Maximum = isi.nc;
+
+                        isi.sn = Localization.getString("(unknown)");
+
+                        this.filename = filename;
+                        modelname = Localization.getString("(unknown)");
+
+
+                        // Adds each constituent's bias to every predicted value in that column.
+                        // biasadj must have at least eqa.nc entries, or indexing throws.
+                        if (bias_adjustment_flag)
+                        {
+                            Bias dlg = new Bias();
+                            dlg.biasadj = biasadj;
+                            dlg.nameeqa = eqa.nameeqa;
+                            dlg.no = eqa.nc;
+                            dlg.set();
+                            if (dlg.ShowDialog() == true)
+                            {
+                                biasadj = dlg.biasadj;
+                            }
+
+                            string message = "";
+                            for (int co = 0; co < eqa.nc; co++)
+                            {
+                                message += eqa.nameeqa[co] + " \t " + biasadj[co].ToString() + "\n";
+                            }
+                            for (int column = 0; column < eqa.nc; column++)
+                            {
+                                for (int row = 0; row < isi.ns; row++)
+                                {
+                                    l_erg[row, column] = l_erg[row, column] + biasadj[column];
+                                }
+                            }
+                        }
+
+                        // The sheet name is stored for the wait message and for the worker.
+                        blattname = xlWorkbook.Worksheet(sheet + 1).Name;
+                        worker3.RunWorkerAsync(isi.nc);
+                        // The loop blocks the sheet loop until busy_working is cleared, so sheets
+                        // run one after another. This matters because isi, eqa, l_erg and l_gH are
+                        // shared fields rebuilt for each sheet.
+                        while (busy_working)
+                        {
+                            AutoClosingMessageBox.Show("Working on " + blattname + "\n\nSheet: " + (sheet + 1).ToString() + "/" + xlWorkbook.Worksheets.Count.ToString(), "Please wait.", 3000);
+
+                        }
+                    }
+                }
+
+            }
+
+
+            else if (files.Length == 2 && eqafilepath.Length > 4 && eqaname.Length > 4)
+            {
+                // Two files, a model and spectra: the standard is cleared so no stale standard
+                // from an earlier drop is used.
+                stdname = "";
+                modelfilepath = eqafilepath;
+                lastModel = "-1";
+                OnPredict(eqaname);
+            }
+            else if (files.Length == 2 && stdfilepath.Length > 4 && eqaname.Length > 4)
+            {
+                // With a standard but no model dropped, the model folder is derived from the
+                // spectra folder's position in the directory tree.
+                if (eqafilepath == "")
+                {
+                    eqafilepath = filepath.Substring(0, filepath.LastIndexOf("\\"));
+
+                    string[] inn = eqafilepath.Split('\\');
+                    for (int i = 0; i < inn.Length; i++) WriteDebug("inn[u]: " + inn[i] + "\n");
+                    // Folder depth is measured in path segments. Six segments go up two levels,
+                    // five go up one, and four stay as they are. Any other depth stops the batch.
+                    // Example: "C:\a\b\c\d\e" has 6 segments and becomes "C:\a\b\c".
+                    if (inn.Length == 6) eqafilepath = eqafilepath.Substring(0, eqafilepath.Substring(0, eqafilepath.LastIndexOf("\\")).LastIndexOf("\\"));
+                    else if (inn.Length == 5) eqafilepath = eqafilepath.Substring(0, eqafilepath.LastIndexOf("\\"));
+                    else if (inn.Length == 4) { }
+                    else
+                    {
+                        WriteDebug("inn.Length: " + inn.Length.ToString() + "\n");
+                        return;
+                    }
+                    // The model folder is expected as a fixed-name subfolder of that base.
+                    eqafilepath += "\\00 - EQA Dateien";
+
+                    WriteDebug("stdname: " + stdname + "\n");
+                    WriteDebug("eqafilepath: " + eqafilepath + "\n");
+
+                    // The two arrays are paired by index. A standard name starting with std_ver[i]
+                    // selects models starting with seqa_ver[i]. The trailing space in std_ver
+                    // stops a prefix from matching a longer word.
+                    string[] seqa_ver = new string[] { "raps", "fg", "gs", "ms", "sm", "tm" };
+                    string[] std_ver = new string[] { "rs ", "fg ", "gs ", "ms ", "sm ", "tm " };
+
+                    string jahr = DateTime.Now.ToString("yy");
+
+                    for (int i = 0; i < seqa_ver.Length; i++)
+                    {
+                        if (stdname.StartsWith(std_ver[i]))
+                        {
+                            // Only .eqa files whose names end in the current two-digit year are
+                            // considered. The last matching file wins, and its .pca name is
+                            // derived by swapping the extension.
+                            var filesEQA = System.IO.Directory.GetFiles(eqafilepath, "*" + DateTime.Now.ToString("yy") + ".eqa");
+                            for (int l = 0; l < filesEQA.Length; l++)
+                            {
+                                filesEQA[l] = filesEQA[l].Substring(filesEQA[l].LastIndexOf("\\") + 1);
+                                if (filesEQA[l].StartsWith(seqa_ver[i]))
+                                {
+                                    modelname = filesEQA[l];
+                                    if (modelname.EndsWith(".eqa")) modelpcaname = modelname.Replace(".eqa", ".pca");
+                                }
+                            }
+                            // "-" marks that no model was chosen. In that case the model path is
+                            // cleared instead of used.
+                            if (modelname == "-") eqafilepath = ""; else lastModel = "-1";
+                        }
+                    }
+
+                    modelfilepath = eqafilepath;
+
+                }
+                OnPredict(eqaname);
+            }
+            else if (files.Length == 3 && eqafilepath.Length > 4 && pcafilepath.Length > 4 && stdfilepath.Length < 3)
+            {
+
+                // Three files with no standard: any standard name left from an earlier drop is
+                // cleared.
+                stdname = "";
+
+                // Bias correction needs the constituent names, so the model is read before the
+                // dialog opens.
+                if (StandAlone && bias_adjustment_flag)
+                {
+
+                    Bias dlg = new Bias();
+
+                    eqa = new PredictionOld();
+                    eqa.readEQA(eqafilepath + "\\" + modelname);
+
+
+                    dlg.biasadj = biasadj;
+                    dlg.nameeqa = eqa.nameeqa;
+                    dlg.no = eqa.nc;
+                    dlg.set();
+                    if (dlg.ShowDialog() == true)
+                    {
+                        biasadj = dlg.biasadj;
+                    }
+                }
+                // Model and PCA files must sit in the same folder. The folders are compared
+                // without regard to case.
+                if (eqafilepath.ToLower() == pcafilepath.ToLower())
+                {
+                    modelfilepath = eqafilepath;
+                    lastModel = "-1";
+                    OnPredict(eqaname);
+                }
+                else
+                {
+                    // The warning is shown without awaiting it, so Batch returns straight away.
+                    DialogManager.ShowMessageAsync(
+                      this,
+                      Localization.getString("Warning"),
+                      Localization.getString("EQAFile") + " '" + eqafilepath + "\\" + modelname + "',\r\n" +
+                      Localization.getString("PCAFile") + " '" + pcafilepath + "\\" + modelpcaname + "',\r\n" +
+                      Localization.getString("NeedToBeInTheSameFolder") + ".\r\n\r\n" +
+                      Localization.getString("SupplyAllFilesSimultaneouslyAndNewly") + ".");
+
+                }
+
+
+            }
+            else if (files.Length == 4 && eqafilepath.Length > 4 && pcafilepath.Length > 4 && stdfilepath.Length > 4)
+            {
+                if (StandAlone && bias_adjustment_flag)
+                {
+
+                    Bias dlg = new Bias();
+
+                    eqa = new PredictionOld();
+                    eqa.readEQA(eqafilepath + "\\" + modelname);
+
+
+                    dlg.biasadj = biasadj;
+                    dlg.nameeqa = eqa.nameeqa;
+                    dlg.no = eqa.nc;
+                    dlg.set();
+                    if (dlg.ShowDialog() == true)
+                    {
+                        biasadj = dlg.biasadj;
+                    }
+                }
+
+                // All three files in one folder is accepted. A standard is also allowed elsewhere
+                // when its name is shorter than 3 characters.
+                if (eqafilepath.ToLower() == pcafilepath.ToLower() && eqafilepath.ToLower() == stdfilepath.ToLower())
+                {
+                    modelfilepath = eqafilepath;
+                    lastModel = "-1";
+                    OnPredict(eqaname);
+                }
+                else if (eqafilepath.ToLower() == pcafilepath.ToLower() && stdname.Length < 3)
+                {
+                    modelfilepath = eqafilepath;
+                    lastModel = "-1";
+                    OnPredict(eqaname);
+                }
+                else
+                {
+                    DialogManager.ShowMessageAsync(
+                        this,
+                        Localization.getString("Warning"),
+                        Localization.getString("EQAFile") + " '" + eqafilepath + "\\" + modelname + "',\r\n" +
+                        Localization.getString("PCAFile") + " '" + pcafilepath + "\\" + modelpcaname + "',\r\n" +
+                        Localization.getString("STDFile") + " '" + stdfilepath + "\\" + stdname + "',\r\n" +
+                        Localization.getString("NeedToBeInTheSameFolder") + ".\r\n\r\n" +
+                        Localization.getString("SupplyAllFilesSimultaneouslyAndNewly") + ".");
+                }
+            }
+            else if (files.Length == 5 && eqafilepath.Length > 4 && pcafilepath.Length > 4 && stdfilepath.Length > 4)
+            {
+                if (StandAlone && bias_adjustment_flag)
+                {
+
+                    Bias dlg = new Bias();
+
+                    eqa = new PredictionOld();
+                    eqa.readEQA(eqafilepath + "\\" + modelname);
+
+                    dlg.biasadj = biasadj;
+                    dlg.nameeqa = eqa.nameeqa;
+                    dlg.no = eqa.nc;
+
+                    // bias.xlsx is searched in the spectra folder, then one level up under the
+                    // model subfolder, then two levels up. An empty ph means none was found.
+                    string ph = filepath + "\\" + "bias.xlsx";
+                    if (!System.IO.File.Exists(ph))
+                    {
+                        ph = filepath + "\\..\\00 - EQA Dateien\\bias.xlsx";
+                        if (!System.IO.File.Exists(ph))
+                        {
+                            ph = filepath + "\\..\\..\\00 - EQA Dateien\\bias.xlsx";
+                            if (!System.IO.File.Exists(ph))
+                            {
+                                ph = "";
+                            }
+                        }
+                    }
+
+                    if (ph != "")
+                    {
+
+                        // The spectra header supplies the serial number used to pick matching bias
+                        // rows.
+                        Alligator.Spectra tmp = new Spectra();
+                        tmp.readISIhead(eqaname);
+
+                        HashSet<string> hashset = new HashSet<string>();
+                        List<string[]> bias_list = new List<string[]>();
+                        try
+                        {
+                            using (var xlWorkbook = new ClosedXML.Excel.XLWorkbook(ph))
+                            {
+                                var ws = xlWorkbook.Worksheet(1);
+                                // Reads rows 1 to 999 of the first sheet. Values shorter than two
+                                // characters after trimming are not added to the set.
+                                for (int r = 1; r < 1000; r++)
+                                {
+                                    string t = ws.Cell(r, 1).Value.ToString() ?? "";
+                                    if (t.Trim().Length > 1) hashset.Add(t.Trim());
+
+                                }
+                                for (int r = 1; r < 1000; r++)
+                                {
+                                    // Each row gives four trimmed cells. Rows with an empty first
+                                    // cell are skipped.
+                                    string[] line = new string[4];
+                                    for (int c = 1; c < 5; c++)
+                                    {
+                                        string t = ws.Cell(r, c).Value.ToString() ?? "";
+                                        line[c - 1] = t.Trim();
+                                    }
+                                    if (line[0] != null && line[0] != "")
+                                        bias_list.Add(line);
+                                }
+                            }//using
+                        }//try
+                        catch (Exception ex)
+                        {
+                            // A workbook that fails to open leaves bias_list with whatever rows
+                            // were read before the failure.
+                            string e = ex.Message;
+                        }
+
+                        dlg.bias_list = bias_list;
+                        // The code is the first two characters of the spectra file name, so that
+                        // name must have at least two characters.
+                        dlg.code = eqaname.Substring(eqaname.LastIndexOf("\\") + 1, 2);
+                        dlg.sn = tmp.sn;
+
+                        // set2 uses the workbook rows, while set uses only the current biasadj
+                        // values.
+                        dlg.set2();
+
+                    }
+                    else
+                        dlg.set();
+
+                    if (dlg.ShowDialog() == true)
+                    {
+                        biasadj = dlg.biasadj;
+                    }
+                }
+
+
+
+
+                if (eqafilepath.ToLower() == pcafilepath.ToLower() && eqafilepath.ToLower() == stdfilepath.ToLower())
+                {
+                    modelfilepath = eqafilepath;
+                    lastModel = "-1";
+                    OnPredict(eqaname);
+                }
+                else if (eqafilepath.ToLower() == pcafilepath.ToLower() && stdname.Length < 3)
+                {
+                    modelfilepath = eqafilepath;
+                    lastModel = "-1";
+                    OnPredict(eqaname);
+                }
+                else
+                {
+                    DialogManager.ShowMessageAsync(
+                        this,
+                        Localization.getString("Warning"),
+                        Localization.getString("EQAFile") + " '" + eqafilepath + "\\" + modelname + "',\r\n" +
+                        Localization.getString("PCAFile") + " '" + pcafilepath + "\\" + modelpcaname + "',\r\n" +
+                        Localization.getString("STDFile") + " '" + stdfilepath + "\\" + stdname + "',\r\n" +
+                        Localization.getString("NeedToBeInTheSameFolder") + ".\r\n\r\n" +
+                        Localization.getString("SupplyAllFilesSimultaneouslyAndNewly") + ".");
+                }
+            }
+            else
+            {
+                // Any other combination predicts each dropped file on its own, in the order given.
+                for (int i = 0; i < files.Length; i++)
+                {
+                    OnPredict(files[i]);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,417 @@
+using Alligator;
+using MahApps.Metro.Controls;
+using System;
+using System.Linq;
+using System.Windows;
+
+
+namespace Scanner
+{
+
+    
+
+    public partial class MainWindow : MetroWindow
+    {
+        /// <summary>
+        /// Returns -1 when prediction cannot run or the user declines, 1 when a full scan of the
+        /// whole sample area is wanted, and 0 otherwise. The argument is written into spc.ns only
+        /// for the duration of the model calculation and is restored afterwards.
+        /// </summary>
+        int OnPredict(int ii)
+        {
+            // A model name shorter than two characters is treated as no model selected, so nothing
+            // is loaded and -1 is returned.
+            if (modelname.Length < 2) return -1;
+            eqa = new PredictionOld();
+            string filepath = modelfilepath + "\\" + modelname;
+            // The .eqa branch is taken only in ISI mode. Outside ISI mode an .eqa file matches
+            // none of the branches, and the method falls through to return 0 without predicting.
+            if (ISImode && modelname.ToLower().EndsWith(".eqa"))
+            {
+                int erg = eqa.readEQA(filepath);
+                if (erg != 0)
+                {
+                    System.Windows.MessageBox.Show(Localization.getString("ErrorEQA") + " " + filepath, Localization.getString("Warning"));
+                    return -1;
+                }
+                // The PCA file is read only after the equation file has loaded, and it comes from
+                // the same folder as the model.
+                filepath = modelfilepath + "\\" + modelpcaname;
+                if (eqa.readPCA(filepath) != 0)
+                {
+                    System.Windows.MessageBox.Show(Localization.getString("ErrorPCA") + " " + modelpcaname, Localization.getString("Warning"));
+                    return -1;
+                }
+
+                // The STD file is optional. It is loaded only when its name is longer than four
+                // characters, which is enough to hold an extension.
+                if (stdname.Length > 4)
+                {
+                    filepath = modelfilepath + "\\" + stdname;
+                    if (eqa.readSTD(filepath) != 0)
+                    {
+                        System.Windows.MessageBox.Show(Localization.getString("ErrorSTD") + " " + stdname, Localization.getString("Warning"));
+                        return -1;
+                    }
+                }
+                // filepath is reset to the model file here because the STD and PCA reads reused
+                // it. The mismatch and prediction messages below must name the model.
+                filepath = modelfilepath + "\\" + modelname;
+                // Nonzero means the spectrum's instrument does not match the model or STD file.
+                // -11, -12 and -13 get their own messages and any other nonzero code gets a
+                // generic one.
+                int erg2 = eqa.checksnmn(spc, stdname);
+                if (erg2 != 0)
+                {
+                    // SC == 2 makes a mismatch a hard stop. SC == 1 asks the user whether to
+                    // continue. Any other SC value ignores the mismatch and goes on.
+                    if (SC == 2)
+                    {
+                        if (erg2 == -11) System.Windows.MessageBox.Show(Localization.getString("STDFile") + " " + stdname + " " + Localization.getString("missing") + " for Product  (model file " + modelname + ") and serial number " + spc.mn, Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        else if (erg2 == -12) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("STDFile") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: MN of STD file and MN of model", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        else if (erg2 == -13) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("STDFile") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: SN of STD file and MN of spectrum", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        else System.Windows.MessageBox.Show(Localization.getString("MissmatchEQA") + " " + filepath + Localization.getString("andspectrum"), Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        return -1;
+                    }
+                    else if (SC == 1)
+                    {
+                        MessageBoxResult sans = System.Windows.MessageBox.Show(Localization.getString("ErrorInMatchingModel") + spc.mn + " " + Localization.getString("DoesNotMatchTargetOfModel") + " " + eqa.mn + " (model name: " + modelname + "))\n\n" + Localization.getString("ContinueAnyway") + "?", Localization.getString("Warning"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+                        if (sans == MessageBoxResult.No)
+                        {
+                            return -1;
+                        }
+                    }
+                    // When no real STD file name is set, std_flag is cleared so the calculation
+                    // does not use standardisation.
+                    if (stdname.Length < 4) eqa.std_flag = false;
+                }
+                eqa.checknireqa(spc);
+                // spc.ns is swapped for the argument only around calculate. On the error return
+                // the original value is not put back.
+                int temp = spc.ns;
+                spc.ns = ii;
+                eqa.zeroing = zeroing;
+                if (eqa.calculate(spc) != 0)
+                {
+                    System.Windows.MessageBox.Show(Localization.getString("ErrorPredicting") + " " + filepath, Localization.getString("Warning"));
+                    return -1;
+                }
+                spc.ns = temp;
+                string m2 = Localization.getString("Constituent") + ":\t" + Localization.getString("Value") + "\tSD\n";
+                // The seven rows of l_erg are averaged per constituent. For example, values
+                // 10,10,10,10,10,10,11 give a mean of about 10.14.
+                float[] erg7 = new float[eqa.nc];
+                for (int i = 0; i < eqa.nc; i++)
+                {
+                    // The count of seven rows is hard-coded, so l_erg must have at least seven
+                    // rows or this loop throws.
+                    for (int j = 0; j < 7; j++)
+                    {
+                        erg7[i] = erg7[i] + eqa.l_erg[j, i];
+                    }
+                    erg7[i] = erg7[i] / 7;
+                }
+                // This is the population standard deviation over the seven values (divided by 7,
+                // not 6). For 10,10,10,10,10,10,11 it is about 0.35.
+                float[] erg3 = new float[eqa.nc];
+                for (int i = 0; i < eqa.nc; i++)
+                {
+                    for (int j = 0; j < 7; j++)
+                    {
+                        erg3[i] = erg3[i] + (eqa.l_erg[j, i] - erg7[i]) * (eqa.l_erg[j, i] - erg7[i]);
+                    }
+                    erg3[i] = (float)Math.Sqrt(erg3[i] / 7d);
+                }
+                for (int i = 0; i < eqa.nc; i++)
+                {
+                    m2 = m2 + eqa.nameeqa[i] + ":  \t" + Round(erg7[i], 2) + "\t" + Round(erg3[i], 2) + "\n";
+                }
+                m2 = m2 + "\n" + Localization.getString("RunFullScanOfWholeSampleArea");
+                float limit = 0;
+                int sccm = calModels.Count;
+                int ii2 = -1;
+                // The search starts at index 1, so calModels[0] is never matched. The first entry
+                // whose code equals lastModel and whose file name matches modelname, ignoring
+                // case, supplies the limit.
+                for (int i = 1; i < sccm; i++)
+                {
+                    if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
+                }
+                // With no matching entry the limit stays 0, which leads to the user being asked
+                // below.
+                if (ii2 >= 0) limit = (float)calModels[ii2].Limit;
+                // In debug mode, the raw seven values per constituent are appended to the summary
+                // before it is written.
+                if (debug)
+                {
+                    for (int i = 0; i < eqa.nc; i++)
+                    {
+                        m2 = m2 + "\n" + eqa.nameeqa[i];
+                        for (int j = 0; j < 7; j++) m2 = m2 + "\t" + Round(eqa.l_erg[j, i], 2);
+                    }
+                    WriteDebug(m2 + "\r\n", 1);
+                }
+                // Only the first constituent's SD is compared with the limit. If it exceeds the
+                // limit, a full scan is chosen automatically and a message box closes itself after
+                // 1000 ms.
+                if (limit > 0 && erg3[0] > limit)
+                {
+                    AutoClosingMessageBox.Show(Localization.getString("FullScanBecause") + " SD: " + Round(erg3[0], 3) + " " + Localization.getString("IsLargerThanLimit") + ": " + limit, "", 1000);
+                    return 1;
+                }
+                // A zero limit means the user decides, and No is the default button. A positive
+                // limit that is not exceeded returns 0 without asking.
+                if (limit == 0)
+                {
+                    MessageBoxResult x = System.Windows.MessageBox.Show(m2, Localization.getString("Question"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                    if (x == MessageBoxResult.Yes) return 1;
+                }
+            }
+            else if (modelname.ToLower().EndsWith(".plsmodels") || modelname.ToLower().EndsWith(".plsmodels-enc"))
+            {
+                // Both plain and -enc model files are read by the same call.
+                nmdl = Alligator.Alligator.ReadModel(filepath);
+                if (stdname.Length > 4)
+                {
+                    // Here the STD name refers to a serialized TModel file. Failing to read it
+                    // sets errormessage and returns -1 without a message box.
+                    tmodel = (TModel)Alligator.Alligator.DeSerializeObject(modelfilepath + "\\" + stdname, new TModel());
+                    if (tmodel == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + modelfilepath + "\\" + stdname; return -1; }
+                }
+                // A model with no constituents skips all checks and prediction and returns 0.
+                if (nmdl.nc != 0)
+                {
+                    nmdl.wi = new float[plsmodels.Count];
+                    for (int k = 0; k < plsmodels.Count; k++)
+                    {
+                        // Wavelength step for model k. For example, sw 1100, ew 2500 and nw 701
+                        // give (2500-1100)/700 = 2. If nw is 1, this divides by zero in float,
+                        // which yields infinity or NaN rather than an exception.
+                        nmdl.wi[k] = (nmdl.ew[k] - nmdl.sw[k]) / (nmdl.nw[k] - 1);
+                        int mark = nmdl.checksnmn(k, spc, "");
+                        // Only codes below -10 go through the SC-dependent handling. Codes from
+                        // -10 to -1 are caught by the second checksnmn call below.
+                        if (mark<-10) // Checking the mn of spc with STD file or eqa file
+                            {
+                            if (SC == 2)
+                            {
+                                if (mark == -11) System.Windows.MessageBox.Show(Localization.getString("Tmodel") + " " + stdname + " " + Localization.getString("missing") + " for Product  (model file " + modelname + ") and serial number " + spc.mn, Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else if (mark == -12) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("Tmodel") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: MN of STD file and MN of model", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else if (mark == -13) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("Tmodel") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: SN of STD file and MN of spectrum", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel") + " " + filepath + Localization.getString("DoesNotMatchTargetOfModel") + " " + nmdl.mn[k] + " (" + plsmodels.ElementAt(k).Name + ")", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                return -1;
+                            }
+                            else if (SC == 1)
+                            {
+                                MessageBoxResult ans = System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel") + spc.mn + " " + Localization.getString("DoesNotMatchTargetOfModel") + " " + nmdl.mn[k] + " (" + plsmodels.ElementAt(k).Name + ")\n\n" + Localization.getString("ContinueAnyway") + "?", "Warning", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+                                if (ans == MessageBoxResult.No)
+                                {
+                                    return -1;
+                                }
+                            }
+                            if (stdname.Length < 4) nmdl.std_flag[k] = false;
+                        }
+                        // checksnmn is called a second time with the same arguments. Any negative
+                        // result shows a message but does not stop the prediction.
+                        if (nmdl.checksnmn(k, spc, "") < 0)
+                        {
+                            System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingSpectrumModel") + " " + stdname);
+                            if (stdname.Length < 4) nmdl.std_flag[k] = false;
+                        }
+                        // A spectrum range mismatch always stops the prediction, whatever SC is.
+                        // The message text depends on whether the spectrum and/or the model have a
+                        // detector change point nw1.
+                        if (nmdl.checknireqa(k, spc) < 0) { errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + spc.sw + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + nmdl.sw[k] + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            // The range is split at the detector change. For example, sw 1100, wi
+                            // 2 and nw1 300 give 1100 - 1698 and 1700 - ew.
+                            if (spc.nw1 > 0 && nmdl.nw1[k] > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + ((spc.nw1 - 1) * spc.wi + spc.sw) + "," + (spc.nw1 * spc.wi + spc.sw) + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile")+ ": " + nmdl.sw[k] + " - " + ((nmdl.nw1[k] - 1) * nmdl.wi[k] + nmdl.sw[k]) + "," + (nmdl.nw1[k] * nmdl.wi[k] + nmdl.sw[k]) + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            else if(spc.nw1 > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + ((spc.nw1 - 1) * spc.wi + spc.sw) + "," + (spc.nw1 * spc.wi + spc.sw) + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k] + " (no detector change)";
+                            else if (nmdl.nw1[k] > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + " (no detector change)\t" + spc.yUnit + "\n" + Localization.getString("ModelFile")+ ": " + nmdl.sw[k] + " - " + ((nmdl.nw1[k] - 1) * nmdl.wi[k] + nmdl.sw[k]) + "," + (nmdl.nw1[k] * nmdl.wi[k] + nmdl.sw[k]) + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            else errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            return -1;
+                        }
+                    }
+                    int temp = spc.ns;
+                    spc.ns = ii;
+                    nmdl.zeroing = zeroing;
+                    if (nmdl.calculate(spc) < 0) { System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel2")); return -1; }
+                    spc.ns = temp;
+                    string m2 = Localization.getString("Constituent") + ":\t"+ Localization.getString("Value") + "\tSD\n";
+                    float[] erg7 = new float[nmdl.nc];
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        for (int j = 0; j < 7; j++)
+                        {
+                            // The value used for each constituent is the result at its chosen
+                            // factor count. fact[i] is one-based, so fact[i] must be at least 1.
+                            erg7[i] = erg7[i] + nmdl.l_erg[j][i][nmdl.fact[i] - 1];
+                        }
+                        erg7[i] = erg7[i] / 7;
+                    }
+                    float[] erg3 = new float[nmdl.nc];
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        for (int j = 0; j < 7; j++)
+                        {
+                            erg3[i] = erg3[i] + (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]) * (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]);
+                        }
+                        erg3[i] = (float)Math.Sqrt(erg3[i] / 7d);
+                    }
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        m2 = m2 + nmdl.nameeqa[i] + ":  \t" + Round(erg7[i], 2) + "\t" + Round(erg3[i], 2) + "\n";
+                    }
+                    // Unlike the .eqa branch, no blank line is inserted before the question text
+                    // here.
+                    m2 = m2 + Localization.getString("RunFullScanOfWholeSampleArea");
+                    float limit = 0;
+                    int sccm = calModels.Count;
+                    int ii2 = -1;
+                    for (int i = 1; i < sccm; i++)
+                    {
+                        if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
+                    }
+                    if (ii2 >= 0) limit = (float)calModels[ii2].Limit;
+
+                // This block builds the same summary as in the .eqa branch, including the debug
+                // output with the seven raw values per constituent.
+                if (debug)
+                    {
+                        for (int i = 0; i < nmdl.nc; i++)
+                        {
+                            m2 = m2 + "\n" + nmdl.nameeqa[i];
+                            for (int j = 0; j < 7; j++) m2 = m2 + "\t" + Round(nmdl.l_erg[j][i][nmdl.fact[i] - 1], 2);
+                        }
+                        WriteDebug(m2 + "\r\n", 1);
+                    }
+                    // The same limit rule as in the .eqa branch applies: only constituent 0 is
+                    // tested, and a zero limit asks the user.
+                    if (limit > 0 && erg3[0] > limit)
+                    {
+                        AutoClosingMessageBox.Show(Localization.getString("FullScanBecause") + " SD: " + Round(erg3[0], 3) + " " + Localization.getString("IsLargerThanLimit") + ": " + limit, "", 1000);
+                        return 1;
+                    }
+                    if (limit == 0)
+                    {
+                        MessageBoxResult x = System.Windows.MessageBox.Show(m2, Localization.getString("Question"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                        if (x == MessageBoxResult.Yes) return 1;
+                    }
+
+                }
+            }
+            else if (modelname.ToLower().EndsWith(".mlrmodels") || modelname.ToLower().EndsWith(".mlrmodels-enc"))
+            {
+                nmdl = Alligator.Alligator.ReadModel(filepath);
+                if (stdname.Length > 4)
+                {
+                    tmodel = (TModel)Alligator.Alligator.DeSerializeObject(modelfilepath + "\\" + stdname, new TModel());
+                    if (tmodel == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + modelfilepath + "\\" + stdname; return -1; }
+                }
+                if (nmdl.nc != 0)
+                {
+                    // The STD arrays must be sized before TModel2Nmdl fills the entry for each
+                    // model k.
+                    nmdl.PrepareSTD(mlrmodels.Count);
+                    nmdl.wi = new float[mlrmodels.Count];
+                    for (int k = 0; k < mlrmodels.Count; k++)
+                    {
+                        nmdl.wi[k] = (nmdl.ew[k] - nmdl.sw[k]) / (nmdl.nw[k] - 1);
+                        // The TModel is copied into nmdl before checksnmn so that the check sees
+                        // the STD data for this model. tmodel keeps its previous value when no STD
+                        // name is set.
+                        Alligator.Alligator.TModel2Nmdl(tmodel, nmdl, k);
+                        int mark = nmdl.checksnmn(k, spc, "");
+                        if (mark < -10) // Checking the mn of spc with STD file or eqa file
+                        {
+                            if (SC == 2)
+                            {
+                                if (mark == -11) System.Windows.MessageBox.Show(Localization.getString("Tmodel") + " " + stdname + " " + Localization.getString("missing") + " for Product  (model file " + modelname + ") and serial number " + spc.mn, Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else if (mark == -12) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("Tmodel") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: MN of STD file and MN of model", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else if (mark == -13) System.Windows.MessageBox.Show(Localization.getString("wrong") + " " + Localization.getString("Tmodel") + " " + stdname + "\n\n\tSpectrum\tSTD\t\tEQA\nmn:\t" + spc.mn + "\t" + eqa.mns + "\t" + eqa.mn + "\nsn:\t" + spc.sn + "\t" + eqa.sns + "\t" + eqa.sn + "\n\nCheck: SN of STD file and MN of spectrum", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                else System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel") + " " + filepath + Localization.getString("DoesNotMatchTargetOfModel") + " " + nmdl.mn[k] + " (" + mlrmodels.ElementAt(k).Name + ")", Localization.getString("Warning"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                return -1;
+                            }
+                            else if (SC == 1)
+                            {
+                                MessageBoxResult ans = System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel") + spc.mn + " " + Localization.getString("DoesNotMatchTargetOfModel") + " " + nmdl.mn[k] + " (" + mlrmodels.ElementAt(k).Name + ")\n\n" + Localization.getString("ContinueAnyway") + "?", "Warning", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+                                if (ans == MessageBoxResult.No) return -1;
+                            }
+                            if (stdname.Length < 4) nmdl.std_flag[k] = false;
+                        }
+                        // In this branch only the range check runs after the SC handling. There is
+                        // no second checksnmn call.
+                        if (nmdl.checknireqa(k, spc) < 0)
+                        {
+                            if (spc.nw1 > 0 && nmdl.nw1[k] > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + ((spc.nw1 - 1) * spc.wi + spc.sw) + "," + (spc.nw1 * spc.wi + spc.sw) + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + ((nmdl.nw1[k] - 1) * nmdl.wi[k] + nmdl.sw[k]) + "," + (nmdl.nw1[k] * nmdl.wi[k] + nmdl.sw[k]) + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            else if (spc.nw1 > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + ((spc.nw1 - 1) * spc.wi + spc.sw) + "," + (spc.nw1 * spc.wi + spc.sw) + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k] + " (no detector change)";
+                            else if (nmdl.nw1[k] > 0) errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + " (no detector change)\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + ((nmdl.nw1[k] - 1) * nmdl.wi[k] + nmdl.sw[k]) + "," + (nmdl.nw1[k] * nmdl.wi[k] + nmdl.sw[k]) + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            else errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel") + "\n\n" + Localization.getString("Spectrum") + ": " + spc.sw + " - " + spc.ew + ",\t" + spc.nw + "\t" + spc.xUnit + "\t" + spc.yUnit + "\n" + Localization.getString("ModelFile") + ": " + nmdl.sw[k] + " - " + nmdl.ew[k] + ",\t" + nmdl.nw[k] + "\t" + nmdl.xUnit[k] + "\t" + nmdl.yUnit[k];
+                            return -1;
+                        }
+                    }
+                    int temp = spc.ns;
+                    spc.ns = ii;
+                    nmdl.zeroing = zeroing;
+                    // MLR models use calculateMLR. The results are read in the same l_erg layout
+                    // as for PLS.
+                    if (nmdl.calculateMLR(spc) < 0) { System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel2")); return -1; }
+                    spc.ns = temp;
+                    string m2 = Localization.getString("Constituent") + ":\t" + Localization.getString("Value") + "\tSD\n";
+                    float[] erg7 = new float[nmdl.nc];
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        for (int j = 0; j < 7; j++)
+                        {
+                            erg7[i] = erg7[i] + nmdl.l_erg[j][i][nmdl.fact[i] - 1];
+                        }
+                        erg7[i] = erg7[i] / 7;
+                    }
+                    float[] erg3 = new float[nmdl.nc];
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        for (int j = 0; j < 7; j++)
+                        {
+                            erg3[i] = erg3[i] + (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]) * (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]);
+                        }
+                        erg3[i] = (float)Math.Sqrt(erg3[i] / 7d);
+                    }
+                    for (int i = 0; i < nmdl.nc; i++)
+                    {
+                        m2 = m2 + nmdl.nameeqa[i] + ":  \t" + Round(erg7[i], 2) + "\t" + Round(erg3[i], 2) + "\n";
+                    }
+                    m2 = m2 + Localization.getString("RunFullScanOfWholeSampleArea");
+                    float limit = 0;
+                    int sccm = calModels.Count;
+                    int ii2 = -1;
+                    for (int i = 1; i < sccm; i++)
+                    {
+                        if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
+                    }
+                    if (ii2 >= 0) limit = (float)calModels[ii2].Limit;
+                    if (debug)
+                    {
+                        for (int i = 0; i < nmdl.nc; i++)
+                        {
+                            m2 = m2 + "\n" + nmdl.nameeqa[i];
+                            for (int j = 0; j < 7; j++) m2 = m2 + "\t" + Round(nmdl.l_erg[j][i][nmdl.fact[i] - 1], 2);
+                        }
+                        WriteDebug(m2 + "\r\n", 1);
+                    }
+                    if (limit > 0 && erg3[0] > limit)
+                    {
+                        AutoClosingMessageBox.Show(Localization.getString("FullScanBecause") + " SD: " + Round(erg3[0], 3) + " " + Localization.getString("IsLargerThanLimit") + ": " + limit, "", 1000);
+                        return 1;
+                    }
+                    if (limit == 0)
+                    {
+                        MessageBoxResult x = System.Windows.MessageBox.Show(m2, Localization.getString("Question"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                        if (x == MessageBoxResult.Yes) return 1;
+                    }
+                }
+            }
+            // Reached when no full scan is requested, the model type is not recognised, or a
+            // PLS/MLR model has no constituents.
+            return 0;
+        }
+    }
+}

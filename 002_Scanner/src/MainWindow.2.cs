@@ -1,0 +1,763 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Management;
+using System.Printing;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using SystemII = System;
+using MahApps.Metro.Controls;
+using Microsoft.Win32;
+using Brushes = System.Windows.Media.Brushes;
+using MessageBox = System.Windows.MessageBox;
+using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
+using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
+using NLog;
+using NLog.LayoutRenderers.Wrappers;
+using OxyPlot.Wpf;
+using OxyPlot;
+using CheckBox = System.Windows.Controls.CheckBox;
+using OxyPlot.Annotations;
+using System.Data.SQLite;
+using System.Net.Mail;
+using SimpleMapi;
+using MQTTnet.Client;
+using System.Xml.Serialization;
+using EasyModbus;
+using RDotNet;
+using static System.Net.Mime.MediaTypeNames;
+using Workstation.UaClient;
+using System.Speech.Synthesis;
+using Accord.Math;
+using Alligator;
+using Scanner.Pages;
+using Point = System.Windows.Point;
+using MenuItem = System.Windows.Controls.MenuItem;
+using DataFormats = System.Windows.Forms.DataFormats;
+using DataObject = System.Windows.Forms.DataObject;
+using Image = System.Windows.Controls.Image;
+using Timer = System.Timers.Timer;
+using IronPython.Hosting;
+using OxyPlot.Axes;
+using OxyPlot.Series;
+using Brush = System.Windows.Media.Brush;
+using System.Net.Http;
+using Microsoft.Scripting.Hosting;
+using SaBiNA;
+using System.Xaml;
+
+namespace Scanner
+{
+    public partial class MainWindow : MetroWindow
+
+    {
+
+        private void updateResults(int j, string shortmodelname)
+        {
+            if (ffm)
+            {
+                FFMModelname1.Text = FFMModelname.Text;
+                FFMSamplename1.Text = samplename_old;
+            }
+
+            // The value -1000 for j means there is no new scan. The grids are only rebound to the
+            // current resultss and the method returns before any formatting, averaging or history
+            // update. The flat-file grid is given empty data here, and the method returns early
+            // when resultss is null.
+            if (j == -1000)
+            {
+                myResults.ItemsSource = null;
+                if (ffm)
+                {
+                    List<string[]> tableff = new List<string[]>();
+                    if (resultss == null) return;
+                    myFFResults.ItemsSource = null;
+                    for (int o = myFFResults.Columns.Count; o > 0; o--)
+                        myFFResults.Columns.RemoveAt(o - 1);
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[2]", 2));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 100, true, "[1]"));
+                    myFFResults.AutoGenerateColumns = false;
+                    myFFResults.ItemsSource = tableff;
+                }
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = resultss;
+                return;
+            }
+
+            #region  Get number format          
+
+            int i = -1;
+            int HDecimal = 0;
+            int[] formating = null;
+            List<int[]> keys = new List<int[]>(0);
+
+
+            // Finds the calibration model whose first model file matches lastModel by code and
+            // modelname by file name, ignoring case. The search starts at index 1, so entry 0 is
+            // never matched. If nothing matches, i stays -1 and every value below falls back to
+            // two decimals.
+            for (int k = 1; k < calModels.Count; k++)
+            {
+                if (calModels[k].ModelFiles[0].Code == lastModel && calModels[k].ModelFiles[0].FileName.ToLower() == modelname.ToLower())
+                {
+                    int imax_tmp = 0;
+                    for (int j2 = 0; j2 < calModels[k].modelfiles[0].Constituents.Count; j2++)
+                    {
+                        if (calModels[k].modelfiles[0].constituents[j2].Display)
+                        {
+                            imax_tmp++;
+                            bool found = false;
+                            // Keeps keys sorted by Position through insertion, so the decimals end
+                            // up in display order rather than file order. For example, displayed
+                            // constituents with (Position, Decimals) of (3,1), (1,2) and (2,0)
+                            // give keys ordered 1,2,3 and formating = {2,0,1}.
+                            for (int j3 = 0; j3 < keys.Count; j3++)
+                            {
+                                // The strict less-than places a constituent whose Position equals
+                                // an existing key after that key, so ties keep their file order.
+                                if (calModels[k].modelfiles[0].constituents[j2].Position < keys[j3][0])
+                                {
+                                    keys.Insert(j3, new int[] { calModels[k].modelfiles[0].constituents[j2].Position, calModels[k].modelfiles[0].constituents[j2].Decimals, j2 });
+                                    found = true;
+                                    break;
+                                }
+                            }
+                            if (!found)
+                                keys.Add(new int[] { calModels[k].modelfiles[0].constituents[j2].Position, calModels[k].modelfiles[0].constituents[j2].Decimals, j2 });
+                        }
+                    }
+                    // formating holds one decimals count per displayed constituent, in Position
+                    // order. The result rows are indexed against it, with an offset of one in the
+                    // ISI and QC tables and no offset in the MLR table.
+                    formating = new int[imax_tmp];
+                    for (int o = 0; o < imax_tmp; o++)
+                    {
+                        formating[o] = keys[o][1];
+                    }
+                    i = k;
+                    break;
+                }
+            }
+            if (i >= 0)
+            {
+                // HDecimal is the largest decimals count among all constituents of the model,
+                // including hidden ones. It sets the display precision of the shared value
+                // columns, so one finely rounded constituent widens the whole column.
+                for (int o = 0; o < calModels[i].modelfiles[0].constituents.Count; o++)
+                {
+                    if (calModels[i].modelfiles[0].constituents[o].Decimals > HDecimal)
+                        HDecimal = calModels[i].modelfiles[0].constituents[o].Decimals;
+                }
+            }
+            #endregion
+
+            #region Keep track of scans
+
+            // Scans are pooled only while averaging is on, this is not the first scan, and fields
+            // 1 and 2 of the two newest sample names match. The pool is capped at 25 scans; once
+            // full, or on any mismatch, it restarts with just the current result, so a new sample
+            // never mixes with the previous one's scans.
+            if (flag_average && j > 0 && samplenames.ElementAt(0)[1] == samplenames.ElementAt(1)[1] && samplenames.ElementAt(0)[2] == samplenames.ElementAt(1)[2] && (resultssta.Count < 25))
+            {
+                resultssta.Add(resultss);
+            }
+            else
+            {
+                resultssta = new List<List<string[]>>(0);
+                resultssta.Add(resultss);
+            }
+            #endregion
+
+            #region Display ISI results
+
+            if (ISImode && shortmodelname.ToLower().EndsWith(".eqa"))
+            {
+                // The ISI average table is built only outside quality-control mode, using the same
+                // same-sample test as the pooling step above. The scan values are read from column
+                // 1 of each stored result.
+                if (flag_average && (!cc) && j > 0 && samplenames.ElementAt(0)[1] == samplenames.ElementAt(1)[1] && samplenames.ElementAt(0)[2] == samplenames.ElementAt(1)[2])
+                {
+                    List<string[]> tableavg = new List<string[]>();
+                    for (int o = 0; o < resultss.Count; o++)
+                    {
+                        double[] constit = new double[resultssta.Count];
+                        string[] rowavg = new string[5];
+                        for (int p = 0; p < resultssta.Count; p++)
+                        {
+                            constit[p] = Double.Parse(resultssta[p][o][1]);
+                        }
+                        rowavg[0] = resultss[o][0];
+                        // Row 0 of an ISI result uses HDecimals, and row o from 1 on uses
+                        // formating[o - 1]. This implies that the first ISI row is not one of the
+                        // displayed constituents counted in formating.
+                        if (o == 0)
+                            rowavg[1] = (Math.Round(constit.Average(), HDecimals)).ToString("F" + HDecimals.ToString()) ?? "";
+                        else if (i >= 0)
+                            rowavg[1] = (Math.Round(constit.Average(), formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                        else
+                            rowavg[1] = (Math.Round(constit.Average(), 2)).ToString("F2") ?? "";
+                        if (o == 0)
+                            rowavg[2] = (Math.Round(constit.Min(), HDecimals)).ToString("F" + HDecimals.ToString()) ?? "";
+                        else if (i >= 0)
+                            rowavg[2] = (Math.Round(constit.Min(), formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                        else
+                            rowavg[2] = (Math.Round(constit.Min(), 2)).ToString("F2") ?? "";
+                        if (o == 0)
+                            rowavg[3] = (Math.Round(constit.Max(), HDecimals)).ToString("F" + HDecimals.ToString()) ?? "";
+                        else if (i >= 0)
+                            rowavg[3] = (Math.Round(constit.Max(), formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                        else
+                            rowavg[3] = (Math.Round(constit.Max(), 2)).ToString("F2") ?? "";
+                        // Range is max minus min of the pooled scans and is rounded like the other
+                        // statistics. For example, scans 12.1, 12.4 and 12.3 give an average of
+                        // 12.27, a minimum of 12.10, a maximum of 12.40 and a range of 0.30 at two
+                        // decimals.
+                        if (o == 0)
+                            rowavg[4] = (Math.Round(constit.Max() - constit.Min(), HDecimals)).ToString("F" + HDecimals.ToString()) ?? "";
+                        else if (i >= 0)
+                            rowavg[4] = (Math.Round(constit.Max() - constit.Min(), formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                        else
+                            rowavg[4] = (Math.Round(constit.Max() - constit.Min(), 2)).ToString("F2") ?? "";
+
+                        tableavg.Add(rowavg);
+                    }
+                    // ItemsSource is cleared before the columns are replaced, so the grid does not
+                    // try to bind the old rows to the new column set.
+                    myResults.ItemsSource = null;
+
+                    // Columns are removed from the last one to the first, so each index stays
+                    // valid while the collection shrinks.
+                    for (int o = myResults.Columns.Count; o > 0; o--)
+                        myResults.Columns.RemoveAt(o - 1);
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 140, true, "[0]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Average"), 80, true, "[1]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Min"), 80, true, "[2]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Max"), 80, true, "[3]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Range"), 80, true, "[4]", HDecimal));
+                    myResults.AutoGenerateColumns = false;
+                    myResults.ItemsSource = tableavg;
+
+
+
+                    if (ffm)
+                    {
+                        List<string[]> tableavg_ff = new List<string[]>();
+                        string[] rowavg_ff = new string[2];
+                        for (int o = 0; o < resultss.Count; o++)
+                        {
+                            double[] constit = new double[resultssta.Count];
+
+                            for (int p = 0; p < resultssta.Count; p++)
+                            {
+                                constit[p] = Double.Parse(resultssta[p][o][1]);
+                            }
+                            rowavg_ff = new string[2];
+                            rowavg_ff[0] = resultss[o][0];
+                            if (o == 0)
+                                rowavg_ff[1] = (Math.Round(constit.Average(), HDecimals)).ToString("F" + HDecimals.ToString()) ?? "";
+                            else if (i >= 0)
+                                rowavg_ff[1] = (Math.Round(constit.Average(), formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                            else
+                                rowavg_ff[1] = (Math.Round(constit.Average(), 2)).ToString("F2") ?? "";
+
+                            tableavg_ff.Add(rowavg_ff);
+                        }
+                        // A final summary row reports how many scans went into the averages. Here
+                        // its text is split across the Constituent and Value cells.
+                        rowavg_ff = new string[2];
+                        rowavg_ff[0] = "(" + Localization.getString("AverageOf") + " ";
+                        rowavg_ff[1] = resultssta.Count.ToString() + " " + Localization.getString("Scans") + ")";
+                        tableavg_ff.Add(rowavg_ff);
+
+                        myFFResults.ItemsSource = null;
+                        for (int o = myFFResults.Columns.Count; o > 0; o--)
+                            myFFResults.Columns.RemoveAt(o - 1);
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 200, true, "[0]"));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 115, true, "[1]", HDecimal));
+                        myFFResults.AutoGenerateColumns = false;
+                        myFFResults.ItemsSource = tableavg_ff;
+                    }
+
+                    try
+                    {
+                        // ProcessRowsISI is queued at ApplicationIdle so it runs after the grid
+                        // has laid out and generated its row containers. BeginInvoke does not
+                        // rethrow exceptions from that work, so this catch only covers the queuing
+                        // itself.
+                        this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRowsISI));
+                    }
+                    catch (Exception esss) { string thew = esss.Message; }
+                }
+                else
+                {
+                    myResults.ItemsSource = null;
+
+                    for (int o = myResults.Columns.Count; o > 0; o--)
+                        myResults.Columns.RemoveAt(o - 1);
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 140, true, "[0]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[1]", HDecimal));
+                    myResults.AutoGenerateColumns = false;
+                    myResults.ItemsSource = resultss;
+
+                    if (ffm)
+                    {
+                        myFFResults.ItemsSource = null;
+                        for (int o = myFFResults.Columns.Count; o > 0; o--)
+                            myFFResults.Columns.RemoveAt(o - 1);
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 200, true, "[0]"));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 115, true, "[1]", HDecimal));
+                        myFFResults.AutoGenerateColumns = false;
+                        myFFResults.ItemsSource = resultss;
+                    }
+                    try
+                    {
+                        this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRowsISI));
+                    }
+                    catch (Exception esss) { string thew = esss.Message; }
+                }
+
+            }
+
+            #endregion
+
+            #region Display MLR results
+            else if (shortmodelname.ToLower().EndsWith("models") || shortmodelname.ToLower().EndsWith("models-enc"))
+            {
+                // In the MLR layout the numeric value is in column 2 and column 1 holds the unit.
+                // formating is indexed by o directly, with no offset.
+                if (flag_average && !cc && j > 0 && samplenames.ElementAt(0)[1] == samplenames.ElementAt(1)[1] && samplenames.ElementAt(0)[2] == samplenames.ElementAt(1)[2])
+                {
+                    List<string[]> tableavg = new List<string[]>();
+                    for (int o = 0; o < resultss.Count; o++)
+                    {
+                        double[] constit = new double[resultssta.Count];
+                        string[] rowavg = new string[6];
+                        for (int p = 0; p < resultssta.Count; p++)
+                        {
+                            constit[p] = Double.Parse(resultssta[p][o][2]);
+                        }
+                        rowavg[0] = resultss[o][0];
+                        rowavg[1] = resultss[o][1];
+                        if (i >= 0)
+                            rowavg[2] = (Math.Round(constit.Average(), formating[o])).ToString("F" + formating[o].ToString()) ?? "";
+                        else
+                            rowavg[2] = (Math.Round(constit.Average(), 2)).ToString("F2") ?? "";
+                        if (i >= 0)
+                            rowavg[3] = (Math.Round(constit.Min(), formating[o])).ToString("F" + formating[o].ToString()) ?? "";
+                        else
+                            rowavg[3] = (Math.Round(constit.Min(), 2)).ToString("F2") ?? "";
+                        if (i >= 0)
+                            rowavg[4] = (Math.Round(constit.Max(), formating[o])).ToString("F" + formating[o].ToString()) ?? "";
+                        else
+                            rowavg[4] = (Math.Round(constit.Max(), 2)).ToString("F2") ?? "";
+                        if (i >= 0)
+                            rowavg[5] = (Math.Round(constit.Max() - constit.Min(), formating[o])).ToString("F" + formating[o].ToString()) ?? "";
+                        else
+                            rowavg[5] = (Math.Round(constit.Max() - constit.Min(), 2)).ToString("F2") ?? "";
+
+                        tableavg.Add(rowavg);
+                    }
+                    myResults.ItemsSource = null;
+
+                    for (int o = myResults.Columns.Count; o > 0; o--)
+                        myResults.Columns.RemoveAt(o - 1);
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 140, true, "[0]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 60, true, "[1]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Average"), 80, true, "[2]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Min"), 80, true, "[3]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Max"), 80, true, "[4]", HDecimal));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Range"), 80, true, "[5]", HDecimal));
+                    myResults.AutoGenerateColumns = false;
+                    myResults.ItemsSource = tableavg;
+                    // Rows whose range exceeds 3 are tinted. ContainerFromItem returns null for
+                    // rows that have not been generated yet, such as rows outside a virtualized
+                    // view, and those rows are skipped. The 3 is compared in the same units as the
+                    // value.
+                    foreach (var Item in myResults.ItemsSource)
+                    {
+                        var dataGridRow = (DataGridRow)myResults.ItemContainerGenerator.ContainerFromItem(Item);
+                        if ((double.Parse(((string[])Item)[5]) > 3) && dataGridRow != null)
+                        {
+                            dataGridRow.Background = System.Windows.Media.Brushes.LightSalmon;
+                        }
+                    }
+
+
+
+
+                    if (ffm)
+                    {
+                        List<string[]> tableavg_ff = new List<string[]>();
+                        string[] rowavg_ff = new string[3];
+                        for (int o = 0; o < resultss.Count; o++)
+                        {
+                            double[] constit = new double[resultssta.Count];
+
+                            for (int p = 0; p < resultssta.Count; p++)
+                            {
+                                constit[p] = Double.Parse(resultssta[p][o][2]);
+                            }
+                            rowavg_ff = new string[10];
+                            rowavg_ff[0] = resultss[o][0];
+                            rowavg_ff[1] = resultss[o][1];
+                            if (i >= 0)
+                                rowavg_ff[2] = (Math.Round(constit.Average(), formating[o])).ToString("F" + formating[o].ToString()) ?? "";
+                            else
+                                rowavg_ff[2] = (Math.Round(constit.Average(), 2)).ToString("F2") ?? "";
+
+                            // For the flat-file table, columns 3, 4 and 6 to 9 of the pooled scans
+                            // are also averaged. These are stored without rounding or a format
+                            // string, so they print at full double precision. Column 5 is not
+                            // averaged.
+                            foreach (int anyway in new int[] { 3, 4, 6, 7, 8, 9 })
+                            {
+                                for (int p = 0; p < resultssta.Count; p++)
+                                {
+                                    constit[p] = Double.Parse(resultssta[p][o][anyway]);
+                                }
+                                rowavg_ff[anyway] = (constit.Average()).ToString() ?? "";
+
+                            }
+                            tableavg_ff.Add(rowavg_ff);
+                        }
+                        // In this summary row the scan count goes in cell 2 because the Value
+                        // column of this grid binds to [2], while the text goes in cells 0 and 1.
+                        rowavg_ff = new string[3];
+                        rowavg_ff[0] = "(" + Localization.getString("AverageOf") + " ";
+                        rowavg_ff[2] = resultssta.Count.ToString() ?? "";
+                        rowavg_ff[1] = " " + Localization.getString("Scans") + ")";
+                        tableavg_ff.Add(rowavg_ff);
+
+                        myFFResults.ItemsSource = null;
+                        for (int o = myFFResults.Columns.Count; o > 0; o--)
+                            myFFResults.Columns.RemoveAt(o - 1);
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 200, true, "[0]"));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 115, true, "[2]", HDecimal));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 115, true, "[1]"));
+                        myFFResults.AutoGenerateColumns = false;
+                        myFFResults.ItemsSource = tableavg_ff;
+                    }
+                    try
+                    {
+                        this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRows));
+                    }
+                    catch (Exception esss) { string thew = esss.Message; }
+                }
+                else
+                {
+                    myResults.ItemsSource = null;
+
+                    for (int o = myResults.Columns.Count; o > 0; o--)
+                        myResults.Columns.RemoveAt(o - 1);
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 120, true, "[0]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 60, true, "[1]"));
+                    myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[2]", HDecimal));
+                    // The gH, nH and NextNeighbor columns appear only for models whose names do
+                    // not end in mlrmodels. They bind columns 3 to 5, so those result rows must
+                    // have at least six entries.
+                    if (!modelname.ToLower().EndsWith(".mlrmodels") && !modelname.ToLower().EndsWith("mlrmodels-enc"))
+                    {
+                        myResults.Columns.Add(AddDataGridTextColumn("gH", 60, true, "[3]", HDecimals));
+                        myResults.Columns.Add(AddDataGridTextColumn("nH", 60, true, "[4]", HDecimals));
+                        myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("NextNeighbor"), 100, true, "[5]"));
+                    }
+                    myResults.AutoGenerateColumns = false;
+                    myResults.ItemsSource = resultss;
+
+                    if (ffm)
+                    {
+                        List<string[]> tableff = new List<string[]>();
+                        if (resultss == null) return;
+                        // Copies the first ten columns of each row, so every MLR result row must
+                        // carry at least ten entries, or ElementAt will throw.
+                        for (int o = 0; o < resultss.Count; o++) { string[] ss = { resultss.ElementAt(o)[0], resultss.ElementAt(o)[1], resultss.ElementAt(o)[2], resultss.ElementAt(o)[3], resultss.ElementAt(o)[4], resultss.ElementAt(o)[5], resultss.ElementAt(o)[6], resultss.ElementAt(o)[7], resultss.ElementAt(o)[8], resultss.ElementAt(o)[9] }; tableff.Add(ss); }
+                        myFFResults.ItemsSource = null;
+
+                        for (int o = myFFResults.Columns.Count; o > 0; o--)
+                            myFFResults.Columns.RemoveAt(o - 1);
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[2]", HDecimal));
+                        myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 100, true, "[1]"));
+                        myFFResults.AutoGenerateColumns = false;
+                        myFFResults.ItemsSource = tableff;
+                    }
+
+                    try
+                    {
+                        this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRows));
+                    }
+                    catch (Exception esss) { string thew = esss.Message; }
+                }
+            }
+
+            #endregion
+
+            #region Display LWM or Naval results
+            else if (shortmodelname.ToLower().EndsWith(".rcp") || (PRDmode && shortmodelname.ToLower().EndsWith(".prd")))
+            {
+                bool otherlw = false;
+
+                myResults.ItemsSource = null;
+                for (int o = myResults.Columns.Count; o > 0; o--)
+                    myResults.Columns.RemoveAt(o - 1);
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 120, true, "[0]"));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 60, true, "[1]"));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[2]", HDecimal));
+                myResults.Columns.Add(AddDataGridTextColumn("gH", 60, true, "[3]", HDecimals));
+                myResults.Columns.Add(AddDataGridTextColumn("nH", 60, true, "[4]", HDecimals));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("NextNeighbor"), 100, true, "[5]"));
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = resultss;
+
+                if (ffm)
+                {
+                    List<string[]> tableff = new List<string[]>();
+                    if (resultss == null) return;
+                    for (int o = 0; o < resultss.Count; o++)
+                    {
+                        // Columns 1 and 2 are swapped here, so in this copy the value sits at [1]
+                        // and the unit at [2], matching the bindings below. This is the reverse of
+                        // the MLR flat-file grid.
+                        string[] ss = { resultss.ElementAt(o)[0], resultss.ElementAt(o)[2], resultss.ElementAt(o)[1], resultss.ElementAt(o)[3], resultss.ElementAt(o)[4], resultss.ElementAt(o)[5], resultss.ElementAt(o)[6], resultss.ElementAt(o)[7], resultss.ElementAt(o)[8], resultss.ElementAt(o)[9] };
+                        tableff.Add(ss);
+                    }
+                    myFFResults.ItemsSource = null;
+                    for (int o = myFFResults.Columns.Count; o > 0; o--)
+                        myFFResults.Columns.RemoveAt(o - 1);
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[1]", HDecimal));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 100, true, "[2]"));
+                    myFFResults.AutoGenerateColumns = false;
+                    myFFResults.ItemsSource = tableff;
+                }
+                try
+                {
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRows));
+                }
+                catch (Exception esss) { string thew = esss.Message; }
+            }
+
+            #endregion
+
+            #region Display R results
+            else if (shortmodelname.ToLower().EndsWith(".r") || shortmodelname.ToLower().EndsWith(".py"))
+            {
+                bool otherlw = false;
+                myResults.ItemsSource = null;
+
+                for (int o = myResults.Columns.Count; o > 0; o--)
+                    myResults.Columns.RemoveAt(o - 1);
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 120, true, "[0]"));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 60, true, "[1]"));
+                // R and Python results are always shown with two decimals rather than the model's
+                // decimals.
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[2]", 2));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Remark"), 150, true, "[3]"));
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = resultss;
+
+                if (ffm)
+                {
+                    List<string[]> tableff = new List<string[]>();
+                    if (resultss == null) return;
+                    for (int o = 0; o < resultss.Count; o++) { string[] ss = { resultss.ElementAt(o)[0], resultss.ElementAt(o)[2], resultss.ElementAt(o)[1], resultss.ElementAt(o)[3], resultss.ElementAt(o)[4], resultss.ElementAt(o)[5], resultss.ElementAt(o)[6], resultss.ElementAt(o)[7], resultss.ElementAt(o)[8], resultss.ElementAt(o)[9] }; tableff.Add(ss); }
+                    myFFResults.ItemsSource = null;
+
+                    for (int o = myFFResults.Columns.Count; o > 0; o--)
+                        myFFResults.Columns.RemoveAt(o - 1);
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[1]", 2));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 100, true, "[2]"));
+                    myFFResults.AutoGenerateColumns = false;
+                    myFFResults.ItemsSource = tableff;
+                }
+                try
+                {
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRowsR));
+                }
+                catch (Exception esss) { string thew = esss.Message; }
+            }
+            #endregion
+
+            #region Display TCA results
+            else if (shortmodelname.ToLower() == "sabina")
+            {
+                myResults.ItemsSource = null;
+
+                for (int o = myResults.Columns.Count; o > 0; o--)
+                    myResults.Columns.RemoveAt(o - 1);
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 140, true, "[0]"));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[1]", HDecimal));
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = resultss;
+
+                if (ffm)
+                {
+                    List<string[]> tableff = new List<string[]>();
+                    if (resultss == null) return;
+                    myFFResults.ItemsSource = null;
+                    for (int o = myFFResults.Columns.Count; o > 0; o--)
+                        myFFResults.Columns.RemoveAt(o - 1);
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[1]", 2));
+                    myFFResults.AutoGenerateColumns = false;
+                    myFFResults.ItemsSource = resultss;
+                }
+                try
+                {
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(ProcessRows));
+                }
+                catch (Exception esss) { string thew = esss.Message; }
+            }
+            #endregion
+
+            #region Display generic results
+            else
+            {
+                myResults.ItemsSource = null;
+
+
+                // For an unrecognized model type, resultss is replaced by an empty list, so both
+                // grids show no rows. The null check that follows can never trigger.
+                resultss = new List<string[]>();
+                if (ffm)
+                {
+                    List<string[]> tableff = new List<string[]>();
+                    if (resultss == null) return;
+                    myFFResults.ItemsSource = null;
+                    for (int o = myFFResults.Columns.Count; o > 0; o--)
+                        myFFResults.Columns.RemoveAt(o - 1);
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 230, true, "[0]"));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 100, true, "[1]", 2));
+                    myFFResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Unit"), 100, true, "[2]"));
+                    myFFResults.AutoGenerateColumns = false;
+                    myFFResults.ItemsSource = tableff;
+                }
+
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = resultss;
+            }
+            #endregion
+
+            // The history is updated for every model type except the -1000 refresh, and only when
+            // the window is not StandAlone or Peter is set.
+            if (!StandAlone || Peter) updateHistory();
+
+            // In quality-control mode the table is rebuilt from each constituent's stored history,
+            // and the average and min/max views above are replaced. Row 0 is skipped, and history
+            // row o - 1 belongs to result row o.
+            if (cc)
+            {
+                float[,] myFloat = new float[1, 30];
+                List<string[]> drie = new List<string[]>();
+                string[] test2 = new string[8];
+                test2[0] = null;
+                test2[1] = null;
+                test2[2] = null;
+                test2[3] = null;
+                test2[4] = null;
+                test2[5] = null;
+                test2[6] = null;
+                test2[7] = null;
+                for (int o = 1; o < resultss.Count; o++)
+                {
+                    string[] test = ReadFromDB(myFloat, lastModel.Trim(), o - 1);
+                    nw = test.Length;
+                    // If any constituent has no stored history, the method returns with the
+                    // previously built table still bound.
+                    if (nw == 0) return;
+                    float Average = 0;
+                    float StdDev = 0;
+                    OxyPlot.Wpf.PlotView plt = myCanvas1;
+
+                    for (int k = 0; k < nw; k++)
+                    {
+                        Average += myFloat[0, k];
+                    }
+                    Average /= nw;
+                    for (int k = 0; k < nw; k++)
+                    {
+                        StdDev += (myFloat[0, k] - Average) * (myFloat[0, k] - Average);
+                    }
+                    // This is the population standard deviation (dividing by nw, not nw - 1). For
+                    // example, a history of 9, 10 and 11 gives an average of 10 and a deviation of
+                    // about 0.816. The limits are then 7.55, 8.37, 10.00, 11.63 and 12.45 at two
+                    // decimals.
+                    StdDev = (float)Math.Sqrt(StdDev / nw);
+
+                    test2 = new string[12];
+                    test2[0] = resultss[o][0];
+                    test2[1] = resultss[o][1];
+                    if (i >= 0)
+                        test2[2] = (Math.Round(Average - 3 * StdDev, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                    else
+                        test2[2] = (Math.Round(Average - 3 * StdDev, 2)).ToString("F2") ?? "";
+                    if (i >= 0)
+                        test2[3] = (Math.Round(Average - 2 * StdDev, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                    else
+                        test2[3] = (Math.Round(Average - 2 * StdDev, 2)).ToString("F2") ?? "";
+                    if (i >= 0)
+                        test2[4] = (Math.Round(Average, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                    else
+                        test2[4] = (Math.Round(Average, 2)).ToString("F2") ?? "";
+                    if (i >= 0)
+                        test2[5] = (Math.Round(Average + 2 * StdDev, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                    else
+                        test2[5] = (Math.Round(Average + 2 * StdDev, 2)).ToString("F2") ?? "";
+                    if (i >= 0)
+                        test2[6] = (Math.Round(Average + 3 * StdDev, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
+                    else
+                        test2[6] = (Math.Round(Average + 3 * StdDev, 2)).ToString("F2") ?? "";
+                    // The z-score is the current value's distance from the history mean in units
+                    // of deviation, rounded to one decimal. With the example above, a value of
+                    // 11.2 gives (11.2 - 10) / 0.816, or 1.5. Identical history values give a
+                    // deviation of zero, so the division yields infinity or NaN.
+                    test2[7] = (Math.Round((Double.Parse(resultss[o][1]) - Average) / StdDev, 1)).ToString("F1") ?? "";
+                    // The lower chart bound lies 10% beyond the -3 sigma limit, moving away from
+                    // the other limit. A negative limit is multiplied by 1.1 and a positive one by
+                    // 0.9, so with -3 sigma at 7.55 the bound is 6.8.
+                    if (Average - 3 * StdDev < 0)
+                        test2[8] = (Math.Round((Average - 3 * StdDev) * 1.1, 2)).ToString() ?? "";
+                    else
+                        test2[8] = (Math.Round((Average - 3 * StdDev) * 0.9, 2)).ToString() ?? "";
+                    // The upper bound is treated the same way mirrored: for example, +3 sigma at
+                    // 12.45 gives 13.7.
+                    if (Average + 3 * StdDev > 0)
+                        test2[9] = (Math.Round((Average + 3 * StdDev) * 1.1, 2)).ToString() ?? "";
+                    else
+                        test2[9] = (Math.Round((Average + 3 * StdDev) * 0.9, 2)).ToString() ?? "";
+                    test2[10] = "";
+                    // The z-score is also kept with a dot as the decimal separator, so cultures
+                    // that format it with a comma still yield an invariant-style string.
+                    test2[11] = test2[7].Replace(",", ".");
+
+                    Console.Out.Write((o + 1).ToString() + "\t");
+                    for (int k = 0; k < 10; k++)
+                        Console.Out.Write(test2[k] + "\t");
+                    Console.Out.Write("\n");
+                    drie.Add(test2);
+                }
+
+                myResults.ItemsSource = null;
+
+                for (int o = myResults.Columns.Count; o > 0; o--)
+                    myResults.Columns.RemoveAt(o - 1);
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Constituent"), 140, true, "[0]"));
+                myResults.Columns.Add(AddDataGridTextColumn(Localization.getString("Value"), 80, true, "[1]", HDecimal));
+                // The z column binds index 7 and the blank column index 10. The Evaluation
+                // template binds the value at index 1, and the remaining entries of each row carry
+                // the limits and chart bounds it may use.
+                myResults.Columns.Add(AddDataGridTextColumn("z", 50, true, "[7]", 1));
+                myResults.Columns.Add(AddDataGridTextColumn("", 50, true, "[10]", 1));
+                myResults.Columns.Add(AddDataGridTemplateColumn("Evaluation", 180, "[1]"));
+                myResults.AutoGenerateColumns = false;
+                myResults.ItemsSource = drie;
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Scanner
+{
+    public partial class MainWindow
+    {
+        private void Process1()
+        {
+            try
+            {
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+            }
+        }
+    }
+}
