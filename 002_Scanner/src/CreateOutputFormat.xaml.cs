@@ -398,7 +398,7 @@ namespace Scanner
             // Setting DialogResult lets the caller tell this close apart from closing the window
             // another way.
             this.DialogResult = true;
-            this.Close();
+            base.Close();
         }
 
         private void MyFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)

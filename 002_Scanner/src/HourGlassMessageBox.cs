@@ -41,7 +41,7 @@ namespace Scanner
             }
             else if (ans[0] == -1)
             {
-                text = Localization.getString("PleaseWait") + "\n\n" + Localization.getString("NIR repeatability") + ": \t\t" + Localization.getString("TestFailed");
+                text = Localization.getString("PleaseWait") + "\n\n" + Localization.getString("NIRrepeatability") + ": \t\t" + Localization.getString("TestFailed");
             }
 
             if (ans[1] == 0 && ans[0] != 0)

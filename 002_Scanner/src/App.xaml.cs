@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Scanner
+{
+    public partial class App : Application
+    {
+    }
+}
