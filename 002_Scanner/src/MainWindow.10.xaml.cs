@@ -1151,5 +1151,48 @@ namespace Scanner {
             }
         }
         #endregion
+            /// <summary>
+        /// Product button of the touch mode (Tag = index in calModels): selects the product as the product box does
+        /// and shows the sample entry. A group button (Tag -1) shows the buttons of the group's products instead.
+        /// Without a sender (modes without product choice) the current product is taken.
+        /// </summary>
+        private void OnProductSelect(object sender, RoutedEventArgs e)
+        {
+            Button b = sender as Button;
+            int idx = -1;
+            if (b == null)
+            {
+                for (int i = 0; i < calModels.Count; i++)
+                    if (calModels[i].ModelFiles[0].Code == lastModel) idx = i;
+                if (idx < 0 && calModels.Count > 0) idx = 0;
+            }
+            else idx = (int)b.Tag;
+            if (b != null && idx < 0)
+            {
+                string group = b.Content is TextBlock tb ? tb.Text : b.Content.ToString();
+                int anzcols = Math.Max(1, myFFModels.ColumnDefinitions.Count);
+                myFFModels.Children.Clear();
+                int r = 0;
+                for (int i = 0; i < calModels.Count; i++)
+                {
+                    if (calModels[i].Group == null || calModels[i].Group.Trim() != group) continue;
+                    Button pb = new Button { Height = 90, Width = 190, FontSize = 20, Tag = i, VerticalAlignment = VerticalAlignment.Top };
+                    pb.Content = new TextBlock { Text = calModels[i].Name, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
+                    pb.Click += OnProductSelect;
+                    Grid.SetColumn(pb, r % anzcols);
+                    Grid.SetRow(pb, r / anzcols);
+                    myFFModels.Children.Add(pb);
+                    r++;
+                }
+                return;
+            }
+            if (idx < 0) return;
+            // the product box's SelectionChanged sets lastModel, model files, sample and file name
+            myModels.SelectedIndex = idx;
+            FFMSamplename.Text = Samplename.Text;
+            FFMSampleID.Text = SampleID.Text;
+            myFFProductSelect.Visibility = Visibility.Hidden;
+            myFFSampleInfo.Visibility = Visibility.Visible;
+        }
     }
 }

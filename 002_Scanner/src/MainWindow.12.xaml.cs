@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using System.Management;
-using RDotNet;
 using Scanner.Properties;
 using Microsoft.Win32;
 using Renci.SshNet;

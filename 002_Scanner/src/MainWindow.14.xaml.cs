@@ -1066,5 +1066,74 @@ namespace Scanner
             // reaching any control inside the tab control.
             e.Handled = true;
         }
+            /// <summary>The product selected now (code lastModel), or null.</summary>
+        CalModel CurrentProduct()
+        {
+            CalModel m = null;
+            foreach (CalModel c in calModels)
+                if (c.ModelFiles.Count > 0 && c.ModelFiles[0].Code == lastModel && (m == null || c.ModelFiles[0].FileName.ToLower() == (modelname ?? "").ToLower())) m = c;
+            return m;
+        }
+
+        /// <summary>
+        /// Next sample name from the product's PSSN settings (bits: 4 increment, 2 time, 1 text). With the increment
+        /// the last sample name (PSSNsn) gets its first or last number (inc_position) raised by PSSNInc.
+        /// "" when the product has no such settings.
+        /// </summary>
+        private string GetSampleName()
+        {
+            CalModel m = CurrentProduct();
+            if (m == null || m.PSSN <= 0) return "";
+            string last = m.PSSNsn ?? "";
+            if (m.PSSN >= 4 && last.Length > 0)
+            {
+                System.Text.RegularExpressions.MatchCollection mc = System.Text.RegularExpressions.Regex.Matches(last, "[0-9]+");
+                if (mc.Count > 0)
+                {
+                    System.Text.RegularExpressions.Match n = inc_position ? mc[mc.Count - 1] : mc[0];
+                    string num = (long.Parse(n.Value) + Math.Max(1, m.PSSNInc)).ToString().PadLeft(n.Value.Length, '0');
+                    return last.Substring(0, n.Index) + num + last.Substring(n.Index + n.Length);
+                }
+            }
+            List<string> parts = new List<string>();
+            if (m.PSSN % 2 == 1 && (m.PSSNText ?? "").Length > 0) parts.Add(m.PSSNText);
+            if (m.PSSN >= 4) parts.Add("1");
+            if (m.PSSN % 4 > 1) parts.Add(string.Format("{0:yyyyMMdd-HHmmss}", DateTime.Now));
+            return string.Join("-", parts);
+        }
+
+        /// <summary>
+        /// Base path (folder and name without extension) of the spectrum file from the product's PSO settings
+        /// (bits: 8 product folder, 4 text, 2 date, 1 product code; 16 = also for the ASCII output); "" when none set.
+        /// </summary>
+        private string GetSpectraFileName(string prefix, DateTime dt)
+        {
+            CalModel m = CurrentProduct();
+            if (m == null || m.PSO % 16 == 0) return "";
+            int f = m.PSO % 16;
+            string folder = filepath;
+            if (f >= 8) { folder = m.ModelFiles[0].PSOFolder; f -= 8; }
+            List<string> parts = new List<string>();
+            if (prefix.Length > 0) parts.Add(prefix);
+            if (f >= 4) { parts.Add(m.PSOText); f -= 4; }
+            if (f >= 2) { parts.Add(string.Format("{0:yyyyMMdd}", dt)); f -= 2; }
+            if (f >= 1) parts.Add(lastModel.Trim());
+            return folder.TrimEnd('\\', '/') + "\\" + string.Join("-", parts);
+        }
+
+        /// <summary>
+        /// Fills the history grid with the stored results of the current product (Results.sqliteDB).
+        /// </summary>
+        private void updateHistory()
+        {
+            List<object> hist = new List<object>();
+            string[] headers = ReadFromDB(hist, lastModel, modelname, 0, lastModel);
+            myHistoryData.AutoGenerateColumns = false;
+            myHistoryData.Columns.Clear();
+            if (headers != null)
+                for (int i = 0; i < headers.Length; i++)
+                    myHistoryData.Columns.Add(new DataGridTextColumn { Header = headers[i], Binding = new System.Windows.Data.Binding("[" + i + "]") });
+            myHistoryData.ItemsSource = hist;
+        }
     }
 }

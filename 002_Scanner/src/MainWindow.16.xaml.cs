@@ -13,10 +13,8 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using System.Xml;
 using System.Data.SQLite;
-using RDotNet;
 using System.Globalization;
 using System.Text;
-using MahApps.Metro.Actions;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -438,6 +436,163 @@ namespace Scanner
             OnNetworkAsync();
         }
 
+        UpdateLocation GetUpdateLocation()
+        {
+            return new UpdateLocation { url = sURL, user = sURLUser, password = sURLPassword, keyfile = sURLKeyFile, port = sURLPort };
+        }
+
+        /// <summary>
+        /// Fetches the product configurations (.export) from the update location into pathimport and lists them in
+        /// the update grid (dg), the newer ones selected; UMOKButton_Click applies the selection. mode -1: from
+        /// OnConnectWeb, -2: from the network dialog.
+        /// </summary>
+        private async void OnUpdateModels(int mode)
+        {
+            string title = "BlueScan - " + Localization.getString("ManualModelUpdate");
+            if (sURL == null || sURL.Length == 0)
+            {
+                _ = DialogManager.ShowMessageAsync(this, title, Localization.getString("URLLocationEmpty") + ". " + Localization.getString("FactoryDefaultURL"));
+                um.running = false;
+                return;
+            }
+            um.Clear();
+            um.Add(Localization.getString("URLaddress") + " " + sURL);
+            um.Show();
+            UpdateLocation loc = GetUpdateLocation();
+            List<string> files;
+            try
+            {
+                foreach (string f in Directory.GetFiles(pathimport)) File.Delete(f);
+                files = await Task.Run(() => loc.Fetch(".export", pathimport));
+            }
+            catch (Exception ex)
+            {
+                um.Hide();
+                um.running = false;
+                WriteDebug("OnUpdateModels(" + mode + "): " + ex.Message + "\n");
+                _ = DialogManager.ShowMessageAsync(this, Localization.getString("Error"), Localization.getString("CantAccessUpdateFolder") + " " + sURL + " " + Localization.getString("SeemsBroken") + ".\n\n" + ex.Message);
+                return;
+            }
+            List<string[]> rows = new List<string[]>();
+            foreach (string f in files)
+            {
+                // columns: 0 code, 1 name, 2 created, 3 model file, 4 folder, 5 STD file, 6 group, 7 check cell,
+                // 8 name of the product it replaces ("" = new), 9 its date, 10 package file, 11 state, 12 "false" = not imported
+                string[] r = new string[13];
+                try
+                {
+                    using (ZipArchive za = ZipFile.OpenRead(f))
+                        foreach (ZipArchiveEntry ze in za.Entries)
+                        {
+                            if (!ze.Name.ToLower().EndsWith(".config")) continue;
+                            using (StreamReader sr = new StreamReader(ze.Open()))
+                                while (!sr.EndOfStream)
+                                {
+                                    string l = sr.ReadLine();
+                                    if (l.StartsWith("ProductCode =")) r[0] = l.Substring(13).Trim();
+                                    else if (l.StartsWith("Name =")) r[1] = l.Substring(6).Trim();
+                                    else if (l.StartsWith("Created =")) r[2] = l.Substring(9).Trim();
+                                    else if (l.StartsWith("Filename =")) r[3] = l.Substring(10).Trim();
+                                    else if (l.StartsWith("Pathname =")) r[4] = l.Substring(10).Trim();
+                                    else if (l.StartsWith("STDname =")) r[5] = l.Substring(9).Trim();
+                                    else if (l.StartsWith("Group =")) r[6] = l.Substring(7).Trim();
+                                    else if (l.StartsWith("CC =")) r[7] = l.Substring(4).Trim();
+                                }
+                        }
+                }
+                catch (Exception ex)
+                {
+                    um.Add(Path.GetFileName(f) + ": " + ex.Message);
+                    continue;
+                }
+                if (r[0] == null) continue;
+                r[8] = "";
+                r[9] = "";
+                r[10] = f;
+                DateTime created;
+                bool newer = true;
+                bool parsed = DateTime.TryParseExact(r[2], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out created);
+                foreach (CalModel cm in calModels)
+                {
+                    if (cm.ModelFiles.Count > 0 && cm.ModelFiles[0].Code == r[0])
+                    {
+                        r[8] = cm.Name;
+                        r[9] = string.Format("{0:yyyy-MM-dd HH:mm:ss}", cm.Created);
+                        newer = !parsed || created > cm.Created;
+                    }
+                }
+                r[11] = r[8].Length == 0 ? Localization.getString("Add") : (newer ? Localization.getString("Replace") : Localization.getString("Keep"));
+                r[12] = (newer || forceCheckURL) ? "true" : "false";
+                rows.Add(r);
+                um.Add(Path.GetFileName(f) + ": " + r[0] + " - " + r[1] + " (" + r[11] + ")");
+            }
+            um.Hide();
+            if (rows.Count == 0)
+            {
+                um.running = false;
+                _ = DialogManager.ShowMessageAsync(this, title, Localization.getString("NoUpdatesAvailable"));
+                return;
+            }
+            dg.Columns.Clear();
+            string[] heads = { "ProductCode", "Name", "Date", "ModelFile", "", "", "", "", "Product", "Date" };
+            foreach (int c in new[] { 0, 1, 2, 3, 8, 9, 11 })
+                dg.Columns.Add(new DataGridTextColumn { Header = c == 11 ? "" : (Localization.getString(heads[c]) ?? heads[c]), Binding = new System.Windows.Data.Binding("[" + c + "]") });
+            dg.ItemsSource = rows;
+            dg.SelectedItems.Clear();
+            foreach (string[] r in rows) if (r[12] != "false") dg.SelectedItems.Add(r);
+            TabControl.Visibility = Visibility.Hidden;
+            TC2.Visibility = Visibility.Hidden;
+            UpdateGrid.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Copies the databases (Models, and with backURLResults also Results and Spectra) to the update location
+        /// as "<serial number>-<time>-<database>". mode -1: started by hand from the network dialog.
+        /// </summary>
+        private async void OnBackupDB(int mode)
+        {
+            string title = "BlueScan - " + Localization.getString("ManualBackupDatabases");
+            if (sURL == null || sURL.Length == 0)
+            {
+                _ = DialogManager.ShowMessageAsync(this, title, Localization.getString("URLLocationEmpty") + ".");
+                return;
+            }
+            List<string> dbs = new List<string> { "Models.sqliteDB" };
+            if (backURLResults) { dbs.Add("Results.sqliteDB"); dbs.Add("Spectra.sqliteDB"); }
+            UpdateLocation loc = GetUpdateLocation();
+            string stamp = string.Format("{0:yyyyMMdd-HHmmss}", DateTime.Now);
+            string done = "";
+            try
+            {
+                foreach (string db in dbs)
+                {
+                    if (!File.Exists(dbdir + db)) continue;
+                    string copy = pathtemp + db;
+                    await Task.Run(() =>
+                    {
+                        // a consistent copy of the database (its WAL included), then put in place
+                        using (SQLiteConnection src = new SQLiteConnection("Data Source=" + dbdir + db))
+                        using (SQLiteConnection dst = new SQLiteConnection("Data Source=" + copy))
+                        {
+                            src.Open();
+                            dst.Open();
+                            src.BackupDatabase(dst, "main", "main", -1, null, 0);
+                        }
+                        SQLiteConnection.ClearAllPools();
+                        loc.Put(copy, sn + "-" + stamp + "-" + db);
+                        File.Delete(copy);
+                    });
+                    done += db + "\n";
+                }
+                _ = DialogManager.ShowMessageAsync(this, title, Localization.getString("success") + ":\n" + done);
+            }
+            catch (Exception ex)
+            {
+                WriteDebug("OnBackupDB(" + mode + "): " + ex.Message + "\n");
+                _ = DialogManager.ShowMessageAsync(this, Localization.getString("Error"), Localization.getString("CantAccessUpdateFolder") + " " + sURL + ".\n\n" + ex.Message);
+            }
+        }
+
         /// <summary>
         /// Write Model Files from Server to Database
         /// </summary>
@@ -471,15 +626,14 @@ namespace Scanner
                 {
                     if (flag_SaBiNA)
                     {
-                        // The UI thread sleeps in one-second steps until ReadSaBiNA clears
-                        // busy_reading, so the window stays frozen meanwhile; if the flag is never
-                        // cleared, this never returns.
+                        // Waits in one-second steps until ReadSaBiNA clears busy_reading; the
+                        // UI thread stays free to run ReadSaBiNA's completion.
                         busy_reading = true;
                         System.Threading.Thread.Sleep(1000);
                         ReadSaBiNA();
                         while (busy_reading)
                         {
-                            System.Threading.Thread.Sleep(1000);
+                            await Task.Delay(1000);
                         }
                     }
                     /// import new
@@ -847,7 +1001,7 @@ namespace Scanner
         /// </summary>
         /// <param name="content"></param>
         /// <param name="target"></param>
-        private void WriteDebug(string content, int target)
+        private void WriteDebug(string content, int target = 0)
         {
             // Target codes: 0 goes to debuglog, 1 and 2 go to debuglogwrite, 22 to debuglogread, 4
             // to the intensities CSV and 31 to rlog; any other code falls back to debuglog.

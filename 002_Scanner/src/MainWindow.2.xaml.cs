@@ -172,6 +172,134 @@ namespace Scanner
         }
 
         /// <summary>
+        /// Makes a text usable inside SQL quotes and as a column or table name: drops quote and bracket characters.
+        /// </summary>
+        private string CleanDBName(string text)
+        {
+            if (text == null) return "";
+            return new string(text.Where(c => c != '\'' && c != '"' && c != '`' && c != '[' && c != ']').ToArray());
+        }
+
+        /// <summary>
+        /// Stores a product in Models.sqliteDB. mode 0: new row in calmodels with its constituents; 1: only its PSSNsn
+        /// (last sample name); 21: replaces the stored product of the same code, constituents included.
+        /// Modes 0 and 21 add one history row per constituent.
+        /// </summary>
+        private void Save2DB(CalModel m, int mode)
+        {
+            SQLiteConnection m_dbConnection = new SQLiteConnection();
+            SQLiteCommand m_command = null;
+            try
+            {
+                m_dbConnection.ConnectionString = "Data Source=" + dbdir + "Models.sqliteDB;journal_mode=WAL;";
+                m_dbConnection.Open();
+                m_command = new SQLiteCommand(m_dbConnection);
+                ModelFile mf = m.ModelFiles[0];
+                string code = mf.Code.Replace("?", "_");
+                if (mode == 1)
+                {
+                    m_command.CommandText = "update 'calmodels' SET `PSSNsn` = @sn where `Code` = @code;";
+                    m_command.Parameters.Add(new SQLiteParameter("@sn", m.PSSNsn ?? ""));
+                    m_command.Parameters.Add(new SQLiteParameter("@code", code));
+                    m_command.ExecuteNonQuery();
+                    return;
+                }
+                long pos = -1;
+                if (mode == 21)
+                {
+                    m_command.CommandText = "SELECT `Pos` FROM `calmodels` WHERE `Code` = @code ORDER BY `Pos`;";
+                    m_command.Parameters.Add(new SQLiteParameter("@code", code));
+                    object p = m_command.ExecuteScalar();
+                    if (p != null) pos = Convert.ToInt64(p);
+                }
+                string cols = "`Name` = @Name, `Code` = @Code, `Group` = @Group, `Date` = @Date, `FileName` = @FileName, `PathName` = @PathName, " +
+                    "`STDName` = @STDName, `CC` = @CC, `IntSc` = @IntSc, `RMS` = @RMS, `Limits` = @Limits, `ForceLC` = @ForceLC, `RS` = @RS, `SS` = @SS, " +
+                    "`PSO` = @PSO, `PSOText` = @PSOText, `PSOText2` = @PSOText2, `PSOFolder` = @PSOFolder, `PSSN` = @PSSN, `PSSNText` = @PSSNText, " +
+                    "`PSSNInc` = @PSSNInc, `PSSNsn` = @PSSNsn, `UDF` = @UDF";
+                if (pos >= 0) m_command.CommandText = "update 'calmodels' SET " + cols + " where `Pos` = @Pos;";
+                else m_command.CommandText = "insert into 'calmodels' (Name, Code, `Group`, Date, FileName, PathName, STDName, CC, IntSc, RMS, Limits, ForceLC, RS, SS, PSO, " +
+                    "PSOText, PSOText2, PSOFolder, PSSN, PSSNText, PSSNInc, PSSNsn, UDF) values (@Name, @Code, @Group, @Date, @FileName, @PathName, @STDName, @CC, @IntSc, " +
+                    "@RMS, @Limits, @ForceLC, @RS, @SS, @PSO, @PSOText, @PSOText2, @PSOFolder, @PSSN, @PSSNText, @PSSNInc, @PSSNsn, @UDF);";
+                m_command.Parameters.Clear();
+                m_command.Parameters.AddWithValue("@Pos", pos);
+                m_command.Parameters.AddWithValue("@Name", CleanDBName(m.Name));
+                m_command.Parameters.AddWithValue("@Code", code);
+                m_command.Parameters.AddWithValue("@Group", m.Group ?? "");
+                m_command.Parameters.AddWithValue("@Date", string.Format("{0:yyyy-MM-dd HH:mm:ss}", m.Created));
+                m_command.Parameters.AddWithValue("@FileName", mf.FileName ?? "");
+                m_command.Parameters.AddWithValue("@PathName", mf.PathName ?? "");
+                m_command.Parameters.AddWithValue("@STDName", mf.STDName ?? "");
+                m_command.Parameters.AddWithValue("@CC", mf.CC ? 1 : 0);
+                m_command.Parameters.AddWithValue("@IntSc", m.IntelliScan ? 1 : 0);
+                m_command.Parameters.AddWithValue("@RMS", m.RMS ? 1 : 0);
+                m_command.Parameters.AddWithValue("@Limits", m.Limit);
+                m_command.Parameters.AddWithValue("@ForceLC", m.ForceLC);
+                m_command.Parameters.AddWithValue("@RS", m.RS);
+                m_command.Parameters.AddWithValue("@SS", m.SS);
+                m_command.Parameters.AddWithValue("@PSO", m.PSO);
+                m_command.Parameters.AddWithValue("@PSOText", m.PSOText ?? "");
+                m_command.Parameters.AddWithValue("@PSOText2", m.PSOText2 ?? "");
+                m_command.Parameters.AddWithValue("@PSOFolder", mf.PSOFolder ?? "");
+                m_command.Parameters.AddWithValue("@PSSN", m.PSSN);
+                m_command.Parameters.AddWithValue("@PSSNText", m.PSSNText ?? "");
+                m_command.Parameters.AddWithValue("@PSSNInc", m.PSSNInc);
+                m_command.Parameters.AddWithValue("@PSSNsn", m.PSSNsn ?? "");
+                m_command.Parameters.AddWithValue("@UDF", m.PSUDFs == null ? "" : string.Join(";", m.PSUDFs));
+                m_command.ExecuteNonQuery();
+                if (pos < 0) pos = m_dbConnection.LastInsertRowId;
+
+                m_command.Parameters.Clear();
+                m_command.CommandText = "delete from 'constituents' where `Parent` = @parent;";
+                m_command.Parameters.AddWithValue("@parent", pos);
+                m_command.ExecuteNonQuery();
+                for (int i = 0; i < mf.Constituents.Count; i++)
+                {
+                    Const c = mf.Constituents[i];
+                    m_command.Parameters.Clear();
+                    m_command.CommandText = "insert into 'constituents' (id, Parent, Pos, Constituent, Bias, Slope, Name, Unit, Display, Decimals, Position, Lal, Lwl, Uwl, Ual) " +
+                        "values (@id, @parent, @pos, @c, @bias, @slope, @name, @unit, @display, @decimals, @position, @lal, @lwl, @uwl, @ual);";
+                    m_command.Parameters.AddWithValue("@id", pos.ToString() + "-" + (i + 1).ToString());
+                    m_command.Parameters.AddWithValue("@parent", pos);
+                    m_command.Parameters.AddWithValue("@pos", i + 1);
+                    m_command.Parameters.AddWithValue("@c", c.Constituent ?? "");
+                    m_command.Parameters.AddWithValue("@bias", c.Bias);
+                    m_command.Parameters.AddWithValue("@slope", c.Slope);
+                    m_command.Parameters.AddWithValue("@name", c.Name ?? "");
+                    m_command.Parameters.AddWithValue("@unit", c.Unit ?? "");
+                    m_command.Parameters.AddWithValue("@display", c.Display ? 1 : 0);
+                    m_command.Parameters.AddWithValue("@decimals", c.Decimals);
+                    m_command.Parameters.AddWithValue("@position", c.Position);
+                    m_command.Parameters.AddWithValue("@lal", c.Lal);
+                    m_command.Parameters.AddWithValue("@lwl", c.Lwl);
+                    m_command.Parameters.AddWithValue("@uwl", c.Uwl);
+                    m_command.Parameters.AddWithValue("@ual", c.Ual);
+                    m_command.ExecuteNonQuery();
+
+                    m_command.CommandText = "insert into 'history' (Date, Action, Name, Code, FileName, PathName, STDName, Constituent, Bias, Slope, CName, Unit, Decimals, Position) " +
+                        "values (@date, @action, @mname, @code, @file, @path, @std, @c, @bias, @slope, @name, @unit, @decimals, @position);";
+                    m_command.Parameters.AddWithValue("@date", string.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now));
+                    m_command.Parameters.AddWithValue("@action", mode == 0 ? "insert" : "replace");
+                    m_command.Parameters.AddWithValue("@mname", CleanDBName(m.Name));
+                    m_command.Parameters.AddWithValue("@code", code);
+                    m_command.Parameters.AddWithValue("@file", mf.FileName ?? "");
+                    m_command.Parameters.AddWithValue("@path", mf.PathName ?? "");
+                    m_command.Parameters.AddWithValue("@std", mf.STDName ?? "");
+                    m_command.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                m_command?.Dispose();
+                m_dbConnection.Close();
+                m_dbConnection.Dispose();
+            }
+        }
+
+        /// <summary>
         /// Brings outputformats in line with the collection: matching names are updated, new names
         /// are inserted, and stored names no longer in the collection are deleted.
         /// </summary>

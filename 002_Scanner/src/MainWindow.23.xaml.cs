@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using QuestPDF.Infrastructure;
 
 using Microsoft.Scripting.Hosting;
 using IronPython.Hosting;
@@ -9,7 +8,6 @@ using System.Data.OleDb;
 using MahApps.Metro.Controls.Dialogs;
 
 
-using Accord.Statistics.Testing;
 
 namespace Scanner {
     public partial class MainWindow : MahApps.Metro.Controls.MetroWindow {

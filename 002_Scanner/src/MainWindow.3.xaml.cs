@@ -13,10 +13,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Data.SQLite;
 using System.Windows;
-using Accord.Neuro;
-using Accord.IO;
-using Accord.MachineLearning;
-using Accord.Statistics.Filters;
 
 namespace Scanner
 {

@@ -597,7 +597,7 @@ namespace Scanner
                         else 
                         {
                             StartingModbusConnection = StartingModbusConnection + " " + Localization.getString("failed");
-                            AutoClosingMessageBox.Show(StartingModbusConnection, "Warning", 5000);
+                            HourGlassMessageBox.Show(StartingModbusConnection, "Warning", 5000);
                             ModbusUsed = false;
                         }
                     }
@@ -916,6 +916,27 @@ namespace Scanner
                 oldlastModel = "";
                 PaintOnCanvas(myCanvas1, spc.l_spect, 1, nw, spc.sw, spc.ew, Localization.getString("Absorbance"));                
             }           
+        }
+            /// <summary>
+        /// Switches the texts to the selected language and relabels the buttons that show them.
+        /// </summary>
+        private void LanguageChanged()
+        {
+            LanguageChanged1();
+            Options.Content = Localization.getString("Options");
+            CloseOptions.Content = Localization.getString("Close");
+            Scan.Content = Localization.getString("Scan");
+            FFMScan.Content = Localization.getString("Scan");
+            BtnOk.Content = Localization.getString("save");
+            BtnCancel.Content = Localization.getString("Cancel");
+        }
+
+        /// <summary>
+        /// Switches the texts to the selected language (before a dialog is shown).
+        /// </summary>
+        private void LanguageChanged1()
+        {
+            Localization.getString("Options", language ?? "English");
         }
     }
 }

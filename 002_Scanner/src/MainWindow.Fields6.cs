@@ -157,4 +157,12 @@ namespace Scanner
         internal string version;
         internal bool zeroing;
     }
+
+    /// <summary>An entry of a combo box (modes, QR addresses) that can be shown but disabled.</summary>
+    public class cbItem
+    {
+        public string Name { get; set; }
+        public bool IsEnabled { get; set; }
+        public override string ToString() { return Name; }
+    }
 }

@@ -54,6 +54,93 @@ namespace Scanner {
             }
         }
 
+        /// <summary>
+        /// The settings kept in Scanner.ini, one "name = value" line each, named as the fields that hold them.
+        /// </summary>
+        static readonly string[] iniSettings = {
+            "language", "password", "sn", "IPv4", "QRIP", "Mode", "Repeats", "Increment", "inc_position", "SC", "ss", "rs", "bgtimer",
+            "data_res", "swi", "detChange", "ssw", "sew", "twm", "ISImode", "Expert", "DEMO", "extrange", "extrange2", "flag_nuseed",
+            "flag_isiscan", "flag_LanneTia", "flag_LanneTiaAG", "StandAlone", "Demo", "debug", "debug2",
+            "b_SaveSpectra", "b_DetailedLOCALOutput", "filetype", "deffilepath", "deffilename", "nfed", "astf", "SNDRecall", "preScan",
+            "SampleFields", "ABS_infolder", "ABS_outfolder", "ABS_archivefolder", "OutFormat", "PrintOutFormat", "Printer", "i_printing",
+            "csvinseparator", "csvseparator", "CSVOutName", "UsePPP", "PPprogram", "ReporterPath", "hideReporter", "ITGNIR_window",
+            "DontArchive", "tex_out_flag", "rtf_out_flag", "bias_adjustment_flag", "flag_average", "zeroing", "HistoryDisplay",
+            "HLimit", "nHLimit", "HDecimals", "diag_repeats", "diag_ss", "diag_res", "diag_select", "diag_add_cc", "daysToDiagnostic",
+            "lastDiagnostics", "force_stopp", "sEmail", "sServer", "sPassword", "sPort", "sendSpectra", "backURL", "backURLResults",
+            "backupEach", "checkURL", "forceCheckURL", "sURL", "sURLUser", "sURLPassword", "sURLPort", "sURLKeyFile", "SNetworkName",
+            "flag_SaBiNA", "flag_SaBiNA1", "AutoUpdate", "useOPC", "useModbus", "useRTDServer", "useMQTTServer", "report2excel",
+            "ffm", "ffm_close", "ffm_stay", "tab_visibility", "colorblind", "lastModel" };
+
+        /// <summary>
+        /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
+        /// The licence code is checked again, as when it is entered in the options.
+        /// </summary>
+        private void ReadINI()
+        {
+            string inifile = pathini + "Scanner.ini";
+            if (!File.Exists(inifile)) return;
+            string lic = "";
+            foreach (string line in File.ReadAllLines(inifile, System.Text.Encoding.UTF8))
+            {
+                int eq = line.IndexOf(" = ");
+                if (eq < 1) continue;
+                string name = line.Substring(0, eq);
+                string value = line.Substring(eq + 3).Replace("\\t", "\t");
+                if (name == "LicenseCode") { lic = value; continue; }
+                if (Array.IndexOf(iniSettings, name) < 0) continue;
+                System.Reflection.FieldInfo fi = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                try
+                {
+                    if (fi.FieldType == typeof(string[])) fi.SetValue(this, value.Length > 0 ? value.Split(';') : null);
+                    else fi.SetValue(this, Convert.ChangeType(value, fi.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                }
+                catch (Exception ex) { WriteDebug("ReadINI: " + line + ": " + ex.Message + "\n"); }
+            }
+            filepath = deffilepath;
+            if (lic.Length > 0)
+            {
+                myLicenseCode.Text = lic;
+                try
+                {
+                    string[] keylic = Encryption.SimpleDecrypt(lic, crypt, crypt, 0).Split('.');
+                    flag_BlueScan_license = keylic[0] == key[0] && keylic[1] == key[1] && keylic[2].Contains("BlueScan");
+                }
+                catch (Exception) { flag_BlueScan_license = false; }
+            }
+        }
+
+        /// <summary>
+        /// Writes the settings to pathini\Scanner.ini (read back by ReadINI).
+        /// </summary>
+        private void WriteINI()
+        {
+            try
+            {
+                WriteINI(new StreamWriter(pathini + "Scanner.ini", false, System.Text.Encoding.UTF8));
+            }
+            catch (Exception ex)
+            {
+                DialogManager.ShowMessageAsync(this, Localization.getString("Error"), ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Writes the settings as "name = value" lines to sw and closes it.
+        /// </summary>
+        private void WriteINI(StreamWriter sw)
+        {
+            using (sw)
+            {
+                foreach (string name in iniSettings)
+                {
+                    object v = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(this);
+                    string value = v is string[] a ? string.Join(";", a) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+                    sw.WriteLine(name + " = " + (value ?? "").Replace("\t", "\\t"));
+                }
+                sw.WriteLine("LicenseCode = " + myLicenseCode.Text);
+            }
+        }
+
         private void ReadSaBiNA()
         {
             try
