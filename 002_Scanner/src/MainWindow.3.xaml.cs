@@ -301,7 +301,7 @@ namespace Scanner
                     dtaok = 1;
                 }
                 dr.Close();
-                for (int i = 1; i < calModels.Count; i++)
+                for (int i = 0; i < calModels.Count; i++)
                 {
                     // Constituents are loaded per model, ordered by their Pos, using the Pos value
                     // remembered in po for the model at the same index.
