@@ -52,7 +52,7 @@ namespace Scanner
                                 v += "<table>\n<tr><th align='right'>Status: </th>";
                                 v += "<form method=post action=/Status>\n";
                                 if (status == "scanning") v += "<td style=\"color:red;\"> " + status + "</td>\n";
-                                if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
+                                else if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
                                 else v += "<td>" + status + "</td>";
                                 v += "<td><input type=submit name=bar value=\"Read\">\n";
                                 v += "</form>\n";
@@ -106,23 +106,23 @@ namespace Scanner
                             Callable = (HttpRequest request) => {
 
                                 string u = request.Url;
-                                string name=u.Substring(u.IndexOf("name=")+5, u.IndexOf("&")- u.IndexOf("name=")-5);
-                                string model=u.Substring(u.IndexOf("model=")+6, u.IndexOf("&bar")- u.IndexOf("model=")-6);
+                                string name=System.Net.WebUtility.UrlDecode(u.Substring(u.IndexOf("name=")+5, u.IndexOf("&")- u.IndexOf("name=")-5));
+                                string model=System.Net.WebUtility.UrlDecode(u.Substring(u.IndexOf("model=")+6, u.IndexOf("&bar")- u.IndexOf("model=")-6));
 
 
                                 p.OnScanRemote(name, "", "",model);
                                 status = "scanning";
-                                if (sname == "") sname = name;
+                                sname = name;
                                 for (int i = 0; i < PC.Length; i++)
                                 {
-                                    if (PC[i] == model && lmodelfile=="") lmodelfile = mn[i];
+                                    if (PC[i] == model) lmodelfile = mn[i];
                                 }
 
                                 string v = "<html><body><h1>Blue Scanner, HTTP Server</h1>\nversion " + version + "<br><br>\n";
                                 v += "<table>\n<tr><th align='right'>Status: </th>";
                                 v += "<form method=post action=/Status>\n";
                                 if (status == "scanning") v += "<td style=\"color:red;\"> " + status + "</td>\n";
-                                if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
+                                else if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
                                 else v += "<td>" + status + "</td>";
                                 v += "<td><input type=submit name=bar value=\"Read\">\n";
                                 v += "</form>\n";
@@ -187,7 +187,7 @@ namespace Scanner
                                 v += "<table>\n<tr><th align='right'>Status: </th>";
                                 v += "<form method=post action=/Status>\n";
                                 if (status == "scanning") v += "<td style=\"color:red;\"> " + status + "</td>\n";
-                                if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
+                                else if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
                                 else v += "<td>" + status + "</td>";
                                 v += "<td><input type=submit name=bar value=\"Read\">\n";
                                 v += "</form>\n";
@@ -253,7 +253,7 @@ namespace Scanner
                                 v += "<table>\n<tr><th align='right'>Status: </th>";
                                 v += "<form method=post action=/Status>\n";
                                 if (status == "scanning") v += "<td style=\"color:red;\"> " + status + "</td>\n";
-                                if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
+                                else if (status == "started") v += "<td style=\"color:green;\"> " + status + "</td>\n";
                                 else v += "<td>" + status + "</td>";
                                 v += "<td><input type=submit name=bar value=\"Read\">\n";
                                 v += "</form>\n";

@@ -26,10 +26,13 @@ namespace Scanner
         public bool started = false;
         public bool start_finished = false;
         /// <summary>
-        /// The client always targets the local address on port 502. An external server and the
-        /// internal fallback server are both reached through this one endpoint.
+        /// The client targets the address and port of the settings (the local address on port
+        /// 502 by default). An external server and the internal fallback server are both reached
+        /// through this one endpoint.
         /// </summary>
-        ModbusClient modbusClient = new ModbusClient("127.000.000.001", 502);
+        public static string IP = "127.000.000.001";
+        public static int Port = 502;
+        ModbusClient modbusClient = new ModbusClient(IP, Port);
         ModbusServer modbusServer = null;
         //
         // Constructor
@@ -45,57 +48,50 @@ namespace Scanner
         /// </summary>
         public void startServer()
         {        
+            start_finished = false;
             try
             {
-                var bw0 = new BackgroundWorker();
                 var bw1 = new BackgroundWorker();
-                bw0.DoWork += (o, args1) =>
-                {
-                    Console.Out.WriteLine("BS ModBus Server thread started");
-                    modbusServer = new ModbusServer();
-                };
-
-                bw0.RunWorkerCompleted += (o, args1) =>
-                {
-                    Console.Out.WriteLine("BS ModBus Server start thread stopped");
-                };
 
                 bw1.WorkerSupportsCancellation = true;
 
                 // Errors from this worker never reach the outer catch, so a failed connect shows
-                // up only through modbusClient.Connected.
+                // up only through modbusClient.Connected. The whole sequence runs on the worker,
+                // so a caller on any thread can wait for start_finished.
                 bw1.DoWork += (o, args1) =>
                 {
                     Console.Out.WriteLine("ModBus Client thread started");
-                    if (debug) modbusClient.LogFileFilename = logdir + "/" + "Modbus.log";
-                    modbusClient.ConnectionTimeout = 2000;
                     try
                     {
-                        modbusClient.Connect();
-                    }
-                    catch (EasyModbus.Exceptions.ConnectionException e)
-                    {
-                        WriteDebug("Error connecting to external Modbus server on port 502.");
-                        Console.Out.WriteLine("Error connecting to external Modbus server on port 502.");
+                        if (debug) modbusClient.LogFileFilename = logdir + "/" + "Modbus.log";
+                        modbusClient.ConnectionTimeout = 2000;
+                        try
+                        {
+                            modbusClient.Connect();
+                        }
+                        catch (EasyModbus.Exceptions.ConnectionException e)
+                        {
+                            WriteDebug("Error connecting to external Modbus server on port " + Port + ".");
+                            Console.Out.WriteLine("Error connecting to external Modbus server on port " + Port + ".");
+                        }
+                        if (!modbusClient.Connected)
+                        {
+                            WriteDebug("Starting internal Modbus server on port " + Port);
+                            Console.Out.WriteLine("BS ModBus Server started");
+                            modbusServer = new ModbusServer();
+                            modbusServer.Port = Port;
+                            modbusServer.Listen();
+                            modbusClient.Connect();
+                        }
                     }
                     finally
                     {
+                        start_finished = true;
                     }
                 };
                 
                 bw1.RunWorkerCompleted += (o, args1) =>
                 {
-                    if (!modbusClient.Connected)
-                    {
-                        WriteDebug("Starting internal Modbus server on port 502");
-                        bw0.RunWorkerAsync();
-                        // modbusServer is created on bw0's thread. The pause gives bw0 time to
-                        // create it before Listen is called on it.
-                        System.Threading.Thread.Sleep(5000);
-                        modbusServer.Listen();
-                        modbusClient.Connect();
-                    }
-                    start_finished = true;
                     Console.Out.WriteLine("ModBus Client start thread ended");
                 };
                 bw1.RunWorkerAsync();
@@ -251,11 +247,11 @@ namespace Scanner
                 te[6] = (int)H[0];
                 // Values are split into an integer part and four fractional digits, e.g. 13.25
                 // gives 13 and 2500. The remainder keeps the sign, so -2.5 gives -2 and -5000.
-                te[7] = (int)((H[0] % 1.0f) * 10000.0f);
+                te[7] = (int)Math.Round((H[0] % 1.0f) * 10000.0f);
                 for (int j = 0; j < no; j++)
                 {
                     te[2 * j + 8] = (int)erg[j];
-                    te[2 * j + 9] = (int)((erg[j] % 1.0f) * 10000.0f);
+                    te[2 * j + 9] = (int)Math.Round((erg[j] % 1.0f) * 10000.0f);
                 }
                 temp1[0] = 0;
                 Int16.TryParse(System.Text.RegularExpressions.Regex.Replace(flakeridpos, "[^0-9]", ""), out temp1[0]);
@@ -280,9 +276,9 @@ namespace Scanner
                 for (int j = 0; j < no; j++)
                 {
                     te[4 * j + 6] = (int)erg[j];
-                    te[4 * j + 7] = (int)((erg[j] % 1.0f) * 10000.0f);
+                    te[4 * j + 7] = (int)Math.Round((erg[j] % 1.0f) * 10000.0f);
                     te[4 * j + 8] = (int)H[j];
-                    te[4 * j + 9] = (int)((H[j] % 1.0f) * 10000.0f);
+                    te[4 * j + 9] = (int)Math.Round((H[j] % 1.0f) * 10000.0f);
                 }
                 temp = 0;
                 Int16.TryParse(System.Text.RegularExpressions.Regex.Replace(flakeridpos, "[^0-9]", ""), out temp );
@@ -300,13 +296,11 @@ namespace Scanner
                 catch (Exception e)
                 {
                     startServer();
-                    try
+                    while (!start_finished) System.Threading.Thread.Sleep(50);
+                    if (!modbusClient.Connected)
                     {
-                        modbusClient.Connect();
-                    }
-                    catch (Exception e1)
-                    {
-                        MessageBox.Show("Not connecting to ModBus Master on port 502.");
+                        MessageBox.Show("Not connecting to ModBus Master on port " + Port + ".");
+                        return;
                     }
                 }
 
@@ -328,7 +322,7 @@ namespace Scanner
                 modbusClient.WriteMultipleRegisters(0, te);
                 te = new int[100];
                 te[0] = (int)(H[0]*1);
-                te[1] = (int)((H[0] % 1.0f) * 10000.0f * 1);
+                te[1] = (int)Math.Round((H[0] % 1.0f) * 10000.0f * 1);
                 // This block overlaps the header block at register 99. It is written second, so
                 // register 99 ends up holding H's integer part.
                 modbusClient.WriteMultipleRegisters(99, te);
@@ -337,7 +331,7 @@ namespace Scanner
                 {
                     te = new int[100];
                     te[0] = (int)(erg[j] * 1);
-                    te[1] = (int)((erg[j] % 1.0f) * 10000.0f * 1);
+                    te[1] = (int)Math.Round((erg[j] % 1.0f) * 10000.0f * 1);
                     for(int jj=0;jj<nameeqa[j].Length;jj++)
                     {
                         // Each name character is stored as its UTF-16 code unit, one per register.
@@ -359,13 +353,11 @@ namespace Scanner
             catch (Exception e)
             {
                 startServer();
-                try
+                while (!start_finished) System.Threading.Thread.Sleep(50);
+                if (!modbusClient.Connected)
                 {
-                    modbusClient.Connect();
-                }
-                catch (Exception e1)
-                {
-                    MessageBox.Show("Not connecting to ModBus Master on port 502.");
+                    MessageBox.Show("Not connecting to ModBus Master on port " + Port + ".");
+                    return;
                 }
             }
 
@@ -377,7 +369,7 @@ namespace Scanner
                 string testerr = "";
                 for (int i = 0; i < 2 * no; i++)
                 {
-                    if (te[i] != test[i]) testerr = testerr + "Items on ModBus server not written properly.";
+                    if ((short)te[i] != (short)test[i]) testerr = testerr + "Items on ModBus server not written properly.";
                 }
                 if (testerr.Length > 0) MessageBox.Show(testerr);
             }
@@ -412,13 +404,11 @@ namespace Scanner
                 catch (Exception e)
                 {
                     startServer();
-                    try
+                    while (!start_finished) System.Threading.Thread.Sleep(50);
+                    if (!modbusClient.Connected)
                     {
-                        modbusClient.Connect();
-                    }
-                    catch (Exception e1)
-                    {
-                        MessageBox.Show("Not connecting to ModBus Master on port 502.");
+                        MessageBox.Show("Not connecting to ModBus Master on port " + Port + ".");
+                        return;
                     }
                 }
                 te = new int[100];
@@ -441,13 +431,11 @@ namespace Scanner
             catch (Exception e)
             {
                 startServer();
-                try
+                while (!start_finished) System.Threading.Thread.Sleep(50);
+                if (!modbusClient.Connected)
                 {
-                    modbusClient.Connect();
-                }
-                catch (Exception e1)
-                {
-                    MessageBox.Show("Not connecting to ModBus Master on port 502.");
+                    MessageBox.Show("Not connecting to ModBus Master on port " + Port + ".");
+                    return;
                 }
             }
 
@@ -458,7 +446,7 @@ namespace Scanner
                 string testerr = "";
                 for (int i = 0; i < 2 * no_old; i++)
                 {
-                    if (te[i] != test[i]) testerr = testerr + "Items on ModBus server not written properly.";
+                    if ((short)te[i] != (short)test[i]) testerr = testerr + "Items on ModBus server not written properly.";
                 }
                 if (testerr.Length > 0) MessageBox.Show(testerr);
             }
@@ -485,6 +473,7 @@ namespace Scanner
         //
         public void WriteDebug(string content)
         {
+            if (!debug) return;
             string lfileName = logdir + "/" + "Modbus.log";
             DateTime temp = DateTime.Now;
             try

@@ -18,6 +18,7 @@ namespace Scanner
 		public bool started = false;
 		public string IP = "";
 		public bool scanning = false;
+		public int port = 6069;
 
 		public QRServer()
 		{
@@ -29,7 +30,6 @@ namespace Scanner
 		/// </summary>
 		public void StartServer()
 		{
-			const int port = 6069;
 			IPAddress localAddr = IPAddress.Parse(IP);
 			Byte[] dataOut = null;
 			server = new TcpListener(localAddr, port);

@@ -27,6 +27,10 @@ namespace Scanner
         private BackgroundWorker bw2 = new BackgroundWorker();
         private string str = "";
         private bool connected = false;
+        /// <summary>
+        /// Address of the service, from the settings.
+        /// </summary>
+        public static string address = "net.tcp://localhost:8080/hello";
 
 
         public RTDServer()
@@ -41,7 +45,7 @@ namespace Scanner
                 Console.Out.WriteLine("RTD thread started");
                 try
                 {
-                    Uri address = new Uri("net.tcp://localhost:8080/hello");
+                    Uri address = new Uri(RTDServer.address);
                     // The host serves a separate instance. Its Register adds to the shared list,
                     // and this instance's SendData reads that list.
                     RTDServer server = new RTDServer();
@@ -51,8 +55,8 @@ namespace Scanner
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("RTD-Server: Port 8080 on localhost in use by another program.");
-                    MessageBox.Show("RTD-Server: Port 8080 on localhost in use by another program.", Localization.getString("Warning"));
+                    Console.WriteLine("RTD-Server: " + RTDServer.address + " in use by another program.");
+                    MessageBox.Show("RTD-Server: " + RTDServer.address + " in use by another program.", Localization.getString("Warning"));
                     connected = false;
                 }
             };
@@ -66,7 +70,7 @@ namespace Scanner
             bw2.RunWorkerCompleted += (o, args1) =>
             {
                 Console.Out.WriteLine("RTD thread stopped");
-                Console.Write("RTD-Server (http://localhost:8080/hello): " + host.State.ToString());
+                Console.Write("RTD-Server (" + RTDServer.address + "): " + host.State.ToString());
             };
             bw2.RunWorkerAsync();
 

@@ -10,7 +10,7 @@ namespace Scanner
     {
         public String pathreports = "";
         public int report2excel = 0;
-        public Process Eprocess = null;
+        public Process Eprocess = new Process();
         public bool repeat = false;
 
         public Report2Excel()
@@ -169,7 +169,7 @@ namespace Scanner
 
             }
             else return;
-            // Opening needs report2excel above 1 and a non-null Eprocess.
+            // Opening needs report2excel above 1.
             if (report2excel > 1)
             {
                 // Prepare the process to run
