@@ -25,7 +25,7 @@ namespace Scanner
 		}
 
 		/// <summary>
-		/// Blocks on AcceptTcpClient and then loops forever, so it must run off the UI thread. IP
+		/// Blocks on AcceptTcpClient and then loops until StopServer, so it must run off the UI thread. IP
 		/// must be a literal address or Parse throws.
 		/// </summary>
 		public void StartServer()
@@ -42,7 +42,7 @@ namespace Scanner
 
 			client = server.AcceptTcpClient();
 
-			while (true)
+			while (started)
 			{
 				try
 				{
