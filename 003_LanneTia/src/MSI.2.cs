@@ -192,9 +192,9 @@ namespace LanneTia {
                 info = MSI.nirRawDataInfo;
                 // rawDataInfo is rebuilt with only its second and third fields replaced. The full
                 // and reduced NIR descriptions are both updated so they carry the same constants.
-                MSI.nirRawDataInfo = new rawDataInfo(info.di, MSI.nir_k, MSI.nir_phi, info.dl, info.dm, info.dn);
+                MSI.nirRawDataInfo = new rawDataInfo(info.nRawData, MSI.nir_k, MSI.nir_phi, info.firstRequestedWavelength, info.requestedWavelengthSpacing, info.nRequestedWavelengths);
                 info = MSI.reducedNirRawDataInfo;
-                MSI.reducedNirRawDataInfo = new rawDataInfo(info.di, MSI.nir_k, MSI.nir_phi, info.dl, info.dm, info.dn);
+                MSI.reducedNirRawDataInfo = new rawDataInfo(info.nRawData, MSI.nir_k, MSI.nir_phi, info.firstRequestedWavelength, info.requestedWavelengthSpacing, info.nRequestedWavelengths);
                 PrintfFormat<FSharpFunc<double, FSharpFunc<double, string>>, Unit, string, string, global::System.Tuple<double, double>> printFormat = new PrintfFormat<FSharpFunc<double, FSharpFunc<double, string>>, Unit, string, string, global::System.Tuple<double, double>>("Uploading NIR k (%f) and phi (%f) from instrument EERAM");
                 LOG.LogEntry(PrintfModule.PrintFormatToStringThen<FSharpFunc<double, FSharpFunc<double, string>>>(printFormat).Invoke(MSI.nir_k).Invoke(MSI.nir_phi));
             }
@@ -206,9 +206,9 @@ namespace LanneTia {
                 }
                 info = MSI.visRawDataInfo;
                 // The VIS and extended VIS descriptions are updated together for the same reason.
-                MSI.visRawDataInfo = new rawDataInfo(info.di, MSI.vis_k, MSI.vis_phi, info.dl, info.dm, info.dn);
+                MSI.visRawDataInfo = new rawDataInfo(info.nRawData, MSI.vis_k, MSI.vis_phi, info.firstRequestedWavelength, info.requestedWavelengthSpacing, info.nRequestedWavelengths);
                 info = MSI.extendedVisRawDataInfo;
-                MSI.extendedVisRawDataInfo = new rawDataInfo(info.di, MSI.vis_k, MSI.vis_phi, info.dl, info.dm, info.dn);
+                MSI.extendedVisRawDataInfo = new rawDataInfo(info.nRawData, MSI.vis_k, MSI.vis_phi, info.firstRequestedWavelength, info.requestedWavelengthSpacing, info.nRequestedWavelengths);
                 PrintfFormat<FSharpFunc<double, FSharpFunc<double, string>>, Unit, string, string, global::System.Tuple<double, double>> printFormat2 = new PrintfFormat<FSharpFunc<double, FSharpFunc<double, string>>, Unit, string, string, global::System.Tuple<double, double>>("Uploading VIS k (%f) and phi (%f) from instrument EERAM");
                 LOG.LogEntry(PrintfModule.PrintFormatToStringThen<FSharpFunc<double, FSharpFunc<double, string>>>(printFormat2).Invoke(MSI.vis_k).Invoke(MSI.vis_phi));
             }

@@ -1,8 +1,5 @@
-using DeviceIntegration;
-using FSPARGEN;
 using MathNet.Numerics;
 using Microsoft.FSharp.Core;
-using Mied;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,8 +75,8 @@ namespace LanneTia
 
             // The current RMSD is measured on the first-pass interpolation, so it already reflects
             // one refit rather than the untouched k and phi.
-            double currentRMSD = RMSD(nominals, interpolatedIndicesOfNominalAfterInterpolation1);
-            double proposedRMSD = RMSD(nominals, interpolatedIndicesOfNominalAfterInterpolation2);
+            double currentRMSD = RmsDifference(nominals, interpolatedIndicesOfNominalAfterInterpolation1);
+            double proposedRMSD = RmsDifference(nominals, interpolatedIndicesOfNominalAfterInterpolation2);
 
             // The branch test here is "> NIR_START" but the save above uses "< NIR_START". When
             // nominals[0] equals NIR_START, neither save branch above runs, and this test sends it
@@ -137,48 +134,48 @@ namespace LanneTia
         public static void ProposeNewKAndPhi()
         {
             // Callers can read this flag to tell a calibration scan apart from an ordinary
-            // measurement. If the refit throws, the flag stays true because no finally block
-            // resets it.
+            // measurement. The finally block resets it, also when a scan or the refit throws.
             inProposeNewKAndPhi = true; 
+            try {
             LOG.LogEntry("Starting linearization (proposing new k and  phi)");
             double[] rawData;
             switch (instrumentType)
             {
                 case 0: // NIR
                     rawData = GetSpectralDataFromInstrument(
-                        iterations: ProposeNewKAndPhiRevs,
-                        firstRequestedNirWavelength: 0,
-                        nirWavelengthsRequested: ProposeNewKAndPhiRevs,
-                        firstRequestedVisWavelength: 0,
-                        visWavelengthsRequested: 0);
+                        nCeramicRevsBefore: ProposeNewKAndPhiRevs,
+                        nSampleRevs: 0,
+                        nPolystyreneRevs: ProposeNewKAndPhiRevs,
+                        nDidymiumRevs: 0,
+                        nCeramicRevsAfter: 0);
                     MyRefreshKAndPhi(nirPolystyrenePeaks, nirRawDataInfo, rawData);
                     break;
                 case 1: // VIS
                     rawData = GetSpectralDataFromInstrument(
-                        iterations: ProposeNewKAndPhiRevs,
-                        firstRequestedNirWavelength: 0,
-                        nirWavelengthsRequested: 0,
-                        firstRequestedVisWavelength: ProposeNewKAndPhiRevs,
-                        visWavelengthsRequested: 0);
+                        nCeramicRevsBefore: ProposeNewKAndPhiRevs,
+                        nSampleRevs: 0,
+                        nPolystyreneRevs: 0,
+                        nDidymiumRevs: ProposeNewKAndPhiRevs,
+                        nCeramicRevsAfter: 0);
                     MyRefreshKAndPhi(visDidymiumPeaks, extendedVisRawDataInfo, rawData);
                     break;
                 case 2: // both
                     rawData = GetSpectralDataFromInstrument(
-                        iterations: ProposeNewKAndPhiRevs,
-                        firstRequestedNirWavelength: 0,
-                        nirWavelengthsRequested: ProposeNewKAndPhiRevs,
-                        firstRequestedVisWavelength: 0,
-                        visWavelengthsRequested: 0);
+                        nCeramicRevsBefore: ProposeNewKAndPhiRevs,
+                        nSampleRevs: 0,
+                        nPolystyreneRevs: ProposeNewKAndPhiRevs,
+                        nDidymiumRevs: 0,
+                        nCeramicRevsAfter: 0);
                     // In combined mode the first 700 points are dropped, and only the rest goes to
                     // the polystyrene fit.
                     double[] rawPolyData = ArrayModule.Skip(700, rawData);
                     MyRefreshKAndPhi(nirPolystyrenePeaks, nirRawDataInfo, rawPolyData);
                     rawData = GetSpectralDataFromInstrument(
-                        iterations: ProposeNewKAndPhiRevs,
-                        firstRequestedNirWavelength: 0,
-                        nirWavelengthsRequested: 0,
-                        firstRequestedVisWavelength: ProposeNewKAndPhiRevs,
-                        visWavelengthsRequested: 0);
+                        nCeramicRevsBefore: ProposeNewKAndPhiRevs,
+                        nSampleRevs: 0,
+                        nPolystyreneRevs: 0,
+                        nDidymiumRevs: ProposeNewKAndPhiRevs,
+                        nCeramicRevsAfter: 0);
                     // The visible scan keeps only its first 700 points. This count must agree with
                     // the Skip above, so change both together.
                     double[] rawDidData = ArrayModule.Take(700, rawData);
@@ -187,11 +184,11 @@ namespace LanneTia
                 // The dummy NIR type scans and refits exactly like case 0.
                 case 3: // NIR dummy
                     rawData = GetSpectralDataFromInstrument(
-                        iterations: ProposeNewKAndPhiRevs,
-                        firstRequestedNirWavelength: 0,
-                        nirWavelengthsRequested: ProposeNewKAndPhiRevs,
-                        firstRequestedVisWavelength: 0,
-                        visWavelengthsRequested: 0);
+                        nCeramicRevsBefore: ProposeNewKAndPhiRevs,
+                        nSampleRevs: 0,
+                        nPolystyreneRevs: ProposeNewKAndPhiRevs,
+                        nDidymiumRevs: 0,
+                        nCeramicRevsAfter: 0);
                     MyRefreshKAndPhi(nirPolystyrenePeaks, nirRawDataInfo, rawData);
                     break;
                 default:
@@ -206,9 +203,9 @@ namespace LanneTia
                     break;
 
             }
-            // This reset runs only when the switch completes; unknown instrument types throw
-            // first.
+            } finally {
             inProposeNewKAndPhi = false;
+            }
         }
 
         /// <summary>
@@ -224,31 +221,37 @@ namespace LanneTia
             internal double _requestedWavelengthSpacing;
             internal int _nRequestedWavelengths;
 
+            [CompilationMapping(SourceConstructFlags.Field, 0)]
             public int nRawData
             {
                 get { return _nRawData; }
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 1)]
             public double k
             {
                 get { return _k; }
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 2)]
             public double phi
             {
                 get { return _phi; }
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 3)]
             public double firstRequestedWavelength
             {
                 get { return _firstRequestedWavelength; }
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 4)]
             public double requestedWavelengthSpacing
             {
                 get { return _requestedWavelengthSpacing; }
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 5)]
             public int nRequestedWavelengths
             {
                 get { return _nRequestedWavelengths; }
@@ -430,7 +433,7 @@ namespace LanneTia
                     }
                     // Each wavelength is computed for each index up to nRequestedWavelengths, and
                     // every read builds a new array.
-                    return ArrayModule.Initialize(_nRequestedWavelengths, FuncConvert.FromFunc<int, double>(index => requestedWavelengthAt(this, index)));
+                    return ArrayModule.Initialize(_nRequestedWavelengths, FuncConvert.FromFunc<int, double>(index => RequestedWavelength(this, index)));
                 }
             }
         }

@@ -10,14 +10,14 @@ namespace LanneTia
   public static partial class MSI
   {
     /// <summary>
-    /// Polls the drawer view until cl reports it. There is a beep once more than a second is
+    /// Polls the drawer view until IsDrawerAt reports it. There is a beep once more than a second is
     /// counted since the last accounted second. The method returns false once a full minute has
     /// elapsed and true as soon as the view is reached.
     /// </summary>
     internal static bool WaitForDrawerView(int view, DateTime start, int secondsSoFar)
     { 
       bool desiredView = true;
-      while (MSI.cl(view, (Unit) null) != desiredView)
+      while (MSI.IsDrawerAt(view, (Unit) null) != desiredView)
       {
         TimeSpan timeElapsed = DateTime.Now - start;
         int newSeconds = timeElapsed.Seconds - secondsSoFar;
@@ -212,9 +212,9 @@ namespace LanneTia
         byte[] numArray4 = MSI.data_xmt;
         int index4 = 9;
         byte num7;
-        // The instrumentIdentifier/paddle test comes first, so it wins over the transport cell
+        // The instrumentType/paddle test comes first, so it wins over the transport cell
         // fullness.
-        if (MSI.instrumentIdentifier == 3 && MSI.paddlePosition == 0)
+        if (MSI.instrumentType == 3 && MSI.paddlePosition == 0)
           num7 = (byte) 165;
         else if (MSI.drawerType == 6 && MSI.transportCellType == 1)
           num7 = (byte) MSI.transportCellFullness;
@@ -346,12 +346,14 @@ namespace LanneTia
     }
     internal static void MovePaddle(int position, int nTries)
     { 
-      // The command bytes (13 and the position) are set by the caller and resent on every try. The
-      // loop stops after 10 tries and throws.
+      // The command bytes (13 and the position) are set again on every try, because the status
+      // read overwrites them. The loop stops after 10 tries and throws.
       while (true)
       {
         if (nTries == 10)
           throw new Exception("Cannot move paddle");
+        MSI.data_xmt[0] = (byte) 13;
+        MSI.data_xmt[1] = (byte) position;
         // Longer timeouts cover the move and the status read, then both are put back to the 500 ms
         // used elsewhere.
         MSI.port.WriteTimeout = 5000;
@@ -526,14 +528,14 @@ namespace LanneTia
       FSharpFunc<int, FSharpFunc<double, FSharpFunc<double, string>>> logEntry = PrintfModule.PrintFormatToStringThen<FSharpFunc<int, FSharpFunc<double, FSharpFunc<double, string>>>>((PrintfFormat<FSharpFunc<int, FSharpFunc<double, FSharpFunc<double, string>>>, Unit, string, string, Tuple<int, double, double>>) new PrintfFormat<FSharpFunc<int, FSharpFunc<double, FSharpFunc<double, string>>>, Unit, string, string, Tuple<int, double, double>>("Downloading detector %d k (%f) and phi (%f) to instrument EERAM"));
       LOG.LogEntry(FSharpFunc<int, double>.InvokeFast<double, string>((FSharpFunc<int, FSharpFunc<double, FSharpFunc<double, string>>>) logEntry, detector, proposed_k, proposed_phi));
       int num;
-      // Detector 0 stores at address 2 and any other detector at 26. The buffer holds two 8-byte
-      // doubles (k, then phi), 16 bytes in all.
+      // Detector 0 stores at address 2 and any other detector at 26. The buffer holds two 4-byte
+      // floats (k, then phi / SCALE), 8 bytes in all, as UploadKAndPhiFromInstrument reads them.
       if (detector == 0)
         num = 2;
       else
         num = 26;
       int start = num;
-      MSI.DownloadBufferToInstrumentEERAM(ArrayModule.Append<byte>(BitConverter.GetBytes(proposed_k), BitConverter.GetBytes(proposed_phi)), start, 8);
+      MSI.DownloadBufferToInstrumentEERAM(ArrayModule.Append<byte>(BitConverter.GetBytes((float) proposed_k), BitConverter.GetBytes((float) (proposed_phi / SCALE))), start, 8);
     }
     [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[] {1, 1})]
     public static byte[] UploadBufferFromInstrumentEERAM(int start, int length)

@@ -60,7 +60,7 @@ public static partial class MSI {
 
     internal static int CompareWavelengthFields(rawDataInfo _this, rawDataInfo obj, Unit unitVar)
     {
-        int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.lamda0, obj.lamda0);
+        int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.firstRequestedWavelength, obj.firstRequestedWavelength);
         if (num < 0)
         {
             return num;
@@ -69,7 +69,7 @@ public static partial class MSI {
         {
             return num;
         }
-        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.lamda, obj.lamda);
+        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.requestedWavelengthSpacing, obj.requestedWavelengthSpacing);
         if (num2 < 0)
         {
             return num2;
@@ -78,10 +78,10 @@ public static partial class MSI {
         {
             return num2;
         }
-        return Operators.Compare(_this.nPoints, obj.nPoints);
+        return Operators.Compare(_this.nRequestedWavelengths, obj.nRequestedWavelengths);
     }
     /// <summary>
-    /// Fields are compared in the order omega0, omega, lamda0, lamda and then nPoints. Any positive
+    /// Fields are compared in the order k, phi, firstRequestedWavelength, requestedWavelengthSpacing and then nRequestedWavelengths. Any positive
     /// n passed in is returned before the fields are compared.
     /// </summary>
     internal static int CompareFields(rawDataInfo _this, rawDataInfo obj, int n, Unit unitVar)
@@ -90,7 +90,7 @@ public static partial class MSI {
         {
             return n;
         }
-        int num2= LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.omega0, obj.omega0);
+        int num2= LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.k, obj.k);
         if (num2 < 0)
         {
             return num2;
@@ -99,7 +99,7 @@ public static partial class MSI {
         {
             return num2;
         }
-        int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.omega, obj.omega);
+        int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(LanguagePrimitives.GenericComparer, _this.phi, obj.phi);
         if (num4 < 0)
         {
             return num4;
@@ -112,7 +112,7 @@ public static partial class MSI {
     }
     internal static int CompareWavelengthFieldsWithComparer(IComparer comp, rawDataInfo _this,  rawDataInfo objTemp, Unit unitVar)
     {
-        int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.lamda0, objTemp.lamda0);
+        int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.firstRequestedWavelength, objTemp.firstRequestedWavelength);
         if (num < 0)
         {
             return num;
@@ -121,7 +121,7 @@ public static partial class MSI {
         {
             return num;
         }
-        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.lamda, objTemp.lamda);
+        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.requestedWavelengthSpacing, objTemp.requestedWavelengthSpacing);
         if (num2 < 0)
         {
             return num2;
@@ -130,7 +130,7 @@ public static partial class MSI {
         {
             return num2;
         }
-        return Operators.Compare(_this.nPoints, objTemp.nPoints);
+        return Operators.Compare(_this.nRequestedWavelengths, objTemp.nRequestedWavelengths);
     }
     internal static int CompareFieldsWithComparer(IComparer comp, rawDataInfo _this,  rawDataInfo objTemp, int n, Unit unitVar)
     {
@@ -138,7 +138,7 @@ public static partial class MSI {
         {
             return n;
         }
-        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.omega0, objTemp.omega0);
+        int num2 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.k, objTemp.k);
         if (num2 < 0)
         {
             return num2;
@@ -147,7 +147,7 @@ public static partial class MSI {
         {
             return num2;
         }
-        int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.omega, objTemp.omega);
+        int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, _this.phi, objTemp.phi);
         if (num4 < 0)
         {
             return num4;
@@ -159,39 +159,40 @@ public static partial class MSI {
         return CompareWavelengthFieldsWithComparer(comp, _this, objTemp, null);
     }
     /// <summary>
-    /// Requested wavelengths are evenly spaced. For example, lamda0 = 1100 with lamda = 2 gives
+    /// Requested wavelengths are evenly spaced. For example, firstRequestedWavelength = 1100 with requestedWavelengthSpacing = 2 gives
     /// 1104 at i = 2.
     /// </summary>
     internal static double RequestedWavelength(rawDataInfo _this, int i)
     {
-        return _this.lamda0 + (_this.lamda * i);
+        return _this.firstRequestedWavelength + (_this.requestedWavelengthSpacing * i);
     }
     /// <summary>
-    /// The wavelength for a raw pixel is omega0 * sin(omega + SCALE * (index + offset)). The offset
+    /// The wavelength for a raw pixel is k * sin(phi + SCALE * (index + offset)). The offset
     /// is 1.5 under four-point smoothing because that average spans index-1 to index+2, which moves
     /// its centre half a pixel up from index.
     /// </summary>
     internal static double RawDataWavelength(rawDataInfo _this, int index)
     {
-        double num2 = _this.omega0;
-        double num3 = _this.omega;
+        double num2 = _this.k;
+        double num3 = _this.phi;
         double num4 = MSI.SCALE;
         return (num2 * Math.Sin(num3 + (num4 * (index + (MSI.rawDataSmooth == MSI.rawDataSmoothType.FourPointSmooth ? 1.5 : 1.0)))));
     }
     internal static bool FieldsEqual(rawDataInfo _this, rawDataInfo obj, Unit unitVar)
     {
-        if ((_this.omega0.Equals(obj.omega0) && _this.omega.Equals(obj.omega)) && (_this.lamda0.Equals(obj.lamda0) && _this.lamda.Equals(obj.lamda)))
+        if ((_this.k.Equals(obj.k) && _this.phi.Equals(obj.phi)) && (_this.firstRequestedWavelength.Equals(obj.firstRequestedWavelength) && _this.requestedWavelengthSpacing.Equals(obj.requestedWavelengthSpacing)))
         {
-            return (_this.nPoints == obj.nPoints);
+            return (_this.nRequestedWavelengths == obj.nRequestedWavelengths);
         }
         return false;
     }
 
     /// <summary>
-    /// The vis, nir, reduced and extended descriptors start with the constructor arguments 4, 3, 5
-    /// and 6, and any caller can replace them through the setters.
+    /// The vis, nir, reduced and extended descriptors start with k = phi = 0 (no linearization until
+    /// k and phi are uploaded), and any caller can replace them through the setters.
     /// </summary>
-    static rawDataInfo _v_nirRawDataInfo = new rawDataInfo(4);
+    // Grids are not in the files: NIR 1100-2498 nm and VIS 400-1098 nm at 2 nm, as the doc examples and NIR_START imply.
+    static rawDataInfo _v_nirRawDataInfo = new rawDataInfo(1300, 0.0, 0.0, 1100.0, 2.0, 700);
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo nirRawDataInfo
@@ -200,7 +201,7 @@ public static partial class MSI {
         set { _v_nirRawDataInfo = value; }
     }
 
-    static rawDataInfo _v_visRawDataInfo = new rawDataInfo(3);
+    static rawDataInfo _v_visRawDataInfo = new rawDataInfo(700, 0.0, 0.0, 400.0, 2.0, 350);
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo visRawDataInfo
@@ -209,7 +210,7 @@ public static partial class MSI {
         set { _v_visRawDataInfo = value; }
     }
 
-    static rawDataInfo _v_reduced_nirRawDataInfo = new rawDataInfo(5);
+    static rawDataInfo _v_reduced_nirRawDataInfo = new rawDataInfo(1050, 0.0, 0.0, 1100.0, 2.0, 700); // 1050 points: type 3 with the paddle out
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo reducedNirRawDataInfo
@@ -218,7 +219,7 @@ public static partial class MSI {
         set { _v_reduced_nirRawDataInfo = value; }
     }
 
-    static rawDataInfo _v_extended_visRawDataInfo = new rawDataInfo(6);
+    static rawDataInfo _v_extended_visRawDataInfo = new rawDataInfo(700, 0.0, 0.0, 400.0, 1.0, 700); // every VIS raw point at 1 nm: the 700 that type-2 interpolation takes
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo extendedVisRawDataInfo
@@ -254,14 +255,14 @@ public static partial class MSI {
     }
 
     /// <summary>
-    /// For instrument type 2, both halves of the result come from the same smoothing call, so the
-    /// output matches the full smoothed array.
+    /// For instrument type 2, the VIS and NIR halves are smoothed apart, so no window crosses the
+    /// junction between the two detectors.
     /// </summary>
     public static double[] FourPointSmoothRawData(double[] rawData)
     {
         return (instrumentType == 2) 
-                ?  ArrayModule.Append<double>(ArrayModule.Take(700, MSI.FourPointSmoothHelperFunction(rawData)), 
-                                ArrayModule.Skip(700, MSI.FourPointSmoothHelperFunction(rawData)))
+                ?  ArrayModule.Append<double>(MSI.FourPointSmoothHelperFunction(ArrayModule.Take(700, rawData)), 
+                                MSI.FourPointSmoothHelperFunction(ArrayModule.Skip(700, rawData)))
                 : MSI.FourPointSmoothHelperFunction(rawData);
     }
 
@@ -292,7 +293,7 @@ public static partial class MSI {
 
     public static double[] FivePointSmoothRawData(double[] rawData)
     {
-        return (instrumentType == 2) ?  ArrayModule.Append<double>(ArrayModule.Take(700, MSI.FivePointSmoothHelperFunction(rawData)), ArrayModule.Skip(700, MSI.FivePointSmoothHelperFunction(rawData))) : MSI.FivePointSmoothHelperFunction(rawData);
+        return (instrumentType == 2) ?  ArrayModule.Append<double>(MSI.FivePointSmoothHelperFunction(ArrayModule.Take(700, rawData)), MSI.FivePointSmoothHelperFunction(ArrayModule.Skip(700, rawData))) : MSI.FivePointSmoothHelperFunction(rawData);
     }
 
     public static double[] SmoothRawData(double[] rawData)
@@ -405,11 +406,11 @@ public static partial class MSI {
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static double[] InterpolateRawData(rawDataInfo visRawDataInfo, rawDataInfo nirRawDataInfo, double[] rawData)
     {
-        if (rawDataInterpolation == rawDataInterpolationType.LinearInterpolation)
+        if (rawDataInterpolation == rawDataInterpolationType.Linear)
         {
             return MSI.LinearInterpolateRawData(visRawDataInfo, nirRawDataInfo, rawData);
         }
-        if (rawDataInterpolation == rawDataInterpolationType.CubicSplinesInterpolation)
+        if (rawDataInterpolation == rawDataInterpolationType.CubicSplines)
         {
             return MSI.CubicSplinesInterpolateRawData(visRawDataInfo, nirRawDataInfo, rawData);
         }
@@ -509,6 +510,7 @@ public static partial class MSI {
             if (num2 != 0x06)
             {
                 MSI.SICXMT(nData);
+                return;
             }
             WriteByteToSerialPort(1);
             // The count is cast to a byte, so nData of 256 is sent as 0. SICRCV reads 0 back as
@@ -562,6 +564,7 @@ public static partial class MSI {
                 }
 
                 MSI.SICRCV(timeoutMSEC);
+                return;
             }
 
                 WriteByteToSerialPort(6);
@@ -763,7 +766,8 @@ public static partial class MSI {
         {
             case 0:
                 GetInstrumentStatus();
-                return (drawerStatus == view);
+                // The status is 0 for standard and 1 for sample, one below views 1 and 2.
+                return (drawerStatus == view - 1);
 
             case 5:
                 GetInstrumentStatus();

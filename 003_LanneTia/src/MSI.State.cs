@@ -1,0 +1,275 @@
+// Members of MSI that the driver files use and do not hold, written from their uses in MSI*.cs:
+// the link buffers and port, the instrument state, the calibration outputs, the constants, the
+// combining closures, the QuadPeak weight tables, the header error decoding and DATA.DAT.
+using System;
+using System.IO;
+using System.IO.Ports;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+
+namespace LanneTia
+{
+  public static partial class MSI
+  {
+    internal static byte[] data_xmt = new byte[256];
+    internal static byte[] data_rcv = new byte[256];
+    internal static byte[] header_xmt = new byte[8];
+    internal static byte[] header_rcv = new byte[8];
+    internal static SerialPort _serialPort = new SerialPort();
+
+    // Not in the files: radians per raw index; 1300 points then span 0.65 rad, about 1090-2560 nm with k = 3000.
+    public const double SCALE = 5.0e-4;
+    public const double NIR_START = 1100.0; // Not in the files: the first wavelength of the NIR grid.
+    public const int EERAM_COMMAND_TIMEOUT = 3000; // Not in the files: the reply wait of the EERAM commands.
+    public static int ProposeNewKAndPhiRevs = 16; // Not in the files.
+    // Not in the files: 1143.6 and the bands 1140-1145 and 2300-2310 are in FindWavelengthOfNominal; four are logged.
+    public static double[] nirPolystyrenePeaks = new double[] { 1143.6, 1680.3, 2166.1, 2305.4 };
+    public static double[] visDidymiumPeaks = new double[] { 573.0, 741.0, 879.0 }; // Not in the files: three are logged.
+    // Not in the files: one name per instrument type 0 to 3.
+    internal static string[] instrumentModels = new string[] { "NIR", "VIS", "VIS-NIR", "NIR with paddle" };
+
+    public static int instrumentIdentifier;
+    public static int instrumentType;
+    public static string instrumentModel;
+    public static int firmwareVersion;
+    public static string serialNumber;
+    public static int lampStatus;
+    public static int drawerType;
+    public static int drawerStatus;
+    public static int paddlePosition;
+    public static bool autoGain;
+    public static int NIRGain = 1;
+    public static int VISGain = 1;
+    public static int transportCellFullness;
+    internal static int transportCellType;
+    public static int detectorType;
+    public static saveRawDataType saveRawData;
+    public static rawDataSmoothType rawDataSmooth;
+    public static rawDataInterpolationType rawDataInterpolation;
+    internal static int[] nirData = new int[0];
+    internal static int[] visData = new int[0];
+    internal static int darkBefore;
+    internal static int darkAfter;
+    internal static int darkVIS;
+    internal static int timeFromFirstDarkToStartOfData;
+    internal static int timeFromFirstDarkToEndOfData;
+    internal static int timeFromFirstDarkToSecondDark;
+    internal static FSharpList<string> instrumentErrors = FSharpList<string>.Empty;
+    public static double[] aveVoltage;
+    public static double[] maxVoltage;
+    public static double[] minVoltage;
+    public static bool inProposeNewKAndPhi;
+    public static double nir_k;
+    public static double nir_phi;
+    public static double vis_k;
+    public static double vis_phi;
+    public static double nirProposed_k;
+    public static double nirProposed_phi;
+    public static double visProposed_k;
+    public static double visProposed_phi;
+    public static double nirCurrentRMSD;
+    public static double nirProposedRMSD;
+    public static double visCurrentRMSD;
+    public static double visProposedRMSD;
+    public static double[] nirCurrentPolystyrenePeaks;
+    public static double[] nirProposedPolystyrenePeaks;
+    public static double[] visCurrentDidymiumPeaks;
+    public static double[] visProposedDidymiumPeaks;
+    public static double[] polystyreneUnlinearized;
+    public static double[] polystyreneLinearized;
+    public static double[] didymiumUnlinearized;
+    public static double[] didymiumLinearized;
+
+    /// <summary>
+    /// Fills instrumentErrors from the instrument error bits of a received header. What each bit
+    /// means is not in the files, so each set bit is named by its number.
+    /// </summary>
+    internal static void DecodeHeaderErrorByte(byte errorByte)
+    {
+      FSharpList<string> errors = FSharpList<string>.Empty;
+      for (int bit = 7; bit >= 0; --bit)
+      {
+        if ((errorByte >> bit & 1) != 0)
+          errors = FSharpList<string>.Cons("instrument error bit " + bit.ToString(), errors);
+      }
+      MSI.instrumentErrors = errors;
+    }
+
+    /// <summary>
+    /// Corrects point i of length points for the dark: the point is taken at
+    /// timeFromFirstDarkToStartOfData + span * i / (length - 1), and the dark drifts by dark
+    /// (after minus before) from the first dark to the second.
+    /// </summary>
+    [Serializable]
+    internal sealed class g : OptimizedClosures.FSharpFunc<int, int, double>
+    {
+      internal int darkBefore, timeFromFirstDarkToStartOfData, timeFromFirstDarkToSecondDark, dark, span, length;
+      internal double invGain;
+
+      internal g(int darkBefore, int timeFromFirstDarkToStartOfData, int timeFromFirstDarkToSecondDark, int dark, int span, int length, double invGain)
+      {
+        this.darkBefore = darkBefore;
+        this.timeFromFirstDarkToStartOfData = timeFromFirstDarkToStartOfData;
+        this.timeFromFirstDarkToSecondDark = timeFromFirstDarkToSecondDark;
+        this.dark = dark;
+        this.span = span;
+        this.length = length;
+        this.invGain = invGain;
+      }
+
+      public override double Invoke(int index, int value)
+      {
+        double time = (double) this.timeFromFirstDarkToStartOfData + (this.length > 1 ? (double) this.span * (double) index / (double) (this.length - 1) : 0.0);
+        double pointDark = (double) this.darkBefore + (double) this.dark * time / (double) this.timeFromFirstDarkToSecondDark;
+        return ((double) value - pointDark) * this.invGain;
+      }
+    }
+
+    internal static double Absorbance(double reference, double measured)
+    {
+      return Math.Log10(reference / measured);
+    }
+
+    // The scans are combined as absorbance log10(reference / measured), the reference being the
+    // mean of the ceramic scans taken; two ceramic scans alone give their mean, like a single scan.
+    internal static class z
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dp = FuncConvert.FromFunc<double, double, double>((before, after) => (before + after) * 0.5);
+    }
+    internal static class aa
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dq = FuncConvert.FromFunc<double, double, double>(Absorbance);
+    }
+    internal static class ab
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dr = FuncConvert.FromFunc<double, double, double>(Absorbance);
+    }
+    internal static class ac
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, FSharpFunc<double, double>>> ds = FuncConvert.FromFunc<double, double, double, double>((before, after, sample) => Absorbance((before + after) * 0.5, sample));
+    }
+    internal static class ad
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dt = FuncConvert.FromFunc<double, double, double>(Absorbance);
+    }
+    internal static class ae
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> du = FuncConvert.FromFunc<double, double, double>(Absorbance);
+    }
+    internal static class af
+    {
+      internal static readonly FSharpFunc<double, FSharpFunc<double, FSharpFunc<double, double>>> dv = FuncConvert.FromFunc<double, double, double, double>((before, after, paddle) => Absorbance((before + after) * 0.5, paddle));
+    }
+
+    /// <summary>
+    /// Quadratic least-squares weights for QuadPeak over j = -n..n, n = 0 to 8: b1 = j with scale
+    /// sum(j^2) for the slope, b2 = 3j^2 - n(n + 1) with scale sum(b2^2) / 6 for the curvature.
+    /// </summary>
+    internal static class a
+    {
+      internal static class bp
+      {
+        static double[][] Weights(Func<int, int, double> weight)
+        {
+          double[][] table = new double[9][];
+          for (int n = 0; n < table.Length; ++n)
+          {
+            table[n] = new double[2 * n + 1];
+            for (int j = -n; j <= n; ++j)
+              table[n][j + n] = weight(n, j);
+          }
+          return table;
+        }
+
+        static double[] Scales(double[][] table, double divisor)
+        {
+          double[] scales = new double[table.Length];
+          for (int n = 0; n < table.Length; ++n)
+          {
+            foreach (double w in table[n])
+              scales[n] += w * w / divisor;
+          }
+          return scales;
+        }
+
+        internal static readonly double[][] hb = Weights((n, j) => (double) j);
+        internal static readonly double[][] hm = Weights((n, j) => (double) (3 * j * j - n * (n + 1)));
+        internal static readonly double[] hc = Scales(hb, 1.0);
+        internal static readonly double[] hn = Scales(hm, 6.0);
+        internal static readonly double[] gs = hb[0], gt = hb[1], gu = hb[2], gv = hb[3], gw = hb[4], gx = hb[5], gy = hb[6], gz = hb[7], ha = hb[8];
+        internal static readonly double[] hd = hm[0], he = hm[1], hf = hm[2], hg = hm[3], hh = hm[4], hi = hm[5], hj = hm[6], hk = hm[7], hl = hm[8];
+      }
+    }
+
+    internal static long rawDataFilePosition;
+
+    /// <summary>
+    /// Writes the scan just taken to DATA.DAT as one record: NIR and VIS counts (each after its
+    /// length), then darkBefore, darkAfter, darkVIS, the three timings and the two gains.
+    /// CreateRawDataFile starts a new file, AppendRawDataFile adds to its end.
+    /// </summary>
+    internal static void cu(Unit unitVar0)
+    {
+      FileMode mode = MSI.saveRawData == MSI.saveRawDataType.CreateRawDataFile ? FileMode.Create : FileMode.Append;
+      using (BinaryWriter binaryWriter = new BinaryWriter(new FileStream("DATA.DAT", mode)))
+      {
+        binaryWriter.Write(MSI.nirData.Length);
+        MSI.WriteInt32Array(binaryWriter, MSI.nirData);
+        binaryWriter.Write(MSI.visData.Length);
+        MSI.WriteInt32Array(binaryWriter, MSI.visData);
+        MSI.WriteInt32Array(binaryWriter, new int[] { MSI.darkBefore, MSI.darkAfter, MSI.darkVIS, MSI.timeFromFirstDarkToStartOfData, MSI.timeFromFirstDarkToEndOfData, MSI.timeFromFirstDarkToSecondDark, MSI.NIRGain, MSI.VISGain });
+      }
+      MSI.rawDataFilePosition = 0L;
+    }
+
+    /// <summary>
+    /// Reads the next record of DATA.DAT in place of a scan; after the last it starts again.
+    /// </summary>
+    internal static void co(Unit unitVar0)
+    {
+      using (BinaryReader binaryReader = new BinaryReader(File.OpenRead("DATA.DAT")))
+      {
+        if (MSI.rawDataFilePosition >= binaryReader.BaseStream.Length)
+          MSI.rawDataFilePosition = 0L;
+        binaryReader.BaseStream.Position = MSI.rawDataFilePosition;
+        MSI.nirData = MSI.ReadInt32Array(binaryReader, binaryReader.ReadInt32());
+        MSI.visData = MSI.ReadInt32Array(binaryReader, binaryReader.ReadInt32());
+        int[] values = MSI.ReadInt32Array(binaryReader, 8);
+        MSI.darkBefore = values[0];
+        MSI.darkAfter = values[1];
+        MSI.darkVIS = values[2];
+        MSI.timeFromFirstDarkToStartOfData = values[3];
+        MSI.timeFromFirstDarkToEndOfData = values[4];
+        MSI.timeFromFirstDarkToSecondDark = values[5];
+        MSI.NIRGain = values[6];
+        MSI.VISGain = values[7];
+        MSI.rawDataFilePosition = binaryReader.BaseStream.Position;
+      }
+    }
+
+    [CompilationMapping(SourceConstructFlags.RecordType)]
+    public sealed partial class rawDataInfo
+    {
+      public bool Equals(rawDataInfo obj)
+      {
+        return obj != null && this._nRawData == obj._nRawData && MSI.FieldsEqual(this, obj, null);
+      }
+
+      /// <summary>
+      /// The wavelength of each raw point under k and phi.
+      /// </summary>
+      public double[] wavelengthsOfRawData
+      {
+        get { return ArrayModule.Initialize(this._nRawData, FuncConvert.FromFunc<int, double>(index => MSI.RawDataWavelength(this, index))); }
+      }
+
+      /// <summary>
+      /// The fractional raw index of each requested wavelength under k and phi.
+      /// </summary>
+      public double[] RawDataIndicesOfRequestedWavelengths
+      {
+        get { return ArrayModule.Map(FuncConvert.FromFunc<double, double>(wave => MSI.IndexOfWavelength(this._k, this._phi, this.indexOffset, wave)), this.requestedWavelengths); }
+      }
+    }
+  }
+}
