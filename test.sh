@@ -3,6 +3,8 @@
 set -uo pipefail
 cd "$(dirname "$0")"
 dotnet build Scanner.sln -c Release -nologo -clp:ErrorsOnly || exit 1
+mkdir -p stubs/Instrument/bin && gcc -shared -fPIC -o stubs/Instrument/bin/ptyshim.so stubs/Instrument/ptyshim.c -ldl || exit 1
+export LD_PRELOAD=$PWD/stubs/Instrument/bin/ptyshim.so  # SerialPort.Open on the stand-in's pty under Mono
 out=tests/Scanner.Tests/bin/Release/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export MONO_IOMAP=all
