@@ -136,7 +136,8 @@ namespace LanneTia
             // Callers can read this flag to tell a calibration scan apart from an ordinary
             // measurement. The finally block resets it, also when a scan or the refit throws.
             inProposeNewKAndPhi = true; 
-            try {
+            try
+            {
             LOG.LogEntry("Starting linearization (proposing new k and  phi)");
             double[] rawData;
             switch (instrumentType)
@@ -203,8 +204,10 @@ namespace LanneTia
                     break;
 
             }
-            } finally {
-            inProposeNewKAndPhi = false;
+            }
+            finally
+            {
+                inProposeNewKAndPhi = false;
             }
         }
 

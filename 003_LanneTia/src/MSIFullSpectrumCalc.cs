@@ -81,8 +81,9 @@ public static partial class MSI {
         return Operators.Compare(_this.nRequestedWavelengths, obj.nRequestedWavelengths);
     }
     /// <summary>
-    /// Fields are compared in the order k, phi, firstRequestedWavelength, requestedWavelengthSpacing and then nRequestedWavelengths. Any positive
-    /// n passed in is returned before the fields are compared.
+    /// Fields are compared in the order k, phi, firstRequestedWavelength, requestedWavelengthSpacing
+    /// and then nRequestedWavelengths. Any positive n passed in is returned before the fields are
+    /// compared.
     /// </summary>
     internal static int CompareFields(rawDataInfo _this, rawDataInfo obj, int n, Unit unitVar)
     {
@@ -159,8 +160,8 @@ public static partial class MSI {
         return CompareWavelengthFieldsWithComparer(comp, _this, objTemp, null);
     }
     /// <summary>
-    /// Requested wavelengths are evenly spaced. For example, firstRequestedWavelength = 1100 with requestedWavelengthSpacing = 2 gives
-    /// 1104 at i = 2.
+    /// Requested wavelengths are evenly spaced. For example, firstRequestedWavelength = 1100 with
+    /// requestedWavelengthSpacing = 2 gives 1104 at i = 2.
     /// </summary>
     internal static double RequestedWavelength(rawDataInfo _this, int i)
     {
