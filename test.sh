@@ -8,9 +8,10 @@ export LD_PRELOAD=$PWD/stubs/Instrument/bin/ptyshim.so  # SerialPort.Open on the
 out=tests/Scanner.Tests/bin/Release/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export MONO_IOMAP=all
-mono "$runner" "$out/Scanner.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee /tmp/scanner-tests.log
+log=$(mktemp)
+mono "$runner" "$out/Scanner.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
-sum=$(grep -Eo 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/scanner-tests.log | tail -1)
+sum=$(grep -Eo 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" | tail -1)
 read -r total errors failed skipped <<<"$(echo "$sum" | grep -Eo '[0-9]+' | tr '\n' ' ')"
 echo "$((${total:-0} - ${errors:-0} - ${failed:-0} - ${skipped:-0})) passed, $((${failed:-0} + ${errors:-0})) failed"
 [ -n "$sum" ] && [ "$rc" -eq 0 ]
