@@ -1,6 +1,6 @@
-namespace Scanner
+namespace Alligator
 {
-    public partial class P1redictionNew
+    public partial class PredictionNew
     {
 
         /// <summary>

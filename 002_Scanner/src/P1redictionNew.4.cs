@@ -1,14 +1,14 @@
 using System;
 using System.Linq;
 
-namespace Scanner
+namespace Alligator
 {
     /// <summary>
     /// Stateless preprocessing routines. Every routine that takes spect changes the caller's array
     /// in place and returns that same array. The wave argument is the number of points used and
     /// must not exceed any array length.
     /// </summary>
-    public class P1redictionNew
+    public partial class PredictionNew
     {
         // Multiple Scatter Correction  
         public float[] msc(float[] X, float[] Xmean, int wave)

@@ -5,14 +5,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Alligator;
-using RDotNet;
 using System.Timers;
 using System.Windows.Interop;
 using ScottPlot;
 
-namespace Scanner
+namespace Alligator
 {
-    public partial class P1redictionNew
+    public partial class PredictionNew
     {
         /// <summary>
         /// Smooths the first wave points of X1 with the moving average chosen by o, then applies

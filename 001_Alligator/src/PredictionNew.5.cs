@@ -1,0 +1,128 @@
+using System;
+using System.ComponentModel;
+using System.Globalization;
+
+namespace Alligator
+{
+    /// <summary>
+    /// Members of the engine that only the older copy (Scanner.P1redictionNew, P1redictionNew.8.cs) held,
+    /// and the error texts, log folder and convolution the callers use.
+    /// </summary>
+    public partial class PredictionNew
+    {
+        /// <summary>
+        /// One cross-validation split, pairing the inputs and outputs of two groups with the
+        /// original positions and counts of each.
+        /// </summary>
+        public struct CVGroups
+        {
+
+            public int x;
+            public int y;
+            public double[][] inputs2;
+            public double[][] outputs2;
+            public double[][] inputs3;
+            public double[][] outputs3;
+            public double[] spec_mean3;
+            public double lab_mean3;
+            public int[] pos2;
+            public int[] pos3;
+            public int count2;
+            public int count3;
+        }
+
+        /// <summary>
+        /// Holds distance values: one global set and per-sample neighbour sets, with the indices of
+        /// those neighbours.
+        /// </summary>
+        public struct HValues
+        {
+            public double[] gH;
+            public double[][] gHs;
+
+            public double[][] nH;
+            public double[][] nHs;
+            public int[][] nN;
+        }
+
+        public string sns = "";
+        public string mns = "";
+
+        /// <summary>
+        /// Five derivative settings are kept for the PCA step, allocated up front rather than
+        /// loaded as null.
+        /// </summary>
+        public int[] pcader = new int[5];
+        public float[]
+            pcamean = new float[4200],
+            pcasd = new float[4200],
+            pcamscmean = new float[4200],
+            pcaemscmean = new float[4200];
+
+        public float[] filestd = new float[4200],
+            filestdb = new float[4200],
+            filestdc = new float[4200],
+            stdshift = new float[4200];
+
+        public string woutput = "";
+
+        /// <summary>Text of the last error of a check or prediction.</summary>
+        public string errormessage = "";
+        public string errormessage2 = "";
+        /// <summary>Folder of the detailed LOCAL output workbook.</summary>
+        public string logdir = "";
+
+        private void worker41_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            
+        }
+
+        private void worker41_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // This handler is called when the prediction worker finishes, whether it succeeded,
+            // failed or was cancelled.
+            System.Console.Out.WriteLine("LOCAL prediction thread stopped");
+
+            // A failure in the background prediction is shown to the user and then rethrown, so
+            // running is never reset to false on that path.
+            if (e.Error != null)
+            {
+                System.Windows.MessageBox.Show(e.Error.Message);
+                throw new Exception("Operation failed", e.Error);
+            }
+
+            // Only a run that completed without an error clears the running flag.
+            running = false;
+        }
+
+        /// <summary>
+        /// Weighted neighbour estimate of each point: the comma separated kernel (odd length, centred
+        /// on the point) applied to x and divided by the sum of its taps. Points closer to an end
+        /// than half the kernel stay 0.
+        /// </summary>
+        public float[] Convolution(float[] x, string kernel, int n)
+        {
+            string[] parts = kernel.Split(',');
+            double[] k = new double[parts.Length];
+            double sum = 0;
+            for (int i = 0; i < parts.Length; i++)
+            {
+                k[i] = Double.Parse(parts[i].Trim(), CultureInfo.InvariantCulture);
+                sum += k[i];
+            }
+            if (sum == 0) sum = 1;
+            int half = k.Length / 2;
+            float[] back = new float[n];
+            for (int i = half; i < n - half; i++)
+            {
+                double v = 0;
+                for (int j = 0; j < k.Length; j++)
+                {
+                    v += k[j] * x[i + j - half];
+                }
+                back[i] = (float)(v / sum);
+            }
+            return back;
+        }
+    }
+}

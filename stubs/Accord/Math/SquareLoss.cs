@@ -1,0 +1,32 @@
+// Replacement for Accord.Math.Optimization.Losses.SquareLoss (Accord.NET is not served):
+// the summed squared error per sample, averaged over the samples (Mean), optionally its root (Root).
+namespace Accord.Math.Optimization.Losses
+{
+    public class SquareLoss
+    {
+        private readonly double[][] expected;
+
+        public SquareLoss(double[][] expected)
+        {
+            this.expected = expected;
+            Mean = true;
+        }
+
+        public bool Mean { get; set; }
+        public bool Root { get; set; }
+
+        public double Loss(double[][] actual)
+        {
+            double sum = 0;
+            for (int i = 0; i < expected.Length; i++)
+                for (int j = 0; j < expected[i].Length; j++)
+                {
+                    double d = actual[i][j] - expected[i][j];
+                    sum += d * d;
+                }
+            if (Mean) sum /= expected.Length;
+            if (Root) sum = System.Math.Sqrt(sum);
+            return sum;
+        }
+    }
+}
