@@ -10,16 +10,11 @@ using OfficeOpenXml.Style;
 using System.Diagnostics;
 using MathNet.Numerics.LinearAlgebra;
 using Accord.Statistics;
-using Accord.Statistics.Distributions;
-using Accord.Statistics.Models.Regression.Linear;
-using Accord.Statistics.Models.Regression;
 using Accord.Statistics.Analysis;
 using Accord.Statistics.Kernels;
 using Accord.Neuro;
-using Accord.Neuro.Learning;
 using Accord.MachineLearning;
 using Accord.MachineLearning.VectorMachines;
-using Accord.MachineLearning.VectorMachines.Learning;
 using Accord.Math;
 
 namespace Alligator

@@ -7,13 +7,13 @@ using OfficeOpenXml;
 using OfficeOpenXml.Style;
 
 using Accord.Math;
-using Accord.Math.Decompositions;
 using Accord.Statistics;
 using Accord.Statistics.Analysis;
-using Accord.Statistics.Testing;
 using Accord.MachineLearning;
 
 using MathNet.Numerics.Statistics;
+
+using Scanner;
 
 namespace Alligator
 {

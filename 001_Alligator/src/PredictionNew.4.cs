@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Accord.Math;
-using Accord.Neuro.Learning;
 using Accord.Statistics.Analysis;
 using Accord.Neuro;
 using Accord.Math.Optimization.Losses;
 
 using System.ComponentModel;
 using Accord.Math.Optimization;
+
+using Scanner;
 
 namespace Alligator
 {
@@ -346,7 +347,7 @@ namespace Alligator
 
                             // The target spectrum is pretreated with the same parameters as the
                             // database spectra so that both can be compared point by point.
-                            ispecta = PredictionNew.pretreat(specta, 1, spcNWs, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
+                            ispecta = pretreat(specta, 1, spcNWs, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
                             if (debug)
                             {
                                 Console.Out.WriteLine("2");
@@ -363,7 +364,7 @@ namespace Alligator
                                     {
                                         specta[i] = (float)specarr[j, i];
                                     }
-                                    spectb = PredictionNew.pretreat(specta, 1, den.nw, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
+                                    spectb = pretreat(specta, 1, den.nw, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
                                     for (int i = 0; i < spcNWs; i++)
                                     {
                                         specarr[j, i] = spectb[i];
@@ -380,7 +381,7 @@ namespace Alligator
                                     {
                                         specta[i] = (float)den3[j, i];
                                     }
-                                    spectb = PredictionNew.pretreat(specta, 1, den2.Nw, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
+                                    spectb = pretreat(specta, 1, den2.Nw, scatt[c], der[c, 0], der[c, 1], der[c, 2], der[c, 3], der[c, 4], signal[c], mscmean[c], emscmean[c], dcj);
                                     for (int i = 0; i < spcNWs; i++)
                                     {
                                         den3[j, i] = spectb[i];

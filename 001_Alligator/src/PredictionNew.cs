@@ -7,12 +7,11 @@ using Accord;
 using Accord.Neuro;
 using Accord.MachineLearning;
 using Accord.MachineLearning.VectorMachines;
-using Accord.MachineLearning.VectorMachines.Learning;
-using Accord.Neuro.ActivationFunctions;
-using Accord.Neuro.Learning;
 using Accord.Statistics.Kernels;
 using Accord.Statistics.Analysis;
 //! File PredictionNew.cs
+using Scanner;
+
 namespace Alligator
 {
     public partial class PredictionNew

@@ -3,16 +3,12 @@ using System;
 using Accord.MachineLearning.VectorMachines;
 using Accord.Statistics.Kernels;
 using System.Linq;
-using Accord.MachineLearning.VectorMachines.Learning;
 using System.Xml.Serialization;
-using Accord.Neuro.Learning;
 using System.ComponentModel;
 
 using Alligator;
 using Accord.Math;
-using Accord.Math.Distances;
 
-using Accord.IO;
 using System.Collections.ObjectModel;
 
 namespace Scanner

@@ -3,17 +3,13 @@ using System;
 using Accord.MachineLearning.VectorMachines;
 using Accord.Statistics.Kernels;
 using System.Linq;
-using Accord.MachineLearning.VectorMachines.Learning;
 using System.Xml.Serialization;
-using Accord.Neuro.Learning;
 using System.ComponentModel;
 
 using Alligator;
 using Accord.Math;
 
-using Accord.IO;
 using System.Collections.ObjectModel;
-using Accord.Math.Distances;
 
 namespace Scanner
 {
