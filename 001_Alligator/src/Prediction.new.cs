@@ -169,7 +169,7 @@ namespace Alligator
                                     ssw = sw[k];
                                     sew = ew[k];
                                 }
-                                spect_stdn = stdspc(spect_org, swave);
+                                spect_stdn = stdspc(preskip + postskip != 0 ? spect_stdn : spect_org, swave);
 
                             }
                         }
@@ -307,7 +307,7 @@ namespace Alligator
                                 if (Math.Abs(pcasd[d]) > 0.0000001)
                                 {
                                     // (x - avg)/stddev
-                                    res[j][i] = res[j][i] + (spect_pre[xx] - pcamean[k]) / pcasd[d] * weights[i][d][0];
+                                    res[j][i] = res[j][i] + (spect_pre[xx] - pcamean[d]) / pcasd[d] * weights[i][d][0];
                                 }
                                 else
                                 {
@@ -507,7 +507,7 @@ namespace Alligator
                         }
                         // The value is taken back from log10 units before slope and bias, so those
                         // corrections act on the original scale.
-                        if (logValue[j])
+                        if (logValue[k])
                         {
                             re = (float)Math.Pow(10, re);
                         }
@@ -974,7 +974,7 @@ namespace Alligator
                                 // indexes pcamean, pcasd and weights.
                                 if(pcaoi[yy] != '0' && pcaoi[yy] != 0)
                                 {
-                                    if (Math.Abs(pcasd[k]) > 0.0000001)
+                                    if (Math.Abs(pcasd[temp]) > 0.0000001)
                                         // (x - avg)/stddev
                                         input[xx] = input[xx] + ((double)spect_pre[yy] - pcamean[temp]) / pcasd[temp] * weights[xx][temp][0];
                                     else

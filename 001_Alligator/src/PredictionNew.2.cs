@@ -77,6 +77,11 @@ namespace Alligator
                 spe.l_spect = new float[1, spe.nw];
                 spe.xUnit = xUnit;
                 spe.yUnit = yUnit;
+                // The serial number identifies the instrument for checksnmn; dc is the wavelength of
+                // the detector change, stored as its data point (dc = sw gives 0, no change).
+                spe.sn = sn;
+                spe.mn = sn;
+                spe.nw1 = (int)Math.Round((dc - sw) / spe.wi);
                 for (int i = 0; i < spe.nw; i++)
                 {
                     spe.l_spect[0, i] = spect[i];

@@ -841,7 +841,7 @@ namespace Alligator
                                             // calibration rows and m=5 standards, 19/4 = 4 and the
                                             // factor is 2. If n is 11 or less, or m is 1, the
                                             // factor becomes 0 or the division throws.
-                                            arr1[j + sampleIn.GetLength(0)][i] = repsampleIn[j][i] * rfactor[c] * Math.Sqrt((sampleIn.GetLength(0) - 10 - 1) / (repsampleIn.GetLength(0) - 1));
+                                            arr1[j + sampleIn.GetLength(0)][i] = repsampleIn[j][i] * rfactor[c] * Math.Sqrt((double)(sampleIn.GetLength(0) - 10 - 1) / (repsampleIn.GetLength(0) - 1));
                                         }
                                         arr2[j + sampleIn.GetLength(0)][0] = repsampleOut[j][0];
                                         repflag[j + sampleIn.GetLength(0)] = "Rep";

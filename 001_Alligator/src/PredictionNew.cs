@@ -650,6 +650,8 @@ namespace Alligator
 
             try
             {
+                // The treatments below work in place; a copy keeps the caller's spectrum as it is.
+                spec = (float[])spec.Clone();
                 #region Preskip to find the suitable position of the spectrum
                 // Preoffset is always reset to 0 here, so calculate copies every point of oi.
                 preoffset = 0;
@@ -800,7 +802,7 @@ namespace Alligator
                         {
                             // Reads the model's version string from two characters before its
                             // first '.' and splits it into four numeric fields. The flag is set
-                            // when any leading field exceeds the threshold; a missing field, a
+                            // when the version is above 0.12.5.40, field by field; a missing field, a
                             // parse failure or a null version leaves it false, and the exception
                             // is swallowed.
                             string[] v = Alligator_version[j].Substring(Alligator_version[j].IndexOf(".") - 2)
@@ -809,9 +811,9 @@ namespace Alligator
                                 AlligatorLarger012540 = true;
                             else if (Int32.Parse(v[1]) > 12)
                                 AlligatorLarger012540 = true;
-                            else if (Int32.Parse(v[2]) > 5)
+                            else if (Int32.Parse(v[1]) == 12 && Int32.Parse(v[2]) > 5)
                                 AlligatorLarger012540 = true;
-                            else if (Int32.Parse(v[3]) > 40)
+                            else if (Int32.Parse(v[1]) == 12 && Int32.Parse(v[2]) == 5 && Int32.Parse(v[3]) > 40)
                                 AlligatorLarger012540 = true;
                         }
                         catch (System.Exception e)

@@ -459,7 +459,7 @@ namespace Scanner
 				if (value != selected)
 				{
 					selected = value;
-					NotifyPropertyChanged("Seleted");
+					NotifyPropertyChanged("Selected");
 				}
 			}
 		}

@@ -426,7 +426,7 @@ namespace Scanner
 				if (value != selected)
 				{
 					selected = value;
-					NotifyPropertyChanged("Seleted");
+					NotifyPropertyChanged("Selected");
 				}
 			}
 		}
