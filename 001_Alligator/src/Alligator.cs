@@ -64,7 +64,7 @@ namespace Alligator
         }
 
         /// <summary>Sizes the per-model arrays that every model type fills.</summary>
-        private static PredictionNew Prepare(int nc)
+        public static PredictionNew Prepare(int nc)
         {
             PredictionNew p = new PredictionNew();
             p.nc = nc;
