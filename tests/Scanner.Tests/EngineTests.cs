@@ -205,12 +205,10 @@ namespace Scanner.Tests
         [Fact]
         public void PcaScoresAndHUseEachPointsMeanAndSd()
         {
-            PredictionNew p = Engine(1, 5);
-            p.Eigenvalues = new[] { 4f, 1f };
             float[][] w = { new[] { 0.5f, 0.5f, 0.5f, 0.5f, 0f }, new[] { 1f, -1f, 0f, 0f, 0.5f } };
-            p.weights = w.Select(v => v.Select(x => new[] { x }).ToArray()).ToArray();
-            p.pcamean = new[] { 1f, 2f, 3f, 4f, 5f };
-            p.pcasd = new[] { 1f, 2f, 1f, 2f, 1f };
+            PredictionNew p = Alligator.Alligator.PCAModel2nmdl(new PCAModel { Name = "P", Nw = 5, Sw = Sw, Ew = Sw + 4 * Wi,
+                Eigenvalues = new[] { 4f, 1f }, Loadings = w, XMean = new[] { 1f, 2f, 3f, 4f, 5f }, XSd = new[] { 1f, 2f, 1f, 2f, 1f },
+                Mscmean = new float[5], Oi = new byte[] { 1, 1, 1, 1, 1 } });
             float[] s = { 2f, 2f, 5f, 6f, 5f };
             Assert.Equal(0, p.calculatePCA(Spc(Sw, Wi, s)));
             double[] t = w.Select(v => Enumerable.Range(0, 5).Sum(d => (double)(s[d] - p.pcamean[d]) / p.pcasd[d] * v[d])).ToArray();
