@@ -1,38 +1,30 @@
-// pending (window part 1): shells of classes/members other streams write (Modbus.cs, OPC_Client.cs, RTDServer.cs,
-// the mqtt class, Alligator.Spectra, MainWindow.wnw), only so this branch compiles; the lead removes them once the owners' land.
+// pending (window part 1): declarations other streams make, only so this branch compiles; the lead removes each block
+// once its owner's file is in the build.
+using System.Collections.Generic;
+
 namespace Scanner
 {
-    class ModBus { public bool debug, started, start_finished; public void connect() { } public void disconnect() { } }
+    // pending: OPC_Client.cs (OPC helper) is not in the build yet.
     class OPC_Client { public void writeItem(string itemName, object itemValue) { } public void disconnect() { } }
-    class RTDServer { public void StartServer() { } public void StopServer() { } }
-    class MQTT { public void StartServer() { } public void StopServer() { } public void write(string topic, string value) { } }
-    public partial class MainWindow { public static int wnw = 700; }
-}
-namespace Alligator
-{
-    public class Spectra
-    {
-        public int ns, nw; public float sw, ew; public float[] spect; public float[,] l_spect; public string samplename = "";
-        public int[] ll_dates, l_pcode; public string[] l_samplename, l_sampleid;
-        public Spectra() { } public Spectra(int ns, int nw) { }
-    }
-}
-namespace Scanner
-{
-    // pending: pathini (issue 7), pathexport (issue 9), Encryption (engine), ReadFromDB(List<object>, ...) of
-    // MainWindow.xaml.predctionold.cs (issue 9) so updateHistory compiles.
+
     public partial class MainWindow
     {
+        // pending: fields of names-issue6.tsv that MainWindow.Services.cs (services) declares with these values
+        ModBus mb = null;
+        RTDServer rtds = new RTDServer();
+        MQTTServer mqtt = new MQTTServer();
+        bool useModbus = false, ModbusUsed = false, useRTDServer = false, RTDServerUsed = false, useMQTTServer = false, MQTTServerUsed = false;
+        int report2excel = -1;
+        string QRIP = "";
+        bool sendSpectra = false;
+        string sEmail = "", sServer = "", sPassword = "";
+        int sPort = 25;
+
+        // pending: pathini (issue 7), pathexport (issue 9)
         internal string pathini, pathexport;
-        private string[] ReadFromDB(System.Collections.Generic.List<object> hist, string pc, string modelname, int number, string lastModel) { return null; }
-    }
-    static class Encryption { public static string SimpleDecrypt(string s, byte[] key, byte[] iv, int n) { return ""; } }
-}
-namespace Scanner
-{
-    // pending: the plot myCanvas1 and PaintOnCanvas come with window part 2 (issue 7, stubs/OxyPlot.Wpf).
-    public partial class MainWindow
-    {
+        // pending: ReadFromDB(List<object>, ...) of MainWindow.xaml.predctionold.cs (issue 9), called by updateHistory
+        private string[] ReadFromDB(List<object> hist, string pc, string modelname, int number, string lastModel) { return null; }
+        // pending: the plot myCanvas1 and PaintOnCanvas come with window part 2 (issue 7, stubs/OxyPlot.Wpf)
         internal object myCanvas1;
         private void PaintOnCanvas(object plot, float[,] spectra, int n, int nw, float sw, float ew, string ylabel) { }
     }

@@ -35,14 +35,14 @@ namespace Scanner
             key = MachineKey();
 
             // defaults of a first start (no Scanner.ini yet)
-            language = "English"; password = ""; sn = ""; IPv4 = "127.0.0.1"; QRIP = ""; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
+            language = "English"; password = ""; sn = ""; IPv4 = "127.0.0.1"; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
             Repeats = 1; Increment = 1; ss = 12; rs = 4; bgtimer = 5; data_res = 2.0f; swi = 2.0f; diag_res = 2.0f;
             detChange = 1650; ssw = 1100; sew = 2500; diag_repeats = 10; diag_ss = 12; diag_select = 1; daysToDiagnostic = 7;
             deffilepath = logdir; deffilename = "test"; csvinseparator = ";"; csvseparator = ";";
             ABS_infolder = "c:\\users\\public\\BlueScan\\ABS\\In"; ABS_outfolder = "c:\\users\\public\\BlueScan\\ABS\\Out";
             ABS_archivefolder = "c:\\users\\public\\BlueScan\\ABS\\Archive";
-            HLimit = 3.0; nHLimit = 1.0; HDecimals = 2; sPort = 25; sURLPort = 22; report2excel = -1; tab_visibility = 31;
-            sEmail = ""; sServer = ""; sPassword = ""; sURL = ""; sURLUser = ""; sURLPassword = ""; sURLKeyFile = ""; SNetworkName = "";
+            HLimit = 3.0; nHLimit = 1.0; HDecimals = 2; sURLPort = 22; tab_visibility = 31;
+            sURL = ""; sURLUser = ""; sURLPassword = ""; sURLKeyFile = ""; SNetworkName = "";
             PPprogram = ""; ReporterPath = ""; lastDiagnostics = ""; lastModel = ""; oldlastModel = ""; modelname = ""; modelName = "";
             modelfilepath = ""; modelpcaname = ""; stdname = ""; filename = "";
             ReadINI();
@@ -52,10 +52,7 @@ namespace Scanner
             Localization.getString("Options", language);
 
             spc = new Alligator.Spectra(1, wnw);
-            mb = new ModBus();
             opc = new OPC_Client();
-            rtds = new RTDServer();
-            mqtt = new MQTT();
             um = new UpdateModel();
 
             // products from Models.sqliteDB (created and brought up to date on the way)
