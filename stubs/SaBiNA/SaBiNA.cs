@@ -46,15 +46,15 @@ namespace SaBiNA
             running = false;
         }
 
-        /// <summary>Keeps count of the seconds waited in time on the given worker until it is cancelled.</summary>
+        /// <summary>Keeps status up to date (waiting, reading, read, error) on the given worker until it is cancelled.</summary>
         public static void BackgroundReadModels(BackgroundWorker bw)
         {
             bw.DoWork += (s, e) =>
             {
-                while (!bw.CancellationPending && time < 50)
+                while (!bw.CancellationPending)
                 {
-                    Thread.Sleep(1000);
-                    if (time < 50) time++;
+                    if (!running && time < 50 && errormessage.Length == 0) status = "waiting";
+                    Thread.Sleep(200);
                 }
             };
             bw.RunWorkerAsync();
