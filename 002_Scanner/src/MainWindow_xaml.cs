@@ -69,7 +69,9 @@ namespace Scanner {
             "lastDiagnostics", "force_stopp", "sEmail", "sServer", "sPassword", "sPort", "sendSpectra", "backURL", "backURLResults",
             "backupEach", "checkURL", "forceCheckURL", "sURL", "sURLUser", "sURLPassword", "sURLPort", "sURLKeyFile", "SNetworkName",
             "flag_SaBiNA", "flag_SaBiNA1", "AutoUpdate", "useOPC", "useModbus", "useRTDServer", "useMQTTServer", "report2excel",
-            "ffm", "ffm_close", "ffm_stay", "tab_visibility", "colorblind", "lastModel" };
+            "ffm", "ffm_close", "ffm_stay", "tab_visibility", "colorblind", "lastModel",
+            // addresses and ports of the outputs and inputs (MainWindow.Services.cs)
+            "MBIP", "MBPort", "RTDAddress", "MQTTPort", "HTTPPort", "useHTTPServer", "QRPort", "pathreports", "ssEmail" };
 
         /// <summary>
         /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
@@ -89,6 +91,7 @@ namespace Scanner {
                 if (name == "LicenseCode") { lic = value; continue; }
                 if (Array.IndexOf(iniSettings, name) < 0) continue;
                 System.Reflection.FieldInfo fi = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                if (fi == null) continue;
                 try
                 {
                     if (fi.FieldType == typeof(string[])) fi.SetValue(this, value.Length > 0 ? value.Split(';') : null);
@@ -133,7 +136,9 @@ namespace Scanner {
             {
                 foreach (string name in iniSettings)
                 {
-                    object v = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(this);
+                    System.Reflection.FieldInfo fi = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                    if (fi == null) continue;
+                    object v = fi.GetValue(this);
                     string value = v is string[] a ? string.Join(";", a) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
                     sw.WriteLine(name + " = " + (value ?? "").Replace("\t", "\\t"));
                 }
