@@ -1120,20 +1120,5 @@ namespace Scanner
             if (f >= 1) parts.Add(lastModel.Trim());
             return folder.TrimEnd('\\', '/') + "\\" + string.Join("-", parts);
         }
-
-        /// <summary>
-        /// Fills the history grid with the stored results of the current product (Results.sqliteDB).
-        /// </summary>
-        private void updateHistory()
-        {
-            List<object> hist = new List<object>();
-            string[] headers = ReadFromDB(hist, lastModel, modelname, 0, lastModel);
-            myHistoryData.AutoGenerateColumns = false;
-            myHistoryData.Columns.Clear();
-            if (headers != null)
-                for (int i = 0; i < headers.Length; i++)
-                    myHistoryData.Columns.Add(new DataGridTextColumn { Header = headers[i], Binding = new System.Windows.Data.Binding("[" + i + "]") });
-            myHistoryData.ItemsSource = hist;
-        }
     }
 }

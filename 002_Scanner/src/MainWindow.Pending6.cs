@@ -1,7 +1,5 @@
 // pending (window part 1): declarations other streams make, only so this branch compiles; the lead removes each block
 // once its owner's file is in the build.
-using System.Collections.Generic;
-
 namespace Scanner
 {
     // pending: OPC_Client.cs (OPC helper) is not in the build yet.
@@ -22,8 +20,8 @@ namespace Scanner
 
         // pending: pathini (issue 7), pathexport (issue 9)
         internal string pathini, pathexport;
-        // pending: ReadFromDB(List<object>, ...) of MainWindow.xaml.predctionold.cs (issue 9), called by updateHistory
-        private string[] ReadFromDB(List<object> hist, string pc, string modelname, int number, string lastModel) { return null; }
+        // pending: updateHistory comes with Main.HistoryWin.cs (issue 9)
+        private void updateHistory() { }
         // pending: the plot myCanvas1 and PaintOnCanvas come with window part 2 (issue 7, stubs/OxyPlot.Wpf)
         internal object myCanvas1;
         private void PaintOnCanvas(object plot, float[,] spectra, int n, int nw, float sw, float ew, string ylabel) { }
