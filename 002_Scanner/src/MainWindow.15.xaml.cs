@@ -1,6 +1,7 @@
 using Alligator;
 using MahApps.Metro.Controls;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
@@ -412,6 +413,151 @@ namespace Scanner
             // Reached when no full scan is requested, the model type is not recognised, or a
             // PLS/MLR model has no constituents.
             return 0;
+        }
+
+        /// <summary>
+        /// Predicts the scanned spectrum (spc.spect) with the product's model into resultss: .eqa models (ISI mode)
+        /// with PredictionOld (rows H, then name/value), .plsmodels/.mlrmodels with the Alligator engine, .rcp/.prd
+        /// products with Recipe.predict_all (rows name, unit, value, gH, nH, neighbour, T2, L, bias, slope).
+        /// -1 with errormessage set when the model can't be read or doesn't fit the spectrum.
+        /// </summary>
+        int PredictSample()
+        {
+            resultss = new List<string[]>();
+            if (modelname.Length < 2) return 0;
+            string m = modelname.ToLower();
+            string path = modelfilepath + "\\" + modelname;
+            if (ISImode && m.EndsWith(".eqa"))
+            {
+                eqa = new PredictionOld();
+                if (eqa.readEQA(path) != 0) { errormessage = Localization.getString("ErrorEQA") + " " + path; return -1; }
+                if (eqa.readPCA(modelfilepath + "\\" + modelpcaname) != 0) { errormessage = Localization.getString("ErrorPCA") + " " + modelpcaname; return -1; }
+                if (stdname.Length > 4 && eqa.readSTD(modelfilepath + "\\" + stdname) != 0) { errormessage = Localization.getString("ErrorSTD") + " " + stdname; return -1; }
+                if (eqa.checksnmn(spc, stdname) != 0 && SC == 2) { errormessage = Localization.getString("MissmatchEQA") + " " + path + Localization.getString("andspectrum"); return -1; }
+                eqa.zeroing = zeroing;
+                if (eqa.calculate(spc) != 0) { errormessage = Localization.getString("ErrorPredicting") + " " + path; return -1; }
+                resultss.Add(new string[] { "H", eqa.H.ToString() });
+                for (int i = 0; i < eqa.nc; i++) resultss.Add(new string[] { eqa.nameeqa[i], eqa.erg[i].ToString() });
+                return 0;
+            }
+            if (m.EndsWith(".plsmodels") || m.EndsWith(".plsmodels-enc") || m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc"))
+            {
+                bool mlr = m.Contains(".mlrmodels");
+                nmdl = Alligator.Alligator.ReadModel(path);
+                if (nmdl == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + path; return -1; }
+                if (stdname.Length > 4)
+                {
+                    tmodel = (TModel)Alligator.Alligator.DeSerializeObject(modelfilepath + "\\" + stdname, new TModel());
+                    if (tmodel == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + modelfilepath + "\\" + stdname; return -1; }
+                }
+                if (nmdl.nc == 0) return 0;
+                nmdl.PrepareSTD(nmdl.nc);
+                nmdl.wi = new float[nmdl.nc];
+                for (int k = 0; k < nmdl.nc; k++)
+                {
+                    nmdl.wi[k] = (nmdl.ew[k] - nmdl.sw[k]) / (nmdl.nw[k] - 1);
+                    if (tmodel != null && stdname.Length > 4) Alligator.Alligator.TModel2Nmdl(tmodel, nmdl, k);
+                    if (nmdl.checksnmn(k, spc, stdname) < -10 && SC == 2) { errormessage = Localization.getString("ErrorMatchingModel") + " " + path + Localization.getString("DoesNotMatchTargetOfModel") + " " + nmdl.mn[k]; return -1; }
+                    if (nmdl.checknireqa(k, spc) < 0) { errormessage = Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel"); return -1; }
+                }
+                nmdl.zeroing = zeroing;
+                if ((mlr ? nmdl.calculateMLR(spc) : nmdl.calculate(spc)) < 0) { errormessage = Localization.getString("ErrorMatchingModel2"); return -1; }
+                for (int i = 0; i < nmdl.nc; i++)
+                {
+                    int f = Math.Max(1, nmdl.fact[i]) - 1;
+                    Func<float[][][], string> at = a => a != null && a[0] != null && a[0][i] != null && a[0][i].Length > f ? a[0][i][f].ToString() : "0";
+                    string nn = nmdl.l_Neighbor != null && nmdl.l_Neighbor[0] != null && nmdl.l_Neighbor[0][i] != null && nmdl.l_Neighbor[0][i].Length > f ? nmdl.l_Neighbor[0][i][f] : "";
+                    resultss.Add(new string[] { nmdl.nameeqa[i], nmdl.unit != null ? nmdl.unit[i] : "", at(nmdl.l_erg), at(nmdl.l_H), at(nmdl.l_nH), nn,
+                        at(nmdl.l_T2), at(nmdl.l_L), nmdl.bias != null ? nmdl.bias[i].ToString() : "0", nmdl.slope != null ? nmdl.slope[i].ToString() : "1" });
+                }
+                return 0;
+            }
+            if (m.EndsWith(".rcp") || (PRDmode && m.EndsWith(".prd")))
+            {
+                Recipe recipe = m.EndsWith(".rcp") ? new Recipe().loadRecipe(path) : new Recipe().loadPRD(path);
+                if (recipe == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + path; return -1; }
+                recipe.zeroing = zeroing;
+                Dictionary<string, double> results = null;
+                string err = "";
+                if (!recipe.predict_all(spc.sw, spc.ew, spc.wi, spc.spect, ref results, ref err)) { errormessage = err; return -1; }
+                int i = 0;
+                foreach (KeyValuePair<string, double> r in results)
+                {
+                    string unit = "";
+                    foreach (CalModel cm in calModels)
+                        foreach (Const c in cm.ModelFiles[0].Constituents)
+                            if (cm.ModelFiles[0].Code == lastModel && (c.Constituent == r.Key || c.Name == r.Key)) unit = c.Unit;
+                    string h = recipe.H != null && i < recipe.H.Length ? recipe.H[i].ToString() : "0";
+                    string nh = recipe.nH != null && i < recipe.nH.Length ? recipe.nH[i].ToString() : "0";
+                    resultss.Add(new string[] { r.Key, unit, r.Value.ToString(), h, nh, "", "0", "0", "0", "1" });
+                    i++;
+                }
+                return 0;
+            }
+            return 0;
+        }
+
+        /// <summary>Hands the results of the scan to each output that is switched on.</summary>
+        void PublishResults(DateTime dt)
+        {
+            bool isi = modelname.ToLower().EndsWith(".eqa");
+            int first = isi ? 1 : 0;
+            int nc = Math.Max(0, resultss.Count - first);
+            string[] names = new string[nc], units = new string[nc];
+            float[] erg = new float[nc], gH = new float[nc], nH = new float[nc];
+            float[] H = new float[Math.Max(1, nc)];
+            float f;
+            for (int i = 0; i < nc; i++)
+            {
+                string[] row = resultss[i + first];
+                names[i] = row[0];
+                units[i] = isi ? "" : row[1];
+                float.TryParse(isi ? row[1] : row[2], out erg[i]);
+                if (!isi) { float.TryParse(row[3], out gH[i]); float.TryParse(row[4], out nH[i]); H[i] = gH[i]; }
+            }
+            if (isi && resultss.Count > 0 && float.TryParse(resultss[0][1], out f)) H[0] = f;
+            int type = isi ? 1 : 2;
+            try
+            {
+                if (ModbusUsed) mb.write(samplename, lastModel, type, nc, erg, H, flakeridpos, names);
+                if (RTDServerUsed) rtds.write(samplename, lastModel, type, nc, erg, H, names);
+                if (OPCused)
+                {
+                    opc.writeItem("BlueScan.Sample.Name", (object)samplename);
+                    opc.writeItem("BlueScan.Sample.Description", (object)sampleid);
+                    opc.writeItem("BlueScan.Measurement", (object)string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
+                    opc.writeItem("BlueScan.Results.n", (object)nc);
+                    for (int i = 0; i < nc; i++)
+                    {
+                        string p = "BlueScan.Results.Constituent." + (i + 1) + ".";
+                        opc.writeItem(new string[] { p + "Name", p + "Unit", p + "Value", p + "gH", p + "nH" },
+                            new OPC_Client.VValues { Name = names[i], Unit = units[i], Value = erg[i], gH = isi ? H[0] : gH[i], nH = nH[i] });
+                    }
+                }
+                if (MQTTServerUsed)
+                {
+                    mqtt.write("BlueScan/Sample/Name", samplename);
+                    mqtt.write("BlueScan/DateTime", string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
+                    mqtt.write("BlueScan/Results/n", nc.ToString());
+                    for (int i = 0; i < nc; i++)
+                    {
+                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Name", names[i]);
+                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Unit", units[i]);
+                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Value", erg[i].ToString());
+                    }
+                }
+                if (HTTPServerUsed)
+                {
+                    http.ename = names; http.erg = erg; http.unit = units; http.gH = gH; http.nH = nH; http.H = H[0];
+                    http.sname = samplename; http.lproduct = modelName; http.lmodelfile = modelname;
+                }
+                if (report2excel > -1)
+                    new Report2Excel { pathreports = filepath + "\\", report2excel = report2excel }.write(dt, samplename, sampleid, lastModel, modelName, modelname, type, nc, erg, H, names, units);
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
         }
     }
 }

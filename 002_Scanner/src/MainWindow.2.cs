@@ -24,30 +24,21 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using OxyPlot.Annotations;
 using System.Data.SQLite;
 using System.Net.Mail;
-using SimpleMapi;
-using MQTTnet.Client;
 using System.Xml.Serialization;
-using EasyModbus;
-using RDotNet;
 using static System.Net.Mime.MediaTypeNames;
-using Workstation.UaClient;
 using System.Speech.Synthesis;
 using Accord.Math;
 using Alligator;
-using Scanner.Pages;
 using Point = System.Windows.Point;
 using MenuItem = System.Windows.Controls.MenuItem;
 using DataFormats = System.Windows.Forms.DataFormats;
 using DataObject = System.Windows.Forms.DataObject;
 using Image = System.Windows.Controls.Image;
 using Timer = System.Timers.Timer;
-using IronPython.Hosting;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using Brush = System.Windows.Media.Brush;
 using System.Net.Http;
-using Microsoft.Scripting.Hosting;
-using SaBiNA;
 using System.Xaml;
 
 namespace Scanner
@@ -758,6 +749,182 @@ namespace Scanner
                 myResults.AutoGenerateColumns = false;
                 myResults.ItemsSource = drie;
             }
+        }
+
+        /// <summary>A read-only text column bound to entry bindingPath ("[k]") of a string[] row; decimals >= 0 formats numbers.</summary>
+        private DataGridTextColumn AddDataGridTextColumn(string header, int width, bool readOnly, string bindingPath, int decimals = -1)
+        {
+            System.Windows.Data.Binding binding = new System.Windows.Data.Binding(bindingPath);
+            if (decimals >= 0) binding.Converter = new NumberFormat(decimals);
+            return new DataGridTextColumn { Header = header, Width = width, IsReadOnly = readOnly, Binding = binding };
+        }
+
+        /// <summary>Formats a number held as text with a fixed count of decimals; other text passes unchanged.</summary>
+        private class NumberFormat : System.Windows.Data.IValueConverter
+        {
+            private readonly int decimals;
+            public NumberFormat(int decimals) { this.decimals = decimals; }
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            {
+                double d;
+                return value is string s && double.TryParse(s, out d) ? d.ToString("F" + decimals) : value;
+            }
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
+        }
+
+        /// <summary>
+        /// The QC column: draws the value of entry bindingPath of a row against its -3/-2/+2/+3 sigma limits
+        /// (entries 2, 3, 5, 6) on the chart range of entries 8 and 9.
+        /// </summary>
+        private DataGridTemplateColumn AddDataGridTemplateColumn(string header, int width, string bindingPath)
+        {
+            FrameworkElementFactory bar = new FrameworkElementFactory(typeof(QCBar));
+            bar.SetBinding(QCBar.RowProperty, new System.Windows.Data.Binding());
+            bar.SetValue(QCBar.ValueIndexProperty, int.Parse(bindingPath.Trim('[', ']')));
+            return new DataGridTemplateColumn { Header = header, Width = width, CellTemplate = new DataTemplate { VisualTree = bar } };
+        }
+
+        private class QCBar : FrameworkElement
+        {
+            public static readonly DependencyProperty RowProperty = DependencyProperty.Register("Row", typeof(string[]), typeof(QCBar), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+            public static readonly DependencyProperty ValueIndexProperty = DependencyProperty.Register("ValueIndex", typeof(int), typeof(QCBar), new FrameworkPropertyMetadata(1, FrameworkPropertyMetadataOptions.AffectsRender));
+            protected override Size MeasureOverride(Size availableSize) => new Size(0, 16);
+            protected override void OnRender(DrawingContext dc)
+            {
+                string[] row = GetValue(RowProperty) as string[];
+                double[] v = new double[12];
+                if (row == null || row.Length < 10) return;
+                foreach (int k in new[] { (int)GetValue(ValueIndexProperty), 2, 3, 5, 6, 8, 9 })
+                    if (!double.TryParse(row[k], out v[k]) && !double.TryParse(row[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v[k])) return;
+                double lo = v[8], hi = v[9], w = ActualWidth, h = ActualHeight > 0 ? ActualHeight : 16;
+                if (hi <= lo || w <= 0) return;
+                Func<double, double> x = d => Math.Max(0, Math.Min(w, (d - lo) / (hi - lo) * w));
+                dc.DrawRectangle(Brushes.LightSalmon, null, new Rect(0, 0, w, h));
+                dc.DrawRectangle(Brushes.Khaki, null, new Rect(x(v[2]), 0, x(v[6]) - x(v[2]), h));
+                dc.DrawRectangle(Brushes.LightGreen, null, new Rect(x(v[3]), 0, x(v[5]) - x(v[3]), h));
+                double p = x(v[(int)GetValue(ValueIndexProperty)]);
+                dc.DrawRectangle(Brushes.Black, null, new Rect(Math.Max(0, p - 1.5), 0, 3, h));
+            }
+        }
+
+        /// <summary>
+        /// Colours the result rows of myResults by the limits of the product's constituents (red outside Lal/Ual,
+        /// yellow outside Lwl/Uwl) and by the H limits (orange when gH > HLimit or nH > nHLimit).
+        /// </summary>
+        private void ColourRows(int valueIndex, int hIndex, int nhIndex)
+        {
+            List<Const> consts = null;
+            for (int k = 1; k < calModels.Count; k++)
+                if (calModels[k].ModelFiles[0].Code == lastModel && calModels[k].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { consts = calModels[k].modelfiles[0].constituents; break; }
+            if (myResults.ItemsSource == null) return;
+            foreach (var item in myResults.ItemsSource)
+            {
+                string[] row = item as string[];
+                DataGridRow dataGridRow = (DataGridRow)myResults.ItemContainerGenerator.ContainerFromItem(item);
+                if (row == null || dataGridRow == null || row.Length <= valueIndex) continue;
+                double value, h;
+                Brush brush = null;
+                Const c = consts?.FirstOrDefault(o => o.Name == row[0] || o.Constituent == row[0]);
+                if (c != null && double.TryParse(row[valueIndex], out value) && c.Lal < c.Ual)
+                {
+                    if (value < c.Lal || value > c.Ual) brush = Brushes.LightSalmon;
+                    else if (c.Lwl < c.Uwl && (value < c.Lwl || value > c.Uwl)) brush = Brushes.Khaki;
+                }
+                if (brush == null && hIndex >= 0 && row.Length > hIndex && HLimit > 0 && double.TryParse(row[hIndex], out h) && h > HLimit) brush = Brushes.Orange;
+                if (brush == null && nhIndex >= 0 && row.Length > nhIndex && nHLimit > 0 && double.TryParse(row[nhIndex], out h) && h > nHLimit) brush = Brushes.Orange;
+                dataGridRow.Background = brush ?? Brushes.White;
+            }
+        }
+
+        private void ProcessRows() { ColourRows(2, 3, 4); }
+
+        /// <summary>ISI table: row 0 is H (against HLimit), the others are constituents with their value at [1].</summary>
+        private void ProcessRowsISI() { ColourRows(1, -1, -1); if (resultss.Count > 0) ColourHRow(); }
+
+        private void ColourHRow()
+        {
+            double h;
+            if (myResults.ItemsSource is List<string[]> rows && rows.Count > 0 && rows[0].Length > 1 && HLimit > 0 && double.TryParse(rows[0][1], out h) && h > HLimit)
+            {
+                DataGridRow r = (DataGridRow)myResults.ItemContainerGenerator.ContainerFromItem(rows[0]);
+                if (r != null) r.Background = Brushes.Orange;
+            }
+        }
+
+        private void ProcessRowsR() { ColourRows(2, -1, -1); }
+
+        /// <summary>Plots the first n rows of spectra (nw points from sw to ew) on plot, y axis titled ylabel.</summary>
+        private void PaintOnCanvas(OxyPlot.Wpf.PlotView plot, float[,] spectra, int n, int nw, float sw, float ew, string ylabel)
+        {
+            if (spectra == null) return;
+            PlotModel model = new PlotModel();
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = "nm" });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = ylabel });
+            int points = Math.Min(nw, spectra.GetLength(1));
+            for (int s = 0; s < Math.Min(n, spectra.GetLength(0)); s++)
+            {
+                LineSeries line = new LineSeries { StrokeThickness = 1 };
+                for (int i = 0; i < points; i++)
+                    line.Points.Add(new DataPoint(nw > 1 ? sw + (ew - sw) * i / (nw - 1) : sw, spectra[s, i]));
+                model.Series.Add(line);
+            }
+            plot.Model = model;
+            plot.InvalidatePlot(true);
+        }
+
+        private void PaintOnCanvas(OxyPlot.Wpf.PlotView plot, float[] spectrum, int n, int nw, float sw, float ew, string ylabel)
+        {
+            if (spectrum == null) return;
+            float[,] one = new float[1, spectrum.Length];
+            for (int i = 0; i < spectrum.Length; i++) one[0, i] = spectrum[i];
+            PaintOnCanvas(plot, one, 1, nw, sw, ew, ylabel);
+        }
+
+        /// <summary>
+        /// Check-cell control chart: the stored history of the product's first constituent, with its mean and,
+        /// when limits is set, the +/-2 and +/-3 sigma lines.
+        /// </summary>
+        private void PaintCC(bool limits)
+        {
+            float[,] values = new float[1, 30];
+            string[] dates = ReadFromDB(values, lastModel.Trim(), 0);
+            int n = dates.Length;
+            if (n == 0) return;
+            PlotModel model = new PlotModel { Title = modelName };
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Localization.getString("Scans") });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = resultss.Count > 1 ? resultss[1][0] : "" });
+            LineSeries line = new LineSeries { MarkerType = MarkerType.Circle };
+            double mean = 0, sd = 0;
+            for (int k = 0; k < n; k++) { line.Points.Add(new DataPoint(k + 1, values[0, k])); mean += values[0, k]; }
+            mean /= n;
+            for (int k = 0; k < n; k++) sd += (values[0, k] - mean) * (values[0, k] - mean);
+            sd = Math.Sqrt(sd / n);
+            model.Series.Add(line);
+            model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = mean });
+            if (limits)
+                foreach (double f in new[] { -3.0, -2.0, 2.0, 3.0 })
+                    model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = mean + f * sd, LineStyle = LineStyle.Dash, Color = Math.Abs(f) > 2 ? OxyColors.Red : OxyColors.Orange });
+            myCanvas1.Model = model;
+            myCanvas1.InvalidatePlot(true);
+        }
+
+        /// <summary>After a check-cell scan the chart is drawn again with its limit lines.</summary>
+        private void endCC()
+        {
+            if (cc) PaintCC(true);
+        }
+
+        /// <summary>After each scan: the servers and the OPC control item report that the scanner waits again.</summary>
+        private void finished_scanning()
+        {
+            if (HTTPServerUsed) http.status = "done";
+            if (WSServerUsed) { ws.status = "done"; ws.Status(); }
+            if (OPCused && Mode == 5) opc.writeItem("BlueScan.Control", (object)"WAITING");
+        }
+
+        private double Round(double value, int digits)
+        {
+            return Math.Round(value, digits);
         }
     }
 }

@@ -1,5 +1,6 @@
 using Alligator;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
@@ -957,6 +958,207 @@ namespace Scanner
                 outfile += "-res";
             }
             return outfile;
+        }
+
+        /// <summary>Loads the .spectra series file into serie; its sample count, or -1 when it can't be read.</summary>
+        private int readSpectra(string file)
+        {
+            if (!File.Exists(file)) return -1;
+            Serie s = Alligator.Alligator.DeSerializeObject(file, new Serie()) as Serie;
+            if (s == null) return -1;
+            serie = s;
+            return serie.Ns;
+        }
+
+        /// <summary>Adds sample sp with the current spectrum to serie and writes the series to file.</summary>
+        private void writeSpectrum(string file, Sample sp)
+        {
+            float[] spect = new float[spc.nw];
+            Array.Copy(spc.spect, spect, Math.Min(spc.nw, spc.spect.Length));
+            sp.Spect = spect;
+            sp.Position = serie.Ns + 1;
+            serie.samples.Add(sp);
+            Alligator.Alligator.SerializeObject(file, serie);
+        }
+
+        private long ToUnixTimestamp(DateTime utc)
+        {
+            return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+        }
+
+        private static byte[] FloatBytes(float[] values)
+        {
+            byte[] bytes = new byte[values.Length * 4];
+            System.Buffer.BlockCopy(values, 0, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        private System.Data.SQLite.SQLiteConnection OpenDB(string name)
+        {
+            System.Data.SQLite.SQLiteConnection c = new System.Data.SQLite.SQLiteConnection("Data Source=" + dbdir + name + ";journal_mode=WAL;");
+            c.Open();
+            return c;
+        }
+
+        /// <summary>
+        /// Stores the scan in Spectra.sqliteDB, table spectra (id, Name, Desc, Date, PC, Model, MC, Sn, Nw, Sw, Ew,
+        /// Spectrum = Nw float32 in native order).
+        /// </summary>
+        private void Save2DB(Spectra spc, string pc, string product, string name, string desc, DateTime dt, string mc)
+        {
+            try
+            {
+                using (System.Data.SQLite.SQLiteConnection c = OpenDB("Spectra.sqliteDB"))
+                using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(c))
+                {
+                    cmd.CommandText = "CREATE TABLE IF NOT EXISTS 'spectra' (id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, Name TEXT, Desc TEXT, Date TEXT, PC TEXT, Model TEXT, MC TEXT, Sn TEXT, " +
+                        "Nw INTEGER NOT NULL Default 0, Sw REAL NOT NULL Default 0.0, Ew REAL NOT NULL Default 0.0, Spectrum BLOB);";
+                    cmd.ExecuteNonQuery();
+                    float[] s = new float[spc.nw];
+                    Array.Copy(spc.spect, s, Math.Min(spc.nw, spc.spect.Length));
+                    cmd.CommandText = "insert into 'spectra' (Name, Desc, Date, PC, Model, MC, Sn, Nw, Sw, Ew, Spectrum) values (@1, @2, @3, @4, @5, @6, @7, @8, @9, @10, @11)";
+                    object[] v = { name, desc, string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt), pc, product, mc, sn, spc.nw, spc.sw, spc.ew, FloatBytes(s) };
+                    for (int i = 0; i < v.Length; i++) cmd.Parameters.AddWithValue("@" + (i + 1), v[i]);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
+        }
+
+        /// <summary>Block mode: the scan's sub-scans in Spectra.sqliteDB, table blocks (as spectra, plus Ns; Spectrum = Ns x Nw float32).</summary>
+        private void Save2DB(float[,] block, string pc, string product, string name, string desc, DateTime dt, string mc, int nw, float sw, float ew)
+        {
+            try
+            {
+                using (System.Data.SQLite.SQLiteConnection c = OpenDB("Spectra.sqliteDB"))
+                using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(c))
+                {
+                    cmd.CommandText = "CREATE TABLE IF NOT EXISTS 'blocks' (id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, Name TEXT, Desc TEXT, Date TEXT, PC TEXT, Model TEXT, MC TEXT, Sn TEXT, " +
+                        "Ns INTEGER NOT NULL Default 0, Nw INTEGER NOT NULL Default 0, Sw REAL NOT NULL Default 0.0, Ew REAL NOT NULL Default 0.0, Spectrum BLOB);";
+                    cmd.ExecuteNonQuery();
+                    float[] s = new float[block.Length];
+                    System.Buffer.BlockCopy(block, 0, s, 0, block.Length * 4);
+                    cmd.CommandText = "insert into 'blocks' (Name, Desc, Date, PC, Model, MC, Sn, Ns, Nw, Sw, Ew, Spectrum) values (@1, @2, @3, @4, @5, @6, @7, @8, @9, @10, @11, @12)";
+                    object[] v = { name, desc, string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt), pc, product, mc, sn, block.GetLength(0), nw, sw, ew, FloatBytes(s) };
+                    for (int i = 0; i < v.Length; i++) cmd.Parameters.AddWithValue("@" + (i + 1), v[i]);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Stores the results of the scan in Results.sqliteDB, one table per product code (as the history reads it):
+        /// id, Name, Comment, Model, Date, then per constituent CleanDBName(name) REAL; .eqa models put "H" first,
+        /// PLS models and recipes follow each value with its "name_H" and "name_nH" columns. Columns are added as
+        /// constituents appear.
+        /// </summary>
+        private void Save2DBResults(DateTime dt)
+        {
+            string m = modelname.ToLower();
+            bool isi = m.EndsWith(".eqa");
+            bool triple = !isi && !m.EndsWith("mlrmodels") && !m.EndsWith("mlrmodels-enc") && !m.EndsWith(".r") && !m.EndsWith(".py");
+            List<string> cols = new List<string>();
+            List<object> vals = new List<object>();
+            for (int o = 0; o < resultss.Count; o++)
+            {
+                string[] row = resultss[o];
+                double v;
+                if (isi)
+                {
+                    cols.Add(o == 0 ? "H" : CleanDBName(row[0]));
+                    vals.Add(double.TryParse(row[1], out v) ? v : 0);
+                    continue;
+                }
+                cols.Add(CleanDBName(row[0]));
+                vals.Add(double.TryParse(row[2], out v) ? v : 0);
+                if (triple)
+                {
+                    cols.Add(CleanDBName(row[0]) + "_H");
+                    vals.Add(double.TryParse(row[3], out v) ? v : 0);
+                    cols.Add(CleanDBName(row[0]) + "_nH");
+                    vals.Add(double.TryParse(row[4], out v) ? v : 0);
+                }
+            }
+            string table = "'" + lastModel.Trim().Replace("'", "''") + "'";
+            try
+            {
+                using (System.Data.SQLite.SQLiteConnection c = OpenDB("Results.sqliteDB"))
+                using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(c))
+                {
+                    cmd.CommandText = "CREATE TABLE IF NOT EXISTS " + table + " (id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, Name TEXT, Comment TEXT, Model TEXT, Date TEXT);";
+                    cmd.ExecuteNonQuery();
+                    HashSet<string> have = new HashSet<string>();
+                    cmd.CommandText = "PRAGMA table_info(" + table + ")";
+                    using (System.Data.SQLite.SQLiteDataReader r = cmd.ExecuteReader())
+                        while (r.Read()) have.Add(r.GetString(1));
+                    foreach (string col in cols)
+                        if (!have.Contains(col))
+                        {
+                            cmd.CommandText = "ALTER TABLE " + table + " ADD COLUMN \"" + col.Replace("\"", "") + "\" REAL";
+                            cmd.ExecuteNonQuery();
+                        }
+                    string names = "Name, Comment, Model, Date", pars = "@n, @c, @m, @d";
+                    for (int i = 0; i < cols.Count; i++) { names += ", \"" + cols[i].Replace("\"", "") + "\""; pars += ", @v" + i; }
+                    cmd.CommandText = "insert into " + table + " (" + names + ") values (" + pars + ")";
+                    cmd.Parameters.AddWithValue("@n", samplename);
+                    cmd.Parameters.AddWithValue("@c", sampleid);
+                    cmd.Parameters.AddWithValue("@m", modelname);
+                    cmd.Parameters.AddWithValue("@d", string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
+                    for (int i = 0; i < cols.Count; i++) cmd.Parameters.AddWithValue("@v" + i, vals[i]);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// QC history of one constituent of product pc from Results.sqliteDB: the constituent-th value column
+        /// (H, name_H and name_nH columns skipped), oldest first, the last values.GetLength(1) rows into values[0, k].
+        /// Returns the dates of those rows.
+        /// </summary>
+        private string[] ReadFromDB(float[,] values, string pc, int constituent)
+        {
+            List<string> dates = new List<string>();
+            if (!File.Exists(dbdir + "Results.sqliteDB")) return dates.ToArray();
+            try
+            {
+                using (System.Data.SQLite.SQLiteConnection c = OpenDB("Results.sqliteDB"))
+                using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(c))
+                {
+                    cmd.CommandText = "SELECT * FROM (SELECT * FROM '" + pc.Replace("'", "''") + "' ORDER BY id DESC LIMIT " + values.GetLength(1) + ") ORDER BY id";
+                    using (System.Data.SQLite.SQLiteDataReader r = cmd.ExecuteReader())
+                    {
+                        int col = -1, k = -1;
+                        for (int i = 5; i < r.FieldCount && col < 0; i++)
+                        {
+                            string n = r.GetName(i);
+                            if (n == "H" || n == "gH" || n.EndsWith("_H") || n.EndsWith("_nH")) continue;
+                            if (++k == constituent) col = i;
+                        }
+                        if (col < 0) return dates.ToArray();
+                        while (r.Read())
+                        {
+                            values[0, dates.Count] = r.IsDBNull(col) ? 0 : (float)r.GetDouble(col);
+                            dates.Add(r.GetString(4));
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
+            return dates.ToArray();
         }
     }
 }

@@ -736,5 +736,244 @@ namespace Scanner
                 }
             }
         }
+
+        /// <summary>Scan button: measures the sample of the selected product, saves and predicts it.</summary>
+        private void OnBlueScanDirect(object sender, RoutedEventArgs e)
+        {
+            samplename = Samplename.Text;
+            sampleid = SampleID.Text;
+            StartScan(0);
+        }
+
+        /// <summary>Scan button of the touch mode; predicts only with Alligator models (-500 otherwise).</summary>
+        private void OnSimpleBluescan(object sender, RoutedEventArgs e)
+        {
+            samplename = FFMSamplename.Text;
+            sampleid = FFMSampleID.Text;
+            StartScan(1);
+        }
+
+        private void OnStopScan(object sender, RoutedEventArgs e)
+        {
+            stopped = true;
+        }
+
+        private void StartScan(int simple)
+        {
+            if (busy_scanning) return;
+            busy_scanning = true;
+            stopped = false;
+            error = false;
+            shortmodelname = modelname;
+            Scan.IsEnabled = false;
+            myClose.IsEnabled = false;
+            Options.IsEnabled = false;
+            Samplename.IsEnabled = false;
+            SampleID.IsEnabled = false;
+            PC.IsEnabled = false;
+            myStop.Visibility = Visibility.Visible;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += worker_DoWork;
+            worker.ProgressChanged += worker_ProgressChanged;
+            worker.RunWorkerCompleted += worker_RunWorkerCompleted;
+            worker.RunWorkerCompleted += (s, a) => busy_scanning = false;
+            worker.RunWorkerAsync(simple);
+        }
+
+        /// <summary>Reports a progress code and waits until the window has handled it.</summary>
+        private void Report(BackgroundWorker worker, int code)
+        {
+            worker.ReportProgress(code, code);
+            Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle);
+        }
+
+        /// <summary>
+        /// The scan: reference and sample revolutions on the instrument (LanneTia over the serial line, or the
+        /// TCP instrument), the spectrum into spc, SaveSpectra, the prediction, the results stored and handed on,
+        /// then progress 1000 shows them.
+        /// </summary>
+        private void worker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            BackgroundWorker worker = sender as BackgroundWorker;
+            if ((int)e.Argument == 1 && !(modelname.ToLower().EndsWith("models") || modelname.ToLower().EndsWith("models-enc")))
+            {
+                worker.ReportProgress(-500, -500);
+                return;
+            }
+            Report(worker, -2);
+            Report(worker, 10);
+            Report(worker, 4);
+            full_scan = false;
+            if (flag_LanneTia)
+            {
+                Report(worker, -413);
+                Report(worker, -412);
+                double[] axis = wl;
+                wl = null;
+                busy_reading = true;
+                worker.ReportProgress(-414, -414);
+                while (busy_reading) Thread.Sleep(100);
+                if (wl == null || axis == null || axis.Length < wl.Length || wl.Length < 2)
+                {
+                    errormessage = Localization.getString("NoSamplePresent");
+                    runningempty = true;
+                    return;
+                }
+                spc.nw = wl.Length;
+                spc.sw = (float)axis[0];
+                spc.ew = (float)axis[wl.Length - 1];
+                spc.spect = new float[spc.nw];
+                spc.l_spect = new float[1, spc.nw];
+                for (int i = 0; i < spc.nw; i++) spc.l_spect[0, i] = spc.spect[i] = (float)wl[i];
+            }
+            else
+            {
+                if (sock == null || !sock.Connected)
+                {
+                    errormessage = Localization.getString("LostConnectionITGNIR");
+                    error = true;
+                    return;
+                }
+                int step = 1;
+                // reference: int_rs raw scans on the white standard
+                if (InstrumentCommand("sampler refcup") < 0) return;
+                tr_spect = new float[Math.Max(1, int_rs), 0];
+                for (int r = 0; r < Math.Max(1, int_rs); r++)
+                {
+                    if (stopped) { Report(worker, -1); return; }
+                    if (InstrumentCommand("rawscan") < 0) return;
+                    if (r == 0) tr_spect = new float[Math.Max(1, int_rs), spc.l_spect.GetLength(1)];
+                    for (int j = 0; j < tr_spect.GetLength(1); j++) tr_spect[r, j] = spc.l_spect[0, j];
+                    Report(worker, step++);
+                }
+                int n = tr_spect.GetLength(1);
+                white_spect = new float[n];
+                for (int j = 0; j < n; j++)
+                {
+                    for (int r = 0; r < tr_spect.GetLength(0); r++) white_spect[j] += tr_spect[r, j];
+                    white_spect[j] /= tr_spect.GetLength(0);
+                }
+                // sample: seven sub-scans, rotated between them; progress 2000 decides on the full scan (int_ss sub-scans)
+                if (InstrumentCommand("sampler load") < 0) return;
+                int total = Math.Max(7, int_ss);
+                ts_spect = new float[total, n];
+                ss_spect = new float[total, n];
+                int taken = 0;
+                for (int s = 0; s < total; s++)
+                {
+                    if (s == 7)
+                    {
+                        spc.l_spect = new float[7, n];
+                        for (int i = 0; i < 7; i++) for (int j = 0; j < n; j++) spc.l_spect[i, j] = ss_spect[i, j];
+                        spc.nw = n;
+                        Report(worker, 2000);
+                        if (!full_scan) break;
+                    }
+                    if (stopped) { InstrumentCommand("sampler dump"); Report(worker, -1); return; }
+                    if (InstrumentCommand("rawscan") < 0) return;
+                    for (int j = 0; j < n; j++)
+                    {
+                        ts_spect[s, j] = spc.l_spect[0, j];
+                        ss_spect[s, j] = (float)Math.Log10(white_spect[j] / spc.l_spect[0, j]);
+                    }
+                    taken++;
+                    if (InstrumentCommand("sampler rotate") < 0) return;
+                    Report(worker, Math.Min(step++, int_rs + int_ss + 6));
+                }
+                InstrumentCommand("sampler dump");
+                spc.nw = n;
+                spc.sw = ssw;
+                spc.ew = ssw + (n - 1) * data_res;
+                spc.spect = new float[n];
+                for (int j = 0; j < n; j++)
+                {
+                    for (int s = 0; s < taken; s++) spc.spect[j] += ss_spect[s, j];
+                    spc.spect[j] /= taken;
+                }
+                spc.l_spect = new float[1, n];
+                for (int j = 0; j < n; j++) spc.l_spect[0, j] = spc.spect[j];
+                serieb.Nw = n;
+                serieb.Sw = spc.sw;
+                serieb.Ew = spc.ew;
+            }
+            spc.ns = 1;
+            spc.wi = spc.nw > 1 ? (spc.ew - spc.sw) / (spc.nw - 1) : 0;
+            spc.sn = sn;
+            spc.mn = sn;
+            spc.samplename = samplename;
+            spc.sampleid = sampleid;
+            nw = spc.nw;
+            sw = spc.sw;
+            ew = spc.ew;
+            DateTime dt = SaveSpectra(sender);
+            if (PredictSample() < 0)
+            {
+                Report(worker, 3000);
+                resultss = new List<string[]>();
+            }
+            else
+            {
+                Save2DBResults(dt);
+                PublishResults(dt);
+            }
+            Report(worker, 1000);
+        }
+
+        /// <summary>Sends a command to the TCP instrument and waits for its OK; -1 on an instrument error.</summary>
+        private int InstrumentCommand(string command)
+        {
+            ausgabe = "";
+            busy_reading = true;
+            InstrumentLink.Send(sock, command);
+            while (busy_reading)
+            {
+                Thread.Sleep(50);
+                if (error) return -1;
+            }
+            return error ? -1 : 0;
+        }
+
+        private void OnMoveToWhite() { InstrumentCommand("sampler refcup"); }
+        private void OnLoadSample() { InstrumentCommand("sampler load"); }
+        private void OnRotateSample() { InstrumentCommand("sampler rotate"); }
+        private void OnDumpSample() { InstrumentCommand("sampler dump"); }
+
+        /// <summary>
+        /// Opens the instrument named by the settings: the LanneTia driver on the serial port LanneTiaPort, or
+        /// the TCP instrument at IPv4:IPPort with its receive loop. Nothing in stand-alone mode.
+        /// </summary>
+        private void InitInstrument()
+        {
+            if (StandAlone) return;
+            try
+            {
+                if (flag_LanneTia)
+                {
+                    MSI.InitializeSerialPort(LanneTiaPort);
+                    MSI.InitializeInstrument((MSI.rawDataSmoothType)LanneTiaSmooth, (MSI.rawDataInterpolationType)LanneTiaInterpolation);
+                }
+                else if (IPv4.Length > 0)
+                {
+                    sock = InstrumentLink.Connect(IPv4, IPPort);
+                    InstrumentLink link = new InstrumentLink(sock);
+                    link.Text = t => ausgabe += t;
+                    link.Spectrum = v =>
+                    {
+                        if (spc.l_spect == null || spc.l_spect.GetLength(1) != v.Length) spc.l_spect = new float[Math.Max(1, spc.l_spect == null ? 1 : spc.l_spect.GetLength(0)), v.Length];
+                        for (int j = 0; j < v.Length; j++) spc.l_spect[0, j] = v[j];
+                    };
+                    link.Energy = v => energy = v;
+                    link.Failed = m => { errormessage = m; scanerrormsg = m; error = true; busy_reading = false; };
+                    link.Done = () => busy_reading = false;
+                    new Thread(link.Receive) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = Localization.getString("LostConnectionITGNIR") + ": " + ex.Message;
+                _ = this.ShowMessageAsync(Localization.getString("Error"), errormessage, MessageDialogStyle.Affirmative);
+            }
+        }
     }
 }
