@@ -157,20 +157,19 @@ namespace Alligator
         }
 
         /// <summary>
-        /// 0 when the spectrum may be predicted with this model: with an STD file its master must be the model's
-        /// (-12) and its source the spectrum's instrument (-13); an STD named but not read gives -11; without STD
-        /// the spectrum's instrument must be the model's master (-1).
+        /// 0 when the spectrum may be predicted: the spectrum's instrument (spc.mn) is the model's master, or the STD
+        /// file maps it there. Otherwise -11 when no STD file was read, -12 when the STD's master is not the model's,
+        /// -13 when the STD's source is not the spectrum's instrument. std_flag says whether the STD is applied.
         /// </summary>
         public int checksnmn(Spectra spc, string stdname)
         {
-            if (std_flag)
-            {
-                if (mns != mn) return -12;
-                if (sns != spc.mn) return -13;
-                return 0;
-            }
-            if (stdname != null && stdname.Length > 4) return -11;
-            if (mn.Length > 0 && spc.mn != mn) return -1;
+            bool std = std_flag;
+            std_flag = false;
+            if (mn.Length == 0 || mn == spc.mn) return 0;
+            if (!std || stdname == null || stdname.Length < 4) return -11;
+            if (mns != mn) return -12;
+            if (sns != spc.mn) return -13;
+            std_flag = true;
             return 0;
         }
 

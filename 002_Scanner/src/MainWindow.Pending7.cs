@@ -56,6 +56,8 @@ namespace Scanner
         internal bool twm;
         internal string version = "";
         internal bool zeroing;
+        internal int rs = 4;
+        internal int ss = 12;
         internal double HLimit;
         internal double nHLimit;
         internal string IPv4 = "";

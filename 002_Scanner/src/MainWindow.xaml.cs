@@ -7,6 +7,7 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -765,6 +766,15 @@ namespace Scanner
             stopped = false;
             error = false;
             shortmodelname = modelname;
+            int_rs = rs;
+            int_ss = ss;
+            foreach (CalModel m in calModels)
+                if (m.ModelFiles[0].Code == lastModel && m.ModelFiles[0].FileName.ToLower() == modelname.ToLower())
+                {
+                    if (m.RS > 0) int_rs = m.RS;
+                    if (m.SS > 0) int_ss = m.SS;
+                    break;
+                }
             Scan.IsEnabled = false;
             myClose.IsEnabled = false;
             Options.IsEnabled = false;
@@ -801,6 +811,7 @@ namespace Scanner
                 worker.ReportProgress(-500, -500);
                 return;
             }
+            LoadModelLists();
             Report(worker, -2);
             Report(worker, 10);
             Report(worker, 4);
@@ -823,6 +834,7 @@ namespace Scanner
                 spc.nw = wl.Length;
                 spc.sw = (float)axis[0];
                 spc.ew = (float)axis[wl.Length - 1];
+                wnw = spc.nw;
                 spc.spect = new float[spc.nw];
                 spc.l_spect = new float[1, spc.nw];
                 for (int i = 0; i < spc.nw; i++) spc.l_spect[0, i] = spc.spect[i] = (float)wl[i];
@@ -854,9 +866,18 @@ namespace Scanner
                     for (int r = 0; r < tr_spect.GetLength(0); r++) white_spect[j] += tr_spect[r, j];
                     white_spect[j] /= tr_spect.GetLength(0);
                 }
-                // sample: seven sub-scans, rotated between them; progress 2000 decides on the full scan (int_ss sub-scans)
+                // the instrument's grid: ssw to sew in steps of data_res
+                wnw = spc.nw = n;
+                spc.sw = ssw;
+                spc.ew = ssw + (n - 1) * data_res;
+                spc.wi = data_res;
+                spc.mn = spc.sn = sn;
+                spc.xUnit = "nm";
+                spc.yUnit = "absorbance";
+                spc.spect = new float[n];
+                // sample: seven sub-scans, rotated between them; progress 2000 decides on the full scan (int_ss more)
                 if (InstrumentCommand("sampler load") < 0) return;
-                int total = Math.Max(7, int_ss);
+                int total = 7 + Math.Max(1, int_ss);
                 ts_spect = new float[total, n];
                 ss_spect = new float[total, n];
                 int taken = 0;
@@ -866,7 +887,6 @@ namespace Scanner
                     {
                         spc.l_spect = new float[7, n];
                         for (int i = 0; i < 7; i++) for (int j = 0; j < n; j++) spc.l_spect[i, j] = ss_spect[i, j];
-                        spc.nw = n;
                         Report(worker, 2000);
                         if (!full_scan) break;
                     }
@@ -879,13 +899,14 @@ namespace Scanner
                     }
                     taken++;
                     if (InstrumentCommand("sampler rotate") < 0) return;
-                    Report(worker, Math.Min(step++, int_rs + int_ss + 6));
+                    Report(worker, step++);
                 }
                 InstrumentCommand("sampler dump");
-                spc.nw = n;
-                spc.sw = ssw;
-                spc.ew = ssw + (n - 1) * data_res;
-                spc.spect = new float[n];
+                float[,] raw = new float[taken, n], absorb = new float[taken, n];
+                Array.Copy(ts_spect, raw, taken * n);
+                Array.Copy(ss_spect, absorb, taken * n);
+                ts_spect = raw;
+                ss_spect = absorb;
                 for (int j = 0; j < n; j++)
                 {
                     for (int s = 0; s < taken; s++) spc.spect[j] += ss_spect[s, j];
@@ -901,6 +922,8 @@ namespace Scanner
             spc.wi = spc.nw > 1 ? (spc.ew - spc.sw) / (spc.nw - 1) : 0;
             spc.sn = sn;
             spc.mn = sn;
+            spc.xUnit = "nm";
+            spc.yUnit = "absorbance";
             spc.samplename = samplename;
             spc.sampleid = sampleid;
             nw = spc.nw;
@@ -918,6 +941,17 @@ namespace Scanner
                 PublishResults(dt);
             }
             Report(worker, 1000);
+        }
+
+        /// <summary>The model collections of the product's .plsmodels/.mlrmodels file, which OnPredict(7) counts.</summary>
+        private void LoadModelLists()
+        {
+            string m = modelname.ToLower();
+            string path = modelfilepath + "\\" + modelname;
+            if (m.EndsWith(".plsmodels") || m.EndsWith(".plsmodels-enc"))
+                plsmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<PLSModel>()) as ObservableCollection<PLSModel> ?? new ObservableCollection<PLSModel>();
+            else if (m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc"))
+                mlrmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<MLRModel>()) as ObservableCollection<MLRModel> ?? new ObservableCollection<MLRModel>();
         }
 
         /// <summary>Sends a command to the TCP instrument and waits for its OK; -1 on an instrument error.</summary>
