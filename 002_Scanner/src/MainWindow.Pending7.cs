@@ -92,20 +92,11 @@ namespace Scanner
     // pending: window part 1
     static class AutoClosingMessageBox { public static void Show(string text, string caption, int timeout) { } }
 
-    // pending: services / OPC helpers (first-commit HTTP.cs, Modbus.cs, RTDServer.cs, Report2Excel.cs, OPC_Client.cs; WSServer, MQTTServer)
+    // pending: services / OPC helpers (first-commit HTTP.cs, OPC_Client.cs)
     class HTTP
     {
         public string[] ename = null; public float[] erg = null; public string[] unit = null; public float[] gH = null; public float[] nH = null;
         public float H = 0; public string sname = ""; public string lproduct = ""; public string lmodelfile = ""; public string status = "started";
-    }
-    class WSServer { public string status = ""; public void Status() { } }
-    class MQTTServer { public void write(string topic, string value) { } }
-    class ModBus { public void write(string samplename, string PC, int type, int no, float[] erg, float[] H, string flakeridpos, string[] nameeqa) { } }
-    class RTDServer { public void write(string samplename, string lastModel, int format, int nc, float[] erg, float[] H, string[] eqanames) { } }
-    class Report2Excel
-    {
-        public string pathreports = ""; public int report2excel = 0;
-        public void write(DateTime dts, string samplename, string sampledesc, string lastModel, string modelName, string modelname, int format, int nc, float[] erg, float[] H, string[] eqanames, string[] units) { }
     }
     class OPC_Client
     {
