@@ -497,8 +497,11 @@ namespace Scanner
             return 0;
         }
 
-        /// <summary>Hands the results of the scan to each output that is switched on.</summary>
-        void PublishResults(DateTime dt)
+        /// <summary>
+        /// Hands the results of the scan on: the OPC result items here, Modbus, RTD, MQTT, the HTTP status fields and
+        /// the Excel report through PublishResults (MainWindow.Services.cs).
+        /// </summary>
+        void HandOnResults(DateTime dt)
         {
             bool isi = modelname.ToLower().EndsWith(".eqa");
             int first = isi ? 1 : 0;
@@ -516,11 +519,8 @@ namespace Scanner
                 if (!isi) { float.TryParse(row[3], out gH[i]); float.TryParse(row[4], out nH[i]); H[i] = gH[i]; }
             }
             if (isi && resultss.Count > 0 && float.TryParse(resultss[0][1], out f)) H[0] = f;
-            int type = isi ? 1 : 2;
             try
             {
-                if (ModbusUsed) mb.write(samplename, lastModel, type, nc, erg, H, flakeridpos, names);
-                if (RTDServerUsed) rtds.write(samplename, lastModel, type, nc, erg, H, names);
                 if (OPCused)
                 {
                     opc.writeItem("BlueScan.Sample.Name", (object)samplename);
@@ -534,25 +534,7 @@ namespace Scanner
                             new OPC_Client.VValues { Name = names[i], Unit = units[i], Value = erg[i], gH = isi ? H[0] : gH[i], nH = nH[i] });
                     }
                 }
-                if (MQTTServerUsed)
-                {
-                    mqtt.write("BlueScan/Sample/Name", samplename);
-                    mqtt.write("BlueScan/DateTime", string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
-                    mqtt.write("BlueScan/Results/n", nc.ToString());
-                    for (int i = 0; i < nc; i++)
-                    {
-                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Name", names[i]);
-                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Unit", units[i]);
-                        mqtt.write("BlueScan/Results/" + (i + 1) + "/Value", erg[i].ToString());
-                    }
-                }
-                if (HTTPServerUsed)
-                {
-                    http.ename = names; http.erg = erg; http.unit = units; http.gH = gH; http.nH = nH; http.H = H[0];
-                    http.sname = samplename; http.lproduct = modelName; http.lmodelfile = modelname;
-                }
-                if (report2excel > -1)
-                    new Report2Excel { pathreports = filepath + "\\", report2excel = report2excel }.write(dt, samplename, sampleid, lastModel, modelName, modelname, type, nc, erg, H, names, units);
+                PublishResults(dt, samplename, sampleid, isi ? 1 : 2, nc, erg, H, names, units, isi ? null : gH, isi ? null : nH);
             }
             catch (Exception ex)
             {

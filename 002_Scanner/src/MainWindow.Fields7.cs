@@ -20,8 +20,6 @@ namespace Scanner
         internal string flakeridpos = "0";
         internal bool full_scan;
         internal string GUImessage = "";
-        internal HTTP http = new HTTP();
-        internal bool HTTPServerUsed;
         internal string infilename = "";
         internal int int_rs = 4;
         internal int int_ss = 12;
@@ -51,7 +49,6 @@ namespace Scanner
         internal Serie serieb = new Serie();
         internal string shortmodelname = "";
         internal float[,] ss_spect = new float[0, 0];
-        internal string ssEmail = "";
         internal bool stopped;
         internal DateTime stopTime = DateTime.MinValue;
         internal float sw;
@@ -60,6 +57,10 @@ namespace Scanner
         internal float[,] ts_spect = new float[0, 0];
         internal float[] white_spect = new float[0];
         internal double[] wl;
+        // also declared by MainWindow.Services.cs (out of the build yet): drop these five lines when it joins
+        internal HTTP http = new HTTP();
+        internal bool HTTPServerUsed;
+        internal string ssEmail = "";
         internal WSServer ws = new WSServer();
         internal bool WSServerUsed;
         // the scan worker runs

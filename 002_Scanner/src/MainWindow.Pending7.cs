@@ -87,6 +87,7 @@ namespace Scanner
         // pending: services (MainWindow.Services.cs)
         internal int EmailSend(string attachments, string to) => 0;
         internal int EmailSend(string attachments, string to, string subject, string body) => 0;
+        private void PublishResults(DateTime dts, string samplename, string sampledesc, int format, int nc, float[] erg, float[] H, string[] names, string[] units, float[] gH, float[] nH) { }
     }
 
     // pending: window part 1

@@ -806,7 +806,7 @@ namespace Scanner
         private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
-            if ((int)e.Argument == 1 && !(modelname.ToLower().EndsWith("models") || modelname.ToLower().EndsWith("models-enc")))
+            if (e.Argument is int simple && simple == 1 && !(modelname.ToLower().EndsWith("models") || modelname.ToLower().EndsWith("models-enc")))
             {
                 worker.ReportProgress(-500, -500);
                 return;
@@ -938,7 +938,7 @@ namespace Scanner
             else
             {
                 Save2DBResults(dt);
-                PublishResults(dt);
+                HandOnResults(dt);
             }
             Report(worker, 1000);
         }
