@@ -65,6 +65,9 @@ namespace Scanner
         internal bool WSServerUsed;
         // the scan worker runs
         internal bool busy_scanning;
+        // the scan worker waits for each progress code it reports to be handled
+        internal bool progressHandshake;
+        internal readonly System.Threading.AutoResetEvent progressHandled = new System.Threading.AutoResetEvent(false);
         // instrument settings (Scanner.ini): serial port, smoothing and interpolation of the LanneTia driver; TCP port
         internal string LanneTiaPort = "COM1";
         internal int LanneTiaSmooth = 0;

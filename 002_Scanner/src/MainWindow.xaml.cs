@@ -786,16 +786,23 @@ namespace Scanner
             worker.WorkerReportsProgress = true;
             worker.DoWork += worker_DoWork;
             worker.ProgressChanged += worker_ProgressChanged;
+            worker.ProgressChanged += (s, a) => progressHandled.Set();
             worker.RunWorkerCompleted += worker_RunWorkerCompleted;
             worker.RunWorkerCompleted += (s, a) => busy_scanning = false;
             worker.RunWorkerAsync(simple);
         }
 
-        /// <summary>Reports a progress code and waits until the window has handled it.</summary>
+        /// <summary>
+        /// Reports a progress code and waits until the window has handled it: scans started here signal
+        /// progressHandled after worker_ProgressChanged returns (it may wait for the user); for others the window's
+        /// queue is waited out.
+        /// </summary>
         private void Report(BackgroundWorker worker, int code)
         {
+            progressHandled.Reset();
             worker.ReportProgress(code, code);
-            Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle);
+            if (progressHandshake) progressHandled.WaitOne();
+            else Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle);
         }
 
         /// <summary>
@@ -806,6 +813,7 @@ namespace Scanner
         private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
+            progressHandshake = e.Argument is int;
             if (e.Argument is int simple && simple == 1 && !(modelname.ToLower().EndsWith("models") || modelname.ToLower().EndsWith("models-enc")))
             {
                 worker.ReportProgress(-500, -500);
