@@ -25,6 +25,7 @@ using OxyPlot.Annotations;
 using System.Data.SQLite;
 using System.Net.Mail;
 using System.Xml.Serialization;
+using EasyModbus;
 using static System.Net.Mime.MediaTypeNames;
 using System.Speech.Synthesis;
 using Accord.Math;
