@@ -1122,6 +1122,33 @@ namespace Scanner
         }
 
         /// <summary>
+        /// Appends the results of the scan to the product's result CSV (name from GetCSVFileName, shown in
+        /// CSVFilename): a header "Date;Sample name;Sample ID;&lt;constituents&gt;" when the file is new, then one line
+        /// per scan, separated by csvseparator.
+        /// </summary>
+        private void WriteResultCSV(DateTime dt)
+        {
+            int sel = -1;
+            for (int i = 0; i < calModels.Count; i++)
+                if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { sel = i; break; }
+            if (sel < 0 || resultss.Count == 0) return;
+            bool isi = modelname.ToLower().EndsWith(".eqa");
+            try
+            {
+                resultCSVfile = GetCSVFileName(sel) + ".csv";
+                string clean(string t) => (t ?? "").Replace(csvseparator, " ").Replace("\r\n", " ");
+                if (!File.Exists(resultCSVfile))
+                    File.WriteAllText(resultCSVfile, "Date" + csvseparator + "Sample name" + csvseparator + "Sample ID" + csvseparator + string.Join(csvseparator, resultss.Select(r => clean(r[0]))) + "\r\n");
+                File.AppendAllText(resultCSVfile, string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt) + csvseparator + clean(samplename) + csvseparator + clean(sampleid) + csvseparator +
+                    string.Join(csvseparator, resultss.Select(r => isi ? r[1] : r[2])) + "\r\n");
+            }
+            catch (Exception ex)
+            {
+                errormessage = ex.Message;
+            }
+        }
+
+        /// <summary>
         /// QC history of one constituent of product pc from Results.sqliteDB: the constituent-th value column
         /// (H, name_H and name_nH columns skipped), oldest first, the last values.GetLength(1) rows into values[0, k].
         /// Returns the dates of those rows.

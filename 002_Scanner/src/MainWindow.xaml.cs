@@ -946,6 +946,7 @@ namespace Scanner
             else
             {
                 Save2DBResults(dt);
+                WriteResultCSV(dt);
                 HandOnResults(dt);
             }
             Report(worker, 1000);
