@@ -1009,26 +1009,24 @@ namespace Scanner
                     for (k = po_s; k <= po_e; k++)
                         useit[k] = true;
                 }
-
-                // Points outside the computed range are set to 0 and marked invalid.
-                for (i = 0; i < iXSize; i++)
-                {
-                    if (useit[i + 1])
-                    {
-                        sp[i, 1] = pts[i + 1];
-                        sp_valid[i] = useit[i + 1];
-                    }
-                    else
-                    {
-                        sp[i, 1] = 0.0;
-                        sp_valid[i] = useit[i + 1];
-                    }
-                }
-
-                return false;
             }
-            // Invalid input to function
-            return false;
+
+            // Points outside the computed range are set to 0 and marked invalid.
+            for (i = 0; i < iXSize; i++)
+            {
+                if (useit[i + 1])
+                {
+                    sp[i, 1] = pts[i + 1];
+                    sp_valid[i] = useit[i + 1];
+                }
+                else
+                {
+                    sp[i, 1] = 0.0;
+                    sp_valid[i] = useit[i + 1];
+                }
+            }
+
+            return true;
         }
 
 
