@@ -992,7 +992,7 @@ namespace Scanner
                                   (pol[xOrder, sc]
                                    * ispc[xS_
                                           + ((sc - 1)
-                                             * xGap) + 1]);
+                                             * xGap)]);
                         }
                     }
                     pts[i] = sum / xSmooth;
