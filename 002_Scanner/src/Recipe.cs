@@ -137,13 +137,13 @@ namespace Scanner
                         bounded.MeanCenter(ref meanarg.Args);
                     }
                     Spectra2 final = bounded.getFinalSpectra();
-                    final.zeroing = zeroing;
 
                     if (final == null || !final.isInitialized())
                     {
                         errmsg = "no spectrum data in final results";
                         return false;
                     }
+                    final.zeroing = zeroing;
                     if (!components[i].attrs.ContainsKey("LABSKEW") ||
                         !components[i].attrs.ContainsKey("LABBIAS"))
                     {
@@ -356,13 +356,13 @@ namespace Scanner
                     }
 
                     Spectra2 final = bounded.getFinalSpectra();
-                    final.zeroing = zeroing;
 
                     if (final == null || !final.isInitialized())
                     {
                         errmsg = "no spectrum data in final results";
                         return false;
                     }
+                    final.zeroing = zeroing;
                     if (!components[i].attrs.ContainsKey("LABSKEW") ||
                         !components[i].attrs.ContainsKey("LABBIAS"))
                     {
