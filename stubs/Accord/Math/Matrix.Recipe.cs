@@ -1,4 +1,4 @@
-// Part of the Accord.NET replacement (stubs/Accord): the Matrix members Scanner.Recipe calls.
+// Part of the Accord.NET replacement (stubs/Accord): the Matrix members Scanner.Recipe (and MainWindow.6) call.
 using System.Globalization;
 using System.Linq;
 
@@ -10,6 +10,15 @@ namespace Accord.Math
         public static float Sum(float[] vector)
         {
             float sum = 0;
+            for (int i = 0; i < vector.Length; i++)
+                sum += vector[i];
+            return sum;
+        }
+
+        /// <summary>Sum of all elements.</summary>
+        public static double Sum(double[] vector)
+        {
+            double sum = 0;
             for (int i = 0; i < vector.Length; i++)
                 sum += vector[i];
             return sum;
