@@ -106,17 +106,3 @@ namespace Scanner
         public struct VValues { public string Name; public string Unit; public double Value; public double gH; public double nH; }
     }
 }
-
-namespace Scanner
-{
-    // pending: recipe helper (Recipe.cs)
-    public class Recipe
-    {
-        public bool zeroing = false;
-        public float[] H { get; set; }
-        public float[] nH { get; set; }
-        public Recipe loadRecipe(string fileName) => null;
-        public Recipe loadPRD(string filename) => null;
-        public bool predict_all(double waveLenStart, double waveLenEnd, double waveLenInc, float[] spectralData, ref System.Collections.Generic.Dictionary<string, double> results, ref string errmsg) => false;
-    }
-}
