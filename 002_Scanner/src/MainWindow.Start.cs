@@ -35,7 +35,7 @@ namespace Scanner
             key = MachineKey();
 
             // defaults of a first start (no Scanner.ini yet)
-            language = "English"; password = ""; sn = ""; IPv4 = "127.0.0.1"; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
+            language = "English"; password = ""; sn = ""; IPv4 = ""; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
             Repeats = 1; Increment = 1; ss = 12; rs = 4; bgtimer = 5; data_res = 2.0f; swi = 2.0f; diag_res = 2.0f;
             detChange = 1650; ssw = 1100; sew = 2500; diag_repeats = 10; diag_ss = 12; diag_select = 1; daysToDiagnostic = 7;
             deffilepath = logdir; deffilename = "test"; csvinseparator = ";"; csvseparator = ";";
@@ -67,6 +67,7 @@ namespace Scanner
                 catch (Exception ex) { WriteDebug("AutoUpdateFkt: " + ex.Message + "\n"); }
                 if (ffm) OnFFM();
             };
+            InitInstrument();
         }
 
         /// <summary>

@@ -71,7 +71,9 @@ namespace Scanner {
             "flag_SaBiNA", "flag_SaBiNA1", "AutoUpdate", "useOPC", "useModbus", "useRTDServer", "useMQTTServer", "report2excel",
             "ffm", "ffm_close", "ffm_stay", "tab_visibility", "colorblind", "lastModel",
             // addresses and ports of the outputs and inputs (MainWindow.Services.cs)
-            "MBIP", "MBPort", "RTDAddress", "MQTTPort", "HTTPPort", "useHTTPServer", "QRPort", "pathreports", "ssEmail" };
+            "MBIP", "MBPort", "RTDAddress", "MQTTPort", "HTTPPort", "useHTTPServer", "QRPort", "pathreports", "ssEmail",
+            // the instrument link (MainWindow.xaml.cs InitInstrument)
+            "IPPort", "LanneTiaPort", "LanneTiaSmooth", "LanneTiaInterpolation" };
 
         /// <summary>
         /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
