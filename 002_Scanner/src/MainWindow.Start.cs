@@ -38,7 +38,7 @@ namespace Scanner
             language = "English"; password = ""; sn = ""; IPv4 = ""; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
             Repeats = 1; Increment = 1; ss = 12; rs = 4; bgtimer = 5; data_res = 2.0f; swi = 2.0f; diag_res = 2.0f;
             detChange = 1650; ssw = 1100; sew = 2500; diag_repeats = 10; diag_ss = 12; diag_select = 1; daysToDiagnostic = 7;
-            deffilepath = logdir; deffilename = "test"; csvinseparator = ";"; csvseparator = ";";
+            deffilepath = logdir; deffilename = "test"; b_SaveSpectra = true; csvinseparator = ";"; csvseparator = ";";
             ABS_infolder = "c:\\users\\public\\BlueScan\\ABS\\In"; ABS_outfolder = "c:\\users\\public\\BlueScan\\ABS\\Out";
             ABS_archivefolder = "c:\\users\\public\\BlueScan\\ABS\\Archive";
             HLimit = 3.0; nHLimit = 1.0; HDecimals = 2; sURLPort = 22; tab_visibility = 31;
