@@ -15,18 +15,14 @@ using System.Printing;
 using System.IO.Ports;
 using System.IO.Compression;
 using Alligator;
-using static Alligator.alligator;
 using System.Linq;
 using System.Windows.Threading;
 using System.Windows.Media;
-using MahApps.Metro.IconPacks;
 using static System.Net.Mime.MediaTypeNames;
-using LORVAREN_Scanner.Properties;
 using System.ServiceModel.Configuration;
 using System.Security.Policy;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using IronPython.Modules;
 using System.Windows.Resources;
 using System.Windows.Media.Animation;
 using System.Management;
@@ -232,13 +228,13 @@ namespace Scanner
                         // This handler runs when QuestPDF lays out the page, inside GeneratePdf,
                         // not when the document is defined. The size it receives is the space the
                         // layout grants, and the SVG is drawn to that width and height.
-                        col.Item().PaddingTop(30).Image(style: ImageScaling.FitWidth, handler: size =>
+                        col.Item().PaddingTop(30).Svg(size =>
                         {
                             ScottPlot.Plot myPlot = new();
                             ScottPlot.IColormap jet = new ScottPlot.Colormaps.Jet();
                             // There is one colour per run, spread over the Jet colormap, so runs
                             // in order go from one end of the map to the other.
-                            ScottPlot.Color[] jetColors = jet.GetColors(diag_repeats);
+                            ScottPlot.Color[] jetColors = ScottPlot.IColormapExtensions.GetColors(jet, diag_repeats);
                             for (int i = 0; i < diag_repeats; i++)
                             {
                                 if (spc.sw2 == 0)
@@ -325,8 +321,8 @@ namespace Scanner
                     });
                 });
                 // The file name comes from diag_serial, so a second report for the same serial
-                // replaces the first one on the share.
-                document.GeneratePdf(@"//192.168.0.1/Messergebnisse/diagnostics__" + diag_serial + ".pdf");
+                // replaces the first one in the report folder.
+                document.GeneratePdf(diag_share + "diagnostics__" + diag_serial + ".pdf");
                 // The status label changes only after GeneratePdf returns without throwing.
                 label2.Content = "Diagnostic-Report was created on miniSCAN";
             }
@@ -342,7 +338,7 @@ namespace Scanner
                     // would end that argument early. The copy is started asynchronously, and any
                     // failure in starting it is caught and logged so the outer handler cannot
                     // throw.
-                    cmd.Execute(@"save_disk ""C:/Users/Public/Documents/log.txt"" """ + @"//192.168.0.1/Messergebnisse/log_ERROR_" + (diag_serial ?? "").Replace("\"", "") + @".txt"" ", AlligatorNC.Asynchronous);
+                    cmd.Execute(@"save_disk ""C:/Users/Public/Documents/log.txt"" """ + diag_share + "log_ERROR_" + (diag_serial ?? "").Replace("\"", "") + @".txt"" ", AlligatorNC.Asynchronous);
                 }
                 catch (Exception exx)
                 {

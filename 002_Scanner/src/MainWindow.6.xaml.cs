@@ -17,25 +17,17 @@ using System.ComponentModel;
 using System.Data.SQLite;
 using System.Net.Sockets;
 using Alligator;
-using RDotNet;
-using Microsoft.Scripting.Hosting;
-using Microsoft.Scripting.Utils;
 using p = System.Windows.Controls.Primitives;
 using System.Windows.Controls.Primitives;
-using Microsoft.Scripting.Ast;
 using System.Windows.Media.Converters;
 using System.Diagnostics.Eventing.Reader;
 using OxyPlot;
 using System.Drawing.Imaging;
 using static System.Net.Mime.MediaTypeNames;
 using System.IO.Compression;
-using OxyPlot.Wpf;
 using Alligator;
 using Alligator;
-using Alligator.Properties;
 using System.Runtime.Remoting.Lifetime;
-using SimpleMapi;
-using Renci.SshNet;
 
 #pragma warning disable IDE1006 // Benennungsstile
 
@@ -55,6 +47,8 @@ namespace Scanner
         /// for types 2, 22, 23 and 3 are only reached on the last repeat (bw + 1 == diag_repeats);
         /// earlier repeats fall through and return 0.
         /// </summary>
+        private int OnTakeIntensity(int type) => OnTakeIntensity(type, null);
+
         private int OnTakeIntensity(int type,object sender)
         {
 
