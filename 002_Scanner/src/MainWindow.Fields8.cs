@@ -107,7 +107,7 @@ namespace Scanner
             ans = new int[5];
             raws = null;
             rms = new double[3 * diag_repeats, 3];
-            l__spect = new float[4 * diag_repeats, wnw];
+            l__spect = new float[4 * diag_repeats, Math.Max(wnw, spc.nw)];
             peakss = new float[diag_repeats, 10];
             if (string.IsNullOrEmpty(diag_share)) diag_share = dbdir;
             label2.Content = Localization.getString("PleaseWait");
