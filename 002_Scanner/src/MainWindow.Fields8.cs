@@ -98,7 +98,6 @@ namespace Scanner
 
         private void RunDiagnostics(int select)
         {
-            if (diag_running) return;
             // the absorbance tests and the wavelength accuracy need the white reference of the response test
             if ((select & (8 | 2 | 16)) != 0 && white == null) select |= 1;
             diag_running = true;
@@ -168,7 +167,8 @@ namespace Scanner
                 return;
             }
             if (stopped) return;
-            lastDiagnostics = DateTime.Now.ToString("yyyy-MM-dd");
+            // a run of every test chosen in the options is the periodic diagnostics
+            if ((int)e.Result == (diag_select | 1)) lastDiagnostics = DateTime.Now.ToString("yyyy-MM-dd");
             // the wavelength accuracy run gives the report its table (peakss, devi) and its plot rows (l__spect)
             if (((int)e.Result & 2) != 0)
             {
