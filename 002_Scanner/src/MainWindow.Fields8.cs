@@ -65,6 +65,14 @@ namespace Scanner
         // verdicts of the last run: 0 NIR repeatability, 1 response, 2 absorbance, 3 wavelength accuracy, 4 P2P
         // (-1 failed, 0 not run, 1 passed), as HourGlassMessageBox shows them
         internal int[] ans = new int[5];
+
+        // bias adjustment of the batch prediction (the Bias dialog's biasadj) and the per-sample lists of the EQA report
+        internal float[] biasadj = new float[32];
+        internal List<Alligator.PredictionOld> ll_eqas;
+        internal List<string> ll_samplenames;
+        internal List<string> ll_modelnames;
+        internal List<string> ll_stdnames;
+        internal List<string> ll_sns;
         private HourGlassMessageBox diagbox;
         private bool diag_running;
 

@@ -53,6 +53,9 @@ namespace Scanner
 
 namespace Alligator
 {
+    // pending: PredictionOld (issue 7, 001_Alligator/src/PredictionOld.cs)
+    public class PredictionOld { }
+
     // pending: Spectra file writers (issue 7's Spectra.Files.cs)
     public partial class Spectra
     {
