@@ -9,6 +9,7 @@ namespace Scanner
             InitializeComponent();
             Localization.UpdateLanguage("en-US");
             InitInstrument();
+            InitDiagnostics();
         }
     }
 }
