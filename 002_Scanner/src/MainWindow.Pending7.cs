@@ -11,8 +11,6 @@ namespace Scanner
     public partial class MainWindow : MetroWindow
     {
         // pending: fields of window part 3 (names-issue8.tsv)
-        internal string ausgabe = "";
-        internal double[] energy = new double[5];
         internal RTDServer rtds;
         internal MQTTServer mqtt;
         // pending: Main.HistoryWin.cs (window part 4)

@@ -37,7 +37,7 @@ namespace Scanner
             // defaults of a first start (no Scanner.ini yet)
             language = "English"; password = ""; sn = ""; IPv4 = ""; Printer = ""; version = typeof(MainWindow).Assembly.GetName().Version.ToString(); url = "";
             Repeats = 1; Increment = 1; ss = 12; rs = 4; bgtimer = 5; data_res = 2.0f; swi = 2.0f; diag_res = 2.0f;
-            detChange = 1650; ssw = 1100; sew = 2500; diag_repeats = 10; diag_ss = 12; diag_select = 1; daysToDiagnostic = 7;
+            detChange = 1650; ssw = 1100; sew = 2500; diag_repeats = 3; diag_ss = 10; diag_select = 1; daysToDiagnostic = 7;
             deffilepath = logdir; deffilename = "test"; b_SaveSpectra = true; csvinseparator = ";"; csvseparator = ";";
             ABS_infolder = "c:\\users\\public\\BlueScan\\ABS\\In"; ABS_outfolder = "c:\\users\\public\\BlueScan\\ABS\\Out";
             ABS_archivefolder = "c:\\users\\public\\BlueScan\\ABS\\Archive";
@@ -68,6 +68,7 @@ namespace Scanner
                 if (ffm) OnFFM();
             };
             InitInstrument();
+            InitDiagnostics();
         }
 
         /// <summary>
