@@ -73,7 +73,9 @@ namespace Scanner {
             // addresses and ports of the outputs and inputs (MainWindow.Services.cs)
             "MBIP", "MBPort", "RTDAddress", "MQTTPort", "HTTPPort", "useHTTPServer", "QRPort", "pathreports", "ssEmail",
             // the instrument link (MainWindow.xaml.cs InitInstrument)
-            "IPPort", "LanneTiaPort", "LanneTiaSmooth", "LanneTiaInterpolation" };
+            "IPPort", "LanneTiaPort", "LanneTiaSmooth", "LanneTiaInterpolation",
+            // the diagnostics report folder (MainWindow.Fields8.cs)
+            "diag_share", "scm" };
 
         /// <summary>
         /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
