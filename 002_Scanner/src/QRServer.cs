@@ -18,18 +18,18 @@ namespace Scanner
 		public bool started = false;
 		public string IP = "";
 		public bool scanning = false;
+		public int port = 6069;
 
 		public QRServer()
 		{
 		}
 
 		/// <summary>
-		/// Blocks on AcceptTcpClient and then loops forever, so it must run off the UI thread. IP
+		/// Blocks on AcceptTcpClient and then loops until StopServer, so it must run off the UI thread. IP
 		/// must be a literal address or Parse throws.
 		/// </summary>
 		public void StartServer()
 		{
-			const int port = 6069;
 			IPAddress localAddr = IPAddress.Parse(IP);
 			Byte[] dataOut = null;
 			server = new TcpListener(localAddr, port);
@@ -42,7 +42,7 @@ namespace Scanner
 
 			client = server.AcceptTcpClient();
 
-			while (true)
+			while (started)
 			{
 				try
 				{
