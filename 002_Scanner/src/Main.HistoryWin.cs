@@ -20,6 +20,29 @@ namespace Scanner
 	public partial class MainWindow
 	{
 		/// <summary>
+		/// Refill the history grid with the stored results of the current product (or its spectra).
+		/// Each row holds id, sample name, description, date, then the values of the header columns.
+		/// </summary>
+		private void updateHistory()
+		{
+			List<object> hist = new List<object>();
+			string[] headers = ReadFromDB(hist, lastModel.Trim(), modelname, 0, lastModel);
+			myHistoryData.ItemsSource = null;
+			myHistoryData.Columns.Clear();
+			myHistoryData.Columns.Add(AddDataGridTextColumn("#", 50, true, "[0]"));
+			myHistoryData.Columns.Add(AddDataGridTextColumn(Localization.getString("SampleName"), 150, true, "[1]"));
+			myHistoryData.Columns.Add(AddDataGridTextColumn(Localization.getString("Description"), 200, true, "[2]"));
+			myHistoryData.Columns.Add(AddDataGridTextColumn("Date", 140, true, "[3]"));
+			// header k describes row cell k + 4 (the four cells above come first)
+			if (headers != null)
+				for (int k = 0; k < headers.Length; k++)
+					if (headers[k] != null) myHistoryData.Columns.Add(AddDataGridTextColumn(headers[k], 80, true, "[" + (k + 4).ToString() + "]"));
+			myHistoryData.AutoGenerateColumns = false;
+			myHistoryData.ItemsSource = hist;
+			myHistoryAnnotation.Height = 0;
+		}
+
+		/// <summary>
 		/// Ask for a search text. Then search for it in the Description field and select matching entries.
 		/// </summary>
 		async private void OnHSelectDesc(object sender, RoutedEventArgs e)

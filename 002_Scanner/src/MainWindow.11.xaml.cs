@@ -5,13 +5,13 @@ using Microsoft.Extensions.Logging;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 
-using MahApps.Metro.IconPacks;
 
 using System.Windows;
 using System.Windows.Controls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using OxyPlot;
 
 namespace Scanner
@@ -596,6 +596,259 @@ namespace Scanner
                     OnPredict(files[i]);
                 }
             }
+        }
+
+        /// <summary>
+        /// Files dropped on the window go to Batch; the inputs it disabled are enabled again afterwards.
+        /// </summary>
+        private void OnDropFiles(object sender, DragEventArgs e)
+        {
+            if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
+            Batch((string[])e.Data.GetData(DataFormats.FileDrop));
+            myClose.IsEnabled = true;
+            if (Mode != 5 && Mode != 6 && Mode != 7 && Mode != 9) Scan.IsEnabled = true;
+            myStop.Visibility = Visibility.Hidden;
+            Samplename.IsEnabled = true;
+            SampleID.IsEnabled = true;
+            PC.IsEnabled = true;
+            FFMSamplename.IsEnabled = true;
+            FFMSampleID.IsEnabled = true;
+            FFMSample3ID.IsEnabled = true;
+            FFMFilename.IsEnabled = true;
+        }
+
+        /// <summary>
+        /// Predicts every spectrum of a spectra file with the model modelfilepath\modelname (dropped with it, or the
+        /// selected product's), lists the samples in myDataGrid, writes the results to the result CSV file
+        /// (GetCSVFileName) and, when reference values exist (DocStart), adds each sample to the EQA report (Doc).
+        /// Returns 0 on success, -1 on failure.
+        /// </summary>
+        private int OnPredict(string file)
+        {
+            try
+            {
+                file = file.Replace("/", "\\");
+                filepath = file.Substring(0, file.LastIndexOf("\\"));
+                filename = file.Substring(file.LastIndexOf("\\") + 1);
+                Filename.Text = filename;
+
+                // all spectra of the file
+                isi = new Spectra();
+                if (file.ToLower().EndsWith(".spectra"))
+                {
+                    if (readSpectra(file) < 0 || serie.Ns < 1) { OnError(file + ": " + Localization.getString("NoSampleInFile")); return -1; }
+                    isi = new Spectra(serie.Ns, serie.Nw);
+                    isi.sw = serie.Sw; isi.ew = serie.Ew; isi.mn = serie.Mn;
+                    for (int s = 0; s < serie.Ns; s++)
+                    {
+                        for (int j = 0; j < serie.Nw; j++) isi.l_spect[s, j] = serie.samples[s].Spect[j];
+                        isi.l_samplename[s] = serie.samples[s].Name;
+                        isi.l_sampleid[s] = serie.samples[s].Id;
+                    }
+                }
+                else if (isi.readISI(file) < 0 || isi.ns < 1) { OnError(file + ": " + Localization.getString("NoSampleInFile")); return -1; }
+                if (isi.nw > 1) isi.wi = (isi.ew - isi.sw) / (isi.nw - 1);
+
+                // the model: an .eqa equation with its .pca (and .std) file, or PLS models
+                string mfile = modelfilepath + "\\" + modelname;
+                int nc = 0;
+                string[] names = null;
+                float[,] erg = null;
+                float[] hh = null;
+                if (modelname.ToLower().EndsWith(".eqa"))
+                {
+                    eqa = new PredictionOld();
+                    if (eqa.readEQA(mfile) != 0) { OnError(Localization.getString("ErrorEQA") + " " + mfile); return -1; }
+                    if (eqa.readPCA(modelfilepath + "\\" + modelpcaname) != 0) { OnError(Localization.getString("ErrorPCA") + " " + modelpcaname); return -1; }
+                    if (stdname.Length > 4 && eqa.readSTD(modelfilepath + "\\" + stdname) != 0) { OnError(Localization.getString("ErrorSTD") + " " + stdname); return -1; }
+                    if (eqa.checksnmn(isi, stdname) != 0)
+                    {
+                        if (SC == 2) { OnError(Localization.getString("MissmatchEQA") + " " + mfile + Localization.getString("andspectrum")); return -1; }
+                        if (SC == 1 && MessageBox.Show(Localization.getString("ErrorInMatchingModel") + isi.mn + " " + Localization.getString("DoesNotMatchTargetOfModel") + " " + eqa.mn + "\n\n" + Localization.getString("ContinueAnyway") + "?", Localization.getString("Warning"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No) return -1;
+                        if (stdname.Length < 4) eqa.std_flag = false;
+                    }
+                    eqa.zeroing = zeroing;
+                    if (eqa.calculate(isi) != 0) { OnError(Localization.getString("ErrorPredicting") + " " + mfile); return -1; }
+                    nc = eqa.nc; names = eqa.nameeqa; erg = eqa.l_erg; hh = eqa.l_H;
+                }
+                else if (modelname.ToLower().EndsWith(".plsmodels") || modelname.ToLower().EndsWith(".plsmodels-enc"))
+                {
+                    nmdl = Alligator.Alligator.ReadModel(mfile);
+                    if (nmdl == null || nmdl.nc == 0) { OnError(Localization.getString("ModelFileCannotBeRead") + ": " + mfile); return -1; }
+                    for (int k = 0; k < nmdl.nc; k++)
+                        if (nmdl.checknireqa(k, isi) < 0) { OnError(Localization.getString("ModelName") + ": " + nmdl.nameeqa[k] + " - " + Localization.getString("ErrorMatchingSpectrumModel")); return -1; }
+                    nmdl.zeroing = zeroing;
+                    if (nmdl.calculate(isi) < 0) { OnError(Localization.getString("ErrorMatchingModel2")); return -1; }
+                    nc = nmdl.nc; names = nmdl.nameeqa;
+                    erg = new float[isi.ns, nc];
+                    for (int s = 0; s < isi.ns; s++)
+                        for (int i = 0; i < nc; i++) erg[s, i] = nmdl.l_erg[s][i][nmdl.fact[i] - 1];
+                }
+                else { OnError(mfile + ": " + Localization.getString("PresentlyNotSupported")); return -1; }
+
+                // bias set in the Bias dialog
+                if (bias_adjustment_flag && biasadj != null)
+                    for (int s = 0; s < isi.ns; s++)
+                        for (int i = 0; i < nc && i < biasadj.Length; i++) erg[s, i] += biasadj[i];
+
+                int sel = -1;
+                for (int i = 0; i < calModels.Count; i++)
+                    if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { sel = i; break; }
+                resultCSVfile = GetCSVFileName(sel) + ".csv";
+
+                docq = null;
+                DocStart();
+                List<string[]> rows = new List<string[]>();
+                StreamWriter sw = new StreamWriter(resultCSVfile, false);
+                sw.WriteLine(Localization.getString("SampleName") + ";" + Localization.getString("SampleID") + ";" + string.Join(";", names) + (hh != null ? ";H" : ""));
+                for (int s = 0; s < isi.ns; s++)
+                {
+                    string[] row = new string[nc + 3];
+                    row[0] = (s + 1).ToString();
+                    row[1] = isi.l_samplename[s] ?? "";
+                    float[] values = new float[nc];
+                    string line = row[1] + ";" + (isi.l_sampleid[s] ?? "");
+                    for (int i = 0; i < nc; i++)
+                    {
+                        values[i] = erg[s, i];
+                        row[i + 2] = Round(erg[s, i], 2).ToString();
+                        line += ";" + erg[s, i].ToString();
+                    }
+                    if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += ";" + hh[s].ToString(); }
+                    sw.WriteLine(line);
+                    rows.Add(row);
+                    if (docq != null) Doc(new PredictionOld { nc = nc, nameeqa = names, erg = values }, row[1], filename, modelname, stdname, isi.sn);
+                }
+                sw.Close();
+
+                myDataGrid.ItemsSource = null;
+                myDataGrid.Columns.Clear();
+                myDataGrid.Columns.Add(AddDataGridTextColumn("#", 40, true, "[0]"));
+                myDataGrid.Columns.Add(AddDataGridTextColumn(Localization.getString("SampleName"), 150, true, "[1]"));
+                for (int i = 0; i < nc; i++) myDataGrid.Columns.Add(AddDataGridTextColumn(names[i], 80, true, "[" + (i + 2).ToString() + "]"));
+                if (hh != null) myDataGrid.Columns.Add(AddDataGridTextColumn("H", 60, true, "[" + (nc + 2).ToString() + "]"));
+                myDataGrid.AutoGenerateColumns = false;
+                myDataGrid.ItemsSource = rows;
+                return 0;
+            }
+            catch (Exception er)
+            {
+                WriteDebug("OnPredict(" + file + "): " + er.Message + "\n");
+                OnError(Localization.getString("ErrorPredicting") + " " + file + "\n\n" + er.Message);
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// run 0: bias and SEP of the worksheet's predicted values (l_erg) against its lab values, per constituent.
+        /// run 1: the ISI file filepath\filename is written anew without the samples marked in isi.l_delete.
+        /// </summary>
+        private void worker3_DoWork(object sender, DoWorkEventArgs e)
+        {
+            BackgroundWorker worker = sender as BackgroundWorker;
+            int nc = (int)e.Argument;
+            if (run == 1)
+            {
+                int n = 0;
+                for (int s = 0; s < isi.ns; s++) if (isi.l_delete[s] != 1) n++;
+                Spectra kept = new Spectra(n, isi.nw);
+                kept.nc = isi.nc; kept.sw = isi.sw; kept.ew = isi.ew; kept.wi = isi.wi; kept.nw1 = isi.nw1; kept.numseg = isi.numseg;
+                kept.sw2 = isi.sw2; kept.pc = isi.pc; kept.date = isi.date; kept.dates = isi.dates; kept.mn = isi.mn; kept.sn = isi.sn;
+                kept.xUnit = isi.xUnit; kept.yUnit = isi.yUnit; kept.fileid = isi.fileid; kept.fileinfo = isi.fileinfo; kept.const_name = isi.const_name;
+                int k = 0;
+                for (int s = 0; s < isi.ns; s++)
+                {
+                    if (isi.l_delete[s] == 1) continue;
+                    for (int j = 0; j < isi.nw; j++) kept.l_spect[k, j] = isi.l_spect[s, j];
+                    for (int c = 0; c < isi.l_lab.GetLength(1) && c < kept.l_lab.GetLength(1); c++) kept.l_lab[k, c] = isi.l_lab[s, c];
+                    kept.l_samplename[k] = isi.l_samplename[s];
+                    kept.l_sampleid[k] = isi.l_sampleid[s];
+                    kept.ll_dates[k] = isi.ll_dates[s];
+                    kept.l_pcode[k] = isi.l_pcode[s];
+                    k++;
+                    worker.ReportProgress((s + 1) * nc / isi.ns);
+                }
+                // the old file is kept as "-alt.nir", as when a spectrum does not fit the file it is saved to
+                string outfile = filepath + "\\" + filename;
+                if (File.Exists(outfile.Replace(".nir", "-alt.nir"))) File.Delete(outfile.Replace(".nir", "-alt.nir"));
+                if (File.Exists(outfile)) File.Move(outfile, outfile.Replace(".nir", "-alt.nir"));
+                e.Result = kept.writeISIatonce(outfile);
+            }
+            else
+            {
+                // a lab value of 0 is an empty cell
+                float[,] stat = new float[nc, 3];
+                for (int c = 0; c < nc; c++)
+                {
+                    int n = 0;
+                    double d = 0, dd = 0;
+                    for (int s = 0; s < isi.ns; s++)
+                    {
+                        if (isi.l_lab[s, c] == 0) continue;
+                        double x = l_erg[s, c] - isi.l_lab[s, c];
+                        n++; d += x; dd += x * x;
+                    }
+                    stat[c, 0] = n;
+                    if (n > 0) stat[c, 1] = (float)(d / n);
+                    if (n > 1) stat[c, 2] = (float)Math.Sqrt((dd - d * d / n) / (n - 1));
+                    worker.ReportProgress(c + 1);
+                }
+                e.Result = stat;
+            }
+        }
+
+        private void worker3_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            pb.Value = e.ProgressPercentage;
+        }
+
+        /// <summary>
+        /// run 0: the worksheet's samples (predicted and lab values) and the statistics go to the result CSV file
+        /// beside the workbook (one per sheet). run 1: the rewritten ISI file is predicted again.
+        /// Then busy_working is cleared, which lets Batch go on to the next worksheet, and run is back at 0 (worksheets).
+        /// </summary>
+        private void worker3_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            pb.Value = 0;
+            try
+            {
+                if (e.Error != null) OnError(e.Error.Message);
+                else if (run == 1)
+                {
+                    if ((int)e.Result < 0) OnError(Localization.getString("ErrorWritingISIFile") + " " + filepath + "\\" + filename);
+                    else OnPredict(filepath + "\\" + filename);
+                }
+                else
+                {
+                    float[,] stat = (float[,])e.Result;
+                    resultCSVfile = GetCSVFileName(-1) + "-" + blattname + ".csv";
+                    StreamWriter sw = new StreamWriter(resultCSVfile, false);
+                    string line = "#";
+                    for (int c = 0; c < isi.nc; c++) line += ";" + eqa.nameeqa[c];
+                    for (int c = 0; c < isi.nc; c++) line += ";" + isi.const_name[c];
+                    sw.WriteLine(line);
+                    for (int s = 0; s < isi.ns; s++)
+                    {
+                        line = (s + 1).ToString();
+                        for (int c = 0; c < isi.nc; c++) line += ";" + l_erg[s, c].ToString();
+                        for (int c = 0; c < isi.nc; c++) line += ";" + isi.l_lab[s, c].ToString();
+                        sw.WriteLine(line);
+                    }
+                    string[] rowname = { "n", "Bias", "SEP" };
+                    for (int r = 0; r < 3; r++)
+                    {
+                        line = rowname[r];
+                        for (int c = 0; c < isi.nc; c++) line += ";" + stat[c, r].ToString();
+                        sw.WriteLine(line);
+                    }
+                    sw.Close();
+                    // the sample list belongs to the spectra file predicted before, not to this worksheet
+                    myDataGrid.ItemsSource = null;
+                }
+            }
+            catch (Exception er) { OnError(er.Message); }
+            run = 0;
+            busy_working = false;
         }
     }
 }

@@ -101,7 +101,7 @@ namespace Scanner
                                 else if (inn.StartsWith("PSSNText =")) toAdd.PSSNText = inn.Substring(10).Trim();
                                 else if (inn.StartsWith("PSSNInc =")) toAdd.PSSNInc = int.Parse(inn.Substring(9).Trim());
                                 else if (inn.StartsWith("PSSNsn =")) toAdd.PSSNsn = inn.Substring(8).Trim();
-                                else if (inn.StartsWith("PSUDFS =")) toAdd.PSUDFs = inn.Substring(8).Trim().Split(';');
+                                else if (inn.StartsWith("PSUDFs =")) toAdd.PSUDFs = inn.Substring(8).Trim().Split(';');
                                 else if (inn.StartsWith("Constituent =")) //get all constituents
                                 {
                                     Const cons = new Const();

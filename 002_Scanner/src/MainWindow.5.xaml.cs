@@ -540,6 +540,7 @@ namespace Scanner
             if (ct_count == 0)
                 return;
             DateTime dt = System.DateTime.Now;
+            makeerrorreport_pdf(dt, list);
         }
     }
 }
