@@ -248,7 +248,7 @@ namespace Scanner
 
                         isi.sn = Localization.getString("(unknown)");
 
-                        this.filename = filename;
+                        this.filename = filename.Substring(filename.LastIndexOf("\\") + 1);
                         modelname = Localization.getString("(unknown)");
 
 
@@ -686,6 +686,10 @@ namespace Scanner
                 }
                 else { OnError(mfile + ": " + Localization.getString("PresentlyNotSupported")); return -1; }
 
+                // the set now carries the predicted constituents (OnDeleteSamples works on sets with constituents)
+                isi.nc = nc;
+                isi.const_name = names;
+
                 // bias set in the Bias dialog
                 if (bias_adjustment_flag && biasadj != null)
                     for (int s = 0; s < isi.ns; s++)
@@ -749,30 +753,28 @@ namespace Scanner
             int nc = (int)e.Argument;
             if (run == 1)
             {
-                int n = 0;
-                for (int s = 0; s < isi.ns; s++) if (isi.l_delete[s] != 1) n++;
-                Spectra kept = new Spectra(n, isi.nw);
-                kept.nc = isi.nc; kept.sw = isi.sw; kept.ew = isi.ew; kept.wi = isi.wi; kept.nw1 = isi.nw1; kept.numseg = isi.numseg;
-                kept.sw2 = isi.sw2; kept.pc = isi.pc; kept.date = isi.date; kept.dates = isi.dates; kept.mn = isi.mn; kept.sn = isi.sn;
-                kept.xUnit = isi.xUnit; kept.yUnit = isi.yUnit; kept.fileid = isi.fileid; kept.fileinfo = isi.fileinfo; kept.const_name = isi.const_name;
-                int k = 0;
-                for (int s = 0; s < isi.ns; s++)
-                {
-                    if (isi.l_delete[s] == 1) continue;
-                    for (int j = 0; j < isi.nw; j++) kept.l_spect[k, j] = isi.l_spect[s, j];
-                    for (int c = 0; c < isi.l_lab.GetLength(1) && c < kept.l_lab.GetLength(1); c++) kept.l_lab[k, c] = isi.l_lab[s, c];
-                    kept.l_samplename[k] = isi.l_samplename[s];
-                    kept.l_sampleid[k] = isi.l_sampleid[s];
-                    kept.ll_dates[k] = isi.ll_dates[s];
-                    kept.l_pcode[k] = isi.l_pcode[s];
-                    k++;
-                    worker.ReportProgress((s + 1) * nc / isi.ns);
-                }
-                // the old file is kept as "-alt.nir", as when a spectrum does not fit the file it is saved to
+                // the old file is kept as "-alt.nir", as when a spectrum does not fit the file it is saved to; the
+                // samples not marked are appended to a new file one by one
                 string outfile = filepath + "\\" + filename;
                 if (File.Exists(outfile.Replace(".nir", "-alt.nir"))) File.Delete(outfile.Replace(".nir", "-alt.nir"));
                 if (File.Exists(outfile)) File.Move(outfile, outfile.Replace(".nir", "-alt.nir"));
-                e.Result = kept.writeISIatonce(outfile);
+                Spectra one = new Spectra(1, isi.nw);
+                one.sw = isi.sw; one.ew = isi.ew; one.wi = isi.wi; one.mn = isi.mn; one.sn = isi.sn;
+                int result = 0;
+                for (int s = 0; s < isi.ns && result == 0; s++)
+                {
+                    if (isi.l_delete[s] == 1) continue;
+                    for (int j = 0; j < isi.nw; j++) one.spect[j] = isi.l_spect[s, j];
+                    one.samplename = isi.l_samplename[s] ?? "";
+                    one.sampleid = isi.l_sampleid[s] ?? "";
+                    one.pc = isi.l_pcode[s];
+                    one.date = isi.ll_dates[s];
+                    DateTime dt = DateTimeOffset.FromUnixTimeSeconds(isi.ll_dates[s]).LocalDateTime;
+                    one.dates = new int[] { dt.Day, dt.Month, dt.Year };
+                    result = one.writeISI(outfile);
+                    worker.ReportProgress((s + 1) * nc / isi.ns);
+                }
+                e.Result = result;
             }
             else
             {

@@ -34,14 +34,11 @@ namespace Alligator
 
 namespace Alligator
 {
-    // pending: file methods of Spectra (issue 7): readISIhead and writeISIatonce as the window calls them; readISI reads
-    // every spectrum of a file that writeISI/writeISIatonce wrote (ns, nw, sw, ew, sn, mn, l_spect, l_samplename,
-    // l_sampleid, l_lab, const_name, nc), 0 on success, < 0 on failure (OnPredict(string file) of window part 4).
+    // pending: file methods of Spectra (issue 7, Spectra.Files.cs)
     public partial class Spectra
     {
         public int readISIhead(string file) { return -1; }
-        public int readISI(string file) { return -1; }
-        public int writeISIatonce(string file) { return -1; }
+        public int writeISI(string file) { return -1; }
     }
 }
 
