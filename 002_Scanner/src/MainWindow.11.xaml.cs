@@ -703,27 +703,28 @@ namespace Scanner
                 docq = null;
                 DocStart();
                 List<string[]> rows = new List<string[]>();
-                StreamWriter sw = new StreamWriter(resultCSVfile, false);
-                sw.WriteLine(Localization.getString("SampleName") + ";" + Localization.getString("SampleID") + ";" + string.Join(";", names) + (hh != null ? ";H" : ""));
-                for (int s = 0; s < isi.ns; s++)
+                using (StreamWriter sw = new StreamWriter(resultCSVfile, false))
                 {
-                    string[] row = new string[nc + 3];
-                    row[0] = (s + 1).ToString();
-                    row[1] = isi.l_samplename[s] ?? "";
-                    float[] values = new float[nc];
-                    string line = row[1] + ";" + (isi.l_sampleid[s] ?? "");
-                    for (int i = 0; i < nc; i++)
+                    sw.WriteLine(Localization.getString("SampleName") + ";" + Localization.getString("SampleID") + ";" + string.Join(";", names) + (hh != null ? ";H" : ""));
+                    for (int s = 0; s < isi.ns; s++)
                     {
-                        values[i] = erg[s, i];
-                        row[i + 2] = Round(erg[s, i], 2).ToString();
-                        line += ";" + erg[s, i].ToString();
+                        string[] row = new string[nc + 3];
+                        row[0] = (s + 1).ToString();
+                        row[1] = isi.l_samplename[s] ?? "";
+                        float[] values = new float[nc];
+                        string line = row[1] + ";" + (isi.l_sampleid[s] ?? "");
+                        for (int i = 0; i < nc; i++)
+                        {
+                            values[i] = erg[s, i];
+                            row[i + 2] = Round(erg[s, i], 2).ToString();
+                            line += ";" + erg[s, i].ToString();
+                        }
+                        if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += ";" + hh[s].ToString(); }
+                        sw.WriteLine(line);
+                        rows.Add(row);
+                        if (docq != null) Doc(new PredictionOld { nc = nc, nameeqa = names, erg = values }, row[1], filename, modelname, stdname, isi.sn);
                     }
-                    if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += ";" + hh[s].ToString(); }
-                    sw.WriteLine(line);
-                    rows.Add(row);
-                    if (docq != null) Doc(new PredictionOld { nc = nc, nameeqa = names, erg = values }, row[1], filename, modelname, stdname, isi.sn);
                 }
-                sw.Close();
 
                 myDataGrid.ItemsSource = null;
                 myDataGrid.Columns.Clear();
@@ -824,26 +825,27 @@ namespace Scanner
                 {
                     float[,] stat = (float[,])e.Result;
                     resultCSVfile = GetCSVFileName(-1) + "-" + blattname + ".csv";
-                    StreamWriter sw = new StreamWriter(resultCSVfile, false);
-                    string line = "#";
-                    for (int c = 0; c < isi.nc; c++) line += ";" + eqa.nameeqa[c];
-                    for (int c = 0; c < isi.nc; c++) line += ";" + isi.const_name[c];
-                    sw.WriteLine(line);
-                    for (int s = 0; s < isi.ns; s++)
+                    using (StreamWriter sw = new StreamWriter(resultCSVfile, false))
                     {
-                        line = (s + 1).ToString();
-                        for (int c = 0; c < isi.nc; c++) line += ";" + l_erg[s, c].ToString();
-                        for (int c = 0; c < isi.nc; c++) line += ";" + isi.l_lab[s, c].ToString();
+                        string line = "#";
+                        for (int c = 0; c < isi.nc; c++) line += ";" + eqa.nameeqa[c];
+                        for (int c = 0; c < isi.nc; c++) line += ";" + isi.const_name[c];
                         sw.WriteLine(line);
+                        for (int s = 0; s < isi.ns; s++)
+                        {
+                            line = (s + 1).ToString();
+                            for (int c = 0; c < isi.nc; c++) line += ";" + l_erg[s, c].ToString();
+                            for (int c = 0; c < isi.nc; c++) line += ";" + isi.l_lab[s, c].ToString();
+                            sw.WriteLine(line);
+                        }
+                        string[] rowname = { "n", "Bias", "SEP" };
+                        for (int r = 0; r < 3; r++)
+                        {
+                            line = rowname[r];
+                            for (int c = 0; c < isi.nc; c++) line += ";" + stat[c, r].ToString();
+                            sw.WriteLine(line);
+                        }
                     }
-                    string[] rowname = { "n", "Bias", "SEP" };
-                    for (int r = 0; r < 3; r++)
-                    {
-                        line = rowname[r];
-                        for (int c = 0; c < isi.nc; c++) line += ";" + stat[c, r].ToString();
-                        sw.WriteLine(line);
-                    }
-                    sw.Close();
                     // the sample list belongs to the spectra file predicted before, not to this worksheet
                     myDataGrid.ItemsSource = null;
                 }

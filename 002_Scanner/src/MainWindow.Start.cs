@@ -8,6 +8,7 @@ namespace Scanner
         {
             InitializeComponent();
             Localization.UpdateLanguage("en-US");
+            TV.ItemsSource = calModels;
         }
     }
 }
