@@ -690,11 +690,6 @@ namespace Scanner
                 isi.nc = nc;
                 isi.const_name = names;
 
-                // bias set in the Bias dialog
-                if (bias_adjustment_flag && biasadj != null)
-                    for (int s = 0; s < isi.ns; s++)
-                        for (int i = 0; i < nc && i < biasadj.Length; i++) erg[s, i] += biasadj[i];
-
                 int sel = -1;
                 for (int i = 0; i < calModels.Count; i++)
                     if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { sel = i; break; }
@@ -715,9 +710,12 @@ namespace Scanner
                         string line = row[1] + ";" + (isi.l_sampleid[s] ?? "");
                         for (int i = 0; i < nc; i++)
                         {
+                            // the bias set in the Bias dialog is added to what is shown and written; the EQA report
+                            // gets the values as predicted and adds it itself
                             values[i] = erg[s, i];
-                            row[i + 2] = Round(erg[s, i], 2).ToString();
-                            line += ";" + erg[s, i].ToString();
+                            float v = erg[s, i] + (bias_adjustment_flag && biasadj != null && i < biasadj.Length ? biasadj[i] : 0);
+                            row[i + 2] = Round(v, 2).ToString();
+                            line += ";" + v.ToString();
                         }
                         if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += ";" + hh[s].ToString(); }
                         sw.WriteLine(line);
