@@ -636,7 +636,9 @@ namespace Scanner
                 isi = new Spectra();
                 if (file.ToLower().EndsWith(".spectra"))
                 {
-                    if (readSpectra(file) < 0 || serie.Ns < 1) { OnError(file + ": " + Localization.getString("NoSampleInFile")); return -1; }
+                    // readSpectra may change serie.Nw, which is put back as the window does after reading a .spectra file
+                    int oldnw = serie.Nw;
+                    if (readSpectra(file) < 0 || serie.Ns < 1) { serie.Nw = oldnw; OnError(file + ": " + Localization.getString("NoSampleInFile")); return -1; }
                     isi = new Spectra(serie.Ns, serie.Nw);
                     isi.sw = serie.Sw; isi.ew = serie.Ew; isi.mn = serie.Mn;
                     for (int s = 0; s < serie.Ns; s++)
@@ -645,6 +647,7 @@ namespace Scanner
                         isi.l_samplename[s] = serie.samples[s].Name;
                         isi.l_sampleid[s] = serie.samples[s].Id;
                     }
+                    serie.Nw = oldnw;
                 }
                 else if (isi.readISI(file) < 0 || isi.ns < 1) { OnError(file + ": " + Localization.getString("NoSampleInFile")); return -1; }
                 if (isi.nw > 1) isi.wi = (isi.ew - isi.sw) / (isi.nw - 1);

@@ -89,7 +89,7 @@ namespace Scanner
         private int readSpectra(string file) { return -1; }
 
         // pending, window part 3 (issue 8; MainWindow.20.xaml.cs and the new fields)
-        float[] biasadj;
+        float[] biasadj = new float[32];
         bool scm;
         List<PredictionOld> ll_eqas;
         List<string> ll_samplenames, ll_modelnames, ll_stdnames, ll_sns;
