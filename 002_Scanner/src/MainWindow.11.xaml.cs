@@ -703,14 +703,14 @@ namespace Scanner
                 List<string[]> rows = new List<string[]>();
                 using (StreamWriter sw = new StreamWriter(resultCSVfile, false))
                 {
-                    sw.WriteLine(Localization.getString("SampleName") + ";" + Localization.getString("SampleID") + ";" + string.Join(";", names) + (hh != null ? ";H" : ""));
+                    sw.WriteLine(Localization.getString("SampleName") + csvseparator + Localization.getString("SampleID") + csvseparator + string.Join(csvseparator, names) + (hh != null ? csvseparator + "H" : ""));
                     for (int s = 0; s < isi.ns; s++)
                     {
                         string[] row = new string[nc + 3];
                         row[0] = (s + 1).ToString();
                         row[1] = isi.l_samplename[s] ?? "";
                         float[] values = new float[nc];
-                        string line = row[1] + ";" + (isi.l_sampleid[s] ?? "");
+                        string line = row[1] + csvseparator + (isi.l_sampleid[s] ?? "");
                         for (int i = 0; i < nc; i++)
                         {
                             // the bias set in the Bias dialog is added to what is shown and written; the EQA report
@@ -718,9 +718,9 @@ namespace Scanner
                             values[i] = erg[s, i];
                             float v = erg[s, i] + (bias_adjustment_flag && biasadj != null && i < biasadj.Length ? biasadj[i] : 0);
                             row[i + 2] = Round(v, 2).ToString();
-                            line += ";" + v.ToString();
+                            line += csvseparator + v.ToString();
                         }
-                        if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += ";" + hh[s].ToString(); }
+                        if (hh != null) { row[nc + 2] = Round(hh[s], HDecimals).ToString(); line += csvseparator + hh[s].ToString(); }
                         sw.WriteLine(line);
                         rows.Add(row);
                         if (docq != null) Doc(new PredictionOld { nc = nc, nameeqa = names, erg = values }, row[1], filename, modelname, stdname, isi.sn);
@@ -829,21 +829,21 @@ namespace Scanner
                     using (StreamWriter sw = new StreamWriter(resultCSVfile, false))
                     {
                         string line = "#";
-                        for (int c = 0; c < isi.nc; c++) line += ";" + eqa.nameeqa[c];
-                        for (int c = 0; c < isi.nc; c++) line += ";" + isi.const_name[c];
+                        for (int c = 0; c < isi.nc; c++) line += csvseparator + eqa.nameeqa[c];
+                        for (int c = 0; c < isi.nc; c++) line += csvseparator + isi.const_name[c];
                         sw.WriteLine(line);
                         for (int s = 0; s < isi.ns; s++)
                         {
                             line = (s + 1).ToString();
-                            for (int c = 0; c < isi.nc; c++) line += ";" + l_erg[s, c].ToString();
-                            for (int c = 0; c < isi.nc; c++) line += ";" + isi.l_lab[s, c].ToString();
+                            for (int c = 0; c < isi.nc; c++) line += csvseparator + l_erg[s, c].ToString();
+                            for (int c = 0; c < isi.nc; c++) line += csvseparator + isi.l_lab[s, c].ToString();
                             sw.WriteLine(line);
                         }
                         string[] rowname = { "n", "Bias", "SEP" };
                         for (int r = 0; r < 3; r++)
                         {
                             line = rowname[r];
-                            for (int c = 0; c < isi.nc; c++) line += ";" + stat[c, r].ToString();
+                            for (int c = 0; c < isi.nc; c++) line += csvseparator + stat[c, r].ToString();
                             sw.WriteLine(line);
                         }
                     }

@@ -64,7 +64,7 @@ namespace Scanner
         int ss = 0, rs = 0, Mode = 0, SC = 0, HDecimals = 2, filetype = 0;
         bool StandAlone, ISImode, HistoryDisplay, bias_adjustment_flag, cc, flag_randr, twm, zeroing;
         string language = "", sn = "", filename = "", filepath = "", deffilename = "", deffilepath = "", lastModel = "",
-            modelname = "", modelfilepath = "", modelpcaname = "", stdname = "";
+            modelname = "", modelfilepath = "", modelpcaname = "", stdname = "", csvseparator = ";";
         internal string pathimport, pathtemp;
         string[] SampleFields;
         Spectra spc = new Spectra();
