@@ -68,8 +68,6 @@ namespace Scanner
         internal int report2excel = -1;
         internal ModBus mb;
         // pending: fields of window part 3 (names-issue8.tsv)
-        internal string ausgabe = "";
-        internal double[] energy = new double[5];
         internal RTDServer rtds;
         internal MQTTServer mqtt;
         // pending: declared in first-commit files of window part 1 (MainWindow.3.xaml.cs, .14, .16, .4, .2.xaml.cs)

@@ -20,12 +20,5 @@ namespace Scanner
         private void WriteINI() { }
         private void WriteDebug(string content) { WriteDebug(content, 0); }   // part 1 gives WriteDebug's target the default 0
         List<string[]> ReadFromDBHistory() { return new List<string[]>(); }
-
-        // pending, window part 3 (issue 8; MainWindow.20.xaml.cs and the new fields)
-        float[] biasadj = new float[32];
-        bool scm;
-        List<PredictionOld> ll_eqas;
-        List<string> ll_samplenames, ll_modelnames, ll_stdnames, ll_sns;
-        private void makeerrorreport_pdf(DateTime dt, List<String[]> lines) { }
     }
 }
