@@ -11,8 +11,10 @@ const constituents = parseInt(process.argv[3] || "20", 10);
         port,
         resourcePath: "/",
         hostname: "localhost",
-        securityModes: [MessageSecurityMode.None],
-        securityPolicies: [SecurityPolicy.None],
+        // the client uses the None endpoint; Basic256Sha256 is listed so that endpoint offers user-name sign-in
+        // (password RSA-encrypted with the server certificate)
+        securityModes: [MessageSecurityMode.None, MessageSecurityMode.SignAndEncrypt],
+        securityPolicies: [SecurityPolicy.None, SecurityPolicy.Basic256Sha256],
         allowAnonymous: true,
         // user-name sign-in when OPC_USER/OPC_PASSWORD are set
         userManager: { isValidUser: (u, p) => !!process.env.OPC_USER && u === process.env.OPC_USER && p === process.env.OPC_PASSWORD }
