@@ -20,6 +20,10 @@ namespace Scanner {
 		private static WriteRequest wre;
 		private static ReadRequest rre;
 		public string OPCserver = "opc.tcp://localhost:34246";
+		/// <summary>
+		/// OPC UA server program that connectUA starts first and disconnect() kills (setting; empty: start none).
+		/// </summary>
+		public string OPCprogram = "";
 		public struct UAItem {
 			public string Name;
 			public ExpandedNodeId NodeId;
@@ -79,7 +83,8 @@ namespace Scanner {
 		public async void connectUA() {
 
 			try {
-				System.Diagnostics.ProcessStartInfo theProcess = new System.Diagnostics.ProcessStartInfo("c:/ITGNIR/applications/LORVAREN Scanner/Resources/BS_OPC_Server.exe");
+				if (OPCprogram != "") {
+				System.Diagnostics.ProcessStartInfo theProcess = new System.Diagnostics.ProcessStartInfo(OPCprogram);
 				theProcess.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
 				theProcess.CreateNoWindow = true;
 
@@ -87,6 +92,7 @@ namespace Scanner {
 				// disconnect() kills this same process.
 				pp = System.Diagnostics.Process.Start(theProcess);
 				System.Threading.Thread.Sleep(10000);
+				}
 				var appDescription = new ApplicationDescription
 				{
 					ApplicationName = "BlueScan",
@@ -256,10 +262,8 @@ namespace Scanner {
 					MessageBox.Show("Error connecting to endpoint. Did the server reject our certificate?");
 				}
 				OPClevel = 0;
-				// The abort is not awaited before the exception is rethrown. Because this method
-				// is async void, the rethrow cannot reach connect().
 				channel.AbortAsync();
-				throw;
+				return;
 			}
 			catch (Exception cc) {
 				Exception m = cc;
@@ -648,14 +652,9 @@ namespace Scanner {
 					Value = new DataValue(value),
 					AttributeId = AttributeIds.Value
 				};
-				// Only the numeric part of the identifier is kept, and it is rebuilt with the
-				// default namespace index 0. A string or GUID identifier, or an unmatched name,
-				// fails to parse and leaves identifier at 0.
 				for (int i = 0; i < UAitems.Count; i++) {
 					if (UAitems[i].Name == nodeName) {
-						uint identifier = 0;
-						uint.TryParse(UAitems[i].NodeId.NodeId.Identifier.ToString(), out identifier);
-						wv.NodeId = new NodeId(identifier);
+						wv.NodeId = ExpandedNodeId.ToNodeId(UAitems[i].NodeId, channel.NamespaceUris);
 						break;
 					}
 				}
@@ -695,9 +694,7 @@ namespace Scanner {
 						// For example, "BlueScan.Results.Constituent 1.Name" matches
 						// "BlueScan.Results.Constituent.1.Name".
 						if ((UAitems[j].Name.Replace("Constituent ", "Constituent.")) == nodeName[c]) {
-							uint identifier = 0;
-							uint.TryParse(UAitems[j].NodeId.NodeId.Identifier.ToString(), out identifier);
-							wv[c].NodeId = new NodeId(identifier);
+							wv[c].NodeId = ExpandedNodeId.ToNodeId(UAitems[j].NodeId, channel.NamespaceUris);
 							break;
 						}
 					}
@@ -724,9 +721,7 @@ namespace Scanner {
 				};
 				for (int i = 0; i < UAitems.Count; i++) {
 					if (UAitems[i].Name == nodeName) {
-						uint identifier = 0;
-						uint.TryParse(UAitems[i].NodeId.NodeId.Identifier.ToString(), out identifier);
-						wv.NodeId = new NodeId(identifier);
+						wv.NodeId = ExpandedNodeId.ToNodeId(UAitems[i].NodeId, channel.NamespaceUris);
 						break;
 					}
 				}
@@ -807,11 +802,7 @@ namespace Scanner {
 				};
 				for (int i = 0; i < UAitems.Count; i++) {
 					if (UAitems[i].Name == nodeName) {
-						uint identifier = 0;
-						uint.TryParse(UAitems[i].NodeId.NodeId.Identifier.ToString(),out identifier);
-						// Same rule as the writes: the identifier is parsed as uint and sent as
-						// "i=<n>" in namespace 0.
-						rv.NodeId = NodeId.Parse("i=" + identifier.ToString());
+						rv.NodeId = ExpandedNodeId.ToNodeId(UAitems[i].NodeId, channel.NamespaceUris);
 						break;
 					}
 				}
@@ -905,15 +896,13 @@ namespace Scanner {
 			if (OPClevel == 1 && daServer != null) daServer.Disconnect();
 			else if (OPClevel == 2) {
 
-				// CloseAsync is not awaited, so the loop polls State until it reaches Closed. It
-				// never exits if the channel ends in another state, for example Faulted.
+				// CloseAsync is not awaited, so the loop polls State until it reaches Closed or Faulted.
 				channel.CloseAsync();
-				while (channel.State != CommunicationState.Closed) {
+				while (channel.State != CommunicationState.Closed && channel.State != CommunicationState.Faulted) {
 					System.Threading.Thread.Sleep(200);
 				}
-				// Kills the server process started by connectUA. If connectUA never ran, pp is a
-				// Process that was never started.
-				pp.Kill();
+				// Kills the server process started by connectUA, if it started one.
+				if (OPCprogram != "") pp.Kill();
 				System.Threading.Thread.Sleep(200);
 			}
 		}
