@@ -7,6 +7,7 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -734,6 +735,293 @@ namespace Scanner
                 {
                     ProbenNameDatei = "";
                 }
+            }
+        }
+
+        /// <summary>Scan button: measures the sample of the selected product, saves and predicts it.</summary>
+        private void OnBlueScanDirect(object sender, RoutedEventArgs e)
+        {
+            samplename = Samplename.Text;
+            sampleid = SampleID.Text;
+            StartScan(0);
+        }
+
+        /// <summary>Scan button of the touch mode; predicts only with Alligator models (-500 otherwise).</summary>
+        private void OnSimpleBluescan(object sender, RoutedEventArgs e)
+        {
+            samplename = FFMSamplename.Text;
+            sampleid = FFMSampleID.Text;
+            StartScan(1);
+        }
+
+        private void OnStopScan(object sender, RoutedEventArgs e)
+        {
+            stopped = true;
+        }
+
+        private void StartScan(int simple)
+        {
+            if (busy_scanning) return;
+            busy_scanning = true;
+            stopped = false;
+            error = false;
+            shortmodelname = modelname;
+            int_rs = rs;
+            int_ss = ss;
+            foreach (CalModel m in calModels)
+                if (m.ModelFiles[0].Code == lastModel && m.ModelFiles[0].FileName.ToLower() == modelname.ToLower())
+                {
+                    if (m.RS > 0) int_rs = m.RS;
+                    if (m.SS > 0) int_ss = m.SS;
+                    break;
+                }
+            Scan.IsEnabled = false;
+            myClose.IsEnabled = false;
+            Options.IsEnabled = false;
+            Samplename.IsEnabled = false;
+            SampleID.IsEnabled = false;
+            PC.IsEnabled = false;
+            myStop.Visibility = Visibility.Visible;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += worker_DoWork;
+            worker.ProgressChanged += worker_ProgressChanged;
+            worker.ProgressChanged += (s, a) => progressHandled.Set();
+            worker.RunWorkerCompleted += worker_RunWorkerCompleted;
+            worker.RunWorkerCompleted += (s, a) => busy_scanning = false;
+            worker.RunWorkerAsync(simple);
+        }
+
+        /// <summary>
+        /// Reports a progress code and waits until the window has handled it: scans started here signal
+        /// progressHandled after worker_ProgressChanged returns (it may wait for the user); for others the window's
+        /// queue is waited out.
+        /// </summary>
+        private void Report(BackgroundWorker worker, int code)
+        {
+            progressHandled.Reset();
+            worker.ReportProgress(code, code);
+            if (progressHandshake) progressHandled.WaitOne();
+            else Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle);
+        }
+
+        /// <summary>
+        /// The scan: reference and sample revolutions on the instrument (LanneTia over the serial line, or the
+        /// TCP instrument), the spectrum into spc, SaveSpectra, the prediction, the results stored and handed on,
+        /// then progress 1000 shows them.
+        /// </summary>
+        private void worker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            BackgroundWorker worker = sender as BackgroundWorker;
+            progressHandshake = e.Argument is int;
+            if (e.Argument is int simple && simple == 1 && !(modelname.ToLower().EndsWith("models") || modelname.ToLower().EndsWith("models-enc")))
+            {
+                worker.ReportProgress(-500, -500);
+                return;
+            }
+            LoadModelLists();
+            Report(worker, -2);
+            Report(worker, 10);
+            Report(worker, 4);
+            full_scan = false;
+            if (flag_LanneTia)
+            {
+                Report(worker, -413);
+                Report(worker, -412);
+                double[] axis = wl;
+                wl = null;
+                busy_reading = true;
+                worker.ReportProgress(-414, -414);
+                while (busy_reading) Thread.Sleep(100);
+                if (wl == null || axis == null || axis.Length < wl.Length || wl.Length < 2)
+                {
+                    errormessage = Localization.getString("NoSamplePresent");
+                    runningempty = true;
+                    return;
+                }
+                spc.nw = wl.Length;
+                spc.sw = (float)axis[0];
+                spc.ew = (float)axis[wl.Length - 1];
+                wnw = spc.nw;
+                spc.spect = new float[spc.nw];
+                spc.l_spect = new float[1, spc.nw];
+                for (int i = 0; i < spc.nw; i++) spc.l_spect[0, i] = spc.spect[i] = (float)wl[i];
+            }
+            else
+            {
+                if (sock == null || !sock.Connected)
+                {
+                    errormessage = Localization.getString("LostConnectionITGNIR");
+                    error = true;
+                    return;
+                }
+                int step = 1;
+                // reference: int_rs raw scans on the white standard
+                if (InstrumentCommand("sampler refcup") < 0) return;
+                tr_spect = new float[Math.Max(1, int_rs), 0];
+                for (int r = 0; r < Math.Max(1, int_rs); r++)
+                {
+                    if (stopped) { Report(worker, -1); return; }
+                    if (InstrumentCommand("rawscan") < 0) return;
+                    if (r == 0) tr_spect = new float[Math.Max(1, int_rs), spc.l_spect.GetLength(1)];
+                    for (int j = 0; j < tr_spect.GetLength(1); j++) tr_spect[r, j] = spc.l_spect[0, j];
+                    Report(worker, step++);
+                }
+                int n = tr_spect.GetLength(1);
+                white_spect = new float[n];
+                for (int j = 0; j < n; j++)
+                {
+                    for (int r = 0; r < tr_spect.GetLength(0); r++) white_spect[j] += tr_spect[r, j];
+                    white_spect[j] /= tr_spect.GetLength(0);
+                }
+                // the instrument's grid: ssw to sew in steps of data_res
+                wnw = spc.nw = n;
+                spc.sw = ssw;
+                spc.ew = ssw + (n - 1) * data_res;
+                spc.wi = data_res;
+                spc.mn = spc.sn = sn;
+                spc.xUnit = "nm";
+                spc.yUnit = "absorbance";
+                spc.spect = new float[n];
+                // sample: seven sub-scans, rotated between them; progress 2000 decides on the full scan (int_ss more)
+                if (InstrumentCommand("sampler load") < 0) return;
+                int total = 7 + Math.Max(1, int_ss);
+                ts_spect = new float[total, n];
+                ss_spect = new float[total, n];
+                int taken = 0;
+                for (int s = 0; s < total; s++)
+                {
+                    if (s == 7)
+                    {
+                        spc.l_spect = new float[7, n];
+                        for (int i = 0; i < 7; i++) for (int j = 0; j < n; j++) spc.l_spect[i, j] = ss_spect[i, j];
+                        Report(worker, 2000);
+                        if (!full_scan) break;
+                    }
+                    if (stopped) { InstrumentCommand("sampler dump"); Report(worker, -1); return; }
+                    if (InstrumentCommand("rawscan") < 0) return;
+                    for (int j = 0; j < n; j++)
+                    {
+                        ts_spect[s, j] = spc.l_spect[0, j];
+                        ss_spect[s, j] = (float)Math.Log10(white_spect[j] / spc.l_spect[0, j]);
+                    }
+                    taken++;
+                    if (InstrumentCommand("sampler rotate") < 0) return;
+                    Report(worker, step++);
+                }
+                InstrumentCommand("sampler dump");
+                float[,] raw = new float[taken, n], absorb = new float[taken, n];
+                Array.Copy(ts_spect, raw, taken * n);
+                Array.Copy(ss_spect, absorb, taken * n);
+                ts_spect = raw;
+                ss_spect = absorb;
+                for (int j = 0; j < n; j++)
+                {
+                    for (int s = 0; s < taken; s++) spc.spect[j] += ss_spect[s, j];
+                    spc.spect[j] /= taken;
+                }
+                spc.l_spect = new float[1, n];
+                for (int j = 0; j < n; j++) spc.l_spect[0, j] = spc.spect[j];
+                serieb.Nw = n;
+                serieb.Sw = spc.sw;
+                serieb.Ew = spc.ew;
+            }
+            spc.ns = 1;
+            spc.wi = spc.nw > 1 ? (spc.ew - spc.sw) / (spc.nw - 1) : 0;
+            spc.sn = sn;
+            spc.mn = sn;
+            spc.xUnit = "nm";
+            spc.yUnit = "absorbance";
+            spc.samplename = samplename;
+            spc.sampleid = sampleid;
+            nw = spc.nw;
+            sw = spc.sw;
+            ew = spc.ew;
+            DateTime dt = SaveSpectra(sender);
+            if (PredictSample() < 0)
+            {
+                Report(worker, 3000);
+                resultss = new List<string[]>();
+            }
+            else
+            {
+                Save2DBResults(dt);
+                WriteResultCSV(dt);
+                HandOnResults(dt);
+            }
+            Report(worker, 1000);
+        }
+
+        /// <summary>The model collections of the product's .plsmodels/.mlrmodels file, which OnPredict(7) counts.</summary>
+        private void LoadModelLists()
+        {
+            string m = modelname.ToLower();
+            string path = modelfilepath + "\\" + modelname;
+            if (m.EndsWith(".plsmodels") || m.EndsWith(".plsmodels-enc"))
+                plsmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<PLSModel>()) as ObservableCollection<PLSModel> ?? new ObservableCollection<PLSModel>();
+            else if (m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc"))
+                mlrmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<MLRModel>()) as ObservableCollection<MLRModel> ?? new ObservableCollection<MLRModel>();
+        }
+
+        /// <summary>Sends a command to the TCP instrument and waits for its OK; -1 on an instrument error.</summary>
+        private int InstrumentCommand(string command)
+        {
+            ausgabe = "";
+            busy_reading = true;
+            InstrumentLink.Send(sock, command);
+            while (busy_reading)
+            {
+                Thread.Sleep(50);
+                if (error) return -1;
+            }
+            return error ? -1 : 0;
+        }
+
+        private void OnMoveToWhite() { InstrumentCommand("sampler refcup"); }
+        private void OnLoadSample() { InstrumentCommand("sampler load"); }
+        private void OnRotateSample() { InstrumentCommand("sampler rotate"); }
+        private void OnDumpSample() { InstrumentCommand("sampler dump"); }
+
+        /// <summary>
+        /// Opens the instrument named by the settings: the LanneTia driver on the serial port LanneTiaPort, or
+        /// the TCP instrument at IPv4:IPPort with its receive loop. Nothing in stand-alone mode.
+        /// </summary>
+        private void InitInstrument()
+        {
+            if (StandAlone) return;
+            try
+            {
+                if (flag_LanneTia)
+                {
+                    MSI.InitializeSerialPort(LanneTiaPort);
+                    MSI.InitializeInstrument((MSI.rawDataSmoothType)LanneTiaSmooth, (MSI.rawDataInterpolationType)LanneTiaInterpolation);
+                }
+                else if (IPv4.Length > 0)
+                {
+                    sock = InstrumentLink.Connect(IPv4, IPPort);
+                    InstrumentLink link = new InstrumentLink(sock);
+                    link.Text = t => ausgabe += t;
+                    link.Spectrum = v =>
+                    {
+                        if (spc.l_spect == null || spc.l_spect.GetLength(1) != v.Length) spc.l_spect = new float[Math.Max(1, spc.l_spect == null ? 1 : spc.l_spect.GetLength(0)), v.Length];
+                        for (int j = 0; j < v.Length; j++) spc.l_spect[0, j] = v[j];
+                    };
+                    link.Energy = v => energy = v;
+                    link.Failed = m => { errormessage = m; scanerrormsg = m; error = true; busy_reading = false; };
+                    link.Done = () => busy_reading = false;
+                    new Thread(link.Receive) { IsBackground = true }.Start();
+                    // the scan parameters, as the options send them when they close
+                    InstrumentLink.Send(sock, "set reference scans " + rs.ToString());
+                    InstrumentLink.Send(sock, "set sample scans " + ss.ToString());
+                    InstrumentLink.Send(sock, "set rez " + data_res.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    InstrumentLink.Send(sock, "set final wavelength " + ssw.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + sew.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    wnw = (int)((sew - ssw) / data_res) + 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                errormessage = Localization.getString("LostConnectionITGNIR") + ": " + ex.Message;
+                _ = this.ShowMessageAsync(Localization.getString("Error"), errormessage, MessageDialogStyle.Affirmative);
             }
         }
     }
