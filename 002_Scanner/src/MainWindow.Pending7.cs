@@ -68,8 +68,6 @@ namespace Scanner
         internal int report2excel = -1;
         internal ModBus mb;
         // pending: fields of window part 3 (names-issue8.tsv)
-        internal string ausgabe = "";
-        internal double[] energy = new double[5];
         internal RTDServer rtds;
         internal MQTTServer mqtt;
         // pending: declared in first-commit files of window part 1 (MainWindow.3.xaml.cs, .14, .16, .4, .2.xaml.cs)
@@ -98,19 +96,5 @@ namespace Scanner
     {
         public string[] ename = null; public float[] erg = null; public string[] unit = null; public float[] gH = null; public float[] nH = null;
         public float H = 0; public string sname = ""; public string lproduct = ""; public string lmodelfile = ""; public string status = "started";
-    }
-}
-
-namespace Scanner
-{
-    // pending: recipe helper (Recipe.cs)
-    public class Recipe
-    {
-        public bool zeroing = false;
-        public float[] H { get; set; }
-        public float[] nH { get; set; }
-        public Recipe loadRecipe(string fileName) => null;
-        public Recipe loadPRD(string filename) => null;
-        public bool predict_all(double waveLenStart, double waveLenEnd, double waveLenInc, float[] spectralData, ref System.Collections.Generic.Dictionary<string, double> results, ref string errmsg) => false;
     }
 }

@@ -980,7 +980,7 @@ namespace Scanner
         private void OnMoveToWhite() { InstrumentCommand("sampler refcup"); }
         private void OnLoadSample() { InstrumentCommand("sampler load"); }
         private void OnRotateSample() { InstrumentCommand("sampler rotate"); }
-        private void OnDumpSample() { InstrumentCommand("sampler dump"); }
+        private void OnDumpSample() { InstrumentCommand("sampler reject"); }
 
         /// <summary>
         /// Opens the instrument named by the settings: the LanneTia driver on the serial port LanneTiaPort, or
