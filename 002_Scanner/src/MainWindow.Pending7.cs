@@ -96,10 +96,4 @@ namespace Scanner
         public string[] ename = null; public float[] erg = null; public string[] unit = null; public float[] gH = null; public float[] nH = null;
         public float H = 0; public string sname = ""; public string lproduct = ""; public string lmodelfile = ""; public string status = "started";
     }
-    class OPC_Client
-    {
-        public void writeItem(string itemName, object itemValue) { }
-        public void writeItem(string[] itemName, object itemValue) { }
-        public struct VValues { public string Name; public string Unit; public double Value; public double gH; public double nH; }
-    }
 }
