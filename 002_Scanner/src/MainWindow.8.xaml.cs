@@ -560,7 +560,7 @@ namespace Scanner
                 {
                     if (!useOPC || !OPCused)
                     {
-                        opc.disconnect();
+                        StartOPC();
                         OPCused = true;
                     }
                     useOPC = true;

@@ -136,7 +136,6 @@ namespace Scanner
         internal bool twm;
         internal UpdateModel um;
         internal string url;
-        internal bool useOPC;
         internal bool UsePPP;
         internal string version;
         internal bool zeroing;

@@ -12,8 +12,5 @@ namespace Scanner
         bool sendSpectra = false;
         string sEmail = "", sServer = "", sPassword = "";
         int sPort = 25;
-
-        // pending: pathexport (issue 9)
-        internal string pathexport;
     }
 }

@@ -13,8 +13,6 @@ namespace Scanner
         // pending: fields of window part 3 (names-issue8.tsv)
         internal RTDServer rtds;
         internal MQTTServer mqtt;
-        // pending: Main.HistoryWin.cs (window part 4)
-        internal void updateHistory() { }
         // pending: services (MainWindow.Services.cs)
         internal int EmailSend(string attachments, string to) => 0;
         internal int EmailSend(string attachments, string to, string subject, string body) => 0;
@@ -26,12 +24,5 @@ namespace Scanner
     {
         public string[] ename = null; public float[] erg = null; public string[] unit = null; public float[] gH = null; public float[] nH = null;
         public float H = 0; public string sname = ""; public string lproduct = ""; public string lmodelfile = ""; public string status = "started";
-    }
-    class OPC_Client
-    {
-        public void writeItem(string itemName, object itemValue) { }
-        public void writeItem(string[] itemName, object itemValue) { }
-        public void disconnect() { }
-        public struct VValues { public string Name; public string Unit; public double Value; public double gH; public double nH; }
     }
 }

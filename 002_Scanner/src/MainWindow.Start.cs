@@ -69,6 +69,8 @@ namespace Scanner
             };
             InitInstrument();
             InitDiagnostics();
+            if (useOPC) StartOPC();
+            TV.ItemsSource = calModels;
         }
 
         /// <summary>

@@ -75,7 +75,9 @@ namespace Scanner {
             // the instrument link (MainWindow.xaml.cs InitInstrument)
             "IPPort", "LanneTiaPort", "LanneTiaSmooth", "LanneTiaInterpolation",
             // the diagnostics report folder (MainWindow.Fields8.cs)
-            "diag_share", "scm" };
+            "diag_share", "scm",
+            // OPC (MainWindow.Opc.cs)
+            "OPCserver", "OPCprogram" };
 
         /// <summary>
         /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
