@@ -813,7 +813,7 @@ namespace Scanner
                         this.mqtt.write("BlueScan/Product/Productcode", lastModel);
                         // The result count topic is reset to 0 on every product change.
                         this.mqtt.write("BlueScan/Results/n", "0");
-                        this.mqtt.write("BlueScan/DateTime", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"));
+                        this.mqtt.write("BlueScan/DateTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                 }
             }
@@ -945,7 +945,7 @@ namespace Scanner
                         this.mqtt.write("BlueScan/Product/Filename", modelname);
                         this.mqtt.write("BlueScan/Product/Productcode", lastModel);
                         this.mqtt.write("BlueScan/Results/n", "0");
-                        this.mqtt.write("BlueScan/DateTime", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"));
+                        this.mqtt.write("BlueScan/DateTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                 }
             }

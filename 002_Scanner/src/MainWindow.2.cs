@@ -90,10 +90,9 @@ namespace Scanner
 
 
             // Finds the calibration model whose first model file matches lastModel by code and
-            // modelname by file name, ignoring case. The search starts at index 1, so entry 0 is
-            // never matched. If nothing matches, i stays -1 and every value below falls back to
-            // two decimals.
-            for (int k = 1; k < calModels.Count; k++)
+            // modelname by file name, ignoring case. If nothing matches, i stays -1 and every value
+            // below falls back to two decimals.
+            for (int k = 0; k < calModels.Count; k++)
             {
                 if (calModels[k].ModelFiles[0].Code == lastModel && calModels[k].ModelFiles[0].FileName.ToLower() == modelname.ToLower())
                 {
@@ -815,7 +814,7 @@ namespace Scanner
         private void ColourRows(int valueIndex, int hIndex, int nhIndex)
         {
             List<Const> consts = null;
-            for (int k = 1; k < calModels.Count; k++)
+            for (int k = 0; k < calModels.Count; k++)
                 if (calModels[k].ModelFiles[0].Code == lastModel && calModels[k].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { consts = calModels[k].modelfiles[0].constituents; break; }
             if (myResults.ItemsSource == null) return;
             foreach (var item in myResults.ItemsSource)

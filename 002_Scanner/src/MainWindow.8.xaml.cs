@@ -345,6 +345,7 @@ namespace Scanner
                 Increment = (int)myIncrement.Value;
                 IPv4 = myIP.Text;
                 QRIP = myQRIP.Text;
+                if (QRIP.Length > 0) StartQR();
                 b_SaveSpectra = false;
                 if (mySaveSpectra.IsChecked == true)
                 {
@@ -567,6 +568,7 @@ namespace Scanner
                 }
                 else
                 {
+                    if (OPCused) opc.disconnect();
                     OPCused = false;
                     useOPC = false;
                 }
@@ -579,6 +581,7 @@ namespace Scanner
                         // the UI thread.
                         mb = new ModBus();
                         mb.debug = debug;
+                        mb.logdir = logdir;
                         mb.connect();
                         int count = 0;
                         while (!mb.start_finished && count < 20)
@@ -917,7 +920,8 @@ namespace Scanner
                 PaintOnCanvas(myCanvas1, spc.l_spect, 1, nw, spc.sw, spc.ew, Localization.getString("Absorbance"));                
             }           
         }
-            /// <summary>
+
+        /// <summary>
         /// Switches the texts to the selected language and relabels the buttons that show them.
         /// </summary>
         private void LanguageChanged()

@@ -57,12 +57,6 @@ namespace Scanner
         internal float[,] ts_spect = new float[0, 0];
         internal float[] white_spect = new float[0];
         internal double[] wl;
-        // also declared by MainWindow.Services.cs (out of the build yet): drop these five lines when it joins
-        internal HTTP http = new HTTP();
-        internal bool HTTPServerUsed;
-        internal string ssEmail = "";
-        internal WSServer ws = new WSServer();
-        internal bool WSServerUsed;
         // the scan worker runs
         internal bool busy_scanning;
         // the scan worker waits for each progress code it reports to be handled

@@ -219,7 +219,7 @@ namespace Scanner
                 _ = this.ShowMessageAsync(Localization.getString("Warning"), Localization.getString("File") + " '" + report + "' " + Localization.getString("doesnotexist") + ".");
                 return;
             }
-            int ok = EmailSend(report, "support@vendor.example", "Diagnostics report: Instrument: " + sn + ", Version: " + version, Path.GetFileName(report));
+            int ok = EmailSend(report, supportEmail, "Diagnostics report: Instrument: " + sn + ", Version: " + version, Path.GetFileName(report));
             label2.Content = ok == 0 ? Localization.getString("success") : Localization.getString("Error");
         }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Windows.Threading;
 
 namespace Scanner
 {
@@ -26,6 +28,36 @@ namespace Scanner
             opc.Products = calModels.Select(c => c.Name).ToArray();
             opc.PCs = calModels.Select(c => c.ModelFiles[0].Code).ToArray();
             OPCused = opc.connect() == 0;
+            StartOPCCommands();
+        }
+
+        DispatcherTimer opcTimer = null;
+        bool opcCommandTaken = false;
+        /// <summary>
+        /// Mode 5: each second reads BlueScan.Control with the sample and product the control system wrote (readItem
+        /// fills OPC_* asynchronously, so a tick sees the previous tick's values). A command other than the program's
+        /// own texts starts one remote scan; finished_scanning writes "WAITING" again.
+        /// </summary>
+        private void StartOPCCommands()
+        {
+            if (opcTimer != null) return;
+            opcTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            opcTimer.Tick += (o, e) =>
+            {
+                if (!OPCused || Mode != 5) return;
+                string cmd = opc.OPC_Command;
+                if (cmd == "WAITING") opcCommandTaken = false;
+                else if (cmd != "" && cmd != "BlueScan started" && cmd != "BlueScan stopped" && !opcCommandTaken)
+                {
+                    opcCommandTaken = true;
+                    OnScanRemote(opc.OPC_SName, opc.OPC_SDesc, "", opc.OPC_MPC == "" ? "0" : opc.OPC_MPC);
+                }
+                opc.readItem("BlueScan.Sample.Name");
+                opc.readItem("BlueScan.Sample.Description");
+                opc.readItem("BlueScan.Product.Productcode");
+                opc.readItem("BlueScan.Control");
+            };
+            opcTimer.Start();
         }
     }
 }

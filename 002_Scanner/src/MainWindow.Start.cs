@@ -67,6 +67,7 @@ namespace Scanner
                 catch (Exception ex) { WriteDebug("AutoUpdateFkt: " + ex.Message + "\n"); }
                 if (ffm) OnFFM();
             };
+            StartServices();
             InitInstrument();
             InitDiagnostics();
             if (useOPC) StartOPC();

@@ -949,7 +949,7 @@ namespace Scanner
             {
                 outfile = GetSpectraFileName("", dt);
             }
-            else if (tt > 1) outfile = filepath + "\\" + calModels[sel].modelfiles[0].Code + "-" +
+            else if (sel >= 0 && tt > 1) outfile = filepath + "\\" + calModels[sel].modelfiles[0].Code + "-" +
                     filename.Replace(".nir", "").Replace(".csv", "").Replace(".spectra", "").Replace(".mat", "");
             // When the result CSV would have the same path as a CSV spectrum file, "-res" is added
             // so the spectrum file is not overwritten.
