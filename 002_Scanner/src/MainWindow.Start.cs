@@ -31,7 +31,9 @@ namespace Scanner
             fileformat = new[] { "SPC", "ISI NIR", "CSV", "Spectra", "ISI NIR (time stamp)", "MAT" };
             langs = new[] { "Čeština", "Deutsch", "English", "Français", "Norsk", "Espaniol", "汉语", "Polski", "Ελληνική", "Português", "ру́сский", "Türk", "한국어", "日本語", "украї́нська", "O'zbek", "عربي" };
             res = new[] { 0.1f, 0.25f, 0.5f, 1.0f, 2.0f, 4.0f, 5.0f, 7.0f, 10.0f };
-            crypt = Enumerable.Repeat((byte)49, 32).ToArray();
+            // the product's licence secret is not part of these files: a random one, so no licence code passes
+            crypt = new byte[32];
+            new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(crypt);
             key = MachineKey();
 
             // defaults of a first start (no Scanner.ini yet)
