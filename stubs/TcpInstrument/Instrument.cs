@@ -1,7 +1,8 @@
 // Stand-in for the NIR instrument on TCP, which can't be had here. It answers the command lines the window sends
 // (CR LF terminated) with the replies InstrumentLink parses: "OK", "ERROR <text>", "DATA <n> <values>",
 // "ENERGY <e0..e4>", text lines. Raw scans are computed: a lamp curve on the white standard, that curve times
-// 10^-absorbance of the sample it is given while a sample is loaded, dark counts when the sampler is empty.
+// 10^-absorbance of the sample it is given while a sample is loaded, dark counts when the sampler is empty; with the
+// wavelength standard in view (scanptcloud 3) the white counts carry its bands at the nominal peaks the window checks.
 // Start: mono TcpInstrument.exe <port> <sample.csv>   (sample.csv as Spectra.writeCSV writes it)
 using System;
 using System.Globalization;
@@ -20,6 +21,9 @@ namespace TcpInstrument
         private double first = 1100, last = 2500, rez = 2;
         private string position = "empty";
         private int rotation;
+        private bool standard;
+        // bands of the wavelength standard, at the nominal peaks of the window's accuracy test
+        private static readonly double[] standardPeaks = { 1132.9, 1260.82, 1320.2, 1534.15, 1681.26, 1757.6, 1847.3, 1935.77, 2005.77 };
         private readonly TcpListener listener;
 
         /// <summary>The sample: wavelengths (nm) and absorbances, interpolated onto the scan grid.</summary>
@@ -103,7 +107,8 @@ namespace TcpInstrument
             for (int i = 0; i < v.Length; i++)
             {
                 double wl = first + i * rez;
-                if (position == "white") v[i] = Lamp(wl);
+                if (position == "white" && standard) v[i] = Lamp(wl) * Math.Pow(10, -standardPeaks.Sum(c => 0.5 * Math.Exp(-0.5 * Math.Pow((wl - c) / 6, 2))));
+                else if (position == "white") v[i] = Lamp(wl);
                 else if (position == "sample") v[i] = Lamp(wl) * Math.Pow(10, -Absorbance(wl) * (1 + 0.001 * (rotation % 7 - 3)));
                 else v[i] = 5;
             }
@@ -127,6 +132,7 @@ namespace TcpInstrument
                 else if (cmd.StartsWith("set rez")) rez = double.Parse(p[2], CultureInfo.InvariantCulture);
                 else if (p[0] == "sampler")
                 {
+                    standard = false;
                     if (p[1] == "refcup") position = "white";
                     else if (p[1] == "load") { position = "sample"; rotation = 0; }
                     else if (p[1] == "rotate") rotation++;
@@ -135,6 +141,8 @@ namespace TcpInstrument
                 }
                 else if (p[0] == "rawscan") return new[] { Data(RawScan()), "OK" };
                 else if (cmd == "send params") return new[] { "wavelength = 0.0", "OK" };
+                else if (p[0] == "scanptcloud") standard = p.Length > 1 && p[1] == "3";
+                else if (cmd == "run dark_diags") return new[] { "OK" };
                 else if (cmd == "run lamp_diags")
                 {
                     string before = position;
@@ -146,7 +154,7 @@ namespace TcpInstrument
                     return new[] { "ENERGY " + e, Data(v), "OK" };
                 }
                 else if (!(p[0] == "set" || p[0] == "top_window_mode" || p[0] == "small_cup_mode" || p[0] == "bgtimer" || p[0] == "enable"
-                    || p[0] == "disable" || p[0] == "userdefined" || p[0] == "scanptcloud"))
+                    || p[0] == "disable" || p[0] == "userdefined"))
                     return new[] { "ERROR unknown command " + cmd };
                 return new[] { "OK" };
             }
