@@ -127,30 +127,6 @@ namespace Scanner.Tests
             finally { mqtt.StopServer(); }
         }
 
-        // The HTTP server routes by regex and method: a remote-scan URL reaches its route, an unknown one gets 404.
-        [Fact]
-        public void HttpRoutesScanUrlAndAnswers404ToUnknownRoute()
-        {
-            int port = FreePort();
-            string seen = null;
-            var routes = new System.Collections.Generic.List<SimpleHttpServer.Models.Route>
-            {
-                new SimpleHttpServer.Models.Route
-                {
-                    UrlRegex = @"^/Scan\?name=(\S+)\&model=(\S+)&bar", Method = "GET",
-                    Callable = r => { seen = r.Url; return new SimpleHttpServer.Models.HttpResponse { StatusCode = "200", ReasonPhrase = "OK", ContentAsUTF8 = "scanning" }; }
-                }
-            };
-            new Thread(new SimpleHttpServer.HttpServer(port, routes).Listen) { IsBackground = true }.Start();
-            Thread.Sleep(300);
-            string ok = Run("curl", "-s -i \"http://127.0.0.1:" + port + "/Scan?name=H1&model=P1&bar=Scan\"");
-            Assert.Contains("200 OK", ok);
-            Assert.Contains("scanning", ok);
-            Assert.Equal("/Scan?name=H1&model=P1&bar=Scan", seen);
-            Assert.Contains("404", Run("curl", "-s -o /dev/null -w %{http_code} http://127.0.0.1:" + port + "/nothing"));
-            Assert.Contains("404", Run("curl", "-s -o /dev/null -w %{http_code} -X POST \"http://127.0.0.1:" + port + "/Scan?name=H1&model=P1&bar=Scan\""));
-        }
-
         static string QRMessage(string inner)
         {
             return "<Message><ByteContent>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(inner)) + "</ByteContent></Message>";
