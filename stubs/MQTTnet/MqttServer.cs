@@ -25,8 +25,6 @@ namespace MQTTnet.Server
         private readonly List<Session> sessions = new List<Session>();
         private readonly Dictionary<string, byte[]> retained = new Dictionary<string, byte[]>();
 
-        public bool IsStarted { get { return listener != null; } }
-
         /// <summary>Listens on all interfaces; clients are served on their own threads.</summary>
         public void Start(int port)
         {
