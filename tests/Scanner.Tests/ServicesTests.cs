@@ -11,8 +11,8 @@ using Xunit;
 namespace Scanner.Tests
 {
     // The outputs and inputs beside the window, each against a real peer on loopback (Debian's mbpoll, mosquitto_sub,
-    // curl, python3 -m aiosmtpd) or a client the test opens. ModBus.write/clear, Report2Excel.write and HTTP name WPF
-    // types, which Mono lacks: their parts that run are tested here.
+    // python3 -m aiosmtpd) or a client the test opens. ModBus.write/clear, Report2Excel.write and HTTP name WPF
+    // types, which Mono lacks: of these, the parts of ModBus that run are tested here.
     public class ServicesTests
     {
         static int FreePort()
