@@ -21,22 +21,22 @@ namespace Scanner
             // their own.
             BtCancel.Content = Localization.getString("Cancel");
             BtOk.Content = Localization.getString("Continue");
-            BtCancel.Click += (s, e) => Cancel_Clicked();
-            BtOk.Click += (s, e) => Ok_Clicked();
         }
         public string ResponseText
         {
-            get { return tb.Text; }
-            set { tb.Text = value; }
+            // Reads always return an empty string and writes are discarded; the text box is not
+            // read.
+            get { return ""; }
+            set { }
         }
 
         private void Cancel_Clicked()
         {
-            DialogResult = false;
+            
         }
         private void Ok_Clicked()
         {
-            DialogResult = true;
+            
         }
     }
 }
