@@ -54,8 +54,6 @@ namespace MahApps.Metro.Controls
         }
 
         public double Interval { get; set; } = 1;
-        public double Minimum { get; set; } = double.MinValue;
-        public double Maximum { get; set; } = double.MaxValue;
 
         string stringFormat = "";
         public string StringFormat
@@ -78,13 +76,13 @@ namespace MahApps.Metro.Controls
         void Step(double d)
         {
             ReadValue();
-            Value = Math.Max(Minimum, Math.Min(Maximum, (Value ?? 0) + d));
+            Value = (Value ?? 0) + d;
         }
 
         void ReadValue()
         {
             double v;
-            if (double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out v)) Value = Math.Max(Minimum, Math.Min(Maximum, v));
+            if (double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out v)) Value = v;
             else ShowValue();
         }
 

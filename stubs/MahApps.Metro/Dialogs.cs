@@ -7,27 +7,24 @@ using System.Windows.Controls;
 
 namespace MahApps.Metro.Controls.Dialogs
 {
-    public enum MessageDialogStyle { Affirmative, AffirmativeAndNegative, AffirmativeAndNegativeAndSingleAuxiliary, AffirmativeAndNegativeAndDoubleAuxiliary }
-    public enum MessageDialogResult { Canceled = -1, Negative = 0, Affirmative = 1, FirstAuxiliary, SecondAuxiliary }
+    public enum MessageDialogStyle { Affirmative, AffirmativeAndNegative, AffirmativeAndNegativeAndSingleAuxiliary }
+    public enum MessageDialogResult { Canceled = -1, Negative = 0, Affirmative = 1, FirstAuxiliary }
 
     public class MetroDialogSettings
     {
         public string AffirmativeButtonText { get; set; } = "OK";
         public string NegativeButtonText { get; set; } = "Cancel";
         public string FirstAuxiliaryButtonText { get; set; } = "Cancel";
-        public string DefaultText { get; set; } = "";
     }
 
     public class LoginDialogSettings : MetroDialogSettings
     {
         public bool ShouldHideUsername { get; set; }
         public bool EnablePasswordPreview { get; set; }
-        public string InitialUsername { get; set; } = "";
     }
 
     public class LoginDialogData
     {
-        public string Username { get; internal set; }
         public string Password { get; internal set; }
     }
 
@@ -88,7 +85,7 @@ namespace MahApps.Metro.Controls.Dialogs
             AddButton(w, buttons, settings.AffirmativeButtonText, () => result = MessageDialogResult.Affirmative, true);
             if (style != MessageDialogStyle.Affirmative)
                 AddButton(w, buttons, settings.NegativeButtonText, () => result = MessageDialogResult.Negative, false, true);
-            if (style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary || style == MessageDialogStyle.AffirmativeAndNegativeAndDoubleAuxiliary)
+            if (style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary)
                 AddButton(w, buttons, settings.FirstAuxiliaryButtonText, () => result = MessageDialogResult.FirstAuxiliary);
             w.ShowDialog();
             if (result == MessageDialogResult.Canceled && style == MessageDialogStyle.Affirmative) result = MessageDialogResult.Affirmative;
@@ -101,7 +98,7 @@ namespace MahApps.Metro.Controls.Dialogs
             string result = null;
             StackPanel panel;
             Window w = Dialog(window, title, message, out panel);
-            TextBox input = new TextBox { Text = settings.DefaultText, MinWidth = 250, Margin = new Thickness(0, 0, 0, 10) };
+            TextBox input = new TextBox { MinWidth = 250, Margin = new Thickness(0, 0, 0, 10) };
             panel.Children.Add(input);
             StackPanel buttons = Buttons(panel);
             AddButton(w, buttons, settings.AffirmativeButtonText, () => result = input.Text, true);
@@ -117,7 +114,7 @@ namespace MahApps.Metro.Controls.Dialogs
             LoginDialogData result = null;
             StackPanel panel;
             Window w = Dialog(window, title, message, out panel);
-            TextBox user = new TextBox { Text = settings.InitialUsername, MinWidth = 250, Margin = new Thickness(0, 0, 0, 5) };
+            TextBox user = new TextBox { MinWidth = 250, Margin = new Thickness(0, 0, 0, 5) };
             if (!settings.ShouldHideUsername) panel.Children.Add(user);
             PasswordBox hidden = new PasswordBox { MinWidth = 250, Margin = new Thickness(0, 0, 0, 5) };
             TextBox shown = new TextBox { MinWidth = 250, Margin = new Thickness(0, 0, 0, 5), Visibility = Visibility.Collapsed };
@@ -133,7 +130,6 @@ namespace MahApps.Metro.Controls.Dialogs
             StackPanel buttons = Buttons(panel);
             AddButton(w, buttons, settings.AffirmativeButtonText, () => result = new LoginDialogData
             {
-                Username = user.Text,
                 Password = shown.Visibility == Visibility.Visible ? shown.Text : hidden.Password
             }, true);
             AddButton(w, buttons, settings.NegativeButtonText, () => result = null, false, true);
