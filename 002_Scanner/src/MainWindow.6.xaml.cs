@@ -39,6 +39,8 @@ namespace Scanner
     public partial class MainWindow : MetroWindow
     {
 
+        private int OnTakeIntensity(int type) => OnTakeIntensity(type, null);
+
         /// <summary>
         /// Runs one diagnostic step selected by type and returns 1 for pass, -1 for fail, -10 when
         /// the receive side flags an error, and 0 for a stop, for type 0, or when nothing was
@@ -47,8 +49,6 @@ namespace Scanner
         /// for types 2, 22, 23 and 3 are only reached on the last repeat (bw + 1 == diag_repeats);
         /// earlier repeats fall through and return 0.
         /// </summary>
-        private int OnTakeIntensity(int type) => OnTakeIntensity(type, null);
-
         private int OnTakeIntensity(int type,object sender)
         {
 
