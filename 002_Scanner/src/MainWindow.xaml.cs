@@ -899,7 +899,7 @@ namespace Scanner
                         Report(worker, 2000);
                         if (!full_scan) break;
                     }
-                    if (stopped) { InstrumentCommand("sampler dump"); Report(worker, -1); return; }
+                    if (stopped) { OnDumpSample(); Report(worker, -1); return; }
                     if (InstrumentCommand("rawscan") < 0) return;
                     for (int j = 0; j < n; j++)
                     {
@@ -910,7 +910,7 @@ namespace Scanner
                     if (InstrumentCommand("sampler rotate") < 0) return;
                     Report(worker, step++);
                 }
-                InstrumentCommand("sampler dump");
+                OnDumpSample();
                 float[,] raw = new float[taken, n], absorb = new float[taken, n];
                 Array.Copy(ts_spect, raw, taken * n);
                 Array.Copy(ss_spect, absorb, taken * n);
