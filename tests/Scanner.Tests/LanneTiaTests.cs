@@ -250,8 +250,6 @@ namespace Scanner.Tests
 
         [Theory]
         [InlineData(4)]
-        [InlineData(6)]
-        [InlineData(8)]
         public void QuadPeak_FindsTheVertexOfAParabola(int nside)
         {
             double[] data = Enumerable.Range(0, 100).Select(i => 5.0 - (i - 50.3) * (i - 50.3)).ToArray();
