@@ -836,11 +836,9 @@ namespace Alligator
                                         for (int i = 0; i < cp; i++)
                                         {
                                             // Repro rows are scaled by rfactor and by
-                                            // sqrt((n-11)/(m-1)). Both terms are integers, so the
-                                            // division is an integer division: with n=30
-                                            // calibration rows and m=5 standards, 19/4 = 4 and the
-                                            // factor is 2. If n is 11 or less, or m is 1, the
-                                            // factor becomes 0 or the division throws.
+                                            // sqrt((n-11)/(m-1)): with n=30 calibration rows and
+                                            // m=5 standards, sqrt(19/4) = 2.18. With n below 11
+                                            // the factor is NaN, with m=1 infinite.
                                             arr1[j + sampleIn.GetLength(0)][i] = repsampleIn[j][i] * rfactor[c] * Math.Sqrt((double)(sampleIn.GetLength(0) - 10 - 1) / (repsampleIn.GetLength(0) - 1));
                                         }
                                         arr2[j + sampleIn.GetLength(0)][0] = repsampleOut[j][0];
