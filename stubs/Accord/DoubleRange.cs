@@ -11,6 +11,5 @@ namespace Accord
 
         public double Min { get; set; }
         public double Max { get; set; }
-        public double Length { get { return Max - Min; } }
     }
 }

@@ -1,5 +1,5 @@
 // Replacement for Accord.Math.Optimization.Losses.SquareLoss (Accord.NET is not served):
-// the summed squared error per sample, averaged over the samples (Mean), optionally its root (Root).
+// the summed squared error per sample, averaged over the samples.
 namespace Accord.Math.Optimization.Losses
 {
     public class SquareLoss
@@ -9,11 +9,7 @@ namespace Accord.Math.Optimization.Losses
         public SquareLoss(double[][] expected)
         {
             this.expected = expected;
-            Mean = true;
         }
-
-        public bool Mean { get; set; }
-        public bool Root { get; set; }
 
         public double Loss(double[][] actual)
         {
@@ -24,9 +20,7 @@ namespace Accord.Math.Optimization.Losses
                     double d = actual[i][j] - expected[i][j];
                     sum += d * d;
                 }
-            if (Mean) sum /= expected.Length;
-            if (Root) sum = System.Math.Sqrt(sum);
-            return sum;
+            return sum / expected.Length;
         }
     }
 }

@@ -18,15 +18,6 @@ namespace Accord.Neuro
         public double Function(double x) { return 1.0 / (1.0 + System.Math.Exp(-Alpha * x)); }
     }
 
-    /// <summary>f(x) = 2 / (1 + exp(-Alpha x)) - 1.</summary>
-    public class BipolarSigmoidFunction : IActivationFunction
-    {
-        public BipolarSigmoidFunction() : this(2) { }
-        public BipolarSigmoidFunction(double alpha) { Alpha = alpha; }
-        public double Alpha { get; set; }
-        public double Function(double x) { return 2.0 / (1.0 + System.Math.Exp(-Alpha * x)) - 1.0; }
-    }
-
     public class ActivationLayer
     {
         public ActivationLayer(int neuronsCount, int inputsCount, IActivationFunction function)

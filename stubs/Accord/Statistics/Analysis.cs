@@ -5,10 +5,7 @@ namespace Accord.Statistics.Analysis
 {
     public enum AnalysisMethod
     {
-        Center = 0,
-        Standardize = 1,
-        Covariance = Center,
-        Correlation = Standardize
+        Center
     }
 
     public enum PartialLeastSquaresAlgorithm

@@ -1,5 +1,5 @@
 // Replacement for Accord.Statistics.Kernels (Accord.NET is not served): the kernel interface and the
-// Gaussian and linear kernels a support vector machine evaluates.
+// Gaussian kernel a support vector machine evaluates.
 namespace Accord.Statistics.Kernels
 {
     public interface IKernel
@@ -17,43 +17,12 @@ namespace Accord.Statistics.Kernels
             gamma = 1.0 / (2 * sigma * sigma);
         }
 
-        public double Sigma
-        {
-            get { return System.Math.Sqrt(1.0 / (2 * gamma)); }
-            set { gamma = 1.0 / (2 * value * value); }
-        }
-
-        public double Gamma
-        {
-            get { return gamma; }
-            set { gamma = value; }
-        }
-
         public double Function(double[] x, double[] y)
         {
             double d = 0;
             for (int i = 0; i < x.Length; i++)
                 d += (x[i] - y[i]) * (x[i] - y[i]);
             return System.Math.Exp(-gamma * d);
-        }
-    }
-
-    /// <summary>k(x, y) = x·y + Constant.</summary>
-    public struct Linear : IKernel
-    {
-        public Linear(double constant)
-        {
-            Constant = constant;
-        }
-
-        public double Constant { get; set; }
-
-        public double Function(double[] x, double[] y)
-        {
-            double d = Constant;
-            for (int i = 0; i < x.Length; i++)
-                d += x[i] * y[i];
-            return d;
         }
     }
 }
