@@ -13,16 +13,14 @@ namespace Alligator
         public double[,] Loadings;
         /// <summary>Output loadings, [output, factor].</summary>
         public double[,] YLoadings;
-        /// <summary>Kept as given; the files do not say what the nPLS variant (skip 2) changes.</summary>
-        public int Skip;
         private double[,] rotation; // W (P'W)^-1, [input, factor]
 
+        /// <summary>skip (2 for nPLS) is not used: the files do not say what that variant changes.</summary>
         public PLShome(double[][] inputs, double[][] outputs, int factors, int skip)
         {
             int n = inputs.Length;
             NumberOfInputs = inputs[0].Length;
             NumberOfOutputs = outputs[0].Length;
-            Skip = skip;
             Weights = new double[NumberOfInputs, factors];
             Loadings = new double[NumberOfInputs, factors];
             YLoadings = new double[NumberOfOutputs, factors];

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 
 namespace Scanner
@@ -12,10 +11,7 @@ namespace Scanner
     [Serializable]
     public class PCAModel
     {
-        public string UID { get; set; }
         public string Name { get; set; }
-        public string Description { get; set; }
-        public DateTime Created { get; set; }
         [XmlElement("Master_number")]
         public string Mn { get; set; }
         [XmlElement("No_of_data_points_in_spectrum")]
@@ -43,17 +39,11 @@ namespace Scanner
         public float[] Eigenvalues { get; set; }
         /// <summary>Loadings, [component][used point].</summary>
         public float[][] Loadings { get; set; }
-
-        public ObservableCollection<PCASample> samples = new ObservableCollection<PCASample>();
     }
 
-    /// <summary>A calibration sample of a model: its name, id, lab value and component scores.</summary>
+    /// <summary>A calibration sample of a model; the model classes keep a list of them.</summary>
     [Serializable]
     public class PCASample
     {
-        public string Name { get; set; }
-        public string ID { get; set; }
-        public double Lab { get; set; }
-        public double[] Scores { get; set; }
     }
 }
