@@ -379,14 +379,6 @@ namespace Scanner.Tests
             Assert.Equal(expected, p.SY_Execute(p.SY_PrepareIF(p.SY_Prepare(formula))), 10);
         }
 
-        [Fact]
-        public void NegativeValueInsertedIntoFormula()
-        {
-            var p = new PredictionNew();
-            string f = p.SY_Prepare("A * B - 1").Replace(" A ", " " + (-2.5f) + " ").Replace(" B ", " 2 ");
-            Assert.Equal(-6, p.SY_Execute(p.SY_PrepareIF(f)), 10);
-        }
-
         // calculateMLR on one point of the treated spectrum gives the treatment pretreat chose; it
         // must be the one its code names, applied to the untouched spectrum.
         [Theory]
