@@ -131,10 +131,9 @@ namespace Scanner
                 float limit = 0;
                 int sccm = calModels.Count;
                 int ii2 = -1;
-                // The search starts at index 1, so calModels[0] is never matched. The first entry
-                // whose code equals lastModel and whose file name matches modelname, ignoring
-                // case, supplies the limit.
-                for (int i = 1; i < sccm; i++)
+                // The first entry whose code equals lastModel and whose file name matches
+                // modelname, ignoring case, supplies the limit.
+                for (int i = 0; i < sccm; i++)
                 {
                     if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
                 }
@@ -268,7 +267,7 @@ namespace Scanner
                     float limit = 0;
                     int sccm = calModels.Count;
                     int ii2 = -1;
-                    for (int i = 1; i < sccm; i++)
+                    for (int i = 0; i < sccm; i++)
                     {
                         if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
                     }
@@ -353,8 +352,8 @@ namespace Scanner
                     int temp = spc.ns;
                     spc.ns = ii;
                     nmdl.zeroing = zeroing;
-                    // MLR models use calculateMLR. The results are read in the same l_erg layout
-                    // as for PLS.
+                    // MLR models use calculateMLR. The results hold one value per constituent
+                    // (l_erg[j][i][0]).
                     if (nmdl.calculateMLR(spc) < 0) { System.Windows.MessageBox.Show(Localization.getString("ErrorMatchingModel2")); return -1; }
                     spc.ns = temp;
                     string m2 = Localization.getString("Constituent") + ":\t" + Localization.getString("Value") + "\tSD\n";
@@ -363,7 +362,7 @@ namespace Scanner
                     {
                         for (int j = 0; j < 7; j++)
                         {
-                            erg7[i] = erg7[i] + nmdl.l_erg[j][i][nmdl.fact[i] - 1];
+                            erg7[i] = erg7[i] + nmdl.l_erg[j][i][0];
                         }
                         erg7[i] = erg7[i] / 7;
                     }
@@ -372,7 +371,7 @@ namespace Scanner
                     {
                         for (int j = 0; j < 7; j++)
                         {
-                            erg3[i] = erg3[i] + (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]) * (nmdl.l_erg[j][i][nmdl.fact[i] - 1] - erg7[i]);
+                            erg3[i] = erg3[i] + (nmdl.l_erg[j][i][0] - erg7[i]) * (nmdl.l_erg[j][i][0] - erg7[i]);
                         }
                         erg3[i] = (float)Math.Sqrt(erg3[i] / 7d);
                     }
@@ -384,7 +383,7 @@ namespace Scanner
                     float limit = 0;
                     int sccm = calModels.Count;
                     int ii2 = -1;
-                    for (int i = 1; i < sccm; i++)
+                    for (int i = 0; i < sccm; i++)
                     {
                         if (calModels[i].ModelFiles[0].Code == lastModel && calModels[i].ModelFiles[0].FileName.ToLower() == modelname.ToLower()) { ii2 = i; break; }
                     }
@@ -394,7 +393,7 @@ namespace Scanner
                         for (int i = 0; i < nmdl.nc; i++)
                         {
                             m2 = m2 + "\n" + nmdl.nameeqa[i];
-                            for (int j = 0; j < 7; j++) m2 = m2 + "\t" + Round(nmdl.l_erg[j][i][nmdl.fact[i] - 1], 2);
+                            for (int j = 0; j < 7; j++) m2 = m2 + "\t" + Round(nmdl.l_erg[j][i][0], 2);
                         }
                         WriteDebug(m2 + "\r\n", 1);
                     }

@@ -332,10 +332,9 @@ namespace Scanner
                     float l_rms = 0;
                     int nmodels = calModels.Count;
                     int pos = -1;
-                    // The search starts at index 1, so calModels[0] is never matched. The model
-                    // must match both by code and by file name, with file names compared without
-                    // regard to case.
-                    for (int i = 1; i < nmodels; i++)
+                    // The model must match both by code and by file name, with file names compared
+                    // without regard to case.
+                    for (int i = 0; i < nmodels; i++)
                     {
                         if (calModels[i].ModelFiles[0].Code == lastModel)
                         {
