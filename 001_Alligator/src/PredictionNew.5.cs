@@ -56,13 +56,11 @@ namespace Alligator
         public float[]
             pcamean = new float[4200],
             pcasd = new float[4200],
-            pcamscmean = new float[4200],
-            pcaemscmean = new float[4200];
+            pcamscmean = new float[4200];
 
         public float[] filestd = new float[4200],
             filestdb = new float[4200],
-            filestdc = new float[4200],
-            stdshift = new float[4200];
+            filestdc = new float[4200];
 
         public string woutput = "";
 
@@ -93,36 +91,6 @@ namespace Alligator
 
             // Only a run that completed without an error clears the running flag.
             running = false;
-        }
-
-        /// <summary>
-        /// Weighted neighbour estimate of each point: the comma separated kernel (odd length, centred
-        /// on the point) applied to x and divided by the sum of its taps. Points closer to an end
-        /// than half the kernel stay 0.
-        /// </summary>
-        public float[] Convolution(float[] x, string kernel, int n)
-        {
-            string[] parts = kernel.Split(',');
-            double[] k = new double[parts.Length];
-            double sum = 0;
-            for (int i = 0; i < parts.Length; i++)
-            {
-                k[i] = Double.Parse(parts[i].Trim(), CultureInfo.InvariantCulture);
-                sum += k[i];
-            }
-            if (sum == 0) sum = 1;
-            int half = k.Length / 2;
-            float[] back = new float[n];
-            for (int i = half; i < n - half; i++)
-            {
-                double v = 0;
-                for (int j = 0; j < k.Length; j++)
-                {
-                    v += k[j] * x[i + j - half];
-                }
-                back[i] = (float)(v / sum);
-            }
-            return back;
         }
     }
 }

@@ -3,7 +3,7 @@ using System;
 
 namespace Scanner
 {
-    // Settings and state of the window's start, options, products, network and touch mode (window part 1)
+    // Settings and state of the window's start, options, products, network and touch mode
     public partial class MainWindow : MetroWindow
     {
         internal string _pw;

@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 
 namespace Scanner
 {
-    // State of the measurement path: scan, spectrum files, prediction, results (window part 2)
+    // State of the measurement path: scan, spectrum files, prediction, results
     public partial class MainWindow : MetroWindow
     {
         internal bool b_NewSaveSpectra;

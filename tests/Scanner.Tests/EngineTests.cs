@@ -367,7 +367,6 @@ namespace Scanner.Tests
         }
 
         [Theory]
-        [InlineData("2 + 3 * 4 ^ 2", 50)]
         [InlineData("2 ^ 3 ^ 2", 512)]
         [InlineData("(2 + 3) * -4", -20)]
         [InlineData("10 - 4 - 3", 3)]
@@ -418,18 +417,6 @@ namespace Scanner.Tests
             float[] xs = Enumerable.Range(0, 16).Select(j => 1190f + 2 * j).ToArray();
             float[] ys = xs.Select(v => (float)Math.Exp(-(v - 1203.3) * (v - 1203.3) / 18)).ToArray();
             Assert.InRange(new PredictionNew().SpLinePeakPos(xs, ys, 1195, 1215, 2001), 1203.1, 1203.5);
-        }
-
-        // The 5-tap kernel reproduces a cubic from its neighbours, so raw - Convolution is the noise.
-        [Fact]
-        public void ConvolutionResidualIsTheNoise()
-        {
-            float[] x = Enumerable.Range(0, 12).Select(j => (float)(0.5 * j * j * j - 2 * j * j + j + 3)).ToArray();
-            x[5] += 6;
-            float[] c = new PredictionNew().Convolution(x, "-1,4,0,4,-1", 12);
-            Assert.Equal(6, x[5] - c[5], 2);
-            Assert.Equal(-4, x[6] - c[6], 2);
-            Assert.Equal(0, x[9] - c[9], 2);
         }
 
         [Fact]

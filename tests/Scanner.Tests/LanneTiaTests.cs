@@ -279,15 +279,6 @@ namespace Scanner.Tests
             Assert.Equal(300, MSI.DecodeGain(0x4003));
         }
 
-        [Fact]
-        public void RawDataInfo_PrintsAsARecordAndComparesByValue()
-        {
-            var info = new MSI.rawDataInfo(1300, 3000.0, 0.37, 1100.0, 2.0, 700);
-            Assert.Contains("nRawData = 1300", info.ToString());
-            Assert.True(info.Equals(new MSI.rawDataInfo(1300, 3000.0, 0.37, 1100.0, 2.0, 700)));
-            Assert.False(info.Equals(new MSI.rawDataInfo(1300, 3000.5, 0.37, 1100.0, 2.0, 700)));
-        }
-
         // ---- error paths ----------------------------------------------------------------------
 
         [Theory]

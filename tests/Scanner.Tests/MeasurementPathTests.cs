@@ -10,11 +10,11 @@ using Xunit;
 namespace Scanner.Tests
 {
     // The measurement path of the window: spectrum files, the older .eqa engine, the TCP instrument link.
-    public class WindowPart2Tests : IDisposable
+    public class MeasurementPathTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "w7-" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "measurement-" + Guid.NewGuid().ToString("N"));
 
-        public WindowPart2Tests() { Directory.CreateDirectory(dir); }
+        public MeasurementPathTests() { Directory.CreateDirectory(dir); }
         public void Dispose() { Directory.Delete(dir, true); }
 
         private static Spectra Scan(int nw, float sw, float ew, Func<int, float> f)
