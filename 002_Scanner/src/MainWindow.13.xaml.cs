@@ -142,64 +142,6 @@ namespace Scanner
         }
 
         /// <summary>
-        /// Create a PDF document of the marked product's settings (ModelOutput1, ModelOutput, ModelOutput2) and open it
-        /// </summary>
-        /// <param name="sender">event sender</param>
-        /// <param name="e">event arguments</param>
-        private void OnPrintModel(object sender, RoutedEventArgs e)
-        {
-            if (TV.SelectedItem as CalModel == null)
-            {
-                DialogManager.ShowMessageAsync(this, Localization.getString("Info"), Localization.getString("YouNeedToMark"));
-                return;
-            }
-            posprint = calModels.IndexOf(TV.SelectedItem as CalModel);
-            QuestPDF.Settings.License = LicenseType.Professional;
-
-            DateTime dt = DateTime.Now;
-            Document document = Document.Create(container =>
-            {
-                container.Page(page =>
-                {
-                    page.Size(PageSizes.A4);
-                    page.MarginRight(1, Unit.Centimetre);
-                    page.MarginLeft(2, Unit.Centimetre);
-                    page.MarginTop(2, Unit.Centimetre);
-                    page.MarginBottom(2, Unit.Centimetre);
-                    page.DefaultTextStyle(x => x.FontSize(11));
-
-                    page.Content().Column(column =>
-                    {
-                        column.Spacing(5);
-                        column.Item().Element(ModelOutput1);
-                        column.Item().Element(ModelOutput);
-                        column.Item().Element(ModelOutput2);
-                        column.Item().Text("Date: " + string.Format("{0:yyyy-MM-dd}", dt)).Bold();
-                    });
-
-                    page.Footer().AlignCenter().Text(x =>
-                    {
-                        x.Span("Page ");
-                        x.CurrentPageNumber();
-                        x.Span(" - ");
-                        x.TotalPages();
-                    });
-                });
-            });
-
-            document.WithMetadata(new DocumentMetadata { Title = "Product Settings", Subject = "Documentation", Author = "" });
-
-            string spath = logdir + "Product-Settings-" + string.Format("{0:yyyyMMdd-HHmmss}", dt) + ".pdf";
-            document.GeneratePdf(@spath);
-
-            Process systemCommand = new Process();
-            systemCommand.StartInfo = new ProcessStartInfo(spath);
-            systemCommand.StartInfo.CreateNoWindow = true;
-            systemCommand.StartInfo.UseShellExecute = true;
-            systemCommand.Start();
-        }
-
-        /// <summary>
         /// Export a model to config, copy the files and zip it to *.export
         /// </summary>
         /// <param name="sender">event sender</param>
