@@ -228,7 +228,7 @@ namespace Scanner
                         // This handler runs when QuestPDF lays out the page, inside GeneratePdf,
                         // not when the document is defined. The size it receives is the space the
                         // layout grants, and the SVG is drawn to that width and height.
-                        col.Item().PaddingTop(30).Svg(size =>
+                        col.Item().PaddingTop(30).Image(style: ImageScaling.FitWidth, handler: size =>
                         {
                             ScottPlot.Plot myPlot = new();
                             ScottPlot.IColormap jet = new ScottPlot.Colormaps.Jet();

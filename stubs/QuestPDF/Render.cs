@@ -42,11 +42,7 @@ namespace QuestPDF.Elements
         internal override bool Extends => Child?.Extends ?? false;
     }
 
-    internal class TableCell : Slot, ITableCellContainer
-    {
-        internal int ColumnSpan = 1;
-        internal int RowSpan = 1;
-    }
+    internal class TableCell : Slot, ITableCellContainer { }
 
     internal abstract class Decorator : Element
     {
@@ -68,58 +64,33 @@ namespace QuestPDF.Elements
 
     internal class BorderElement : Decorator
     {
-        private readonly float l, t, r, b;
-        internal BorderElement(float l, float t, float r, float b) { this.l = l; this.t = t; this.r = r; this.b = b; }
+        private readonly float t, b;
+        internal BorderElement(float t, float b) { this.t = t; this.b = b; }
         internal override void Draw(Ctx c, float x, float y, float w, float h)
         {
             Inner.Draw(c, x, y, w, h);
             if (t > 0) c.G.DrawLine(new XPen(XColors.Black, t), x, y, x + w, y);
             if (b > 0) c.G.DrawLine(new XPen(XColors.Black, b), x, y + h, x + w, y + h);
-            if (l > 0) c.G.DrawLine(new XPen(XColors.Black, l), x, y, x, y + h);
-            if (r > 0) c.G.DrawLine(new XPen(XColors.Black, r), x + w, y, x + w, y + h);
-        }
-    }
-
-    internal class BackgroundElement : Decorator
-    {
-        private readonly string color;
-        internal BackgroundElement(string color) { this.color = color; }
-        internal override void Draw(Ctx c, float x, float y, float w, float h)
-        {
-            c.G.DrawRectangle(new XSolidBrush(Paint.Color(color)), x, y, w, h);
-            Inner.Draw(c, x, y, w, h);
         }
     }
 
     internal class AlignElement : Decorator
     {
-        private readonly int? horizontal, vertical;
-        internal AlignElement(int? horizontal, int? vertical) { this.horizontal = horizontal; this.vertical = vertical; }
+        private readonly int horizontal;
+        internal AlignElement(int horizontal) { this.horizontal = horizontal; }
         internal override void Draw(Ctx c, float x, float y, float w, float h)
         {
-            float cw = horizontal.HasValue ? Math.Min(w, Inner.NaturalWidth(c, w)) : w;
-            float ch = vertical.HasValue ? Math.Min(h, Inner.Measure(c, cw)) : h;
-            float dx = horizontal.HasValue ? (w - cw) * horizontal.Value / 2f : 0;
-            float dy = vertical.HasValue ? (h - ch) * vertical.Value / 2f : 0;
-            Inner.Draw(c, x + dx, y + dy, cw, ch);
+            float cw = Math.Min(w, Inner.NaturalWidth(c, w));
+            Inner.Draw(c, x + (w - cw) * horizontal / 2f, y, cw, h);
         }
     }
 
-    internal class SizeElement : Decorator
+    internal class HeightElement : Decorator
     {
-        private readonly float? width, height;
-        internal SizeElement(float? width, float? height) { this.width = width; this.height = height; }
-        internal override float Measure(Ctx c, float w) => height ?? Inner.Measure(c, Math.Min(w, width ?? w));
-        internal override float NaturalWidth(Ctx c, float w) => width ?? Inner.NaturalWidth(c, w);
-        internal override void Draw(Ctx c, float x, float y, float w, float h) => Inner.Draw(c, x, y, Math.Min(w, width ?? w), height ?? h);
-    }
-
-    internal class AspectRatioElement : Decorator
-    {
-        private readonly float ratio;
-        internal AspectRatioElement(float ratio) { this.ratio = ratio > 0 ? ratio : 1; }
-        internal override float Measure(Ctx c, float w) => w / ratio;
-        internal override void Draw(Ctx c, float x, float y, float w, float h) => Inner.Draw(c, x, y, w, w / ratio);
+        private readonly float height;
+        internal HeightElement(float height) { this.height = height; }
+        internal override float Measure(Ctx c, float w) => height;
+        internal override void Draw(Ctx c, float x, float y, float w, float h) => Inner.Draw(c, x, y, w, height);
     }
 
     internal class ExtendElement : Decorator
@@ -131,21 +102,6 @@ namespace QuestPDF.Elements
     {
         internal override float Measure(Ctx c, float w) => c.Page <= 1 ? Inner.Measure(c, w) : 0;
         internal override void Draw(Ctx c, float x, float y, float w, float h) { if (c.Page <= 1) Inner.Draw(c, x, y, w, h); }
-    }
-
-    internal class ScaleToFitElement : Decorator
-    {
-        internal override void Draw(Ctx c, float x, float y, float w, float h)
-        {
-            float need = Inner.Measure(c, w);
-            if (need <= h || need <= 0) { Inner.Draw(c, x, y, w, h); return; }
-            float s = h / need;
-            var state = c.G.Save();
-            c.G.TranslateTransform(x, y);
-            c.G.ScaleTransform(s);
-            Inner.Draw(c, 0, 0, w, need);
-            c.G.Restore(state);
-        }
     }
 
     internal class ColumnElement : Element
@@ -165,57 +121,10 @@ namespace QuestPDF.Elements
         }
     }
 
-    internal class RowElement : Element
-    {
-        private readonly List<(Slot slot, float constant, float relative)> items = new List<(Slot, float, float)>();
-        internal float Spacing;
-
-        internal IContainer Add(float constant, float relative)
-        {
-            var slot = new Slot();
-            items.Add((slot, constant, relative));
-            return slot;
-        }
-
-        private float[] Widths(Ctx c, float w)
-        {
-            var widths = new float[items.Count];
-            float used = Spacing * Math.Max(0, items.Count - 1), weights = 0;
-            for (int i = 0; i < items.Count; i++)
-            {
-                if (items[i].constant > 0) widths[i] = items[i].constant;
-                else if (items[i].constant < 0) widths[i] = items[i].slot.NaturalWidth(c, w);
-                weights += items[i].relative;
-                used += widths[i];
-            }
-            for (int i = 0; i < items.Count; i++)
-                if (items[i].relative > 0) widths[i] = Math.Max(0, w - used) * items[i].relative / weights;
-            return widths;
-        }
-
-        internal override float Measure(Ctx c, float w)
-        {
-            var widths = Widths(c, w);
-            float h = 0;
-            for (int i = 0; i < items.Count; i++) h = Math.Max(h, items[i].slot.Measure(c, widths[i]));
-            return h;
-        }
-
-        internal override void Draw(Ctx c, float x, float y, float w, float h)
-        {
-            var widths = Widths(c, w);
-            for (int i = 0; i < items.Count; i++)
-            {
-                items[i].slot.Draw(c, x, y, widths[i], h);
-                x += widths[i] + Spacing;
-            }
-        }
-    }
-
     /// <summary>Cells placed left to right into the columns, a new row when a row is full.</summary>
     internal class TableElement : Element
     {
-        internal readonly List<(float constant, float relative)> Columns = new List<(float, float)>();
+        internal readonly List<float> Columns = new List<float>();
         internal readonly List<TableCell> HeaderCells = new List<TableCell>();
         internal readonly List<TableCell> Cells = new List<TableCell>();
 
@@ -231,70 +140,29 @@ namespace QuestPDF.Elements
         {
             var g = new Grid();
             int n = Math.Max(1, Columns.Count);
-            g.W = new float[n];
+            g.W = Columns.Count == 0 ? new[] { w } : Columns.ToArray();
             g.X = new float[n];
-            float fixedW = Columns.Sum(k => k.constant), weights = Columns.Sum(k => k.relative);
-            for (int i = 0; i < Columns.Count; i++)
-                g.W[i] = Columns[i].constant > 0 ? Columns[i].constant : Math.Max(0, w - fixedW) * Columns[i].relative / Math.Max(weights, 1e-6f);
-            if (Columns.Count == 0) g.W[0] = w;
             for (int i = 1; i < n; i++) g.X[i] = g.X[i - 1] + g.W[i - 1];
-
-            var taken = new HashSet<(int, int)>();
-            int row = 0, col = 0;
-            foreach (var cell in cells)
+            for (int i = 0; i < cells.Count; i++)
             {
-                int span = Math.Min(cell.ColumnSpan, n);
-                while (true)
-                {
-                    if (col + span > n) { row++; col = 0; continue; }
-                    bool free = true;
-                    for (int k = col; k < col + span; k++) if (taken.Contains((row, k))) free = false;
-                    if (free) break;
-                    col++;
-                }
-                for (int r = row; r < row + cell.RowSpan; r++)
-                    for (int k = col; k < col + span; k++) taken.Add((r, k));
-                g.Placed.Add((cell, row, col));
-                col += span;
-            }
-            int rows = taken.Count == 0 ? 0 : taken.Max(t => t.Item1) + 1;
-            for (int i = 0; i < rows; i++) g.Rows.Add(0);
-            foreach (var (cell, r, k) in g.Placed.OrderBy(p => p.cell.RowSpan))
-            {
-                float h = cell.Measure(c, CellWidth(g, cell, k));
-                float have = g.Height(r, r + cell.RowSpan);
-                if (h > have) g.Rows[r + cell.RowSpan - 1] += h - have;
+                int row = i / n, col = i % n;
+                if (row == g.Rows.Count) g.Rows.Add(0);
+                g.Placed.Add((cells[i], row, col));
+                g.Rows[row] = Math.Max(g.Rows[row], cells[i].Measure(c, g.W[col]));
             }
             return g;
         }
 
-        internal static float CellWidth(Grid g, TableCell cell, int col)
-        {
-            float s = 0;
-            for (int k = col; k < Math.Min(g.W.Length, col + cell.ColumnSpan); k++) s += g.W[k];
-            return s;
-        }
-
-        /// <summary>Row groups that stay together on a page (a row spanning into the next joins them).</summary>
-        internal static List<(int from, int to)> Groups(Grid g)
-        {
-            var groups = new List<(int, int)>();
-            int start = 0, end = 0;
-            for (int r = 0; r < g.Rows.Count; r++)
-            {
-                foreach (var p in g.Placed) if (p.row == r) end = Math.Max(end, r + p.cell.RowSpan);
-                end = Math.Max(end, r + 1);
-                if (end == r + 1) { groups.Add((start, end)); start = end; }
-            }
-            return groups;
-        }
+        /// <summary>The rows one by one as they go onto pages; an empty body gives one empty group, so the header is drawn.</summary>
+        internal static List<(int from, int to)> Groups(Grid g) =>
+            g.Rows.Count == 0 ? new List<(int, int)> { (0, 0) } : Enumerable.Range(0, g.Rows.Count).Select(r => (r, r + 1)).ToList();
 
         internal static void DrawRows(Ctx c, Grid g, int from, int to, float x, float y)
         {
             foreach (var (cell, r, k) in g.Placed)
             {
                 if (r < from || r >= to) continue;
-                cell.Draw(c, x + g.X[k], y + g.Height(from, r), CellWidth(g, cell, k), g.Height(r, Math.Min(g.Rows.Count, r + cell.RowSpan)));
+                cell.Draw(c, x + g.X[k], y + g.Height(from, r), g.W[k], g.Rows[r]);
             }
         }
 
@@ -321,8 +189,6 @@ namespace QuestPDF.Elements
     internal class TextElement : Element
     {
         internal readonly List<TextRun> Runs = new List<TextRun>();
-        internal int Align;
-        internal TextStyle Style;
 
         internal TextRun Add(string text, TextRunKind kind)
         {
@@ -339,7 +205,7 @@ namespace QuestPDF.Elements
             var lines = new List<Line> { new Line() };
             foreach (var run in Runs)
             {
-                var style = run.Style.Over(Style?.Over(c.Style) ?? c.Style);
+                var style = run.Style.Over(c.Style);
                 var font = Fonts.Font(style);
                 var color = Paint.Color(style.Color ?? "#000000");
                 float lineH = (style.Size ?? 12) * 1.2f;
@@ -386,45 +252,10 @@ namespace QuestPDF.Elements
         {
             foreach (var line in Lines(c, w))
             {
-                float dx = Align == 1 ? (w - line.W) / 2 : Align == 2 ? w - line.W : 0;
                 foreach (var piece in line.Pieces)
-                    c.G.DrawString(piece.Text, piece.Font, new XSolidBrush(piece.Color), x + dx + piece.X, y + line.H * 0.1f, XStringFormats.TopLeft);
+                    c.G.DrawString(piece.Text, piece.Font, new XSolidBrush(piece.Color), x + piece.X, y + line.H * 0.1f, XStringFormats.TopLeft);
                 y += line.H;
             }
-        }
-    }
-
-    internal enum ImageScaling { FitWidth, FitHeight, FitArea }
-
-    internal class ImageElement : Element
-    {
-        private readonly Func<Stream> open;
-        private XImage image;
-        internal ImageScaling Scaling = ImageScaling.FitWidth;
-        internal ImageElement(Func<Stream> open) { this.open = open; }
-
-        private XImage Image
-        {
-            get
-            {
-                if (image == null)
-                {
-                    var ms = new MemoryStream();
-                    using (var s = open()) s.CopyTo(ms);
-                    ms.Position = 0;
-                    image = XImage.FromStream(ms);
-                }
-                return image;
-            }
-        }
-
-        internal override float Measure(Ctx c, float w) => Scaling == ImageScaling.FitWidth ? (float)(w * Image.PointHeight / Image.PointWidth) : Math.Min((float)Image.PointHeight, (float)(w * Image.PointHeight / Image.PointWidth));
-
-        internal override void Draw(Ctx c, float x, float y, float w, float h)
-        {
-            double iw = Image.PointWidth, ih = Image.PointHeight;
-            double s = Scaling == ImageScaling.FitWidth ? w / iw : Scaling == ImageScaling.FitHeight ? h / ih : Math.Min(w / iw, h / ih);
-            c.G.DrawImage(Image, x, y, iw * s, ih * s);
         }
     }
 
@@ -536,9 +367,7 @@ namespace QuestPDF.Elements
                     var body = table.Layout(c, w, table.Cells);
                     float hh = head.Rows.Sum();
                     bool headerHere = false;
-                    var groups = TableElement.Groups(body);
-                    if (groups.Count == 0) groups.Add((0, 0));
-                    foreach (var (from, to) in groups)
+                    foreach (var (from, to) in TableElement.Groups(body))
                     {
                         float gh = body.Height(from, to);
                         float need = gh + (headerHere ? 0 : hh + gap);
