@@ -219,7 +219,7 @@ namespace Scanner
                 _ = this.ShowMessageAsync(Localization.getString("Warning"), Localization.getString("File") + " '" + report + "' " + Localization.getString("doesnotexist") + ".");
                 return;
             }
-            int ok = EmailSend(report, supportEmail, "Diagnostics report: Instrument: " + sn + ", Version: " + version, Path.GetFileName(report));
+            int ok = EmailSend(report, "support@vendor.example", "Diagnostics report: Instrument: " + sn + ", Version: " + version, Path.GetFileName(report));
             label2.Content = ok == 0 ? Localization.getString("success") : Localization.getString("Error");
         }
 
@@ -259,7 +259,13 @@ namespace Scanner
         /// </summary>
         internal double SD(float[,] data, int column)
         {
-            return DiagMath.SD(data, column, diag_repeats);
+            if (diag_repeats < 2) return 0;
+            double mean = 0;
+            for (int i = 0; i < diag_repeats; i++) mean += data[i, column];
+            mean /= diag_repeats;
+            double sum = 0;
+            for (int i = 0; i < diag_repeats; i++) sum += (data[i, column] - mean) * (data[i, column] - mean);
+            return Math.Sqrt(sum / (diag_repeats - 1));
         }
 
         /// <summary>
@@ -272,23 +278,6 @@ namespace Scanner
                 File.AppendAllText(diag_log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine);
             }
             catch (Exception) { }
-        }
-    }
-
-    /// <summary>
-    /// Arithmetic of the diagnostics that does not touch the window.
-    /// </summary>
-    public static class DiagMath
-    {
-        public static double SD(float[,] data, int column, int rows)
-        {
-            if (rows < 2) return 0;
-            double mean = 0;
-            for (int i = 0; i < rows; i++) mean += data[i, column];
-            mean /= rows;
-            double sum = 0;
-            for (int i = 0; i < rows; i++) sum += (data[i, column] - mean) * (data[i, column] - mean);
-            return Math.Sqrt(sum / (rows - 1));
         }
     }
 

@@ -49,7 +49,6 @@ namespace Scanner
         string sServer = "";
         string sPassword = "";
         int sPort = 25;
-        string supportEmail = "support@vendor.example";
 
         /// <summary>
         /// Starts, after the settings are read, the outputs the settings switch on and the HTTP server and QR

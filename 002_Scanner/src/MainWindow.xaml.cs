@@ -713,11 +713,11 @@ namespace Scanner
                 // nothing.
                 if (result == MessageDialogResult.Affirmative)
                 {
-                    int ok2 = EmailSend(string.Join(",", attachments), supportEmail, "Error in prediction: Instrument: " + sn + ", Version: " + version, errormessage);
+                    int ok2 = EmailSend(string.Join(",", attachments), "support@vendor.example", "Error in prediction: Instrument: " + sn + ", Version: " + version, errormessage);
                 }
                 else if (result == MessageDialogResult.Negative)
                 {
-                    int ok2 = EmailSend(pathini + "Scanner.ini", supportEmail, "Error in prediction: Instrument: " + sn + ", Version: " + version, errormessage);
+                    int ok2 = EmailSend(pathini + "Scanner.ini", "support@vendor.example", "Error in prediction: Instrument: " + sn + ", Version: " + version, errormessage);
                 }
             }
             //show dialog for reading empty sample drawer
