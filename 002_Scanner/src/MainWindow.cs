@@ -1162,7 +1162,8 @@ namespace Scanner
                 using (System.Data.SQLite.SQLiteConnection c = OpenDB("Results.sqliteDB"))
                 using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(c))
                 {
-                    cmd.CommandText = "SELECT * FROM (SELECT * FROM '" + pc.Replace("'", "''") + "' ORDER BY id DESC LIMIT " + values.GetLength(1) + ") ORDER BY id";
+                    cmd.CommandText = "SELECT * FROM (SELECT * FROM '" + pc.Replace("'", "''") + "' ORDER BY id DESC LIMIT @1) ORDER BY id";
+                    cmd.Parameters.Add(new System.Data.SQLite.SQLiteParameter("@1", values.GetLength(1)));
                     using (System.Data.SQLite.SQLiteDataReader r = cmd.ExecuteReader())
                     {
                         int col = -1, k = -1;
