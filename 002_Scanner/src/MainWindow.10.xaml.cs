@@ -1151,7 +1151,8 @@ namespace Scanner {
             }
         }
         #endregion
-            /// <summary>
+
+        /// <summary>
         /// Product button of the touch mode (Tag = index in calModels): selects the product as the product box does
         /// and shows the sample entry. A group button (Tag -1) shows the buttons of the group's products instead.
         /// Without a sender (modes without product choice) the current product is taken.

@@ -1066,7 +1066,8 @@ namespace Scanner
             // reaching any control inside the tab control.
             e.Handled = true;
         }
-            /// <summary>The product selected now (code lastModel), or null.</summary>
+
+        /// <summary>The product selected now (code lastModel), or null.</summary>
         CalModel CurrentProduct()
         {
             CalModel m = null;

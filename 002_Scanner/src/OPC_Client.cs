@@ -84,14 +84,14 @@ namespace Scanner {
 
 			try {
 				if (OPCprogram != "") {
-				System.Diagnostics.ProcessStartInfo theProcess = new System.Diagnostics.ProcessStartInfo(OPCprogram);
-				theProcess.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
-				theProcess.CreateNoWindow = true;
+					System.Diagnostics.ProcessStartInfo theProcess = new System.Diagnostics.ProcessStartInfo(OPCprogram);
+					theProcess.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
+					theProcess.CreateNoWindow = true;
 
-				// Starts the local UA server process and waits 10 s so it can accept the session.
-				// disconnect() kills this same process.
-				pp = System.Diagnostics.Process.Start(theProcess);
-				System.Threading.Thread.Sleep(10000);
+					// Starts the local UA server process and waits 10 s so it can accept the session.
+					// disconnect() kills this same process.
+					pp = System.Diagnostics.Process.Start(theProcess);
+					System.Threading.Thread.Sleep(10000);
 				}
 				var appDescription = new ApplicationDescription
 				{
