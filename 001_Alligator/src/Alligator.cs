@@ -184,7 +184,8 @@ namespace Alligator
                     p.OutlierPasses[k] = m.OutlierPasses;
                     p.pls1mean[k] = m.XMean == null ? null : m.XMean.Select(x => (float)x).ToArray();
                     int nf = m.factors.Count;
-                    p.fact[k] = nf;
+                    // calculate works out and the window reads the factors up to the chosen count
+                    p.fact[k] = m.Factor;
                     p.factor[k] = m.Factor;
                     p.b0[k] = new float[nf];
                     p.bs[k] = new float[nf][];

@@ -167,10 +167,11 @@ namespace Scanner
                     if (x == MessageBoxResult.Yes) return 1;
                 }
             }
-            else if (modelname.ToLower().EndsWith(".plsmodels") || modelname.ToLower().EndsWith(".plsmodels-enc"))
+            else if (modelname.ToLower().EndsWith(".plsmodels") || modelname.ToLower().EndsWith(".plsmodels-enc") || (modelname.ToLower().Contains(".models") && plsmodels.Count > 0))
             {
-                // Both plain and -enc model files are read by the same call.
-                nmdl = Alligator.Alligator.ReadModel(filepath);
+                // Both plain and -enc model files are read by the same call; a model set's PLS models were read
+                // by LoadModelLists.
+                nmdl = modelname.ToLower().Contains(".models") ? Alligator.Alligator.ReadModel(plsmodels) : Alligator.Alligator.ReadModel(filepath);
                 if (stdname.Length > 4)
                 {
                     // Here the STD name refers to a serialized TModel file. Failing to read it
@@ -299,9 +300,9 @@ namespace Scanner
 
                 }
             }
-            else if (modelname.ToLower().EndsWith(".mlrmodels") || modelname.ToLower().EndsWith(".mlrmodels-enc"))
+            else if (modelname.ToLower().EndsWith(".mlrmodels") || modelname.ToLower().EndsWith(".mlrmodels-enc") || modelname.ToLower().Contains(".models"))
             {
-                nmdl = Alligator.Alligator.ReadModel(filepath);
+                nmdl = modelname.ToLower().Contains(".models") ? Alligator.Alligator.ReadModel(mlrmodels) : Alligator.Alligator.ReadModel(filepath);
                 if (stdname.Length > 4)
                 {
                     tmodel = (TModel)Alligator.Alligator.DeSerializeObject(modelfilepath + "\\" + stdname, new TModel());
@@ -416,7 +417,7 @@ namespace Scanner
 
         /// <summary>
         /// Predicts the scanned spectrum (spc.spect) with the product's model into resultss: .eqa models (ISI mode)
-        /// with PredictionOld (rows H, then name/value), .plsmodels/.mlrmodels with the Alligator engine, .rcp/.prd
+        /// with PredictionOld (rows H, then name/value), .plsmodels/.mlrmodels/.models with the Alligator engine, .rcp/.prd
         /// products with Recipe.predict_all (rows name, unit, value, gH, nH, neighbour, T2, L, bias, slope).
         /// -1 with errormessage set when the model can't be read or doesn't fit the spectrum.
         /// </summary>
@@ -439,10 +440,14 @@ namespace Scanner
                 for (int i = 0; i < eqa.nc; i++) resultss.Add(new string[] { eqa.nameeqa[i], eqa.erg[i].ToString() });
                 return 0;
             }
-            if (m.EndsWith(".plsmodels") || m.EndsWith(".plsmodels-enc") || m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc"))
+            if (m.EndsWith(".plsmodels") || m.EndsWith(".plsmodels-enc") || m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc") || m.EndsWith(".models") || m.EndsWith(".models-enc"))
             {
                 bool mlr = m.Contains(".mlrmodels");
-                nmdl = Alligator.Alligator.ReadModel(path);
+                // a model set (.models) is read as the product report reads it: its PLS models, else its MLR models
+                ModelSet set = m.Contains(".models") ? Alligator.Alligator.ReadModelset(path) : null;
+                if (set != null && set.models.Count + set.mlrmodels.Count == 0) { errormessage = path + ": " + Localization.getString("PresentlyNotSupported"); return -1; }
+                if (set != null) mlr = set.models.Count == 0;
+                nmdl = set == null ? Alligator.Alligator.ReadModel(path) : mlr ? Alligator.Alligator.ReadModel(set.mlrmodels) : Alligator.Alligator.ReadModel(set.models);
                 if (nmdl == null) { errormessage = Localization.getString("ModelFileCannotBeRead") + ": \n" + path; return -1; }
                 if (stdname.Length > 4)
                 {
@@ -463,7 +468,8 @@ namespace Scanner
                 if ((mlr ? nmdl.calculateMLR(spc) : nmdl.calculate(spc)) < 0) { errormessage = Localization.getString("ErrorMatchingModel2"); return -1; }
                 for (int i = 0; i < nmdl.nc; i++)
                 {
-                    int f = Math.Max(1, nmdl.fact[i]) - 1;
+                    // MLR results are in slot 0; PLS results at the chosen factor count fact[i]
+                    int f = mlr ? 0 : Math.Max(1, nmdl.fact[i]) - 1;
                     Func<float[][][], string> at = a => a != null && a[0] != null && a[0][i] != null && a[0][i].Length > f ? a[0][i][f].ToString() : "0";
                     string nn = nmdl.l_Neighbor != null && nmdl.l_Neighbor[0] != null && nmdl.l_Neighbor[0][i] != null && nmdl.l_Neighbor[0][i].Length > f ? nmdl.l_Neighbor[0][i][f] : "";
                     resultss.Add(new string[] { nmdl.nameeqa[i], nmdl.unit != null ? nmdl.unit[i] : "", at(nmdl.l_erg), at(nmdl.l_H), at(nmdl.l_nH), nn,

@@ -72,6 +72,7 @@ namespace Scanner
             StartServices();
             InitInstrument();
             InitDiagnostics();
+            myDSS.Value = diag_ss;  // the serial scan reads the box (progress -414) before the options may have been opened
             if (useOPC) StartOPC();
             TV.ItemsSource = calModels;
         }

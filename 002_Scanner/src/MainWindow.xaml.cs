@@ -764,6 +764,7 @@ namespace Scanner
             busy_scanning = true;
             stopped = false;
             error = false;
+            runningempty = false;
             shortmodelname = modelname;
             int_rs = rs;
             int_ss = ss;
@@ -952,7 +953,7 @@ namespace Scanner
             Report(worker, 1000);
         }
 
-        /// <summary>The model collections of the product's .plsmodels/.mlrmodels file, which OnPredict(7) counts.</summary>
+        /// <summary>The model collections of the product's .plsmodels/.mlrmodels file or .models set, which OnPredict(7) counts.</summary>
         private void LoadModelLists()
         {
             string m = modelname.ToLower();
@@ -961,6 +962,12 @@ namespace Scanner
                 plsmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<PLSModel>()) as ObservableCollection<PLSModel> ?? new ObservableCollection<PLSModel>();
             else if (m.EndsWith(".mlrmodels") || m.EndsWith(".mlrmodels-enc"))
                 mlrmodels = Alligator.Alligator.DeSerializeObject(path, new ObservableCollection<MLRModel>()) as ObservableCollection<MLRModel> ?? new ObservableCollection<MLRModel>();
+            else if (m.EndsWith(".models") || m.EndsWith(".models-enc"))
+            {
+                ModelSet set = Alligator.Alligator.ReadModelset(path) ?? new ModelSet();
+                plsmodels = set.models;
+                mlrmodels = set.mlrmodels;
+            }
         }
 
         /// <summary>Sends a command to the TCP instrument and waits for its OK; -1 on an instrument error.</summary>

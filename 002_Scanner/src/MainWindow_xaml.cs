@@ -59,7 +59,7 @@ namespace Scanner {
         /// </summary>
         static readonly string[] iniSettings = {
             "language", "password", "sn", "IPv4", "QRIP", "Mode", "Repeats", "Increment", "inc_position", "SC", "ss", "rs", "bgtimer",
-            "data_res", "swi", "detChange", "ssw", "sew", "twm", "ISImode", "Expert", "DEMO", "extrange", "extrange2", "flag_nuseed",
+            "data_res", "swi", "detChange", "ssw", "sew", "twm", "ISImode", "PRDmode", "Expert", "DEMO", "extrange", "extrange2", "flag_nuseed",
             "flag_isiscan", "flag_LanneTia", "flag_LanneTiaAG", "StandAlone", "Demo", "debug", "debug2",
             "b_SaveSpectra", "b_DetailedLOCALOutput", "filetype", "deffilepath", "deffilename", "nfed", "astf", "SNDRecall", "preScan",
             "SampleFields", "ABS_infolder", "ABS_outfolder", "ABS_archivefolder", "OutFormat", "PrintOutFormat", "Printer", "i_printing",

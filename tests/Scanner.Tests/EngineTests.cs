@@ -130,6 +130,27 @@ namespace Scanner.Tests
             Assert.True(p.l_H[0][0][1] > 0);
         }
 
+        // ReadModel gives the engine the chosen factor count ("No_of_factors_to_use") of a model stored with more
+        // factors, and the window reads the result there. The model objects are made without their initialisers.
+        [Fact]
+        public void PlsModelIsPredictedAtItsChosenFactorCount()
+        {
+            Func<Type, object> bare = System.Runtime.Serialization.FormatterServices.GetUninitializedObject;
+            var m = (PLSModel)bare(typeof(PLSModel));
+            m.Nw = 4; m.Sw = Sw; m.Ew = Sw + 3 * Wi; m.Ns = 3; m.Factor = 2; m.Slope_adjustment = 1;
+            m.Oi = new byte[] { 1, 1, 1, 1 }; m.XMean = new double[4]; m.Range = new float[6];
+            m.factors = new System.Collections.ObjectModel.ObservableCollection<PLSFactor>();
+            for (int f = 0; f < 3; f++)
+            {
+                var fa = (PLSFactor)bare(typeof(PLSFactor));
+                fa.B0 = f + 1; fa.B = new float[4]; fa.Weights = fa.Loadings = new double[4]; fa.Scores = new double[3];
+                m.factors.Add(fa);
+            }
+            PredictionNew p = Alligator.Alligator.ReadModel(new System.Collections.ObjectModel.ObservableCollection<PLSModel> { m });
+            Assert.Equal(0, p.calculate(Spc(Sw, Wi, new float[4])));
+            Assert.Equal(2, p.l_erg[0][0][p.fact[0] - 1]);   // factor 2's b0
+        }
+
         // Models up to 0.12.5.40 score every factor on the same spectrum; later ones deflate each score
         // out before the next. The version is compared as a whole (0.11.9.0 is older).
         [Theory]
