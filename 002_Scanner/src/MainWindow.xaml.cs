@@ -1010,12 +1010,6 @@ namespace Scanner
                     link.Failed = m => { errormessage = m; scanerrormsg = m; error = true; busy_reading = false; };
                     link.Done = () => busy_reading = false;
                     new Thread(link.Receive) { IsBackground = true }.Start();
-                    // the scan parameters, as the options send them when they close
-                    InstrumentLink.Send(sock, "set reference scans " + rs.ToString());
-                    InstrumentLink.Send(sock, "set sample scans " + ss.ToString());
-                    InstrumentLink.Send(sock, "set rez " + data_res.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    InstrumentLink.Send(sock, "set final wavelength " + ssw.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + sew.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    wnw = (int)((sew - ssw) / data_res) + 1;
                 }
             }
             catch (Exception ex)
