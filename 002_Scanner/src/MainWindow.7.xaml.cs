@@ -109,7 +109,7 @@ namespace Scanner
                     // 1000 counts and a sample of 100 gives 1.0. A zero sample count makes the
                     // ratio infinite.
                     spc.l_spect[0, j] = (float)Math.Log((double)(l__int[j] / spc.l_spect[0, j]), 10);
-                    l__spect[0, j] = spc.l_spect[0, j];
+                    l__spect[0, j] = spc.spect[j] = spc.l_spect[0, j];
                 }
 
                 (sender as BackgroundWorker).ReportProgress(1, 1);
@@ -138,7 +138,7 @@ namespace Scanner
                     for (int j = 0; j < nw; j++)
                     {
                         spc.l_spect[0, j] = (float)Math.Log((double)(l__int[j] / spc.l_spect[0, j]), 10);
-                        l__spect[i, j] = spc.l_spect[0, j];
+                        l__spect[i, j] = spc.spect[j] = spc.l_spect[0, j];
                     }
 
                     (sender as BackgroundWorker).ReportProgress(i + 1, i + 1);
@@ -172,7 +172,7 @@ namespace Scanner
                 for (int j = 0; j < nw; j++)
                 {
                     spc.l_spect[0, j] = (float)Math.Log((double)(l__int[j] / spc.l_spect[0, j]), 10);
-                    l__spect[0, j] = spc.l_spect[0, j];
+                    l__spect[0, j] = spc.spect[j] = spc.l_spect[0, j];
                 }
 
                 (sender as BackgroundWorker).ReportProgress(1, 1);
@@ -198,7 +198,7 @@ namespace Scanner
                     for (int j = 0; j < nw; j++)
                     {
                         spc.l_spect[0, j] = (float)Math.Log((double)(l__int[j] / spc.l_spect[0, j]), 10);
-                        l__spect[i, j] = spc.l_spect[0, j];
+                        l__spect[i, j] = spc.spect[j] = spc.l_spect[0, j];
                     }
 
                     (sender as BackgroundWorker).ReportProgress(i + 1, i + 1);
@@ -221,7 +221,7 @@ namespace Scanner
                     for (int j = 0; j < nw; j++)
                     {
                         spc.l_spect[0, j] = (float)Math.Log((double)(l__int[j] / spc.l_spect[0, j]), 10);
-                        l__spect[i, j] = spc.l_spect[0, j];
+                        l__spect[i, j] = spc.spect[j] = spc.l_spect[0, j];
                     }
 
                     (sender as BackgroundWorker).ReportProgress(i + 1, i + 1);
