@@ -747,7 +747,7 @@ namespace Scanner
 
         /// <summary>
         /// run 0: bias and SEP of the worksheet's predicted values (l_erg) against its lab values, per constituent.
-        /// run 1: the ISI file filepath\filename is written anew without the samples marked in isi.l_delete.
+        /// run 1: the spectra file filepath\filename is written anew without the samples marked in isi.l_delete.
         /// </summary>
         private void worker3_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -755,11 +755,21 @@ namespace Scanner
             int nc = (int)e.Argument;
             if (run == 1)
             {
-                // the old file is kept as "-alt.nir", as when a spectrum does not fit the file it is saved to; the
-                // samples not marked are appended to a new file one by one
+                // the old file is kept beside the new one as "<name>-alt.<extension>" (e.g. "-alt.nir"), as when a
+                // spectrum does not fit the file it is saved to; a .spectra series is written again without the marked
+                // samples, in the ISI layout the samples not marked are appended to a new file one by one
                 string outfile = filepath + "\\" + filename;
-                if (File.Exists(outfile.Replace(".nir", "-alt.nir"))) File.Delete(outfile.Replace(".nir", "-alt.nir"));
-                if (File.Exists(outfile)) File.Move(outfile, outfile.Replace(".nir", "-alt.nir"));
+                string alt = outfile.Substring(0, outfile.LastIndexOf('.')) + "-alt" + outfile.Substring(outfile.LastIndexOf('.'));
+                if (File.Exists(alt)) File.Delete(alt);
+                if (File.Exists(outfile)) File.Move(outfile, alt);
+                if (outfile.ToLower().EndsWith(".spectra"))
+                {
+                    Serie kept = Alligator.Alligator.DeSerializeObject(alt, new Serie()) as Serie;
+                    for (int s = isi.ns - 1; s >= 0; s--) if (isi.l_delete[s] == 1) kept.samples.RemoveAt(s);
+                    Alligator.Alligator.SerializeObject(outfile, kept);
+                    e.Result = 0;
+                    return;
+                }
                 Spectra one = new Spectra(1, isi.nw);
                 one.sw = isi.sw; one.ew = isi.ew; one.wi = isi.wi; one.mn = isi.mn; one.sn = isi.sn;
                 int result = 0;
