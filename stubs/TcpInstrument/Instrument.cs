@@ -3,6 +3,8 @@
 // "ENERGY <e0..e4>", text lines. Raw scans are computed: a lamp curve on the white standard, that curve times
 // 10^-absorbance of the sample it is given while a sample is loaded, dark counts when the sampler is empty; with the
 // wavelength standard in view (scanptcloud 3) the white counts carry its bands at the nominal peaks the window checks.
+// It starts on the white standard. run lamp_diags answers average, maximum and minimum of the white counts and mean and
+// standard deviation of the dark counts, the order the window stores them in (Ave, Max, Min, Dark, DarkSD).
 // Start: mono TcpInstrument.exe <port> <sample.csv>   (sample.csv as Spectra.writeCSV writes it)
 using System;
 using System.Globalization;
@@ -18,8 +20,8 @@ namespace TcpInstrument
     public class Instrument
     {
         private readonly double[] sampleWl, sampleAbs;
-        private double first = 1100, last = 2500, rez = 2;
-        private string position = "empty";
+        private double first = 1100, last = 2500, rez = 2;     // the window's default grid (ssw, sew, data_res)
+        private string position = "white";
         private int rotation;
         private bool standard;
         // bands of the wavelength standard, at the nominal peaks of the window's accuracy test
@@ -146,10 +148,13 @@ namespace TcpInstrument
                 else if (cmd == "run lamp_diags")
                 {
                     string before = position;
+                    position = "empty";
+                    double[] dark = RawScan();
                     position = "white";
                     double[] v = RawScan();
                     position = before;
-                    string e = string.Join(" ", new[] { first + Array.IndexOf(v, v.Max()) * rez, v.Max(), v[0], v[v.Length - 1], 5.0 }
+                    double d = dark.Average();
+                    string e = string.Join(" ", new[] { v.Average(), v.Max(), v.Min(), d, Math.Sqrt(dark.Sum(x => (x - d) * (x - d)) / (dark.Length - 1)) }
                         .Select(x => x.ToString("R", CultureInfo.InvariantCulture)));
                     return new[] { "ENERGY " + e, Data(v), "OK" };
                 }

@@ -155,10 +155,12 @@ namespace Scanner.Tests
                 var sock = InstrumentLink.Connect("127.0.0.1", instrument.Port);
                 var link = new InstrumentLink(sock);
                 float[] last = null;
+                double[] energy = null;
                 string failed = null, text = "";
                 var done = new AutoResetEvent(false);
                 link.Spectrum = v => last = v;
                 link.Text = t => text += t;
+                link.Energy = v => energy = v;
                 link.Done = () => done.Set();
                 link.Failed = m => { failed = m; done.Set(); };
                 new Thread(link.Receive) { IsBackground = true }.Start();
@@ -166,12 +168,20 @@ namespace Scanner.Tests
 
                 run("set final wavelength 1100 1500");
                 run("set rez 200");
+                float[] start = run("rawscan");
                 run("sampler refcup");
                 float[] white = run("rawscan");
+                Assert.Equal(white, start);
                 run("sampler load");
                 float[] sample = run("rawscan");
                 Assert.Equal(3, white.Length);
                 for (int i = 0; i < 3; i++) Assert.Equal(abs[i] * 0.997, Math.Log10(white[i] / sample[i]), 4);
+                // lamp_diags: Ave, Max, Min of the white counts, Dark and DarkSD of the counts after a dump
+                run("sampler dump");
+                float[] dark = run("rawscan");
+                Assert.Equal(white, run("run lamp_diags"));
+                float[] expected = { white.Average(), white.Max(), white.Min(), dark.Average(), 0 };
+                for (int i = 0; i < 5; i++) Assert.Equal(expected[i], energy[i], 0.1);
                 run("send params");
                 Assert.Contains("wavelength = 0.0", text);
                 Assert.Null(failed);
