@@ -112,7 +112,7 @@ namespace TcpInstrument
                 if (position == "white" && standard) v[i] = Lamp(wl) * Math.Pow(10, -standardPeaks.Sum(c => 0.5 * Math.Exp(-0.5 * Math.Pow((wl - c) / 6, 2))));
                 else if (position == "white") v[i] = Lamp(wl);
                 else if (position == "sample") v[i] = Lamp(wl) * Math.Pow(10, -Absorbance(wl) * (1 + 0.001 * (rotation % 7 - 3)));
-                else v[i] = 5;
+                else v[i] = 2400;     // dark: the detector's offset counts
             }
             return v;
         }
