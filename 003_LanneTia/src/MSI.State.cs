@@ -17,8 +17,9 @@ namespace LanneTia
     internal static byte[] header_rcv = new byte[8];
     internal static SerialPort _serialPort = new SerialPort();
 
-    // Not in the files: radians per raw index; 1300 points then span 0.65 rad, about 1090-2560 nm with k = 3000.
-    public const double SCALE = 5.0e-4;
+    // Not in the files: radians per raw index; the 1050 points of type 3 with the paddle home then span 0.63 rad,
+    // about 1090-2520 nm with k = 3000 and phi = 0.37, so they hold the NIR grid (1100-2498 nm); 1300 reach about 2740 nm.
+    public const double SCALE = 6.0e-4;
     public const double NIR_START = 1100.0; // Not in the files: the first wavelength of the NIR grid.
     public const int EERAM_COMMAND_TIMEOUT = 3000; // Not in the files: the reply wait of the EERAM commands.
     public static int ProposeNewKAndPhiRevs = 16; // Not in the files.
@@ -206,11 +207,13 @@ namespace LanneTia
     /// <summary>
     /// Writes the scan just taken to DATA.DAT as one record: NIR and VIS counts (each after its
     /// length), then darkBefore, darkAfter, darkVIS, the three timings and the two gains.
-    /// CreateRawDataFile starts a new file, AppendRawDataFile adds to its end.
+    /// CreateRawDataFile starts a new file and then turns into AppendRawDataFile, so the scans
+    /// after it are added; AppendRawDataFile adds to its end.
     /// </summary>
     internal static void cu(Unit unitVar0)
     {
       FileMode mode = MSI.saveRawData == MSI.saveRawDataType.CreateRawDataFile ? FileMode.Create : FileMode.Append;
+      MSI.saveRawData = MSI.saveRawDataType.AppendRawDataFile;
       using (BinaryWriter binaryWriter = new BinaryWriter(new FileStream("DATA.DAT", mode)))
       {
         binaryWriter.Write(MSI.nirData.Length);

@@ -19,7 +19,7 @@ import sys
 import tty
 
 EOT, ACK, NAK, SOH, STX = 4, 6, 0x15, 1, 2
-SCALE = 5.0e-4  # MSI.SCALE: wavelength of raw point i = k * sin(SCALE * (i + 1) + phi)
+SCALE = 6.0e-4  # MSI.SCALE: wavelength of raw point i = k * sin(SCALE * (i + 1) + phi)
 POLYSTYRENE = (1143.6, 1680.3, 2166.1, 2305.4)  # MSI.nirPolystyrenePeaks
 DIDYMIUM = (573.0, 741.0, 879.0)  # MSI.visDidymiumPeaks
 DIAGNOSTIC_SCALES = [1, 1, 1, 1, 1, 1, 1, 50, 1, 1, 1, 1, 1, 1, 1, 50, 1, 3, 1, 3, 1, 1, 3, 3, 1]

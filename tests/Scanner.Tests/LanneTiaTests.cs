@@ -37,8 +37,8 @@ namespace Scanner.Tests
                 Assert.Equal("LT777001", MSI.serialNumber);
                 Assert.Equal(255, MSI.lampStatus);
                 Assert.Equal(2990.0, MSI.nirRawDataInfo.k, 1e-9);
-                Assert.Equal(0.371, MSI.nirRawDataInfo.phi, 1e-9);
-                Assert.Equal(0.13, MSI.visRawDataInfo.phi, 1e-9);
+                Assert.Equal(0.371, MSI.nirRawDataInfo.phi, 1e-7); // EERAM holds phi / SCALE as a float
+                Assert.Equal(0.13, MSI.visRawDataInfo.phi, 1e-7);
             }
         }
 
@@ -81,6 +81,23 @@ namespace Scanner.Tests
                 output.WriteLine($"{nm[i]} nm: given {SampleAbsorbance(nm[i]):F4}, returned {spectrum[i]:F4}");
             output.WriteLine($"largest difference {worst:E2}");
             Assert.True(worst < 0.002, worst.ToString());
+        }
+
+        [Theory]
+        [InlineData("--id 15")] // VIS-NIR
+        [InlineData("--id 18")] // NIR with paddle: 1050 points with the paddle home
+        public void GetSpectralData_VisNirAndNirWithPaddleReturnTheSampleAbsorbance(string instrument)
+        {
+            using (new InstrumentStandIn(instrument + " " + SharedInstrument.Arguments))
+            {
+                MSI.InitializeInstrument(MSI.rawDataSmoothType.FivePointSmooth, MSI.rawDataInterpolationType.Linear);
+                double[] spectrum = MSI.GetSpectralDataFromInstrument(2, 4, 0, 0, 2);
+                // type 2: the first 700 points of the VIS grid, then the NIR grid past its first 700 (none)
+                double[] nm = MSI.instrumentType == 2 ? MSI.visRawDataInfo.requestedWavelengths : MSI.nirRawDataInfo.requestedWavelengths;
+                Assert.Equal(700, spectrum.Length);
+                double worst = Enumerable.Range(0, nm.Length).Max(i => Math.Abs(spectrum[i] - SampleAbsorbance(nm[i])));
+                Assert.True(worst < 0.002, worst.ToString());
+            }
         }
 
         [Fact]
@@ -191,14 +208,11 @@ namespace Scanner.Tests
             {
                 Directory.SetCurrentDirectory(temp);
                 MSI.saveRawData = MSI.saveRawDataType.CreateRawDataFile;
-                MSI.GetSpectralDataFromInstrument(0, 0, 0, 0, 1);
-                MSI.saveRawData = MSI.saveRawDataType.AppendRawDataFile;
-                double[] measured = MSI.GetSpectralDataFromInstrument(0, 2, 0, 0, 1);
+                double[] measured = MSI.GetSpectralDataFromInstrument(1, 2, 0, 0, 1);
                 MSI.saveRawData = MSI.saveRawDataType.UseRawDataFile;
                 MSI.CloseSerialPort();
-                // the file holds three scans (ceramic, sample, ceramic): the second and third pair up as recorded
-                MSI.GetSpectralDataFromInstrument(0, 0, 0, 0, 1);
-                Assert.Equal(measured, MSI.GetSpectralDataFromInstrument(0, 2, 0, 0, 1));
+                // the new file holds the three scans (ceramic, sample, ceramic) in the order taken
+                Assert.Equal(measured, MSI.GetSpectralDataFromInstrument(1, 2, 0, 0, 1));
             }
             finally
             {
