@@ -115,7 +115,7 @@ namespace Scanner
                                 sname = name;
                                 for (int i = 0; i < PC.Length; i++)
                                 {
-                                    if (PC[i] == model) lmodelfile = mn[i];
+                                    if (PC[i] == model && lmodelfile=="") lmodelfile = mn[i];
                                 }
 
                                 string v = "<html><body><h1>Blue Scanner, HTTP Server</h1>\nversion " + version + "<br><br>\n";

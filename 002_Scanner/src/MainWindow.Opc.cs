@@ -35,8 +35,8 @@ namespace Scanner
         bool opcCommandTaken = false;
         /// <summary>
         /// Mode 5: each second reads BlueScan.Control with the sample and product the control system wrote (readItem
-        /// fills OPC_* asynchronously, so a tick sees the previous tick's values). A command other than the program's
-        /// own texts starts one remote scan; finished_scanning writes "WAITING" again.
+        /// fills OPC_* after the check, so a tick sees the previous tick's values). A command other than the program's
+        /// own texts starts one remote scan; worker_RunWorkerCompleted_b writes "WAITING" again.
         /// </summary>
         private void StartOPCCommands()
         {

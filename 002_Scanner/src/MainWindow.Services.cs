@@ -84,7 +84,7 @@ namespace Scanner
             http.port = HTTPPort;
             http.version = version;
             http.PC = calModels.Select(c => c.ModelFiles[0].Code).ToArray();
-            http.mn = calModels.Select(c => c.Name).ToArray();
+            http.mn = calModels.Select(c => c.ModelFiles[0].FileName).ToArray();
             if (useHTTPServer) HTTPServerUsed = http.startServer();
             if (QRIP.Length > 0) StartQR();
         }
@@ -122,8 +122,9 @@ namespace Scanner
         }
 
         /// <summary>
-        /// Remote scan (HTTP): selects the product by its code ("0" keeps the current one), sets the sample name and
-        /// starts the scan worker with the handlers for remote scans, on the window's thread.
+        /// Remote scan (HTTP, OPC mode 5): selects the product by its code ("0" keeps the current one), sets the sample
+        /// name and description (desc, else id; empty keeps the window's) and starts the scan worker with the handlers
+        /// for remote scans, on the window's thread.
         /// </summary>
         public void OnScanRemote(string name, string desc, string id, string productCode)
         {
@@ -136,6 +137,11 @@ namespace Scanner
                 }
                 if (name.Length > 0) Samplename.Text = name;
                 samplename = Samplename.Text;
+                if (desc.Length > 0) SampleID.Text = desc;
+                else if (id.Length > 0) SampleID.Text = id;
+                sampleid = SampleID.Text;
+                stopped = false;
+                error = false;
 
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.WorkerReportsProgress = true;

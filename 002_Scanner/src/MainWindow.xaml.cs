@@ -589,13 +589,15 @@ namespace Scanner
 
         /// <summary>
         /// This is a reduced handler for scans started by web clients. It only reloads file headers
-        /// and handles the error codes, with no progress bars or plot.
+        /// and handles the error codes, with no progress bars or plot; the serial instrument's steps
+        /// go to worker_ProgressChanged as for local scans.
         /// </summary>
         private void worker_ProgressChanged_b(object sender, ProgressChangedEventArgs e)
         {
             try
             {
                 int pers = e.ProgressPercentage;
+                if (pers == -414 || pers == -413 || pers == -412) { worker_ProgressChanged(sender, e); return; }
 
                 if (pers == -1)
                 {
@@ -661,7 +663,10 @@ namespace Scanner
         private void worker_RunWorkerCompleted_b(object sender, RunWorkerCompletedEventArgs e)
         {
             // The scan error text is sent only to the servers that are in use. The error flag is
-            // not cleared here.
+            // cleared by OnScanRemote before the next scan. In mode 5 Control becomes "WAITING" again,
+            // on the server and at once in opc.OPC_Command, so the command tick (MainWindow.Opc.cs)
+            // takes the next command even when the control system writes it right away.
+            if (OPCused && Mode == 5) { opc.OPC_Command = "WAITING"; opc.writeItem("BlueScan.Control", (object)"WAITING"); }
             if (error)
             {
                 if (HTTPServerUsed) http.status = scanerrormsg;

@@ -738,11 +738,11 @@ namespace Scanner {
 		}
 
 		/// <summary>
-		/// Only the DA path returns a value. The UA path always returns null and fills the OPC_
-		/// fields asynchronously.
+		/// Only the DA path returns a value, and fills the matching OPC_ field at once. The UA path
+		/// always returns null and fills the OPC_ fields asynchronously.
 		/// </summary>
 		public object readItem(string itemName) {
-			if(OPClevel == 1) return readDA(daSubscription, itemName);
+			if(OPClevel == 1) { object v = readDA(daSubscription, itemName); if (v != null) keep(itemName, v.ToString()); return v; }
 			else if(OPClevel == 2) readUA(itemName);
 			return null;
 		}
@@ -788,8 +788,7 @@ namespace Scanner {
 
 		/// <summary>
 		/// async void, so readItem returns null for OPC UA before the read finishes. The value
-		/// arrives later through the matching OPC_ field, and only the six names listed below are
-		/// stored.
+		/// arrives later through the matching OPC_ field (keep).
 		/// </summary>
 		public async void readUA(string nodeName) {
 			try {
@@ -816,12 +815,7 @@ namespace Scanner {
 
 				if (lv1.Value != null) {
 					Console.Out.Write("\n" + lv1.Value.ToString());
-					if (nodeName == "BlueScan.Control") OPC_Command = lv1.Value.ToString();
-					else if (nodeName == "BlueScan.Product.Name") OPC_MName = lv1.Value.ToString();
-					else if (nodeName == "BlueScan.Product.Productcode") OPC_MPC = lv1.Value.ToString();
-					else if (nodeName == "BlueScan.Sample.Name") OPC_SName = lv1.Value.ToString();
-					else if (nodeName == "BlueScan.Sample.Description") OPC_SDesc = lv1.Value.ToString();
-					else if (nodeName == "BlueScan.Measurement") OPC_Meas = lv1.Value.ToString();
+					keep(nodeName, lv1.Value.ToString());
 				}
 				else Console.Out.Write("-");
 			}
@@ -829,6 +823,18 @@ namespace Scanner {
 			catch (Exception dd) {
 				MessageBox.Show(dd.Message);
 			}
+		}
+
+		/// <summary>
+		/// Stores a value read into its OPC_ field; only the six names listed below are stored.
+		/// </summary>
+		private void keep(string nodeName, string value) {
+			if (nodeName == "BlueScan.Control") OPC_Command = value;
+			else if (nodeName == "BlueScan.Product.Name") OPC_MName = value;
+			else if (nodeName == "BlueScan.Product.Productcode") OPC_MPC = value;
+			else if (nodeName == "BlueScan.Sample.Name") OPC_SName = value;
+			else if (nodeName == "BlueScan.Sample.Description") OPC_SDesc = value;
+			else if (nodeName == "BlueScan.Measurement") OPC_Meas = value;
 		}
 
 

@@ -174,6 +174,27 @@ namespace Scanner.Tests
             Assert.True(t.Join(5000));
         }
 
+        // Mode 5 on an OPC DA server: what the control system wrote is returned by readItem and lands in the fields
+        // the command tick reads (MainWindow.Opc.cs).
+        [Fact]
+        public void OpcDaReadItemFillsTheCommandFields()
+        {
+            var server = new Opc.Da.Server(new OpcCom.Factory(), new Opc.URL("opcda://localhost/BlueScan.OPCServer"));
+            server.Connect();
+            var sub = server.CreateSubscription(new Opc.Da.SubscriptionState { Active = true });
+            typeof(OPC_Client).GetField("daSubscription", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, sub);
+            var opc = new OPC_Client { OPClevel = 1 };
+            string[] names = { "BlueScan.Control", "BlueScan.Sample.Name", "BlueScan.Sample.Description", "BlueScan.Product.Productcode" };
+            string[] values = { "SCAN", "S1", "D1", "PC1" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                sub.Write(new[] { new Opc.Da.ItemValue(new Opc.ItemIdentifier(names[i])) { Value = values[i] } });
+                opc.daItems.Add(new Opc.Da.Item(new Opc.ItemIdentifier(names[i])));
+                Assert.Equal(values[i], opc.readItem(names[i]));
+            }
+            Assert.Equal(values, new[] { opc.OPC_Command, opc.OPC_SName, opc.OPC_SDesc, opc.OPC_MPC });
+        }
+
         // A mail with an attachment reaches an SMTP sink; with no server the sender reports -1.
         [Fact]
         public void EmailReachesSmtpServerAndFailsWithoutOne()
