@@ -81,7 +81,7 @@ namespace Scanner {
 
         /// <summary>
         /// Reads pathini\Scanner.ini into the settings. A first start without the file keeps the defaults set before.
-        /// The licence code is checked again, as when it is entered in the options.
+        /// The saved licence code is shown in the options.
         /// </summary>
         private void ReadINI()
         {
@@ -93,7 +93,7 @@ namespace Scanner {
                 int eq = line.IndexOf(" = ");
                 if (eq < 1) continue;
                 string name = line.Substring(0, eq);
-                string value = line.Substring(eq + 3).Replace("\\t", "\t");
+                string value = line.Substring(eq + 3);
                 if (name == "LicenseCode") { lic = value; continue; }
                 if (Array.IndexOf(iniSettings, name) < 0) continue;
                 System.Reflection.FieldInfo fi = typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
@@ -106,16 +106,7 @@ namespace Scanner {
                 catch (Exception ex) { WriteDebug("ReadINI: " + line + ": " + ex.Message + "\n"); }
             }
             filepath = deffilepath;
-            if (lic.Length > 0)
-            {
-                myLicenseCode.Text = lic;
-                try
-                {
-                    string[] keylic = Encryption.SimpleDecrypt(lic, crypt, crypt, 0).Split('.');
-                    flag_BlueScan_license = keylic[0] == key[0] && keylic[1] == key[1] && keylic[2].Contains("BlueScan");
-                }
-                catch (Exception) { flag_BlueScan_license = false; }
-            }
+            if (lic.Length > 0) myLicenseCode.Text = lic;
         }
 
         /// <summary>
@@ -146,7 +137,7 @@ namespace Scanner {
                     if (fi == null) continue;
                     object v = fi.GetValue(this);
                     string value = v is string[] a ? string.Join(";", a) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-                    sw.WriteLine(name + " = " + (value ?? "").Replace("\t", "\\t"));
+                    sw.WriteLine(name + " = " + value);
                 }
                 sw.WriteLine("LicenseCode = " + myLicenseCode.Text);
             }
