@@ -346,6 +346,7 @@ namespace Scanner
                 IPv4 = myIP.Text;
                 QRIP = myQRIP.Text;
                 if (QRIP.Length > 0) StartQR();
+                else if (qr != null) qr.StopServer();
                 b_SaveSpectra = false;
                 if (mySaveSpectra.IsChecked == true)
                 {
@@ -687,16 +688,20 @@ namespace Scanner
 
                 // The licence code decrypts to a dot-separated string; it is accepted only if its
                 // first two parts equal the two key parts and the third contains the product name.
-                // A non-empty code that fails leaves the previous licence flag unchanged; fewer
-                // than three parts throw.
+                // A non-empty code that fails leaves the previous licence flag unchanged, also one
+                // that does not decrypt or has fewer than three parts.
                 if (myLicenseCode.Text.Length > 0)
                 {
                     string lic = myLicenseCode.Text;
-                    string[] keylic = Encryption.SimpleDecrypt(lic, crypt, crypt, 0).Split('.');
-                    if (keylic[0] == key[0] && keylic[1] == key[1] && keylic[2].Contains("BlueScan"))
+                    try
                     {
-                        flag_BlueScan_license = true;
+                        string[] keylic = Encryption.SimpleDecrypt(lic, crypt, crypt, 0).Split('.');
+                        if (keylic[0] == key[0] && keylic[1] == key[1] && keylic[2].Contains("BlueScan"))
+                        {
+                            flag_BlueScan_license = true;
+                        }
                     }
+                    catch (Exception) { }
                 }
                 else
                 {
