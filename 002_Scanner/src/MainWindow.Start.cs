@@ -49,6 +49,9 @@ namespace Scanner
             modelfilepath = ""; modelpcaname = ""; stdname = ""; filename = "";
             ReadINI();
             ReadINI2();
+            // the templates folder of the Excel reports (Report2Excel lists it); a reports folder out of reach is logged
+            try { Directory.CreateDirectory(pathreports + "Templates"); }
+            catch (Exception ex) { WriteDebug("Reports folder: " + ex.Message + "\n"); }
             filepath = deffilepath;
             nw = wnw = (int)((sew - ssw) / data_res) + 1;
             Localization.getString("Options", language);
