@@ -40,6 +40,8 @@ namespace Scanner
         }
         public void StartServer()
         {
+            // A new worker on each start, so that a restart adds its handlers once.
+            bw2 = new BackgroundWorker();
             bw2.DoWork += (o, args1) =>
             {
                 Console.Out.WriteLine("RTD thread started");

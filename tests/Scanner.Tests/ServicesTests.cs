@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -74,20 +76,41 @@ namespace Scanner.Tests
             public void SendText(string text) { Lines.Add(text); }
         }
 
-        // A WCF duplex client registers with the RTD service and receives each result line, then the cleared line.
-        [Fact]
-        public void RtdClientReceivesEachResultLine()
+        // Mono has no WPF: StartServer/StopServer name MessageBox, so PresentationFramework is given as a MessageBox
+        // whose Show returns at once.
+        static Assembly MessageBoxOnly(object sender, ResolveEventArgs e)
         {
-            string address = "net.tcp://localhost:" + FreePort() + "/hello";
+            if (!e.Name.StartsWith("PresentationFramework,")) return null;
+            var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run);
+            var mb = ab.DefineDynamicModule("PresentationFramework");
+            Type result = mb.DefineEnum("System.Windows.MessageBoxResult", TypeAttributes.Public, typeof(int)).CreateType();
+            var tb = mb.DefineType("System.Windows.MessageBox", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+            var il = tb.DefineMethod("Show", MethodAttributes.Public | MethodAttributes.Static, result, new[] { typeof(string), typeof(string) }).GetILGenerator();
+            il.Emit(OpCodes.Ldc_I4_0);
+            il.Emit(OpCodes.Ret);
+            tb.CreateType();
+            AppDomain.CurrentDomain.AssemblyResolve -= MessageBoxOnly;
+            return ab;
+        }
+
+        // The RTD output switched off and on again, as in the options; a WCF duplex client registers and receives
+        // each result line, then the cleared line.
+        [Fact]
+        public void RtdClientReceivesEachResultLineAfterOffAndOn()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += MessageBoxOnly;
+            RTDServer.address = "net.tcp://localhost:" + FreePort() + "/hello";
             var rtds = new RTDServer();
-            var host = new ServiceHost(rtds, new Uri(address));
-            host.Open();
-            // StartServer's worker (it names MessageBox) opens the host; here the test does, as that worker does.
-            typeof(RTDServer).GetField("host", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(rtds, host);
+            FieldInfo connected = typeof(RTDServer).GetField("connected", BindingFlags.NonPublic | BindingFlags.Instance);
+            rtds.StartServer();
+            WaitFor(() => (bool)connected.GetValue(rtds));
+            rtds.StopServer();
+            rtds.StartServer();
+            WaitFor(() => (bool)connected.GetValue(rtds));
             try
             {
                 var client = new RtdClient();
-                var factory = new DuplexChannelFactory<IRTDServer>(new InstanceContext(client), new NetTcpBinding(), new EndpointAddress(address));
+                var factory = new DuplexChannelFactory<IRTDServer>(new InstanceContext(client), new NetTcpBinding(), new EndpointAddress(RTDServer.address));
                 IRTDServer proxy = factory.CreateChannel();
                 proxy.Register();
                 rtds.write("H7700", "HMP550", 1, 1, new[] { 1354f }, new[] { 13.8f }, new[] { "fl_fl" });
@@ -100,7 +123,9 @@ namespace Scanner.Tests
                 proxy.UnRegister();
                 factory.Close();
             }
-            finally { host.Close(); }
+            // Under Mono a callback channel is not Equal to itself, so StopServer would loop on the listed client: the
+            // host is closed as StopServer closes it.
+            finally { ((ServiceHost)typeof(RTDServer).GetField("host", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rtds)).Close(); }
         }
 
         // The program's broker keeps the product retained for a late subscriber and passes on each new value.
