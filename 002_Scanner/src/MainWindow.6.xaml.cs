@@ -742,10 +742,10 @@ namespace Scanner
                     for (int is1 = 0; is1 < nw; is1++)
                     {
                         // Absorbance of the first raw scan of each pair against white, scaled by
-                        // 100000, then passed to ISIableit before the noise statistics.
+                        // 100000, then passed to nmdl.ISIableit before the noise statistics.
                         temp2[is1] = (float)(Math.Log((double)(white[is1] / raws[2 * bw, is1]), 10)*100000);
                     }
-                    temp2 = new PredictionNew().ISIableit(temp2, 2, 1, 1, 1, nw);    // needs no model: nmdl is null until one is read
+                    temp2 = nmdl.ISIableit(temp2, 2, 1, 1, 1, nw);
 
                     for (int is1 = 0; is1 < nw; is1++)
                     {

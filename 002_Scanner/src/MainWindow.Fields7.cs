@@ -28,7 +28,7 @@ namespace Scanner
         internal bool ISIErrorSeen3;
         internal string mc = "";
         internal ObservableCollection<MLRModel> mlrmodels = new ObservableCollection<MLRModel>();
-        internal PredictionNew nmdl;
+        internal PredictionNew nmdl = new PredictionNew();    // the diagnostics' P2P uses ISIableit before any model is read
         internal string oldProbenNameDatei = "";
         internal string pathini = "";
         internal bool Peter;
