@@ -250,8 +250,8 @@ namespace Scanner
         private void OnCloseDiag(object sender, RoutedEventArgs e)
         {
             if (diag_running) stopped = true;
+            TabControl.SelectedIndex = ffm ? 0 : 1;
             if (ffm) TC2.SelectedIndex = 1;
-            else TabControl.SelectedIndex = 1;
         }
 
         /// <summary>
