@@ -185,21 +185,26 @@ namespace Scanner
             }
         }
 
-        private string DiagReportFile() => diag_share + "diagnostics__" + diag_serial + ".pdf";
+        /// <summary>
+        /// The last diagnostics report, or null with a warning when there is none.
+        /// </summary>
+        private string LastDiagReport()
+        {
+            if (string.IsNullOrEmpty(diag_share)) diag_share = dbdir;
+            if (string.IsNullOrEmpty(diag_serial)) diag_serial = sn;
+            string report = diag_share + "diagnostics__" + diag_serial + ".pdf";
+            if (File.Exists(report)) return report;
+            _ = this.ShowMessageAsync(Localization.getString("Warning"), Localization.getString("File") + " '" + report + "' " + Localization.getString("doesnotexist") + ".");
+            return null;
+        }
 
         /// <summary>
         /// Opens the last diagnostics report with the viewer registered for PDF.
         /// </summary>
         private void OnOpenReport(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(diag_share)) diag_share = dbdir;
-            if (string.IsNullOrEmpty(diag_serial)) diag_serial = sn;
-            string report = DiagReportFile();
-            if (!File.Exists(report))
-            {
-                _ = this.ShowMessageAsync(Localization.getString("Warning"), Localization.getString("File") + " '" + report + "' " + Localization.getString("doesnotexist") + ".");
-                return;
-            }
+            string report = LastDiagReport();
+            if (report == null) return;
             Process systemCommand = new Process();
             systemCommand.StartInfo = new ProcessStartInfo(report);
             systemCommand.StartInfo.UseShellExecute = true;
@@ -211,14 +216,8 @@ namespace Scanner
         /// </summary>
         private void OnSendReport(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(diag_share)) diag_share = dbdir;
-            if (string.IsNullOrEmpty(diag_serial)) diag_serial = sn;
-            string report = DiagReportFile();
-            if (!File.Exists(report))
-            {
-                _ = this.ShowMessageAsync(Localization.getString("Warning"), Localization.getString("File") + " '" + report + "' " + Localization.getString("doesnotexist") + ".");
-                return;
-            }
+            string report = LastDiagReport();
+            if (report == null) return;
             int ok = EmailSend(report, "support@vendor.example", "Diagnostics report: Instrument: " + sn + ", Version: " + version, Path.GetFileName(report));
             label2.Content = ok == 0 ? Localization.getString("success") : Localization.getString("Error");
         }
