@@ -57,7 +57,7 @@ namespace Scanner
             Localization.getString("Options", language);
 
             spc = new Alligator.Spectra(1, wnw);
-            spc.sw = ssw; spc.ew = ssw + (wnw - 1) * data_res; spc.wi = data_res;    // the instrument's grid, as a scan sets it
+            sw = spc.sw = ssw; spc.ew = ssw + (wnw - 1) * data_res; spc.wi = data_res;    // the instrument's grid, as a scan sets it
             opc = new OPC_Client();
             um = new UpdateModel();
 
