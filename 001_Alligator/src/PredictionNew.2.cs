@@ -26,8 +26,8 @@ namespace Alligator
         /// <returns>0 if predition was successil, less than 0 if there was an error</returns>
         public int predict(float[] spect, int wave, float sw, float ew, float dc, String xUnit, String yUnit, String sn, String stdname, int type)
         {
-            // On an exception this value is returned as it stands. An exception before any check
-            // has run therefore gives -1.
+            // On an exception this value is returned, with -1 in place of a non-negative value.
+            // An exception before any check has run therefore gives -1.
             Int32 err = -1;
             try
             {
@@ -208,6 +208,10 @@ namespace Alligator
             catch (Exception e)
             {
                 Console.Out.WriteLine(e.Message + "\n" + e.StackTrace);
+                if (err >= 0)
+                {
+                    err = -1;
+                }
             }
             return err;
         }

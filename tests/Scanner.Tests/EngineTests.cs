@@ -189,6 +189,16 @@ namespace Scanner.Tests
             Assert.Equal(0, p.predict(x, 12, Sw, ew, Sw, "", "", "", "", 1));
         }
 
+        // An exception after the checks (here a chosen factor count beyond the stored factors) is
+        // an error, not a result.
+        [Fact]
+        public void PredictReportsAnExceptionAfterTheChecksAsAnError()
+        {
+            PredictionNew p = PlsModel();
+            p.factor[0] = 3;
+            Assert.Equal(-1, p.predict(Spectrum(0.3, -0.7), 12, Sw, Sw + 11 * Wi, "", "", 1));
+        }
+
         [Fact]
         public void MlrPredictsEverySampleAndUndoesLogPerModel()
         {
