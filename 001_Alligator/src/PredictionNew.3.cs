@@ -38,7 +38,7 @@ namespace Alligator
             int lo = o;
             int lp = p;
             // D gives the sample offset for each coefficient slot in the order SGcoeff uses: 0,
-            // then -1..-m, then a descending run that starts at m. With m = o = 2, D = {0, -1, -2,
+            // then -1..-m, then a descending run that starts at o. With m = o = 2, D = {0, -1, -2,
             // 2, 1}, which matches the coefficient layout.
             D[0] = 0;
             int ii = 3;
@@ -47,7 +47,7 @@ namespace Alligator
                 D[i] = i - ii + 1;
                 ii = ii + 2;
             }
-            ii = 2;
+            ii = lm - lo + 2;
             for (int i = lm + 1; i < lm + lo + 1; i++)
             {
                 D[i] = i - ii + 1;

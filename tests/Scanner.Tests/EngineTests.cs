@@ -442,6 +442,16 @@ namespace Scanner.Tests
             Assert.NotEqual(raw[14], p.l_erg[0][0][0]);
         }
 
+        // Savitzky-Golay with more points on one side than the other keeps a line as it is.
+        [Fact]
+        public void SavitzkyGolayWithUnequalSidesKeepsALine()
+        {
+            float[] x = Enumerable.Range(0, 12).Select(j => 1 + 0.5f * j).ToArray();
+            float[] y = new PredictionNew().SG(x, 0, 1, 3, 1, 12);
+            for (int i = 1; i < 9; i++)
+                Assert.Equal(x[i], y[i], 3);
+        }
+
         [Fact]
         public void PeakPositionBySpline()
         {
