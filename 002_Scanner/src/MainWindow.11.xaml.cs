@@ -179,7 +179,7 @@ namespace Scanner
                         for (; r < 10000; r++)
                         {
                             t = ws.Cell(r, c).Value.ToString() ?? "";
-                            if (t.Length > 1) i++;
+                            if (t.Length > 0) i++;
                         }
 
                         // One spectrum slot per counted sample. ns and nc are set explicitly after
@@ -348,7 +348,7 @@ namespace Scanner
                             // Only .eqa files whose names end in the current two-digit year are
                             // considered. The last matching file wins, and its .pca name is
                             // derived by swapping the extension.
-                            var filesEQA = System.IO.Directory.GetFiles(eqafilepath, "*" + DateTime.Now.ToString("yy") + ".eqa");
+                            var filesEQA = System.IO.Directory.Exists(eqafilepath) ? System.IO.Directory.GetFiles(eqafilepath, "*" + DateTime.Now.ToString("yy") + ".eqa") : new string[0];
                             for (int l = 0; l < filesEQA.Length; l++)
                             {
                                 filesEQA[l] = filesEQA[l].Substring(filesEQA[l].LastIndexOf("\\") + 1);
