@@ -212,11 +212,6 @@ namespace Scanner
                                         }
                                         consti.Add(Cp);
                                     }
-                                    // PSUDFs is reset to an empty array after every line of the
-                                    // config, so a value set by a "PSUDFs =" line is overwritten
-                                    // by the next line and only survives when it is on the last
-                                    // line.
-                                    test.PSUDFs = new string[0];
                                 }
                                 if(test.Group == null) test.Group = "";
                                 if(test.PSUDFs == null) test.PSUDFs = new string[0];
@@ -776,13 +771,15 @@ namespace Scanner
 
                     string[] thata = thatprog.Split('.');
                     bool update = false;
-                    // Only major and minor are compared, and each part independently, so 1.12
-                    // against 2.0 counts as an update and so does 2.0 against 1.5 because of the
-                    // minor part. Parts above short.MaxValue throw.
+                    // Only major and minor are compared, major first, so 1.12 against 2.0 counts
+                    // as an update but 2.0 against 1.5 does not. Parts above short.MaxValue throw.
                     for (int u = 0; u < 2; u++)
                     {
-                        if (short.Parse(thisa[u]) < short.Parse(thata[u]))
-                            update = true;
+                        if (short.Parse(thisa[u]) != short.Parse(thata[u]))
+                        {
+                            update = short.Parse(thisa[u]) < short.Parse(thata[u]);
+                            break;
+                        }
                     }
                     if (update)
                     {
@@ -919,12 +916,15 @@ namespace Scanner
 
                     string[] thata = thatprog.Split('.');
                     bool update = false;
-                    // All four parts are compared separately, so the manifest versions must have
+                    // All four parts are compared in order, so the manifest versions must have
                     // at least four parts.
                     for (int u = 0; u < 4; u++)
                     {
-                        if (short.Parse(thisa[u]) < short.Parse(thata[u]))
-                            update = true;
+                        if (short.Parse(thisa[u]) != short.Parse(thata[u]))
+                        {
+                            update = short.Parse(thisa[u]) < short.Parse(thata[u]);
+                            break;
+                        }
                     }
                     if (update)
                     {
