@@ -68,8 +68,9 @@ namespace Scanner
                         {
                             table.ColumnsDefinition(columns =>
                             {
-                                // Columns have fixed widths in points. Cells fill them left to
-                                // right and wrap to a new row after every ten cells, so each block
+                                // The first ten columns have fixed widths in points and the last
+                                // three share the remaining width. Cells fill them left to right
+                                // and wrap to a new row after every thirteen cells, so each block
                                 // must add cells in the same column order.
                                 columns.ConstantColumn(28);
                                 columns.ConstantColumn(20);
@@ -81,6 +82,9 @@ namespace Scanner
                                 columns.ConstantColumn(40);
                                 columns.ConstantColumn(25);
                                 columns.ConstantColumn(40);
+                                columns.RelativeColumn();
+                                columns.RelativeColumn();
+                                columns.RelativeColumn();
 
                             });
 
@@ -148,10 +152,10 @@ namespace Scanner
                             table.Cell().Text("");
                             table.Cell().Text("");
                             table.Cell().Text("");
-                            // This row holds only the "Deviations" caption that heads the second
-                            // block of the table.
+                            // The SD row has eleven cells, so the first two cells above end it and
+                            // the third starts this row, which holds only the "Deviations" caption
+                            // in the label column, heading the second block of the table.
                             table.Cell().Text("Deviations").Bold();
-                            table.Cell().Text("");
                             table.Cell().Text("");
                             table.Cell().Text("");
                             table.Cell().Text("");

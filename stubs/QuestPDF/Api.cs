@@ -184,6 +184,8 @@ namespace QuestPDF.Fluent
     {
         internal readonly List<float> Columns = new List<float>();
         public void ConstantColumn(float width, Unit unit = Unit.Point) => Columns.Add(width.ToPoints(unit));
+        /// <summary>A share of the width the constant columns leave, kept as a negative weight until layout.</summary>
+        public void RelativeColumn(float size = 1) => Columns.Add(-size);
     }
 
     public interface ITableCellContainer : IContainer { }

@@ -141,6 +141,8 @@ namespace QuestPDF.Elements
             var g = new Grid();
             int n = Math.Max(1, Columns.Count);
             g.W = Columns.Count == 0 ? new[] { w } : Columns.ToArray();
+            float weights = -g.W.Where(v => v < 0).Sum(), rest = Math.Max(0, w - g.W.Where(v => v > 0).Sum());
+            for (int i = 0; i < n; i++) if (g.W[i] < 0) g.W[i] = -g.W[i] / weights * rest;
             g.X = new float[n];
             for (int i = 1; i < n; i++) g.X[i] = g.X[i - 1] + g.W[i - 1];
             for (int i = 0; i < cells.Count; i++)
