@@ -271,12 +271,12 @@ namespace Scanner
             diag_repeats = measure.Repeats;
             spc = measure.GetSpectra();
 
-            rms = new double[diag_repeats, 3];
+            rms = new double[2 * diag_repeats, 3];
 
             nsum = 0;
             nnsum = 0;
 
-            for (int n = 0; n < diag_repeats; n++)
+            for (int n = 0; n < 2 * diag_repeats; n++)
             {
                 rms[n, 0] = (double)(measure.properties[n, 8].ToCellValue() ?? -999);
                 rms[n, 1] = (double)(measure.properties[n, 9].ToCellValue() ?? -999);
