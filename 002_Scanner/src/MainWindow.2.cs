@@ -646,6 +646,7 @@ namespace Scanner
             {
                 float[,] myFloat = new float[1, 30];
                 List<string[]> drie = new List<string[]>();
+                int valcol = (shortmodelname.ToLower().EndsWith("models") || shortmodelname.ToLower().EndsWith("models-enc") || shortmodelname.ToLower().EndsWith(".rcp") || (PRDmode && shortmodelname.ToLower().EndsWith(".prd"))) ? 2 : 1;
                 string[] test2 = new string[8];
                 test2[0] = null;
                 test2[1] = null;
@@ -683,7 +684,7 @@ namespace Scanner
 
                     test2 = new string[12];
                     test2[0] = resultss[o][0];
-                    test2[1] = resultss[o][1];
+                    test2[1] = resultss[o][valcol];
                     if (i >= 0)
                         test2[2] = (Math.Round(Average - 3 * StdDev, formating[o - 1])).ToString("F" + formating[o - 1].ToString()) ?? "";
                     else
@@ -708,7 +709,7 @@ namespace Scanner
                     // of deviation, rounded to one decimal. With the example above, a value of
                     // 11.2 gives (11.2 - 10) / 0.816, or 1.5. Identical history values give a
                     // deviation of zero, so the division yields infinity or NaN.
-                    test2[7] = (Math.Round((Double.Parse(resultss[o][1]) - Average) / StdDev, 1)).ToString("F1") ?? "";
+                    test2[7] = (Math.Round((Double.Parse(resultss[o][valcol]) - Average) / StdDev, 1)).ToString("F1") ?? "";
                     // The lower chart bound lies 10% beyond the -3 sigma limit, moving away from
                     // the other limit. A negative limit is multiplied by 1.1 and a positive one by
                     // 0.9, so with -3 sigma at 7.55 the bound is 6.8.
