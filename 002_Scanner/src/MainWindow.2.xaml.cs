@@ -339,7 +339,7 @@ namespace Scanner
                     // Stored names decide between update and insert. If the collection holds the
                     // same name twice, both entries are written, and the later one's values win in
                     // an update.
-                    if (tmpFileName.Contains(formats.ElementAt(i).Name)) // if it exists, update it
+                    if (tmpFileName.Contains(CleanDBName(formats.ElementAt(i).Name))) // if it exists, update it
                     {
                         m_command.CommandText = "update 'outputformats' SET `Desc` = @desc, `fileformat` = @fileformat, `separator`  = @separator, " +
                             "`orientation` = @orientation, `sequence` = @sequence where `Name`= @name;";
@@ -378,7 +378,7 @@ namespace Scanner
                     {
                         // Exact, case-sensitive comparison. A name that differs only in case
                         // counts as removed.
-                        if (formats.ElementAt(j).Name == tmpFileName[i])
+                        if (CleanDBName(formats.ElementAt(j).Name) == tmpFileName[i])
                         {
                             found = true;
                         }
