@@ -325,14 +325,13 @@ namespace Scanner
                                                 // dot parses under a comma culture.
                                                 table.Cell().PaddingHorizontal(5).AlignRight().Text(((erg1[j] - double.Parse(lines[k][3].Replace(".", NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator))) / (double.Parse(lines[k][4].Replace(".", NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator)))).ToString("0.0"));
                                                 Quelle = lines[k][6];
-                                                // The CSV row parses target and SD without the
-                                                // separator swap, so under a comma culture its
-                                                // z-score can differ from the one printed in the
-                                                // PDF. The measured value in this row is erg1, which
+                                                // The CSV row parses target and SD with the same
+                                                // separator swap, so its z-score matches the one
+                                                // printed in the PDF. The measured value in this row is erg1, which
                                                 // includes any bias correction.
-                                                writecsv(sn + csvseparator + modelname + csvseparator + stdname + csvseparator + lines[k][1] + csvseparator + lines[k][0] + csvseparator + eqa.nameeqa[j] + csvseparator + lines[k][5] + csvseparator
+                                                writecsv(sn + csvseparator + modelname + csvseparator + stdname + csvseparator + lines[k][1] + csvseparator + lines[k][0] + csvseparator + ll_eqas[i].nameeqa[j] + csvseparator + lines[k][5] + csvseparator
                                                     + erg1[j].ToString(("0.00")) + csvseparator + lines[k][3] + csvseparator + lines[k][4] + csvseparator
-                                                    + ((erg1[j] - double.Parse(lines[k][3])) / double.Parse(lines[k][4])).ToString("0.0"), sn);
+                                                    + ((erg1[j] - double.Parse(lines[k][3].Replace(".", NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator))) / double.Parse(lines[k][4].Replace(".", NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator))).ToString("0.0"), sn);
                                             }
                                         }
                                     }
