@@ -220,9 +220,15 @@ namespace Scanner
                                 nmdl = Alligator.Alligator.PCAModel2nmdl(modelset.pcamodels[0]);
                                 if (nmdl != null)
                                     if ((nmdl.sw != null) && (nmdl.ew != null) && (nmdl.wi != null))
+                                    {
                                         table.Cell().Text("\nWl range: \t\t" + nmdl.sw[0].ToString() + "-" + nmdl.ew[0].ToString() + ", " + nmdl.wi[0].ToString() + " nm (datapoints: " + nmdl.nw[0].ToString() + ")");
+                                        table.Cell().Text("");
+                                    }
                                     else if ((nmdl.sw != null) && (nmdl.ew != null) && (nmdl.nw != null))
+                                    {
                                         table.Cell().Text("\nWl range: \t\t" + nmdl.sw[0].ToString() + "-" + nmdl.ew[0].ToString() + " nm (datapoints: " + nmdl.nw[0].ToString() + ")");
+                                        table.Cell().Text("");
+                                    }
                             }
                         }
                     }
