@@ -1,5 +1,6 @@
 using MahApps.Metro.Controls;
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Linq;
 using System.Windows.Threading;
@@ -160,7 +161,7 @@ namespace Scanner
                 // ilx is -1 and the text from index 12 gets parsed; when TryParse fails,
                 // correction ends up 0.
                 int ilx = ausgabe.LastIndexOf("wavelength = ");
-                double.TryParse(ausgabe.Substring(ilx+13).Trim(), out correction);
+                if (ilx + 13 <= ausgabe.Length) double.TryParse(ausgabe.Substring(ilx+13).Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out correction);
                 if (debug) WriteDebug(strcmd + "read: " + ausgabe +"Correction: "+ correction.ToString()+ "\r\n", 1);
                 ausgabe = "";
 
@@ -607,9 +608,10 @@ namespace Scanner
                     }
 
                     busy_reading = true;
-                    // Resends the last ddd built above, which after the scan block holds
-                    // "rawscan", so this takes the second raw scan of the pair; strcmd2 and ddd2
-                    // are kept apart so it is not overwritten.
+                    // Sends "rawscan" again, so this takes the second raw scan of the pair;
+                    // strcmd2 and ddd2 are kept apart for the indexing command.
+                    strcmd = "rawscan\r\n";
+                    ddd = Encoding.ASCII.GetBytes(strcmd);
                     sock.Send(ddd, ddd.Length, System.Net.Sockets.SocketFlags.None);
                     if (debug) WriteDebug(strcmd, 1);
                     while (busy_reading)
@@ -1067,8 +1069,8 @@ namespace Scanner
 
                     for (int is1 = 0; is1 < nw; is1++)
                     {
-                        spc.l_spect[diag_repeats - (bw + 1), is1] = temp2[is1];
                         spc.l_spect[0, is1] = 0;
+                        spc.l_spect[diag_repeats - (bw + 1), is1] = temp2[is1];
                     }
 
 
