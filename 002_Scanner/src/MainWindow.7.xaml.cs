@@ -34,9 +34,11 @@ namespace Scanner
         private void workerfs_DoWork(object sender, DoWorkEventArgs e)
         {
             // The current diag_repeats is saved and forced to 1 for the run. It is restored at the
-            // end only if DoWork finishes without throwing.
+            // end whether or not DoWork throws.
             int dr = diag_repeats;
             diag_repeats = 1;
+            try
+            {
 
             // check whether LORVAREN diag folder exists, otherwise write to the working folder
             if (Directory.Exists("c:/ITGNIR/Diags/"))
@@ -235,7 +237,11 @@ namespace Scanner
             }
             
 
-            diag_repeats = dr;
+            }
+            finally
+            {
+                diag_repeats = dr;
+            }
         }
 
         private void workerfs_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
@@ -261,6 +267,12 @@ namespace Scanner
         {
             // Setting pb.Maximum to 0 hides the progress bar.
             pb.Maximum = 0;         // hides the progress bar
+            if (e.Error != null || l__spect == null)
+            {
+                if (e.Error != null)
+                    MessageBox.Show(e.Error.Message);
+                return;
+            }
             // This plots every row gathered in l__spect, not just the last scan.
             PaintOnCanvas(myCanvas1, l__spect, l__spect.GetLength(0), spc.nw, spc.sw, spc.ew, Localization.getString("Absorbance"));
 
