@@ -380,9 +380,9 @@ namespace Scanner
                 ss = (int)mySS.Value;
                 rs = (int)myRS.Value;
                 bgtimer = (int)myBGT.Value;
-                // Single.Parse throws on an empty or non-numeric entry, which aborts the rest of
-                // the save.
-                swi = Single.Parse(myDRR.Text);
+                // An empty or non-numeric entry keeps the previous value.
+                if (Single.TryParse(myDRR.Text, out float drr)) swi = drr;
+                if (Single.TryParse(myDDR.Text, out float ddr)) diag_res = ddr;
                 detChange = (float) myDetChange.Value;
                 ssw = (float) mySWL.Value;
                 sew = (float) myEWL.Value;
