@@ -121,7 +121,7 @@ namespace Scanner
                                             outputcount++;
                                         }
                                     }
-                                    else if ("H" == sqlite_datareader.GetName(i) || "gH" == sqlite_datareader.GetName(i))
+                                    else if (j == 0 && ("H" == sqlite_datareader.GetName(i) || "gH" == sqlite_datareader.GetName(i)))
                                     {
                                         // H and gH columns always map to slot 0.
                                         retainedIndexes[i - 5] = 0;
@@ -218,10 +218,10 @@ namespace Scanner
                         // category count.
                         row = new string[(outputcount) + 5 + Categories.Count];
 
-                        if (!calmodel.modelfiles[0].FileName.ToLower().EndsWith(".r") && !calmodel.modelfiles[0].FileName.ToLower().EndsWith("mlrmodels") && !calmodel.modelfiles[0].FileName.ToLower().EndsWith("eqa") && calmodel.modelfiles[0].FileName.ToLower() != "sabina")
+                        if (!calmodel.modelfiles[0].FileName.ToLower().EndsWith(".r") && !calmodel.modelfiles[0].FileName.ToLower().EndsWith(".py") && !calmodel.modelfiles[0].FileName.ToLower().EndsWith("mlrmodels") && !calmodel.modelfiles[0].FileName.ToLower().EndsWith("eqa") && calmodel.modelfiles[0].FileName.ToLower() != "sabina")
                             row = new string[(outputcount) * 3 + 5 + Categories.Count];
-                        // Column 0 is read as a 16-bit integer.
-                        row[0] = (sqlite_datareader.GetInt16(0)).ToString() ?? "";
+                        // Column 0 is read as a 64-bit integer.
+                        row[0] = (sqlite_datareader.GetInt64(0)).ToString() ?? "";
                         row[1] = sqlite_datareader.GetString(1);
                         string comment = sqlite_datareader.GetString(2);
                         comment = comment.Replace("~", "").Replace("///", "~").Replace("\n", "~");
@@ -240,7 +240,7 @@ namespace Scanner
                                         // The value starts two characters after the colon, so a ":
                                         // " separator is assumed. For example, "Batch: 7" gives
                                         // "7".
-                                        row[4 + j] = cats[i].Substring(cats[i].IndexOf(":") + 2).Trim();
+                                        row[4 + j] = cats[i].Substring(Math.Min(cats[i].IndexOf(":") + 2, cats[i].Length)).Trim();
                                         foundcat = true;
                                     }
                                 }
@@ -270,9 +270,9 @@ namespace Scanner
                             {
                                 row[retainedIndexes[i - 5] + 4 + Categories.Count] = Round(sqlite_datareader.GetFloat(i), calmodel.modelfiles[0].Constituents[retainedIndexes[i - 5]].Decimals).ToString("F" + calmodel.modelfiles[0].Constituents[retainedIndexes[i - 5]].Decimals.ToString());
                             }
-                            else if (retainedIndexes[i - 5] > -1 && calmodel.modelfiles[0].FileName.ToLower().EndsWith(".r"))
+                            else if (retainedIndexes[i - 5] > -1 && (calmodel.modelfiles[0].FileName.ToLower().EndsWith(".r") || calmodel.modelfiles[0].FileName.ToLower().EndsWith(".py")))
                             {
-                                // .r and sabina values are rounded to 3 places and printed with
+                                // .r, .py and sabina values are rounded to 3 places and printed with
                                 // default formatting, so trailing zeros are dropped.
                                 row[retainedIndexes[i - 5] + 4 + Categories.Count] = Round(sqlite_datareader.GetFloat(i), 3).ToString();
                             }
@@ -453,7 +453,7 @@ namespace Scanner
                                 {
                                     if (cats[i].IndexOf(":") > 1 && Categories.ElementAt(j) == cats[i].Substring(0, cats[i].IndexOf(":")).Trim())
                                     {
-                                        row[4 + j] = cats[i].Substring(cats[i].IndexOf(":") + 2).Trim();
+                                        row[4 + j] = cats[i].Substring(Math.Min(cats[i].IndexOf(":") + 2, cats[i].Length)).Trim();
                                         foundcat = true;
                                     }
                                 }
@@ -501,8 +501,8 @@ namespace Scanner
                     if (!sqlite_datareader.HasRows) return headers;
                     sqlite_datareader.Close();
 
-                    // This query also reads Model, which fills row[4], so rows here are one cell
-                    // wider.
+                    // This query also reads Model, which fills the last cell after the categories,
+                    // so rows here are one cell wider.
                     if (number > 0) sqlite_cmd.CommandText = "SELECT `id`,`Name`,`Desc`,`Date`,`Model` FROM 'spectra' ORDER BY id DESC LIMIT " + number.ToString();
                     else sqlite_cmd.CommandText = "SELECT `id`,`Name`,`Desc`,`Date`,`Model` FROM 'spectra' ORDER BY id DESC";
 
@@ -533,10 +533,10 @@ namespace Scanner
                     }
                     while (sqlite_datareader.Read())
                     {
-                        // Width is 5 fixed cells plus one per category, matching the extra Model
-                        // column.
+                        // Width is 4 fixed cells plus one per category, then the extra Model
+                        // cell.
                         string[] row = new string[5 + Categories.Count];
-                        row[0] = sqlite_datareader.GetInt16(0).ToString() ?? "";
+                        row[0] = sqlite_datareader.GetInt64(0).ToString() ?? "";
                         row[1] = sqlite_datareader.GetString(1);
                         string comment = sqlite_datareader.GetString(2);
                         comment = comment.Replace("~", "").Replace("///", "~").Replace("\n", "~");
@@ -551,7 +551,7 @@ namespace Scanner
                                 {
                                     if (cats[i].IndexOf(":") > 1 && Categories.ElementAt(j) == cats[i].Substring(0, cats[i].IndexOf(":")).Trim())
                                     {
-                                        row[4 + j] = cats[i].Substring(cats[i].IndexOf(":") + 2).Trim();
+                                        row[4 + j] = cats[i].Substring(Math.Min(cats[i].IndexOf(":") + 2, cats[i].Length)).Trim();
                                         foundcat = true;
                                     }
                                 }
@@ -560,7 +560,7 @@ namespace Scanner
                         }
                         else row[2] = sqlite_datareader.GetString(2);
                         row[3] = sqlite_datareader.GetString(3);
-                        row[4] = sqlite_datareader.GetString(4);
+                        row[4 + Categories.Count] = sqlite_datareader.GetString(4);
 
                         i2++;
                         hist.Add(row);
