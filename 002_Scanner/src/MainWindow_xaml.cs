@@ -208,7 +208,7 @@ namespace Scanner {
                     // Polling has ended, so the background reader started earlier is asked to stop
                     // whether or not data arrived.
                     bws0.CancelAsync();
-                    if (SaBiNA.SaBiNA.errormessage.Length > 0)
+                    if (SaBiNA.SaBiNA.errormessage.Length > 0 || string.IsNullOrEmpty(SaBiNA.SaBiNA.read))
                         Console.Out.WriteLine(SaBiNA.SaBiNA.errormessage);
                     else
                     {
