@@ -357,6 +357,13 @@ namespace Scanner
                         str += localmodels.ElementAt(i).Name + ", ";
                     }
                 }
+                if (svmmodels != null)
+                {
+                    for (int i = 0; i < svmmodels.Count; i++)
+                    {
+                        str += svmmodels.ElementAt(i).Name + ", ";
+                    }
+                }
                 if (calcmodels != null)
                 {
                     for (int i = 0; i < calcmodels.Count; i++)
