@@ -31,11 +31,11 @@ namespace Scanner
                 // position.
                 string[] lines = epsonout.Split('\n');
                 e.Graphics.DrawString(lines[0], headerFont, textBrush, new RectangleF(marginLeft, marginTop, width, height), textAlignLeft);
-                marginTop += e.Graphics.MeasureString(lines[0], headerFont).Height;
+                marginTop += e.Graphics.MeasureString(lines[0], headerFont, (int)width, textAlignLeft).Height;
                 for (int i = 1; i < lines.Length; i++)
                 {
                     e.Graphics.DrawString(lines[i], normalFont, textBrush, new RectangleF(marginLeft, marginTop, width, height), textAlignLeft);
-                    marginTop += e.Graphics.MeasureString(lines[i], normalFont).Height;
+                    marginTop += e.Graphics.MeasureString(lines[i], normalFont, (int)width, textAlignLeft).Height;
                 }
 
                 // Print end message

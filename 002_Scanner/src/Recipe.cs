@@ -1956,12 +1956,12 @@ namespace Scanner
             string[] strlines = epsonout.Split('\n');
 
             e.Graphics.DrawString(strlines[0], font1, drawBrush, new System.Drawing.RectangleF(xpos, ypos, width, height), drawFormatLeft);
-            ypos = ypos + e.Graphics.MeasureString(strlines[0], font1).Height;
+            ypos = ypos + e.Graphics.MeasureString(strlines[0], font1, (int)width, drawFormatLeft).Height;
 
             for (int i = 1; i < strlines.Length; i++)
             {
                 e.Graphics.DrawString(strlines[i], font2, drawBrush, new System.Drawing.RectangleF(xpos, ypos, width, height), drawFormatLeft);
-                ypos += e.Graphics.MeasureString(strlines[i], font2).Height;
+                ypos += e.Graphics.MeasureString(strlines[i], font2, (int)width, drawFormatLeft).Height;
             }
             line = "End";
             ypos += e.Graphics.MeasureString(line, font2).Height;
