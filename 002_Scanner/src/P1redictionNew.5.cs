@@ -573,7 +573,9 @@ namespace Alligator
                     break;
                 case 3://третья производная
                     postoffset = postoffset + 3 * m;
-                    for (jj = preoffset; jj < waveLength - offset - 3 * m; jj = jj + 1)
+                    // postoffset already holds the 3m reach here, so the last read, jj + 3m,
+                    // stays before the zeros that smoothing left at the back.
+                    for (jj = preoffset; jj < waveLength - postoffset; jj = jj + 1)
                     {
                         // This is a forward third difference with weights 1, -3, 3, -1, reading
                         // from jj up to jj + 3m. The weights sum to zero, so a constant stretch of
@@ -584,7 +586,7 @@ namespace Alligator
                     break;
                 case 4://четвертая производная 
                     preoffset = preoffset + 4 * m;
-                    for (jj = preoffset; jj < waveLength - offset - 4 * m; jj = jj + 1)
+                    for (jj = preoffset; jj < waveLength - postoffset - 4 * m; jj = jj + 1)
                     {
                         // This is a forward fourth difference with weights 1, -4, 6, -4, 1,
                         // reading from jj up to jj + 4m. The weights sum to zero, so a constant

@@ -442,6 +442,20 @@ namespace Scanner.Tests
             Assert.NotEqual(raw[14], p.l_erg[0][0][0]);
         }
 
+        // Third and fourth differences (gap 1) of x^n after 3-point smoothing: each point holds the
+        // difference, or 0 where its reach meets an edge that the smoothing left at 0.
+        [Theory]
+        [InlineData(3, 6 / 27.0, 1)]
+        [InlineData(4, 24 / 4.0, 5)]
+        public void NrHigherDifferencesReadOnlySmoothedPoints(int n, double diff, int first)
+        {
+            int nw = 14;
+            float[] x = Enumerable.Range(0, nw).Select(j => (float)Math.Pow(j - 7, n)).ToArray();
+            float[] d = new PredictionNew().NRableit(x, n, 1, 1, nw);
+            for (int j = 0; j < nw; j++)
+                Assert.Equal(j >= first && j + n < nw - 1 ? diff : 0, d[j], 2);
+        }
+
         // Savitzky-Golay with more points on one side than the other keeps a line as it is.
         [Fact]
         public void SavitzkyGolayWithUnequalSidesKeepsALine()
