@@ -435,13 +435,12 @@ namespace Alligator
                         }
                     }
                 }
-                // p ends as the last index whose value is above the one before it, not the index
-                // of the largest value. For y2 = {1, 3, 2, 4, 3} it is 3. If no value ever rises,
-                // p stays 0 and tsw is returned.
+                // p ends as the index of the largest value, the first one on a tie. For y2 = {1,
+                // 4, 2, 3, 2} it is 1. If no value is above y2[0], p stays 0 and tsw is returned.
                 int p = 0;
                 for (int i = 1; i < tnw; i++)
                 {
-                    if (y2[i] > y2[i-1])
+                    if (y2[i] > y2[p])
                     {
                         p = i;
                     }
@@ -809,9 +808,8 @@ namespace Alligator
             {
                 double[] gHl = new double[factors];
                 Double gWel = 0;
-                // The loop starts at factor 1, so gHs[i][0] stays 0 and factor 0 never enters the
-                // running sum.
-                for (int j = 1; j < factors; j++)
+                // gHs[i][j] is the running average over factors 0..j.
+                for (int j = 0; j < factors; j++)
                 {
                     gHl[j] = gHl[j] + ((lvt[i][j] * lvt[i][j]) / v[j]);
                     gWel = gWel + gHl[j];
@@ -1003,7 +1001,7 @@ namespace Alligator
             {
                 double[] gHl = new double[factors];
                 Double gWel = 0;
-                for (int j = 1; j < factors; j++)
+                for (int j = 0; j < factors; j++)
                 {
                     gHl[j] = gHl[j] + ((lvt[i][j] * lvt[i][j]) / v[j]);
                     gWel = gWel + gHl[j];

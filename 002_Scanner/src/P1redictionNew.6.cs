@@ -71,10 +71,9 @@ namespace Scanner
             k = 2;
             for (int i = mm + 1; i < mm + oo + 1; i++)
             {
-                // With k starting at 2, the first right slot i = m+1 gets offset m, which only
-                // equals o when m == o. The filter is only aligned with SGcoeff's layout for
-                // symmetric windows.
-                index[i] = i - k + 1;
+                // The first right slot i = m+1 gets offset o and the last slot gets offset 1,
+                // matching SGcoeff's layout.
+                index[i] = mm + oo + 1 - i;
                 k = k + 2;
             }
             // This summary string is built but never returned or written out.
@@ -85,7 +84,7 @@ namespace Scanner
             info = info + " Savitzky-Golay Filter Coefficients:\n";
             for (int i = 0; i < mm + oo + 1; i++) info = info + "\t " + c[i].ToString() + "\t" + index[i].ToString() + "\n";
             // The loop runs only where the whole window m..o fits inside X, so X[i + index[j]]
-            // stays in range for symmetric windows.
+            // stays in range.
             for (int i = mm; i < wave - oo; i++)
             {
                 y[i] = 0;
@@ -508,11 +507,11 @@ namespace Scanner
 
                 int max = 0;
 
-                // max moves to any i where the curve is still rising, so the result is the last
-                // rising point. This matches the global maximum only for a single peak.
+                // max moves to any i whose value exceeds the highest seen so far, so the result is
+                // the position of the global maximum.
                 for (int i = 1; i < tnw; i++)
                 {
-                    if (r[i] > r[i - 1]) max = i;
+                    if (r[i] > r[max]) max = i;
                 }
 
                 return rx[max];
@@ -916,9 +915,8 @@ namespace Scanner
             {
                 double[] pH = new double[factors];
                 double tgH = 0;
-                // Starts at j = 1, so component 0 adds nothing to pH and gHs[k][0] stays 0, yet
-                // the division still uses j + 1.
-                for (int j = 1; j < factors; j++)
+                // gHs[k][j] is the running average leverage over the first j + 1 components.
+                for (int j = 0; j < factors; j++)
                 {
                     pH[j] += (Ttest[k][j]-0) * (Ttest[k][j]-0) / tstvar[j];
                     tgH += pH[j];

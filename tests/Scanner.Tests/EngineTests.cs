@@ -474,6 +474,15 @@ namespace Scanner.Tests
             Assert.InRange(new PredictionNew().SpLinePeakPos(xs, ys, 1195, 1215, 2001), 1203.1, 1203.5);
         }
 
+        // A smaller second peak after the main one: the position is the main peak's.
+        [Fact]
+        public void PeakPositionBySplineIsTheHighestPoint()
+        {
+            float[] xs = Enumerable.Range(0, 16).Select(j => 1190f + 2 * j).ToArray();
+            float[] ys = xs.Select(v => (float)(Math.Exp(-(v - 1200) * (v - 1200) / 18) + 0.5 * Math.Exp(-(v - 1214) * (v - 1214) / 18))).ToArray();
+            Assert.InRange(new PredictionNew().SpLinePeakPos(xs, ys, 1192, 1218, 1301), 1199.5, 1200.5);
+        }
+
         [Fact]
         public void ObjectsWrittenAsXmlReadBack()
         {
