@@ -621,9 +621,8 @@ namespace Alligator
                                     des.RemoveAt(0);
                                 }
                             }
-                            // Only the NoSamples[c] nearest samples are kept. The loops below
-                            // index exactly NoSamples[c] entries of des, so fewer usable database
-                            // samples make ElementAt throw.
+                            // Only the NoSamples[c] nearest samples are kept; with fewer usable
+                            // database samples the loops below take the ones there are.
                             if (des.Count > NoSamples[c])
                             {
                                 des.RemoveRange(NoSamples[c], des.Count - NoSamples[c]); // remove all samples from NoSamples[c] position
@@ -647,7 +646,7 @@ namespace Alligator
                             double[][] repsampleIn = null;
                             double[][] repsampleOut = null;
 
-                            for (int i = 0; i < NoSamples[c]; i++)
+                            for (int i = 0; i < des.Count; i++)
                             {
                                 sampleIn[i] = des.ElementAt(i).Inn;
                                 sampleOut[i] = new double[1];
@@ -751,7 +750,7 @@ namespace Alligator
                                 bool foundOutlier = false;
                                 if (outloop == 0)
                                 {
-                                    counter = NoSamples[c];
+                                    counter = Math.Min(NoSamples[c], des.Count);
                                 }
                                 else  // are remaining entries enough
                                 {

@@ -64,7 +64,8 @@ namespace Scanner
                 // The workbook is named with a timestamp down to milliseconds, so every run gets
                 // its own file under the log folder. It is only written to disk when
                 // b_DetailedLOCALOutput is set.
-                XLWorkbook wbook = new XLWorkbook("log\\LOCAL_detailed_output_" + string.Format("{0:yyyyMMdd-HHmmss-fff}", tx) + ".xlsx");
+                string wpath = "log\\LOCAL_detailed_output_" + string.Format("{0:yyyyMMdd-HHmmss-fff}", tx) + ".xlsx";
+                XLWorkbook wbook = new XLWorkbook();
 
                 ClosedXML.Excel.IXLWorksheet xlsheet = wbook.Worksheets.Add("Summary");
 
@@ -135,6 +136,7 @@ namespace Scanner
                         tam = spin.nw;
 
                         //Standardization
+                        spec = (float[])spec0.Clone();
                         if (std_flag[mk]) // Standardization (true/false)
                         {
 
@@ -181,6 +183,8 @@ namespace Scanner
                                 // than one model step wi[mk]. preskip and postskip count whole
                                 // steps dropped at the start and end. The sign is flipped for
                                 // descending spectra where sw > ew.
+                                preskip = 0;
+                                postskip = 0;
                                 if (Math.Abs(spin.ew - ew[mk]) > wi[mk] || Math.Abs(sw[mk] - spin.sw) > wi[mk])
                                 {
                                     //cut spectrum
@@ -196,9 +200,8 @@ namespace Scanner
                                         postskip = (int)((ew[mk] - spin.ew) / wi[mk]);
                                     }
                                 }
-                                // preskip and postskip are fields and are not reset here. Values
-                                // left over from an earlier property or sample can still trigger
-                                // the cut.
+                                // preskip and postskip are fields and are cleared above, so only
+                                // values computed for this property trigger the cut.
                                 if ((preskip + postskip != 0))
                                 {
                                     for (int i = 0; i < spin.nw - preskip - postskip; i++)
@@ -210,9 +213,9 @@ namespace Scanner
                                     swl = sw[mk];
                                     ewl = ew[mk];
                                 }
-                                // stdspc receives the uncut spec0 together with the cut grid
+                                // stdspc receives spec, cut when needed, together with its grid
                                 // values.
-                                spec = stdspc(spec0, swl, ewl, tam);
+                                spec = stdspc(spec, swl, ewl, tam);
 
 
                             }
@@ -266,6 +269,8 @@ namespace Scanner
                         else
                         {
                             //cut spectrum
+                            preskip = 0;
+                            postskip = 0;
                             if ((Math.Abs(ewl - ew[mk]) >= wi[mk]) || (Math.Abs(sw[mk] - swl) >= wi[mk]))
                             {
                                 if (spin.sw < spin.ew)
@@ -558,7 +563,7 @@ namespace Scanner
                                 }
                             else
                             {
-                                for (int l = 0; l < j3; l++)
+                                for (int l = 0; l * rf[mk] + preoffset < nw[mk] - postoffset; l++)
                                 {
                                     if ((spin.sw + (l * rf[mk] + preoffset) * spin.wi) >= range[mk][0] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) <= range[mk][5])
                                         if (!((spin.sw + (l * rf[mk] + preoffset) * spin.wi) > range[mk][1] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) < range[mk][2] || (spin.sw + (l * rf[mk] + preoffset) * spin.wi) > range[mk][3] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) < range[mk][4]))
@@ -591,7 +596,7 @@ namespace Scanner
                         double[][] jj2 = null;
                         double[][] mb2 = null;
 
-                        for (int i = 0; i < NoSamples[mk]; i++)
+                        for (int i = 0; i < spec4.Count; i++)
                         {
                             a[i] = spec4.ElementAt(i).Inn;
                             b[i] = new double[1];
@@ -688,7 +693,7 @@ namespace Scanner
                             bool outlier = false;
 
                             //No_of_Spectra = no of spectra to calculate model (maximum reduces to nearest neighbors found above)
-                            if (p == 0) n = NoSamples[mk];
+                            if (p == 0) n = Math.Min(NoSamples[mk], spec4.Count);
                             else n = Math.Min(NoSamples[mk], spec4.Count);
 
                             List<int> list = new List<int>();
@@ -995,7 +1000,7 @@ namespace Scanner
                     {
                         if (b_DetailedLOCALOutput)
                         {
-                            wbook.Save();
+                            wbook.SaveAs(wpath);
                         }
                         return;
                     }
@@ -1007,7 +1012,7 @@ namespace Scanner
 
                 if (b_DetailedLOCALOutput)
                 {
-                    wbook.Save();
+                    wbook.SaveAs(wpath);
                 }
 
             }
