@@ -254,15 +254,16 @@ namespace Scanner
             // failed or was cancelled.
             System.Console.Out.WriteLine("LOCAL prediction thread stopped");
 
-            // A failure in the background prediction is shown to the user and then rethrown, so
-            // running is never reset to false on that path.
+            // A failure in the background prediction is shown to the user, and running is reset
+            // to false on that path as well.
             if (e.Error != null)
             {
+                running = false;
                 System.Windows.MessageBox.Show(e.Error.Message);
-                throw new Exception("Operation failed", e.Error);
+                return;
             }
 
-            // Only a run that completed without an error clears the running flag.
+            // A run that completed without an error clears the running flag here.
             running = false;
         }
 
