@@ -299,7 +299,7 @@ namespace Alligator
                 }
                 #endregion
                 if ((spc.sw < spc.ew && (((sw[i] - spc.sw) < -0.1) || ((spc.ew - ew[i]) < -0.1)))
-                     || (spc.sw > spc.ew && (((spc.sw - sw[i]) < -0.1) || ((ew[i] - spc.ew) > 0.1)))
+                     || (spc.sw > spc.ew && (((spc.sw - sw[i]) < -0.1) || ((ew[i] - spc.ew) < -0.1)))
                         || (spc.nw < nw[i])
                         || (spc.wi - wi[i] > 0.01))
                 {

@@ -78,7 +78,7 @@ namespace Scanner
                 }
             }
 
-            if ((((spc.sw < spc.ew) && (((sw[i] - spc.sw) < -0.1) || ((spc.ew - ew[i]) < -0.1))) || ((spc.sw > spc.ew) && (((spc.nw - sw[i]) < -0.1) || ((ew[i] - spc.ew) > 0.1))) || (spc.nw < nw[i])) || ((spc.wi - wi[i]) > 0.01))
+            if ((((spc.sw < spc.ew) && (((sw[i] - spc.sw) < -0.1) || ((spc.ew - ew[i]) < -0.1))) || ((spc.sw > spc.ew) && (((spc.sw - sw[i]) < -0.1) || ((ew[i] - spc.ew) < -0.1))) || (spc.nw < nw[i])) || ((spc.wi - wi[i]) > 0.01))
             {
                 return -2;
 
@@ -377,7 +377,7 @@ namespace Scanner
                                     {
                                         a[ai] = (float) (vc[ai]);
                                     }
-                                    a = stdspc(a, sws, ews, nws);
+                                    Array.Copy(stdspc(a, sws, ews, nws), a, nws);
 
                                     t = nws;
                                     startwave = sws;
@@ -387,6 +387,8 @@ namespace Scanner
                                 else if ((Math.Abs(sws - sw[k]) < 0.01) && (Math.Abs(ew[k] - ews) < 0.01) && (Math.Abs(wi[k] - wis) < 0.01))
                                 {
                                     // Maybe cut spectra available
+                                    preskip = 0;
+                                    postskip = 0;
                                     if ((Math.Abs(spc.ew - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - spc.sw) >= wi[k]))
                                     {
                                         if (spc.sw < spc.ew)
@@ -416,9 +418,9 @@ namespace Scanner
 
                                     }
 
-                                    // This call passes spect1 rather than the trimmed a. The point
-                                    // count t and the wavelengths, however, come from the cut.
-                                    a = stdspc(spect1, startwave, endwave, t);
+                                    // This call passes the trimmed a when a cut was made and
+                                    // spect1 otherwise, with the point count t from the cut.
+                                    Array.Copy(stdspc(preskip + postskip != 0 ? a : spect1, startwave, endwave, t), a, t);
 
 
                                 }
@@ -465,6 +467,8 @@ namespace Scanner
                             else
                             {
                                 // Maybe spectra larger than needed for calibration - try to cut spectra
+                                preskip = 0;
+                                postskip = 0;
                                 if ((Math.Abs(endwave - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - startwave) >= wi[k]))
                                 {
                                     if (spc.sw < spc.ew)
@@ -731,6 +735,8 @@ namespace Scanner
                     }
                     else if ((Math.Abs(sws - sw[k]) < 0.01) && (Math.Abs(ew[k] - ews) < 0.01) && (Math.Abs(wi[k] - wis) < 0.01))
                     {
+                        preskip = 0;
+                        postskip = 0;
                         if ((Math.Abs(spc.ew - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - spc.sw) >= wi[k]))
                         {
                             if (spc.sw < spc.ew)
@@ -755,7 +761,7 @@ namespace Scanner
                             startwave1 = sw[k];
                             endwave1 = ew[k];
                         }
-                        a = stdspc(spect1, startwave1, endwave1, numPoints1);
+                        a = stdspc(preskip + postskip != 0 ? a : spect1, startwave1, endwave1, numPoints1);
 
 
                     }
@@ -803,6 +809,8 @@ namespace Scanner
                     }
                     else
                     {
+                        preskip = 0;
+                        postskip = 0;
                         if ((Math.Abs(endwave1 - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - startwave1) >= wi[k]))
                         {
                             if (spc.sw < spc.ew)
@@ -973,7 +981,7 @@ namespace Scanner
                                 {
                                     a[ai] = (float)(vc[ai]);
                                 }
-                                a = stdspc(a, sws, ews, nws);
+                                Array.Copy(stdspc(a, sws, ews, nws), a, nws);
 
                                 numPoints = nws;
                                 startwave = sws;
@@ -985,6 +993,8 @@ namespace Scanner
                             else if ((Math.Abs(sws - sw[k]) < 0.01) && (Math.Abs(ew[k] - ews) < 0.01) && (Math.Abs(wi[k] - wis) < 0.01))
                             {
                                 // Maybe cut spectra available
+                                preskip = 0;
+                                postskip = 0;
                                 if ((Math.Abs(spc.ew - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - spc.sw) >= wi[k]))
                                 {
                                     if (spc.sw < spc.ew)
@@ -1011,7 +1021,7 @@ namespace Scanner
 
                                 }
 
-                                a = stdspc(spect1, startwave, endwave, numPoints);
+                                Array.Copy(stdspc(preskip + postskip != 0 ? a : spect1, startwave, endwave, numPoints), a, numPoints);
                             }
                             else if (((spc.sw < spc.ew) && ((sws - sw[k]) < 0.01) && ((ews - ew[k]) > 0.01)) || ((spc.sw < spc.ew) && ((sws - sw[k]) < 0.01) && ((ews - ew[k]) > 0.01)))
                             {
@@ -1057,6 +1067,8 @@ namespace Scanner
                         else
                         {
                             // Maybe spectra larger than needed for calibration - try to cut spectra
+                            preskip = 0;
+                            postskip = 0;
                             if ((Math.Abs(endwave - ew[k]) >= wi[k]) || (Math.Abs(sw[k] - startwave) >= wi[k]))
                             {
                                 if (spc.sw < spc.ew)

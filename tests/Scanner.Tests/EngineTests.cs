@@ -317,6 +317,10 @@ namespace Scanner.Tests
             Assert.Equal(-21, p.checknireqa(0, u));
             p.nw1[0] = 4;
             Assert.Equal(0, p.checknireqa(0, u));
+            // Descending wavelengths: a spectrum reaching past both ends of the model is accepted.
+            p.sw[0] = 1120; p.ew[0] = 1100; p.nw1[0] = 0;
+            u = Spc(1124, Wi, new float[15]); u.xUnit = "nm"; u.yUnit = "absorbance"; u.ew = 1096;
+            Assert.Equal(0, p.checknireqa(0, u));
         }
 
         // A spectrum on a finer grid is resampled onto the model's points by natural cubic spline.
