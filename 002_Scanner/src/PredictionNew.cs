@@ -117,6 +117,7 @@ namespace Scanner
                         // index maths drifts.
                         int actnw1 = param.nw1, actnw = param.nw;
 
+                        workSpectrum = (float[])spectrum.Clone();
                         // if standardisation
                         if (this.std_flag[loop])
                         {
@@ -164,6 +165,7 @@ namespace Scanner
                             else if (Math.Abs(this.sws - this.sw[loop]) < 0.01 && Math.Abs(this.ew[loop] - this.ews) < 0.01 && Math.Abs(this.wi[loop] - this.wis) < 0.01)
                             {
                                 // cut out range without interpolation
+                                preskip = 0; postskip = 0;
                                 if (Math.Abs(param.ew - this.ew[loop]) > this.wi[loop] || Math.Abs(this.sw[loop] - param.sw) > this.wi[loop])
                                 {
                                     if (param.sw < param.ew)
@@ -182,8 +184,8 @@ namespace Scanner
                                     }
                                 }
 
-                                // preskip and postskip are fields, so when the outer test above is
-                                // false they keep values left from an earlier property or probe.
+                                // preskip and postskip are fields; they are cleared above, so only
+                                // values computed for this property trigger the cut.
                                 if ((preskip + postskip) != 0)
                                 {
                                     for (int i = 0; i < param.nw - preskip - postskip; i++)
@@ -196,9 +198,9 @@ namespace Scanner
                                     actew = this.ew[loop];
                                 }
 
-                                // Standardisation here is passed the untrimmed spectrum together
-                                // with the trimmed range and count.
-                                workSpectrum = stdspc(spectrum, actsw, actew, actnw);
+                                // Standardisation is passed the trimmed spectrum when a cut was
+                                // made, otherwise the input spectrum, with the matching range and count.
+                                workSpectrum = stdspc((preskip + postskip) != 0 ? workSpectrum : spectrum, actsw, actew, actnw);
                             }
                         }
                         else
@@ -253,6 +255,7 @@ namespace Scanner
                         else
                         {
                             // cut out range without interpolation
+                            preskip = 0; postskip = 0;
                             if (Math.Abs(actew - this.ew[loop]) >= this.wi[loop] || Math.Abs(this.sw[loop] - actsw) >= this.wi[loop])
                             {
                                 // The direction test uses the input start and end, not the act*
@@ -565,9 +568,9 @@ namespace Scanner
                             }
                             else
                             {
-                                // For a reduced database, Inn2 is filled by scanning only the
-                                // first tempcount2 columns, not by walking the full grid.
-                                for (int j = 0; j < tempcount2; j++)
+                                // For a reduced database, column j holds grid point j*rf + preoffset,
+                                // so Inn2 takes the columns whose point lies below nw - postoffset.
+                                for (int j = 0; j * this.rf[loop] + this.preoffset < this.nw[loop] - this.postoffset; j++)
                                 {
                                     if (((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) >= this.range[loop][0]) && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) <= this.range[loop][5]
                                         && !(param.sw + (j * this.rf[loop] + this.preoffset) * param.wi > this.range[loop][1] && param.sw + (j * this.rf[loop] + this.preoffset) * param.wi < this.range[loop][2])
@@ -782,12 +785,11 @@ namespace Scanner
                                     ally[i + x.GetLength(0)] = new double[1];
                                     for (int j = 0; j < tempcount; j++)
                                     {
-                                        // Integer division inside Sqrt: (n - 11) / (r - 1) is
-                                        // truncated before the square root; e.g. 30 references and
-                                        // 5 replicates give 19/4 = 4, weight 2 * rfactor. Fewer
-                                        // than 11 references make the ratio zero or negative, and
-                                        // a single replicate divides by zero.
-                                        allx[i + x.GetLength(0)][j] = jagged_x[i][j] * this.rfactor[loop] * Math.Sqrt((double)((x.GetLength(0) - 10 - 1) / (jagged_x.GetLength(0) - 1)));
+                                        // Floating-point division inside Sqrt: (n - 11) / (r - 1);
+                                        // e.g. 30 references and 5 replicates give 19/4 = 4.75.
+                                        // Fewer than 11 references make the ratio zero or negative,
+                                        // and a single replicate divides by zero.
+                                        allx[i + x.GetLength(0)][j] = jagged_x[i][j] * this.rfactor[loop] * Math.Sqrt((double)(x.GetLength(0) - 10 - 1) / (jagged_x.GetLength(0) - 1));
                                     }
                                     ally[i + x.GetLength(0)][0] = jagged_y[i][0];
                                 }
