@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Globalization;
 using System.Timers;
 using System.ServiceModel;
 using System.Windows;
@@ -21,6 +22,7 @@ namespace Scanner
         /// list. Every constructor call replaces it with an empty list.
         /// </summary>
         private static List<IRTDClient> clients;
+        private static readonly object clientsLock = new object();
         private System.Timers.Timer timer;
         private Random rnd;
         private ServiceHost host;
@@ -83,6 +85,7 @@ namespace Scanner
         {
             int i = 0;
             // i stays 0: each Unregister removes clients[0] until the list is empty.
+            lock (clientsLock)
             while (i < clients.Count)
             {
                 IRTDClient ich = clients[i];
@@ -145,13 +148,13 @@ namespace Scanner
                 a[2] = String.Format("{0:yyyy-MM-dd}", temp) + "," + String.Format("{0:HH:mm:ss}", temp);
                 a[4] = "1,";
                 a[5] = nc.ToString() + ",";
-                // float.ToString uses the current culture, so the decimal separator depends on the
-                // machine's settings.
-                a[6] = "H," + H[0].ToString();
+                // float.ToString uses the invariant culture, so the decimal separator is always a
+                // point.
+                a[6] = "H," + H[0].ToString(CultureInfo.InvariantCulture);
 
                 for (int i = 0; i < nc; i++)
                 {
-                    a[i + 7] = eqanames[i] +  "," + erg[i].ToString() ;
+                    a[i + 7] = eqanames[i] +  "," + erg[i].ToString(CultureInfo.InvariantCulture) ;
                 }
             }
             else if (format == 2)
@@ -165,8 +168,8 @@ namespace Scanner
                 a[5] = nc.ToString() + ",";
                 for (int i = 0; i < nc; i++)
                 {
-                    a[2 * i + 7] = eqanames[i] + ","+ erg[i].ToString();
-                    a[2 * i + 7 + 1] = eqanames[i] + "-H," + H[i].ToString();
+                    a[2 * i + 7] = eqanames[i] + ","+ erg[i].ToString(CultureInfo.InvariantCulture);
+                    a[2 * i + 7 + 1] = eqanames[i] + "-H," + H[i].ToString(CultureInfo.InvariantCulture);
                 }
             }
             else return;
@@ -188,6 +191,7 @@ namespace Scanner
             int i = 0;
             // i advances only on success. A failed client is removed, so the next one moves into
             // position i.
+            lock (clientsLock)
             while (i < clients.Count)
             {
                 IRTDClient ich = clients[i];
@@ -210,7 +214,7 @@ namespace Scanner
             Console.WriteLine("We have a new guest ... " + clients.Count.ToString());
             IRTDClient ich = OperationContext.Current.GetCallbackChannel<IRTDClient>();
             // A callback channel already in the list is not added twice.
-            if (!clients.Contains(ich)) clients.Add(ich);
+            lock (clientsLock) if (!clients.Contains(ich)) clients.Add(ich);
             Console.WriteLine("We have no of guests: " + clients.Count.ToString());
         }
         public void UnRegister()
@@ -220,7 +224,7 @@ namespace Scanner
         }
         private void Unregister(IRTDClient c)
         {
-            if (clients.Contains(c)) clients.Remove(c);
+            lock (clientsLock) if (clients.Contains(c)) clients.Remove(c);
             Console.WriteLine("A guest just left us ... " + clients.Count.ToString());
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -126,6 +127,23 @@ namespace Scanner.Tests
             // Under Mono a callback channel is not Equal to itself, so StopServer would loop on the listed client: the
             // host is closed as StopServer closes it.
             finally { ((ServiceHost)typeof(RTDServer).GetField("host", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rtds)).Close(); }
+        }
+
+        // On a machine with a decimal comma the numbers of a result line still carry a point, as the comma separates
+        // name and value. Without a host nothing is sent; the line is read where write leaves it.
+        [Fact]
+        public void RtdLineKeepsDecimalPointsUnderDecimalCommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var rtds = new RTDServer();
+                rtds.write("H7700", "HMP550", 2, 1, new[] { 1354.5f }, new[] { 13.8f }, new[] { "fl_fl" });
+                string line = (string)typeof(RTDServer).GetField("str", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rtds);
+                Assert.EndsWith(";;2,;1,;;fl_fl,1354.5;fl_fl-H,13.8", line);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         // The program's broker keeps the product retained for a late subscriber and passes on each new value.
