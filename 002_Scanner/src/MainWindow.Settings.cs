@@ -74,7 +74,7 @@ namespace Scanner {
             "MBIP", "MBPort", "RTDAddress", "MQTTPort", "HTTPPort", "useHTTPServer", "QRPort", "pathreports", "ssEmail",
             // the instrument link (MainWindow.xaml.cs InitInstrument)
             "IPPort", "LanneTiaPort", "LanneTiaSmooth", "LanneTiaInterpolation",
-            // the diagnostics report folder (MainWindow.Fields8.cs)
+            // the diagnostics report folder (MainWindow.Diagnostics.cs)
             "diag_share", "scm",
             // OPC (MainWindow.Opc.cs)
             "OPCserver", "OPCprogram" };

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace Alligator
 {
     /// <summary>
-    /// Members of the engine that only the older copy (Scanner.P1redictionNew, P1redictionNew.8.cs) held,
+    /// Members of the engine that only the older copy (Scanner.P1redictionNew, P1redictionNew.State.cs) held,
     /// and the error texts, log folder and convolution the callers use.
     /// </summary>
     public partial class PredictionNew
