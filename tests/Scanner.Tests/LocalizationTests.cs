@@ -16,8 +16,8 @@ namespace Scanner.Tests
         {
             var rm = new ResourceManager("Scanner.Properties.Resources", System.Reflection.Assembly.Load("Scanner"));
             string root = Path.Combine(Path.GetDirectoryName(typeof(LocalizationTests).Assembly.Location), "../../../../..");
-            var keys = Directory.GetFiles(Path.Combine(root, "002_Scanner/src"), "*.cs")
-                .Concat(Directory.GetFiles(Path.Combine(root, "001_Alligator/src"), "*.cs"))
+            var keys = Directory.GetFiles(Path.Combine(root, "Scanner/src"), "*.cs")
+                .Concat(Directory.GetFiles(Path.Combine(root, "Alligator/src"), "*.cs"))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "getString\\(\"([^\"]*)\"").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
             Assert.NotEmpty(keys);
