@@ -1,4 +1,4 @@
-// Part of the Accord.NET replacement (stubs/Accord): the Matrix members Scanner.Recipe (and MainWindow.DiagnosticTests) call.
+// Part of the Accord.NET replacement (stubs/Accord): the Matrix members Scanner.Recipe (and MainWindow.DiagnosticSteps) call.
 using System.Globalization;
 using System.Linq;
 
