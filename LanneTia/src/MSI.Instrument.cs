@@ -118,29 +118,29 @@ namespace LanneTia {
                     } else if (nCeramicRevsAfter == 0) {
                         combined = paddle;
                     } else {
-                        combined = ArrayModule.Map2<double, double, double>(MSI.ae.du, ceramicAfter, paddle);
+                        combined = ArrayModule.Map2<double, double, double>(MSI.absorbanceOfScan, ceramicAfter, paddle);
                     }
                 } else if (nCeramicRevsAfter == 0) {
                     combined = sample;
                 } else {
-                    combined = ArrayModule.Map2<double, double, double>(MSI.ab.dr, ceramicAfter, sample);
+                    combined = ArrayModule.Map2<double, double, double>(MSI.absorbanceOfScan, ceramicAfter, sample);
                 }
             } else if (nSampleRevs == 0) {
                 if (paddleRevs == 0) {
                     if (nCeramicRevsAfter == 0) {
                         combined = ceramicBefore;
                     } else {
-                        combined = ArrayModule.Map2<double, double, double>(MSI.z.dp, ceramicBefore, ceramicAfter);
+                        combined = ArrayModule.Map2<double, double, double>(MSI.meanOfScans, ceramicBefore, ceramicAfter);
                     }
                 } else if (nCeramicRevsAfter == 0) {
-                    combined = ArrayModule.Map2<double, double, double>(MSI.ad.dt, ceramicBefore, paddle);
+                    combined = ArrayModule.Map2<double, double, double>(MSI.absorbanceOfScan, ceramicBefore, paddle);
                 } else {
-                    combined = ArrayModule.Map3<double, double, double, double>(MSI.af.dv, ceramicBefore, ceramicAfter, paddle);
+                    combined = ArrayModule.Map3<double, double, double, double>(MSI.absorbanceAgainstMeanOfScans, ceramicBefore, ceramicAfter, paddle);
                 }
             } else if (nCeramicRevsAfter == 0) {
-                combined = ArrayModule.Map2<double, double, double>(MSI.aa.dq, ceramicBefore, sample);
+                combined = ArrayModule.Map2<double, double, double>(MSI.absorbanceOfScan, ceramicBefore, sample);
             } else {
-                combined = ArrayModule.Map3<double, double, double, double>(MSI.ac.ds, ceramicBefore, ceramicAfter, sample);
+                combined = ArrayModule.Map3<double, double, double, double>(MSI.absorbanceAgainstMeanOfScans, ceramicBefore, ceramicAfter, sample);
             }
             double[] smoothed = MSI.SmoothRawData(combined);
             // While new k and phi are being proposed, the smoothed spectrum stays on the raw index
@@ -220,55 +220,55 @@ namespace LanneTia {
 
         public static double[] b1_0 {
             get {
-                return a.bp.gs;
+                return QuadPeakWeights.b1_0;
             }
         }
 
         public static double[] b1_1 {
             get {
-                return a.bp.gt;
+                return QuadPeakWeights.b1_1;
             }
         }
 
         public static double[] b1_2 {
             get {
-                return a.bp.gu;
+                return QuadPeakWeights.b1_2;
             }
         }
 
         public static double[] b1_3 {
             get {
-                return a.bp.gv;
+                return QuadPeakWeights.b1_3;
             }
         }
 
         public static double[] b1_4 {
             get {
-                return a.bp.gw;
+                return QuadPeakWeights.b1_4;
             }
         }
 
         public static double[] b1_5 {
             get {
-                return a.bp.gx;
+                return QuadPeakWeights.b1_5;
             }
         }
 
         public static double[] b1_6 {
             get {
-                return a.bp.gy;
+                return QuadPeakWeights.b1_6;
             }
         }
 
         public static double[] b1_7 {
             get {
-                return a.bp.gz;
+                return QuadPeakWeights.b1_7;
             }
         }
 
         public static double[] b1_8 {
             get {
-                return a.bp.ha;
+                return QuadPeakWeights.b1_8;
             }
         }
 
@@ -277,79 +277,79 @@ namespace LanneTia {
         /// </summary>
         public static double[][] b1 {
             get {
-                return a.bp.hb;
+                return QuadPeakWeights.b1;
             }
         }
 
         public static double[] b1Scale {
             get {
-                return a.bp.hc;
+                return QuadPeakWeights.b1Scale;
             }
         }
 
         public static double[] b2_0 {
             get {
-                return a.bp.hd;
+                return QuadPeakWeights.b2_0;
             }
         }
 
         public static double[] b2_1 {
             get {
-                return a.bp.he;
+                return QuadPeakWeights.b2_1;
             }
         }
 
         public static double[] b2_2 {
             get {
-                return a.bp.hf;
+                return QuadPeakWeights.b2_2;
             }
         }
 
         public static double[] b2_3 {
             get {
-                return a.bp.hg;
+                return QuadPeakWeights.b2_3;
             }
         }
 
         public static double[] b2_4 {
             get {
-                return a.bp.hh;
+                return QuadPeakWeights.b2_4;
             }
         }
 
         public static double[] b2_5 {
             get {
-                return a.bp.hi;
+                return QuadPeakWeights.b2_5;
             }
         }
 
         public static double[] b2_6 {
             get {
-                return a.bp.hj;
+                return QuadPeakWeights.b2_6;
             }
         }
 
         public static double[] b2_7 {
             get {
-                return a.bp.hk;
+                return QuadPeakWeights.b2_7;
             }
         }
 
         public static double[] b2_8 {
             get {
-                return a.bp.hl;
+                return QuadPeakWeights.b2_8;
             }
         }
 
         public static double[][] b2 {
             get {
-                return a.bp.hm;
+                return QuadPeakWeights.b2;
             }
         }
 
         public static double[] b2Scale {
             get {
-                return a.bp.hn;
+                return QuadPeakWeights.b2Scale;
             }
         }
 

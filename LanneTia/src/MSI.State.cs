@@ -102,12 +102,12 @@ namespace LanneTia
     /// (after minus before) from the first dark to the second.
     /// </summary>
     [Serializable]
-    internal sealed class g : OptimizedClosures.FSharpFunc<int, int, double>
+    internal sealed class DarkCorrection : OptimizedClosures.FSharpFunc<int, int, double>
     {
       internal int darkBefore, timeFromFirstDarkToStartOfData, timeFromFirstDarkToSecondDark, dark, span, length;
       internal double invGain;
 
-      internal g(int darkBefore, int timeFromFirstDarkToStartOfData, int timeFromFirstDarkToSecondDark, int dark, int span, int length, double invGain)
+      internal DarkCorrection(int darkBefore, int timeFromFirstDarkToStartOfData, int timeFromFirstDarkToSecondDark, int dark, int span, int length, double invGain)
       {
         this.darkBefore = darkBefore;
         this.timeFromFirstDarkToStartOfData = timeFromFirstDarkToStartOfData;
@@ -133,73 +133,45 @@ namespace LanneTia
 
     // The scans are combined as absorbance log10(reference / measured), the reference being the
     // mean of the ceramic scans taken; two ceramic scans alone give their mean, like a single scan.
-    internal static class z
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dp = FuncConvert.FromFunc<double, double, double>((before, after) => (before + after) * 0.5);
-    }
-    internal static class aa
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dq = FuncConvert.FromFunc<double, double, double>(Absorbance);
-    }
-    internal static class ab
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dr = FuncConvert.FromFunc<double, double, double>(Absorbance);
-    }
-    internal static class ac
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, FSharpFunc<double, double>>> ds = FuncConvert.FromFunc<double, double, double, double>((before, after, sample) => Absorbance((before + after) * 0.5, sample));
-    }
-    internal static class ad
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> dt = FuncConvert.FromFunc<double, double, double>(Absorbance);
-    }
-    internal static class ae
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, double>> du = FuncConvert.FromFunc<double, double, double>(Absorbance);
-    }
-    internal static class af
-    {
-      internal static readonly FSharpFunc<double, FSharpFunc<double, FSharpFunc<double, double>>> dv = FuncConvert.FromFunc<double, double, double, double>((before, after, paddle) => Absorbance((before + after) * 0.5, paddle));
-    }
+    internal static readonly FSharpFunc<double, FSharpFunc<double, double>> meanOfScans = FuncConvert.FromFunc<double, double, double>((before, after) => (before + after) * 0.5);
+    internal static readonly FSharpFunc<double, FSharpFunc<double, double>> absorbanceOfScan = FuncConvert.FromFunc<double, double, double>(Absorbance);
+    internal static readonly FSharpFunc<double, FSharpFunc<double, FSharpFunc<double, double>>> absorbanceAgainstMeanOfScans = FuncConvert.FromFunc<double, double, double, double>((before, after, measured) => Absorbance((before + after) * 0.5, measured));
 
     /// <summary>
     /// Quadratic least-squares weights for QuadPeak over j = -n..n, n = 0 to 8: b1 = j with scale
     /// sum(j^2) for the slope, b2 = 3j^2 - n(n + 1) with scale sum(b2^2) / 6 for the curvature.
     /// </summary>
-    internal static class a
+    internal static class QuadPeakWeights
     {
-      internal static class bp
+      static double[][] Weights(Func<int, int, double> weight)
       {
-        static double[][] Weights(Func<int, int, double> weight)
+        double[][] table = new double[9][];
+        for (int n = 0; n < table.Length; ++n)
         {
-          double[][] table = new double[9][];
-          for (int n = 0; n < table.Length; ++n)
-          {
-            table[n] = new double[2 * n + 1];
-            for (int j = -n; j <= n; ++j)
-              table[n][j + n] = weight(n, j);
-          }
-          return table;
+          table[n] = new double[2 * n + 1];
+          for (int j = -n; j <= n; ++j)
+            table[n][j + n] = weight(n, j);
         }
-
-        static double[] Scales(double[][] table, double divisor)
-        {
-          double[] scales = new double[table.Length];
-          for (int n = 0; n < table.Length; ++n)
-          {
-            foreach (double w in table[n])
-              scales[n] += w * w / divisor;
-          }
-          return scales;
-        }
-
-        internal static readonly double[][] hb = Weights((n, j) => (double) j);
-        internal static readonly double[][] hm = Weights((n, j) => (double) (3 * j * j - n * (n + 1)));
-        internal static readonly double[] hc = Scales(hb, 1.0);
-        internal static readonly double[] hn = Scales(hm, 6.0);
-        internal static readonly double[] gs = hb[0], gt = hb[1], gu = hb[2], gv = hb[3], gw = hb[4], gx = hb[5], gy = hb[6], gz = hb[7], ha = hb[8];
-        internal static readonly double[] hd = hm[0], he = hm[1], hf = hm[2], hg = hm[3], hh = hm[4], hi = hm[5], hj = hm[6], hk = hm[7], hl = hm[8];
+        return table;
       }
+
+      static double[] Scales(double[][] table, double divisor)
+      {
+        double[] scales = new double[table.Length];
+        for (int n = 0; n < table.Length; ++n)
+        {
+          foreach (double w in table[n])
+            scales[n] += w * w / divisor;
+        }
+        return scales;
+      }
+
+      internal static readonly double[][] b1 = Weights((n, j) => (double) j);
+      internal static readonly double[][] b2 = Weights((n, j) => (double) (3 * j * j - n * (n + 1)));
+      internal static readonly double[] b1Scale = Scales(b1, 1.0);
+      internal static readonly double[] b2Scale = Scales(b2, 6.0);
+      internal static readonly double[] b1_0 = b1[0], b1_1 = b1[1], b1_2 = b1[2], b1_3 = b1[3], b1_4 = b1[4], b1_5 = b1[5], b1_6 = b1[6], b1_7 = b1[7], b1_8 = b1[8];
+      internal static readonly double[] b2_0 = b2[0], b2_1 = b2[1], b2_2 = b2[2], b2_3 = b2[3], b2_4 = b2[4], b2_5 = b2[5], b2_6 = b2[6], b2_7 = b2[7], b2_8 = b2[8];
     }
 
     internal static long rawDataFilePosition;
@@ -210,7 +182,7 @@ namespace LanneTia
     /// CreateRawDataFile starts a new file and then turns into AppendRawDataFile, so the scans
     /// after it are added; AppendRawDataFile adds to its end.
     /// </summary>
-    internal static void cu(Unit unitVar0)
+    internal static void WriteRawDataRecord(Unit unitVar0)
     {
       FileMode mode = MSI.saveRawData == MSI.saveRawDataType.CreateRawDataFile ? FileMode.Create : FileMode.Append;
       MSI.saveRawData = MSI.saveRawDataType.AppendRawDataFile;
@@ -228,7 +200,7 @@ namespace LanneTia
     /// <summary>
     /// Reads the next record of DATA.DAT in place of a scan; after the last it starts again.
     /// </summary>
-    internal static void co(Unit unitVar0)
+    internal static void ReadRawDataRecord(Unit unitVar0)
     {
       using (BinaryReader binaryReader = new BinaryReader(File.OpenRead("DATA.DAT")))
       {

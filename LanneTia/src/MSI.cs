@@ -55,7 +55,7 @@ namespace LanneTia
       int dark = darkAfter - darkBefore;
       int num = timeFromFirstDarkToEndOfData - timeFromFirstDarkToStartOfData;
       int length = segment.Length;
-      return ArrayModule.MapIndexed<int, double>((FSharpFunc<int, FSharpFunc<int, double>>) new MSI.g(darkBefore, timeFromFirstDarkToStartOfData, timeFromFirstDarkToSecondDark, dark, num, length, 1.0 / (double) gainTimesNrev), segment);
+      return ArrayModule.MapIndexed<int, double>((FSharpFunc<int, FSharpFunc<int, double>>) new MSI.DarkCorrection(darkBefore, timeFromFirstDarkToStartOfData, timeFromFirstDarkToSecondDark, dark, num, length, 1.0 / (double) gainTimesNrev), segment);
     }
     internal static int[] ReadInt32Array(global::System.IO.BinaryReader binaryReader, int ntpts)
     {
@@ -135,10 +135,10 @@ namespace LanneTia
         str = "Standard";
       LOG.LogEntry(FSharpFunc<int, string>.InvokeFast<string>((FSharpFunc<int, FSharpFunc<string, string>>) logEntry, num1, str));
       // When a raw data file is in use and exists, no instrument exchange happens. The corrections
-      // below then work on whatever co leaves in the shared arrays.
+      // below then work on whatever ReadRawDataRecord leaves in the shared arrays.
       if (MSI.saveRawData == MSI.saveRawDataType.UseRawDataFile && File.Exists("DATA.DAT"))
       {
-        MSI.co((Unit) null);
+        MSI.ReadRawDataRecord((Unit) null);
       }
       else
       {
@@ -315,7 +315,7 @@ namespace LanneTia
         }
       }
       if (MSI.saveRawData == MSI.saveRawDataType.CreateRawDataFile || MSI.saveRawData == MSI.saveRawDataType.AppendRawDataFile)
-        MSI.cu((Unit) null);
+        MSI.WriteRawDataRecord((Unit) null);
       switch (MSI.instrumentType)
       {
         case 0:
