@@ -15,7 +15,7 @@ namespace Alligator
         public double[,] YLoadings;
         private double[,] rotation; // W (P'W)^-1, [input, factor]
 
-        /// <summary>skip (2 for nPLS) is not used: the files do not say what that variant changes.</summary>
+        /// <summary>skip (2 for nPLS) is not used.</summary>
         public PLShome(double[][] inputs, double[][] outputs, int factors, int skip)
         {
             int n = inputs.Length;

@@ -5,8 +5,8 @@ using System.Globalization;
 namespace Alligator
 {
     /// <summary>
-    /// Members of the engine that only the older copy (Scanner.P1redictionNew, P1redictionNew.State.cs) held,
-    /// and the error texts, log folder and convolution the callers use.
+    /// The engine's cross-validation split and distance structures, transfer and PCA arrays, error texts,
+    /// log folder and the handlers of the LOCAL prediction worker.
     /// </summary>
     public partial class PredictionNew
     {

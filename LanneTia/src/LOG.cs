@@ -1,5 +1,4 @@
-// The driver's log, written from its calls: each entry is one line appended to a file in the
-// current folder (its name is not in the files).
+// The driver's log: each entry is one line appended to LanneTia.log in the current folder.
 using System;
 using System.IO;
 

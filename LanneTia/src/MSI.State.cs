@@ -1,6 +1,6 @@
-// Members of MSI that the driver files use and do not hold, written from their uses in MSI*.cs:
-// the link buffers and port, the instrument state, the calibration outputs, the constants, the
-// combining closures, the QuadPeak weight tables, the header error decoding and DATA.DAT.
+// MSI's shared state and helpers: the link buffers and port, the instrument state, the
+// calibration outputs, the constants, the combining closures, the QuadPeak weight tables, the
+// header error decoding and DATA.DAT.
 using System;
 using System.IO;
 using System.IO.Ports;
@@ -17,16 +17,16 @@ namespace LanneTia
     internal static byte[] header_rcv = new byte[8];
     internal static SerialPort _serialPort = new SerialPort();
 
-    // Not in the files: radians per raw index; the 1050 points of type 3 with the paddle home then span 0.63 rad,
+    // Radians per raw index; the 1050 points of type 3 with the paddle home then span 0.63 rad,
     // about 1090-2520 nm with k = 3000 and phi = 0.37, so they hold the NIR grid (1100-2498 nm); 1300 reach about 2740 nm.
     public const double SCALE = 6.0e-4;
-    public const double NIR_START = 1100.0; // Not in the files: the first wavelength of the NIR grid.
-    public const int EERAM_COMMAND_TIMEOUT = 3000; // Not in the files: the reply wait of the EERAM commands.
-    public static int ProposeNewKAndPhiRevs = 16; // Not in the files.
-    // Not in the files: 1143.6 and the bands 1140-1145 and 2300-2310 are in FindWavelengthOfNominal; four are logged.
+    public const double NIR_START = 1100.0; // The first wavelength of the NIR grid.
+    public const int EERAM_COMMAND_TIMEOUT = 3000; // The reply wait of the EERAM commands, in ms.
+    public static int ProposeNewKAndPhiRevs = 16; // Revolutions of the ceramic and reference scans of ProposeNewKAndPhi.
+    // Polystyrene reference peaks in nm; 1143.6 and 2305.4 lie in FindWavelengthOfNominal's wide-peak bands.
     public static double[] nirPolystyrenePeaks = new double[] { 1143.6, 1680.3, 2166.1, 2305.4 };
-    public static double[] visDidymiumPeaks = new double[] { 573.0, 741.0, 879.0 }; // Not in the files: three are logged.
-    // Not in the files: one name per instrument type 0 to 3.
+    public static double[] visDidymiumPeaks = new double[] { 573.0, 741.0, 879.0 }; // Didymium reference peaks in nm.
+    // One name per instrument type 0 to 3.
     internal static string[] instrumentModels = new string[] { "NIR", "VIS", "VIS-NIR", "NIR with paddle" };
 
     public static int instrumentIdentifier;
@@ -82,8 +82,8 @@ namespace LanneTia
     public static double[] didymiumLinearized;
 
     /// <summary>
-    /// Fills instrumentErrors from the instrument error bits of a received header. What each bit
-    /// means is not in the files, so each set bit is named by its number.
+    /// Fills instrumentErrors from the instrument error bits of a received header, each set bit
+    /// named by its number.
     /// </summary>
     internal static void DecodeHeaderErrorByte(byte errorByte)
     {

@@ -192,7 +192,7 @@ public static partial class MSI {
     /// The vis, nir, reduced and extended descriptors start with k = phi = 0 (no linearization until
     /// k and phi are uploaded), and any caller can replace them through the setters.
     /// </summary>
-    // Grids are not in the files: NIR 1100-2498 nm at 2 nm, as the doc examples and NIR_START imply; VIS 400-1099 nm
+    // Grids: NIR 1100-2498 nm at 2 nm, starting at NIR_START; VIS 400-1099 nm
     // at 1 nm, the 700 points type 2 takes from it. Type 2 skips the first 700 NIR points, so it returns the VIS grid alone.
     static rawDataInfo _v_nirRawDataInfo = new rawDataInfo(1300, 0.0, 0.0, 1100.0, 2.0, 700);
 

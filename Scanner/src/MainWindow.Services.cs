@@ -33,7 +33,7 @@ namespace Scanner
         bool WSServerUsed = false;
         int report2excel = -1;
 
-        // Settings: addresses and ports of the outputs and inputs, the code's values as defaults.
+        // Settings: addresses and ports of the outputs and inputs, with their defaults.
         string MBIP = "127.000.000.001";
         int MBPort = 502;
         string RTDAddress = "net.tcp://localhost:8080/hello";

@@ -4,7 +4,7 @@ namespace Scanner
 {
     //
     // State of a remote scan for the web clients, beside HTTP: the scan's end sets status and calls Status().
-    // The tree has no WebSocket endpoint or setting for it, so Status() only reports the state.
+    // There is no WebSocket endpoint, so Status() only writes the state to the console.
     //
     class WSServer
     {
