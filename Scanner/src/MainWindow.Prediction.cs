@@ -528,10 +528,10 @@ namespace Scanner
             {
                 if (OPCused)
                 {
-                    opc.writeItem("BlueScan.Sample.Name", (object)samplename);
-                    opc.writeItem("BlueScan.Sample.Description", (object)sampleid);
-                    opc.writeItem("BlueScan.Measurement", (object)string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
-                    opc.writeItem("BlueScan.Results.n", (object)nc);
+                    opc.writeItem("BlueScan.Sample.Name", samplename);
+                    opc.writeItem("BlueScan.Sample.Description", sampleid);
+                    opc.writeItem("BlueScan.Measurement", string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt));
+                    opc.writeItem("BlueScan.Results.n", nc);
                     for (int i = 0; i < nc; i++)
                     {
                         string p = "BlueScan.Results.Constituent." + (i + 1) + ".";

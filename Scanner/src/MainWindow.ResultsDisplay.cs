@@ -920,7 +920,7 @@ namespace Scanner
         {
             if (HTTPServerUsed) http.status = "done";
             if (WSServerUsed) { ws.status = "done"; ws.Status(); }
-            if (OPCused && Mode == 5) opc.writeItem("BlueScan.Control", (object)"WAITING");
+            if (OPCused && Mode == 5) opc.writeItem("BlueScan.Control", "WAITING");
         }
 
         private double Round(double value, int digits)

@@ -666,7 +666,7 @@ namespace Scanner
             // cleared by OnScanRemote before the next scan. In mode 5 Control becomes "WAITING" again,
             // on the server and at once in opc.OPC_Command, so the command tick (MainWindow.Opc.cs)
             // takes the next command even when the control system writes it right away.
-            if (OPCused && Mode == 5) { opc.OPC_Command = "WAITING"; opc.writeItem("BlueScan.Control", (object)"WAITING"); }
+            if (OPCused && Mode == 5) { opc.OPC_Command = "WAITING"; opc.writeItem("BlueScan.Control", "WAITING"); }
             if (error)
             {
                 if (HTTPServerUsed) http.status = scanerrormsg;
