@@ -18,7 +18,7 @@ namespace Alligator
                 if (!File.Exists(path)) return -1;
                 using (BinaryReader r = new BinaryReader(File.OpenRead(path)))
                 {
-                    if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "NIR1") return -2;
+                    if (Encoding.ASCII.GetString(r.ReadBytes(4)) != NirMagic) return -2;
                     ns = r.ReadInt32();
                     nw = r.ReadInt32();
                     sw = r.ReadSingle();

@@ -194,7 +194,7 @@ public static partial class MSI {
     /// </summary>
     // Grids: NIR 1100-2498 nm at 2 nm, starting at NIR_START; VIS 400-1099 nm
     // at 1 nm, the 700 points type 2 takes from it. Type 2 skips the first 700 NIR points, so it returns the VIS grid alone.
-    static rawDataInfo _v_nirRawDataInfo = new rawDataInfo(1300, 0.0, 0.0, 1100.0, 2.0, 700);
+    static rawDataInfo _v_nirRawDataInfo = new rawDataInfo(1300, 0.0, 0.0, NIR_START, 2.0, 700);
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo nirRawDataInfo
@@ -212,7 +212,7 @@ public static partial class MSI {
         set { _v_visRawDataInfo = value; }
     }
 
-    static rawDataInfo _v_reduced_nirRawDataInfo = new rawDataInfo(1050, 0.0, 0.0, 1100.0, 2.0, 700); // 1050 points: type 3 with the paddle out
+    static rawDataInfo _v_reduced_nirRawDataInfo = new rawDataInfo(1050, 0.0, 0.0, NIR_START, 2.0, 700); // 1050 points: type 3 with the paddle out
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static rawDataInfo reducedNirRawDataInfo
