@@ -262,7 +262,7 @@ namespace Scanner
             waveLenStart = start;
             waveLenEnd = end;
             waveLenInc = inc;
-            numWaves = (int)((end - start) / inc) + 1;
+            numWaves = (int)((end - start) / inc + 1.001);
             xWaves = numWaves;
             if (numWaves == inSpectraValues.Count() && numWaves >= 10)
             {
@@ -284,7 +284,7 @@ namespace Scanner
             waveLenStart = start;
             waveLenEnd = end;
             waveLenInc = inc;
-            numWaves = (int)((end - start) / inc) + 1;
+            numWaves = (int)((end - start) / inc + 1.001);
             xWaves = numWaves;
             if (numWaves == inSpectraValues.Count() && numWaves >= 10)
             {
@@ -312,7 +312,7 @@ namespace Scanner
             waveLenStart = start;
             waveLenEnd = end;
             waveLenInc = inc;
-            numWaves = (int)((end - start) / inc) + 1;
+            numWaves = (int)((end - start) / inc + 1.001);
             xWaves = numWaves;
             if (numWaves >= 10)
             {
@@ -492,7 +492,7 @@ namespace Scanner
             }
 
             int inputFirstIndex = -1;
-            for (i = 0; i < hInputSize; i++)
+            for (i = 0; i < hInputSize - 1; i++)
             {
                 // The search reads insp[i + 1], so the padding row keeps this in bounds up to the
                 // real last point.
@@ -558,12 +558,12 @@ namespace Scanner
             }
 
             // Extrapolate overhang
-            if (insp[hInputSize - 1, 0] < outsp[vOutputSize - 1, 0]
+            if (insp[hInputSize - 2, 0] < outsp[vOutputSize - 1, 0]
                 && outputLastIndex < vOutputSize)
             {
                 for (i = outputLastIndex; i < vOutputSize; i++)
                 {
-                    outsp[i, 1] = insp[hInputSize - 1, 1];
+                    outsp[i, 1] = insp[hInputSize - 2, 1];
                 }
             }
 
@@ -741,7 +741,7 @@ namespace Scanner
             if (stats[1] <= 0.0)
                 return false;
             for (j = 0; j < xSize; j++)
-            { yspc[j] = yspc[j] / stats[1]; }
+            { yspc[j] = (yspc[j] - stats[0]) / stats[1]; }
 
             int k = 0;
             for (j = 0; j < numWaves; j++)

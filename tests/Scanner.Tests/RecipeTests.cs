@@ -244,15 +244,30 @@ namespace Scanner.Tests
                 Assert.Equal(Math.Pow(1000 + 2 * i, 2), bounded.getSpectraValue(i), 6);
         }
 
+        // Where the new grid reaches past the spectrum, the end values are held.
         [Fact]
-        public void Snv_DividesBySampleStandardDeviation()
+        public void Conform_InterpolatesAndHoldsTheEndValues()
+        {
+            Spectra2 s = Spectrum(i => i + 1).Conform(995, 1043, 1);
+            Assert.Equal(49, s.getnumWaves());
+            for (int i = 0; i < 49; i++)
+                Assert.Equal(Math.Min(Math.Max((i - 5) / 2.0, 0), 19) + 1, s.getSpectraValue(i), 6);
+            // 1000 to 1001.9 in steps of 0.1: the quotient comes out just below 19.
+            s = Spectrum(i => i).Conform(1000, 1001.9, 0.1);
+            Assert.True(s.isInitialized());
+            Assert.Equal(20, s.getnumWaves());
+            Assert.Equal(0.95, s.getSpectraValue(19), 6);
+        }
+
+        [Fact]
+        public void Snv_CentresAndDividesBySampleStandardDeviation()
         {
             Spectra2 s = Spectrum(i => i + 1, 10);
             var args = Args();
             Assert.True(s.SNV(ref args));
             double sd = Math.Sqrt(Enumerable.Range(1, 10).Sum(v => (v - 5.5) * (v - 5.5)) / 9);
             for (int i = 0; i < 10; i++)
-                Assert.Equal((i + 1) / sd, s.getSpectraValue(i), 9);
+                Assert.Equal((i + 1 - 5.5) / sd, s.getSpectraValue(i), 9);
         }
 
         static void AssertValidPoints(Spectra2 s, Func<int, bool> valid, Func<int, double> value)
