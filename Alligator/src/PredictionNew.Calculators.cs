@@ -820,7 +820,7 @@ namespace Alligator
 
                         double[] spect_MODIFIED = null;
                         int n = 0;
-                        for (int i = preoffset; i < spc.nw; i++)
+                        for (int i = preoffset; i < swave; i++)
                         {
                             if ((i - preoffset) % rf[k] == 0 && i < swave - postoffset)
                             {
@@ -987,7 +987,7 @@ namespace Alligator
                     else
                     {
                         int n = 0;
-                        for (int i = preoffset; i < spc.nw; i++)
+                        for (int i = preoffset; i < swave; i++)
                         {
                             if ((i - preoffset) % rf[k] == 0 && i < swave - postoffset)
                             {
@@ -1077,7 +1077,7 @@ namespace Alligator
                         // each arrow. "A->B->3" gives A, "", B, "", 3, so the text after the first
                         // arrow is at index 2 and after the second at index 4.
                         string[] yy = zwi[k][xx].Split("->".ToCharArray());
-                        if (yy.Length > 3 && zwi[k][xx].LastIndexOf("->") == zwi[k][xx].IndexOf("->"))
+                        if (yy.Length > 2 && zwi[k][xx].LastIndexOf("->") == zwi[k][xx].IndexOf("->"))
                         {
                             if (erg2 == Int16.Parse(yy[2]))
                             {

@@ -363,6 +363,17 @@ namespace Scanner.Tests
             Assert.Equal(0, p.calculateANN(Spc(Sw, Wi, new[] { 1.5f, 1.5f })));
             double o = 1 / (1 + Math.Exp(-(0.75 - 0.25 + 0.2)));
             Assert.Equal(10 + 10 * o, p.l_erg[0][0][0], 4);
+            // A coarser spectrum is splined onto the model's four points, and all four go to the network.
+            p = Engine(1, 4);
+            net = new ActivationNetwork(new SigmoidFunction(1), 4, 1);
+            net.Layers[0].Neurons[0].Weights = new[] { 0.0, 0.0, 0.0, 1.0 };
+            p.network = new[] { net };
+            p.Minx = new[] { new[] { 0.0, 0.0, 0.0, 0.0 } };
+            p.Maxx = new[] { new[] { 1.0, 1.0, 1.0, 1.0 } };
+            p.YMin = new[] { 0f };
+            p.YMax = new[] { 1f };
+            Assert.Equal(0, p.calculateANN(Spc(Sw, 3, new[] { 0f, 0.3f, 0.6f })));
+            Assert.Equal(1 / (1 + Math.Exp(-0.6)), p.l_erg[0][0][0], 4);
         }
 
         // Identification from PCA scores by a multiclass SVM; a point without spread (sd 0) is only
@@ -387,6 +398,9 @@ namespace Scanner.Tests
             Assert.Equal(0, p.calculateDA(Spc(Sw, Wi, new[] { 0f, 2f, 1f })));   // scores (0, 1 + 1)
             Assert.Equal(0, p.l_erg[0][0][0]);
             Assert.Equal("Wheat", p.l_Neighbor[0][0][0]);
+            p.substitution = new[] { "Oats->0" };   // one arrow: name->class
+            Assert.Equal(0, p.calculateDA(Spc(Sw, Wi, new[] { 0f, 2f, 1f })));
+            Assert.Equal("Oats", p.l_Neighbor[0][0][0]);
         }
 
         [Fact]
