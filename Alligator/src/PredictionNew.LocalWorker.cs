@@ -559,11 +559,10 @@ namespace Alligator
                                 }
                                 else
                                 {
-                                    // For a reduced database the first cm stored points are taken
-                                    // and tested against the range limits. These points are not
-                                    // necessarily the same subset that spectab holds, and ma can
-                                    // end up smaller than cm.
-                                    for (int k = 0; k < cm; k++)    // before preoffset...
+                                    // A reduced database stores grid point k*rf + preoffset in column
+                                    // k, so the stored points below nw - postoffset are tested
+                                    // against the range limits, the same points that spectab holds.
+                                    for (int k = 0; k * rf[c] + preoffset < nw[c] - postoffset; k++)    // before preoffset...
                                     {
                                         if (sspectb + (k * rf[c] + preoffset) * sspecti >= range[c][0]
                                             && sspectb + (k * rf[c] + preoffset) * sspecti <= range[c][5])
