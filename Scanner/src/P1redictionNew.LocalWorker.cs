@@ -265,6 +265,7 @@ namespace Scanner
                             tam = nw[mk];
                             swl = sw[mk];
                             ewl = ew[mk];
+                            wil = wi[mk];
                         }
                         else
                         {
@@ -467,13 +468,13 @@ namespace Scanner
 
                         // j3 counts the decimated points whose wavelength lies in [range0, range5]
                         // and outside the two excluded gaps (range1, range2) and (range3, range4).
-                        // Wavelengths are taken on the raw input grid spin.sw + i·spin.wi.
+                        // Wavelengths are taken on the current grid swl + i·wil.
                         int j3 = 0;
                         //window select
                         for (int i = preoffset; i < nw[mk]; i++)
                         {
-                            if ((i - preoffset) % rf[mk] == 0 && i < nw[mk] - postoffset && (spin.sw + i * spin.wi) >= range[mk][0] && (spin.sw + i * spin.wi) <= range[mk][5])
-                                if (!((spin.sw + i * spin.wi) > range[mk][1] && (spin.sw + i * spin.wi) < range[mk][2] || (spin.sw + i * spin.wi) > range[mk][3] && (spin.sw + i * spin.wi) < range[mk][4]))
+                            if ((i - preoffset) % rf[mk] == 0 && i < nw[mk] - postoffset && (swl + i * wil) >= range[mk][0] && (swl + i * wil) <= range[mk][5])
+                                if (!((swl + i * wil) > range[mk][1] && (swl + i * wil) < range[mk][2] || (swl + i * wil) > range[mk][3] && (swl + i * wil) < range[mk][4]))
                                 {
                                     j3++;
                                 }
@@ -491,8 +492,8 @@ namespace Scanner
                         int jj3 = 0;
                         for (int i = preoffset; i < nw[mk]; i++)
                         {
-                            if ((i - preoffset) % rf[mk] == 0 && i < nw[mk] - postoffset && (spin.sw + i * spin.wi) >= range[mk][0] && (spin.sw + i * spin.wi) <= range[mk][5])
-                                if (!((spin.sw + i * spin.wi) > range[mk][1] && (spin.sw + i * spin.wi) < range[mk][2] || (spin.sw + i * spin.wi) > range[mk][3] && (spin.sw + i * spin.wi) < range[mk][4]))
+                            if ((i - preoffset) % rf[mk] == 0 && i < nw[mk] - postoffset && (swl + i * wil) >= range[mk][0] && (swl + i * wil) <= range[mk][5])
+                                if (!((swl + i * wil) > range[mk][1] && (swl + i * wil) < range[mk][2] || (swl + i * wil) > range[mk][3] && (swl + i * wil) < range[mk][4]))
                                 {
                                     specvec2[jj3] = convec[i];
                                     jj3++;
@@ -518,12 +519,12 @@ namespace Scanner
                                 {
                                     temp.Inn[i] = fspecs[j, i * rf[mk] + preoffset];
 
-                                    if (((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][0]) || ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][5]))
+                                    if (((swl + (i * rf[mk] + preoffset) * wil) < range[mk][0]) || ((swl + (i * rf[mk] + preoffset) * wil) > range[mk][5]))
                                     {
                                         temp.Inn[i] = 0;
                                     }
-                                    else if ((((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][1]) && ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][2])) ||
-                                        (((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][3]) && ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][4])))
+                                    else if ((((swl + (i * rf[mk] + preoffset) * wil) > range[mk][1]) && ((swl + (i * rf[mk] + preoffset) * wil) < range[mk][2])) ||
+                                        (((swl + (i * rf[mk] + preoffset) * wil) > range[mk][3]) && ((swl + (i * rf[mk] + preoffset) * wil) < range[mk][4])))
                                     {
                                         temp.Inn[i] = 0;
                                     }
@@ -535,12 +536,12 @@ namespace Scanner
                                 {
                                     temp.Inn[i] = fspecs[j, i];
 
-                                    if (((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][0]) || ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][5]))
+                                    if (((swl + (i * rf[mk] + preoffset) * wil) < range[mk][0]) || ((swl + (i * rf[mk] + preoffset) * wil) > range[mk][5]))
                                     {
                                         temp.Inn[i] = 0;
                                     }
-                                    else if ((((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][1]) && ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][2])) ||
-                                        (((spin.sw + (i * rf[mk] + preoffset) * spin.wi) > range[mk][3]) && ((spin.sw + (i * rf[mk] + preoffset) * spin.wi) < range[mk][4])))
+                                    else if ((((swl + (i * rf[mk] + preoffset) * wil) > range[mk][1]) && ((swl + (i * rf[mk] + preoffset) * wil) < range[mk][2])) ||
+                                        (((swl + (i * rf[mk] + preoffset) * wil) > range[mk][3]) && ((swl + (i * rf[mk] + preoffset) * wil) < range[mk][4])))
                                     {
                                         temp.Inn[i] = 0;
                                     }
@@ -554,8 +555,8 @@ namespace Scanner
                             if (!hflag)
                                 for (int l = preoffset; l < nw[mk]; l++)
                                 {
-                                    if ((l - preoffset) % rf[mk] == 0 && l < nw[mk] - postoffset && (spin.sw + l * spin.wi) >= range[mk][0] && (spin.sw + l * spin.wi) <= range[mk][5])
-                                        if (!((spin.sw + l * spin.wi) > range[mk][1] && (spin.sw + l * spin.wi) < range[mk][2] || (spin.sw + l * spin.wi) > range[mk][3] && (spin.sw + l * spin.wi) < range[mk][4]))
+                                    if ((l - preoffset) % rf[mk] == 0 && l < nw[mk] - postoffset && (swl + l * wil) >= range[mk][0] && (swl + l * wil) <= range[mk][5])
+                                        if (!((swl + l * wil) > range[mk][1] && (swl + l * wil) < range[mk][2] || (swl + l * wil) > range[mk][3] && (swl + l * wil) < range[mk][4]))
                                         {
                                             temp.Inn2[jj] = fspecs[j, l];
                                             jj++;
@@ -565,8 +566,8 @@ namespace Scanner
                             {
                                 for (int l = 0; l * rf[mk] + preoffset < nw[mk] - postoffset; l++)
                                 {
-                                    if ((spin.sw + (l * rf[mk] + preoffset) * spin.wi) >= range[mk][0] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) <= range[mk][5])
-                                        if (!((spin.sw + (l * rf[mk] + preoffset) * spin.wi) > range[mk][1] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) < range[mk][2] || (spin.sw + (l * rf[mk] + preoffset) * spin.wi) > range[mk][3] && (spin.sw + (l * rf[mk] + preoffset) * spin.wi) < range[mk][4]))
+                                    if ((swl + (l * rf[mk] + preoffset) * wil) >= range[mk][0] && (swl + (l * rf[mk] + preoffset) * wil) <= range[mk][5])
+                                        if (!((swl + (l * rf[mk] + preoffset) * wil) > range[mk][1] && (swl + (l * rf[mk] + preoffset) * wil) < range[mk][2] || (swl + (l * rf[mk] + preoffset) * wil) > range[mk][3] && (swl + (l * rf[mk] + preoffset) * wil) < range[mk][4]))
                                         {
                                             temp.Inn2[jj] = fspecs[j, l];
                                             jj++;
@@ -624,12 +625,12 @@ namespace Scanner
                                 {
                                     jj2[i][j] = rspec2[i, j * rf[mk] + preoffset];
 
-                                    if (((spin.sw + (j * rf[mk] + preoffset) * spin.wi) < range[mk][0]) || ((spin.sw + (j * rf[mk] + preoffset) * spin.wi) > range[mk][5]))
+                                    if (((swl + (j * rf[mk] + preoffset) * wil) < range[mk][0]) || ((swl + (j * rf[mk] + preoffset) * wil) > range[mk][5]))
                                     {
                                         jj2[i][j] = 0;
                                     }
-                                    else if ((((spin.sw + (j * rf[mk] + preoffset) * spin.wi) > range[mk][1]) && ((spin.sw + (j * rf[mk] + preoffset) * spin.wi) < range[mk][2])) ||
-                                           (((spin.sw + (j * rf[mk] + preoffset) * spin.wi) > range[mk][3]) && ((spin.sw + (j * rf[mk] + preoffset) * spin.wi) < range[mk][4])))
+                                    else if ((((swl + (j * rf[mk] + preoffset) * wil) > range[mk][1]) && ((swl + (j * rf[mk] + preoffset) * wil) < range[mk][2])) ||
+                                           (((swl + (j * rf[mk] + preoffset) * wil) > range[mk][3]) && ((swl + (j * rf[mk] + preoffset) * wil) < range[mk][4])))
                                     {
                                         jj2[i][j] = 0;
                                     }

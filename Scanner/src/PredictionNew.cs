@@ -251,6 +251,7 @@ namespace Scanner
                             actnw = this.nw[loop];
                             actsw = this.sw[loop];
                             actew = this.ew[loop];
+                            actwi = this.wi[loop];
                         }
                         else
                         {
@@ -472,10 +473,9 @@ namespace Scanner
                         int tempcount2 = 0;
                         for (int i = this.preoffset; i < this.nw[loop]; i++)
                         {
-                            // Wavenumbers here are computed from the input grid (param.sw,
-                            // param.wi), not from the current act* grid.
-                            if (((i - this.preoffset) % this.rf[loop] == 0) && i < (this.nw[loop] - this.postoffset) && param.sw + i * param.wi >= this.range[loop][0] && param.sw + i * param.wi <= this.range[loop][5] && !(param.sw + i * param.wi > this.range[loop][1] && param.sw + i * param.wi < this.range[loop][2])
-                                && !(param.sw + i * param.wi > this.range[loop][3] && param.sw + i * param.wi < this.range[loop][4]))
+                            // Wavenumbers here are computed on the current act* grid.
+                            if (((i - this.preoffset) % this.rf[loop] == 0) && i < (this.nw[loop] - this.postoffset) && actsw + i * actwi >= this.range[loop][0] && actsw + i * actwi <= this.range[loop][5] && !(actsw + i * actwi > this.range[loop][1] && actsw + i * actwi < this.range[loop][2])
+                                && !(actsw + i * actwi > this.range[loop][3] && actsw + i * actwi < this.range[loop][4]))
                             {
                                 tempcount2++;
                             }
@@ -497,8 +497,8 @@ namespace Scanner
                         int posGIn2 = 0;
                         for (int i = this.preoffset; i < this.nw[loop]; i++)
                         {
-                            if (((i - this.preoffset) % this.rf[loop] == 0) && i < (this.nw[loop] - this.postoffset) && param.sw + i * param.wi >= this.range[loop][0] && param.sw + i * param.wi <= this.range[loop][5] && !(param.sw + i * param.wi > this.range[loop][1] && param.sw + i * param.wi < this.range[loop][2])
-                                && !(param.sw + i * param.wi > this.range[loop][3] && param.sw + i * param.wi < this.range[loop][4]))
+                            if (((i - this.preoffset) % this.rf[loop] == 0) && i < (this.nw[loop] - this.postoffset) && actsw + i * actwi >= this.range[loop][0] && actsw + i * actwi <= this.range[loop][5] && !(actsw + i * actwi > this.range[loop][1] && actsw + i * actwi < this.range[loop][2])
+                                && !(actsw + i * actwi > this.range[loop][3] && actsw + i * actwi < this.range[loop][4]))
                             {
                                 gIn2[posGIn2] = unknown[i];
                                 posGIn2++;
@@ -523,10 +523,10 @@ namespace Scanner
                                 for (int j = 0; j < tempcount; j++)
                                 {
                                     sample.Inn[j] = tspe[i, j * this.rf[loop] + this.preoffset];
-                                    if ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][0]
-                                        || (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][5]
-                                        || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][1] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][2])
-                                        || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][3] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][4]))
+                                    if ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][0]
+                                        || (actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][5]
+                                        || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][1] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][2])
+                                        || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][3] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][4]))
                                     {
                                         // Points outside the selected ranges are zeroed rather
                                         // than dropped, so every row keeps tempcount columns for
@@ -543,10 +543,10 @@ namespace Scanner
                                     // directly, but the wavenumber test still uses the full-grid
                                     // position j*rf + preoffset.
                                     sample.Inn[j] = tspe[i, j];
-                                    if ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][0]
-                                       || (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][5]
-                                       || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][1] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][2])
-                                       || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][3] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][4]))
+                                    if ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][0]
+                                       || (actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][5]
+                                       || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][1] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][2])
+                                       || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][3] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][4]))
                                     {
                                         sample.Inn[j] = 0;
                                     }
@@ -557,9 +557,9 @@ namespace Scanner
                             {
                                 for (int j = this.preoffset; j < this.nw[loop]; j++)
                                 {
-                                    if (((j - this.preoffset) % this.rf[loop] == 0) && j < (this.nw[loop] - this.postoffset) && param.sw + j * param.wi >= this.range[loop][0] && param.sw + j * param.wi <= this.range[loop][5]
-                                        && !(param.sw + j * param.wi > this.range[loop][1] && param.sw + j * param.wi < this.range[loop][2])
-                                        && !(param.sw + j * param.wi > this.range[loop][3] && param.sw + j * param.wi < this.range[loop][4]))
+                                    if (((j - this.preoffset) % this.rf[loop] == 0) && j < (this.nw[loop] - this.postoffset) && actsw + j * actwi >= this.range[loop][0] && actsw + j * actwi <= this.range[loop][5]
+                                        && !(actsw + j * actwi > this.range[loop][1] && actsw + j * actwi < this.range[loop][2])
+                                        && !(actsw + j * actwi > this.range[loop][3] && actsw + j * actwi < this.range[loop][4]))
                                     {
                                         sample.Inn2[posInn2] = tspe[i, j];
                                         posInn2++;
@@ -572,9 +572,9 @@ namespace Scanner
                                 // so Inn2 takes the columns whose point lies below nw - postoffset.
                                 for (int j = 0; j * this.rf[loop] + this.preoffset < this.nw[loop] - this.postoffset; j++)
                                 {
-                                    if (((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) >= this.range[loop][0]) && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) <= this.range[loop][5]
-                                        && !(param.sw + (j * this.rf[loop] + this.preoffset) * param.wi > this.range[loop][1] && param.sw + (j * this.rf[loop] + this.preoffset) * param.wi < this.range[loop][2])
-                                        && !(param.sw + (j * this.rf[loop] + this.preoffset) * param.wi > this.range[loop][3] && param.sw + (j * this.rf[loop] + this.preoffset) * param.wi < this.range[loop][4]))
+                                    if (((actsw + (j * this.rf[loop] + this.preoffset) * actwi) >= this.range[loop][0]) && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) <= this.range[loop][5]
+                                        && !(actsw + (j * this.rf[loop] + this.preoffset) * actwi > this.range[loop][1] && actsw + (j * this.rf[loop] + this.preoffset) * actwi < this.range[loop][2])
+                                        && !(actsw + (j * this.rf[loop] + this.preoffset) * actwi > this.range[loop][3] && actsw + (j * this.rf[loop] + this.preoffset) * actwi < this.range[loop][4]))
                                     {
                                         sample.Inn2[posInn2] = tspe[i, j];
                                         posInn2++;
@@ -641,10 +641,10 @@ namespace Scanner
                                     // Replicate spectra use the same decimation and range zeroing
                                     // as the database rows so their columns line up.
                                     jagged_x[i][j] = rspe[i, j * this.rf[loop] + this.preoffset];
-                                    if ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][0]
-                                        || (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][5]
-                                        || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][1] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][2])
-                                        || ((param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) > this.range[loop][3] && (param.sw + (j * this.rf[loop] + this.preoffset) * param.wi) < this.range[loop][4]))
+                                    if ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][0]
+                                        || (actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][5]
+                                        || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][1] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][2])
+                                        || ((actsw + (j * this.rf[loop] + this.preoffset) * actwi) > this.range[loop][3] && (actsw + (j * this.rf[loop] + this.preoffset) * actwi) < this.range[loop][4]))
                                     {
                                         jagged_x[i][j] = 0;
                                     }
