@@ -198,7 +198,7 @@ namespace Scanner
                 Ramdr = cmd.ExecuteReader();
                 while (Ramdr.Read()) { if (Ramdr[1].ToString() == "PSSNInc") db = true; }
                 Ramdr.Close();
-                if (db == false) { cmd.CommandText = "ALTER TABLE `calmodels` ADD PSSNInc INTEGER NOT NULL DEFAULT ``;"; cmd.ExecuteNonQuery(); Thread.Sleep(500); }
+                if (db == false) { cmd.CommandText = "ALTER TABLE `calmodels` ADD PSSNInc INTEGER NOT NULL DEFAULT 0;"; cmd.ExecuteNonQuery(); Thread.Sleep(500); }
                 db = false;
                 cmd.CommandText = "PRAGMA table_info(`calmodels`);";
                 Ramdr = cmd.ExecuteReader();
