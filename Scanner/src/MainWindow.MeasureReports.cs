@@ -141,7 +141,7 @@ namespace Scanner
                     table.Cell().BorderTop(1).Text("");
                     // The average row fills only the RMS(C) column. The other value columns stay
                     // empty.
-                    table.Cell().BorderTop(1).AlignRight().Text(Math.Round(nsum, 0) + "");
+                    table.Cell().BorderTop(1).AlignRight().Text(Math.Round(nsum / diag_repeats, 0) + "");
                     table.Cell().BorderTop(1).Text("");
 
                     table.Cell().BorderBottom(1).Text("");
@@ -377,8 +377,8 @@ namespace Scanner
                     table.Cell().BorderTop(1).Text("");
                     table.Cell().BorderTop(1).AlignRight().Text("");
                     table.Cell().BorderTop(1).Text("");
-                    // The dark average row shows nnsum in the RMS(C) column.
-                    table.Cell().BorderTop(1).AlignRight().Text(Math.Round(nnsum, 0) + "");
+                    // The dark average row shows the mean of the dark runs in the RMS(C) column.
+                    table.Cell().BorderTop(1).AlignRight().Text(Math.Round(nnsum / diag_repeats, 0) + "");
                     table.Cell().BorderTop(1).Text("");
 
                     table.Cell().BorderBottom(1).Text("");
