@@ -104,13 +104,15 @@ namespace Scanner
                                 while (!sw.EndOfStream)
                                 {
                                     string l = sw.ReadLine();
+                                    try {
                                     // Keys are matched at the line start with the exact spacing
                                     // "Key =", and the Substring offset is the key length;
                                     // changing a key means changing both.
                                     if(l.StartsWith("Name ="))
                                         test.Name = l.Substring(6).Trim();
                                     // The date must be exactly "yyyy-MM-dd HH:mm:ss", otherwise
-                                    // ParseExact throws and the whole click handler stops.
+                                    // ParseExact throws and the line is skipped, as is any line
+                                    // whose value does not parse.
                                     if(l.StartsWith("Created ="))
                                         test.Created = DateTime.ParseExact(l.Substring(9).Trim(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                                     if(l.StartsWith("ProductCode =")) 
@@ -176,7 +178,8 @@ namespace Scanner
                                         // Semicolon fields: name;bias;slope;display
                                         // name;unit;display;decimals;position, and optionally four
                                         // limits. Example: "Protein;0.1;1.02;Protein;%;True;1;3".
-                                        // Fewer than eight fields throw IndexOutOfRange.
+                                        // Fewer than eight fields throw IndexOutOfRange, which
+                                        // skips the line.
                                         string[] Cp2s = Cp2.Split(';');
                                         Cp.Constituent = Cp2s[0];
                                         float teps = 0;
@@ -212,6 +215,7 @@ namespace Scanner
                                         }
                                         consti.Add(Cp);
                                     }
+                                    } catch (Exception el) { string ml = el.Message; }
                                 }
                                 if(test.Group == null) test.Group = "";
                                 if(test.PSUDFs == null) test.PSUDFs = new string[0];
