@@ -62,8 +62,8 @@ namespace Scanner {
 		/// </summary>
 		public int connect() {
 			if (OPCserver.StartsWith("opc.tcp:")) {
-				connectUA();
 				OPClevel = 2;
+				connectUA();
 				return 0;
 			}
 			else if (OPCserver.StartsWith("OpusOPCSvr")) {
@@ -77,8 +77,8 @@ namespace Scanner {
 		}
 
 		/// <summary>
-		/// async void, so connect() returns 0 and sets OPClevel to 2 before the session is open or
-		/// the browse has run. Failures inside reset OPClevel to 0 later.
+		/// async void, so connect() sets OPClevel to 2 and returns 0 before the session is open or
+		/// the browse has run. Failures inside, also before the first await, reset OPClevel to 0.
 		/// </summary>
 		public async void connectUA() {
 
