@@ -1463,11 +1463,10 @@ namespace Scanner
                 return false;
 
             int xGap = Convert.ToInt32(args["Gap"]);
-            int s_st = 1;
-            sp_valid[0] = true;
+            int s_st = 0;
             for (int i = 0; i < numWaves; i++)
             {
-                if (s_st != 1) sp_valid[i] = false;
+                if (s_st != 0) sp_valid[i] = false;
                 if (++s_st != xGap) continue;
                 s_st = 0;
             }

@@ -335,6 +335,19 @@ namespace Scanner.Tests
             var args = Args("Gap", "3");
             Assert.True(s.Skip(ref args));
             AssertValidPoints(s, i => i % 3 == 0, i => i);
+
+            s = Spectrum(i => i);
+            args = Args("Gap", "1");
+            Assert.True(s.Skip(ref args));
+            AssertValidPoints(s, i => true, i => i);
+
+            // A point a derivative left invalid stays out.
+            s = Spectrum(i => 3 * i + 1);
+            args = Args("Order", "1", "Gap", "1", "Smooth", "0", "Skip", "false", "Ddefuc", "false", "Method", "2");
+            Assert.True(s.Derivative(ref args));
+            args = Args("Gap", "2");
+            Assert.True(s.Skip(ref args));
+            AssertValidPoints(s, i => i % 2 == 0 && i >= 1 && i <= 18, i => 3);
         }
 
         [Fact]
