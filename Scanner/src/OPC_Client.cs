@@ -467,9 +467,9 @@ namespace Scanner {
 				stateSubscription.UpdateRate = 40;
 				stateSubscription.Deadband = 0.0f;
 
-				// An existing subscription is reused across reconnects. The DataChanged handler is
-				// still attached again each time, so it then fires once per connect.
-				daSubscription = daSubscription ?? (Opc.Da.Subscription)daServer.CreateSubscription(stateSubscription);
+				// Each connect subscribes on its own server, so the DataChanged handler is attached once
+				// per subscription.
+				daSubscription = (Opc.Da.Subscription)daServer.CreateSubscription(stateSubscription);
 				daSubscription.DataChanged += new Opc.Da.DataChangedEventHandler(OnTransactionCompleted);
 
 				Opc.Da.ItemResult[] results = daSubscription.AddItems(daItems.ToArray());
