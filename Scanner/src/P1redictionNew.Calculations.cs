@@ -280,7 +280,7 @@ namespace Scanner
         /// over factors). Components with eqa_ns[k] &gt; 0 are predicted from the spectrum. All
         /// others are formulas over components with lower indices, so formulas may only refer to
         /// components earlier in the list. Any exception leaves the arrays partly filled, and the
-        /// method still returns 0.
+        /// method returns -201, as the engine's calculate does.
         /// </summary>
         public int calculate(Spectra spc)
         {
@@ -645,6 +645,7 @@ namespace Scanner
             }
             catch (Exception)
             {
+                return -201;
             }
 
             return 0;
