@@ -340,8 +340,8 @@ namespace Scanner
 			String otherfile = "";
 			if (cal_type == 11)
             {
-				weekly = directory_path + "/NIR_white_" + dateString + ".xlsx";
-				daily = directory_path + "/White_ref_daily_" + dateString + ".xlsx";
+				weekly = directory_path + "/NIR_white_" + dateString + ".txt";
+				daily = directory_path + "/White_ref_daily_" + dateString + ".txt";
 				otherfile = directory_path + "/White_ref_daily_results.csv";
 			}
 			else if(cal_type == 10)
